@@ -1,0 +1,3 @@
+namespace DrainTarPit.Building {
+  public enum DtpKind { Other, Pump, Strainer, Nozzle, Hose, Elbow }
+}

@@ -1,0 +1,3 @@
+namespace DrainTarPit.Drain {
+  public enum PumpLiquid { None, Tar, Water }
+}

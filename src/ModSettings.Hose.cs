@@ -1,0 +1,9 @@
+using BepInEx.Configuration;
+using KydlCore.Common;
+
+namespace DrainTarPit
+{
+    internal static partial class ModSettings
+    {
+    }
+}

@@ -1,0 +1,36 @@
+/*
+ * Exposes the mod's test-lab hooks under ids starting with "draintarpit.", with each attribute id
+ * naming one hook.
+ */
+using DrainTarPit.Bootstrap;
+using HarmonyLib;
+using KydlCore.Features.Hub.Contracts;
+using KydlCore.Common;
+using UnityEngine;
+
+namespace DrainTarPit.Testing
+{
+    // Test lab hooks, found by their hook ids.
+    internal static class ModTestHooks
+    {
+        [KydlCore.Common.TestHook("draintarpit.arena")]
+        private static string Arena() => KydlCore.Common.TestArena.MovePlayer();
+
+        [KydlCore.Common.TestHook("draintarpit.featureRunning")]
+        private static bool FeatureRunning(string id)
+        {
+            // With no current ModInstaller the hook answers false instead of throwing.
+            ModInstaller m = ModInstaller.Current;
+            return m != null && m.Features.IsRunning(id);
+        }
+
+        /// <summary>
+        /// Uses the same mod id as HubTabs, so passing "settings" checks that page's tab.
+        /// </summary>
+        [KydlCore.Common.TestHook("draintarpit.tabRegistered")]
+        private static bool TabRegistered(string id) => KyHub.HasTab("com.velvemex.DrainTarPit", id);
+
+        [KydlCore.Common.TestHook("draintarpit.selftest")]
+        private static string SelfTest() => KydlCore.Common.TestLabSupport.RunInGameTests(typeof(InGameTests), true);
+    }
+}
