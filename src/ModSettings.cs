@@ -328,133 +328,133 @@ namespace DrainTarPit
         }
 
         // ---- Tunables ----
-        public static readonly KydlCore.Common.Tunable<string> TestOutDir = new KydlCore.Common.Tunable<string>("DebugLog", "TestOutDir", "", "Folder where the console tests (dtp ptest ...) write their report DrainTarPit.PoolTests.txt. Empty = the BepInEx config folder.");
+        public static readonly Tunable<string> TestOutDir = new Tunable<string>("DebugLog", "TestOutDir", "", "Folder where the console tests (dtp ptest ...) write their report DrainTarPit.PoolTests.txt. Empty = the BepInEx config folder.");
         /// <summary>
         /// Tunable fields are static readonly and built when the class initialises, so they exist
         /// before Bind runs and aren't touched by it. The numeric form takes a default, then a
         /// minimum and maximum, before the description.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<string> ShaderName = new KydlCore.Common.Tunable<string>("Visuals", "ShaderName", "Custom/Piece", "Valheim shader the pump / hose materials are swapped to; falls back to Custom/Piece, then Standard.");
-        public static readonly KydlCore.Common.Tunable<bool> UseMaskMap = new KydlCore.Common.Tunable<bool>("Visuals", "UseMaskMap", true, "Use the packed mask textures for metallic / smoothness (off = scalar values).");
+        public static readonly Tunable<string> ShaderName = new Tunable<string>("Visuals", "ShaderName", "Custom/Piece", "Valheim shader the pump / hose materials are swapped to; falls back to Custom/Piece, then Standard.");
+        public static readonly Tunable<bool> UseMaskMap = new Tunable<bool>("Visuals", "UseMaskMap", true, "Use the packed mask textures for metallic / smoothness (off = scalar values).");
         /// <summary>
         /// Default 1.5 within 0.1..4. Its description says it is read when the pieces are prepared
         /// at game start, so a change shows after a restart.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> AlbedoBrightness = new KydlCore.Common.Tunable<float>("Visuals", "AlbedoBrightness", 1.5f, 0.1f, 4f, "Brightens the colour textures of all pump / hose pieces (gamma lift). Read when the pieces are prepared (game start).");
+        public static readonly Tunable<float> AlbedoBrightness = new Tunable<float>("Visuals", "AlbedoBrightness", 1.5f, 0.1f, 4f, "Brightens the colour textures of all pump / hose pieces (gamma lift). Read when the pieces are prepared (game start).");
         /// <summary>
         /// Per the description the pump gets twice this, so with the default 400 the pump has 800.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> PieceHealth = new KydlCore.Common.Tunable<float>("Building", "PieceHealth", 400f, 1f, 100000f, "Health of the hoses, strainer, nozzle and pool sign; the pump has twice this. Structural support is not changed.");
-        public static readonly KydlCore.Common.Tunable<float> SoundTailSeconds = new KydlCore.Common.Tunable<float>("Effects", "SoundTailSeconds", 0.3f, 0f, 5f, "The lever sound (pump_up) is faded out this many seconds after its loudest moment.");
-        public static readonly KydlCore.Common.Tunable<bool> DrySound = new KydlCore.Common.Tunable<bool>("Effects", "DrySound", true, "Pump sounds go to the game's Effects mixer group (no outdoor reverb), with the game's sound-effects volume.");
-        public static readonly KydlCore.Common.Tunable<bool> PumpDroplets = new KydlCore.Common.Tunable<bool>("Effects", "PumpDroplets", false, "Puff of droplets at the pump's outlet on every stroke.");
-        public static readonly KydlCore.Common.Tunable<bool> SyncPour = new KydlCore.Common.Tunable<bool>("Effects", "SyncPour", true, "Stream, splashes, puddle, pour sound and deposit happen when the slug of that stroke reaches the nozzle.");
-        public static readonly KydlCore.Common.Tunable<float> TarSlugLength = new KydlCore.Common.Tunable<float>("Effects", "TarSlugLength", 2f, 0.1f, 10f, "Length (m) of the liquid slug in the hoses.");
+        public static readonly Tunable<float> PieceHealth = new Tunable<float>("Building", "PieceHealth", 400f, 1f, 100000f, "Health of the hoses, strainer, nozzle and pool sign; the pump has twice this. Structural support is not changed.");
+        public static readonly Tunable<float> SoundTailSeconds = new Tunable<float>("Effects", "SoundTailSeconds", 0.3f, 0f, 5f, "The lever sound (pump_up) is faded out this many seconds after its loudest moment.");
+        public static readonly Tunable<bool> DrySound = new Tunable<bool>("Effects", "DrySound", true, "Pump sounds go to the game's Effects mixer group (no outdoor reverb), with the game's sound-effects volume.");
+        public static readonly Tunable<bool> PumpDroplets = new Tunable<bool>("Effects", "PumpDroplets", false, "Puff of droplets at the pump's outlet on every stroke.");
+        public static readonly Tunable<bool> SyncPour = new Tunable<bool>("Effects", "SyncPour", true, "Stream, splashes, puddle, pour sound and deposit happen when the slug of that stroke reaches the nozzle.");
+        public static readonly Tunable<float> TarSlugLength = new Tunable<float>("Effects", "TarSlugLength", 2f, 0.1f, 10f, "Length (m) of the liquid slug in the hoses.");
         /// <summary>
         /// Range 0..50 for the multiplier on the pit's viscosity value while it is being pumped.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> PitFlowBoost = new KydlCore.Common.Tunable<float>("Drain", "PitFlowBoost", 9f, 0f, 50f, "While a pit is pumped its tar flows towards the hole faster: multiplies the pit's viscosity value (9 = about 3x faster).");
+        public static readonly Tunable<float> PitFlowBoost = new Tunable<float>("Drain", "PitFlowBoost", 9f, 0f, 50f, "While a pit is pumped its tar flows towards the hole faster: multiplies the pit's viscosity value (9 = about 3x faster).");
         /// <summary>
         /// Range 0..300 s; the boost lasts this long after the last stroke.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> PitFlowBoostSeconds = new KydlCore.Common.Tunable<float>("Drain", "PitFlowBoostSeconds", 20f, 0f, 300f, "How long (s) after the last stroke a pit keeps PitFlowBoost.");
+        public static readonly Tunable<float> PitFlowBoostSeconds = new Tunable<float>("Drain", "PitFlowBoostSeconds", 20f, 0f, 300f, "How long (s) after the last stroke a pit keeps PitFlowBoost.");
         /// <summary>
         /// SetFromConfigOf links the water tunables to the WaterAndTarPools config, as their
         /// descriptions state. WaterSplashOffset has no such link and keeps its own value.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<bool> AllowWater = new KydlCore.Common.Tunable<bool>("Pools", "AllowWater", false, "Strainers built in water pump water (sea / lake / a pump pool). On while WaterAndTarPools is installed.").SetFromConfigOf("WaterAndTarPools");
-        public static readonly KydlCore.Common.Tunable<float> MinWaterDepth = new KydlCore.Common.Tunable<float>("Pools", "MinWaterDepth", 0.3f, 0f, 5f, "Minimum water depth (m) at the strainer tip for it to count as 'in water' (WaterAndTarPools config).").SetFromConfigOf("WaterAndTarPools");
-        public static readonly KydlCore.Common.Tunable<bool> WaterSplashSound = new KydlCore.Common.Tunable<bool>("Effects", "WaterSplashSound", true, "Water splash where the pumped water comes down (WaterAndTarPools config).").SetFromConfigOf("WaterAndTarPools");
-        public static readonly KydlCore.Common.Tunable<float> WaterSplashVolume = new KydlCore.Common.Tunable<float>("Effects", "WaterSplashVolume", 0.6f, 0f, 2f, "Volume of the water splash (WaterAndTarPools config).").SetFromConfigOf("WaterAndTarPools");
-        public static readonly KydlCore.Common.Tunable<float> WaterSplashOffset = new KydlCore.Common.Tunable<float>("Effects", "WaterSplashOffset", -0.3f, -2f, 2f, "Seconds added to the moment the water splash plays (negative = earlier).");
-        public static readonly KydlCore.Common.Tunable<bool> WaterSlugFlow = new KydlCore.Common.Tunable<bool>("Effects", "WaterSlugFlow", true, "Slug of water travelling through see-through hoses (WaterAndTarPools config).").SetFromConfigOf("WaterAndTarPools");
+        public static readonly Tunable<bool> AllowWater = new Tunable<bool>("Pools", "AllowWater", false, "Strainers built in water pump water (sea / lake / a pump pool). On while WaterAndTarPools is installed.").SetFromConfigOf("WaterAndTarPools");
+        public static readonly Tunable<float> MinWaterDepth = new Tunable<float>("Pools", "MinWaterDepth", 0.3f, 0f, 5f, "Minimum water depth (m) at the strainer tip for it to count as 'in water' (WaterAndTarPools config).").SetFromConfigOf("WaterAndTarPools");
+        public static readonly Tunable<bool> WaterSplashSound = new Tunable<bool>("Effects", "WaterSplashSound", true, "Water splash where the pumped water comes down (WaterAndTarPools config).").SetFromConfigOf("WaterAndTarPools");
+        public static readonly Tunable<float> WaterSplashVolume = new Tunable<float>("Effects", "WaterSplashVolume", 0.6f, 0f, 2f, "Volume of the water splash (WaterAndTarPools config).").SetFromConfigOf("WaterAndTarPools");
+        public static readonly Tunable<float> WaterSplashOffset = new Tunable<float>("Effects", "WaterSplashOffset", -0.3f, -2f, 2f, "Seconds added to the moment the water splash plays (negative = earlier).");
+        public static readonly Tunable<bool> WaterSlugFlow = new Tunable<bool>("Effects", "WaterSlugFlow", true, "Slug of water travelling through see-through hoses (WaterAndTarPools config).").SetFromConfigOf("WaterAndTarPools");
         /// <summary>
         /// Range 0..50; at 0 pumping costs no stamina.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> StaminaPerStroke = new KydlCore.Common.Tunable<float>("Pump", "StaminaPerStroke", 3f, 0f, 50f, "Stamina used per pump stroke.");
+        public static readonly Tunable<float> StaminaPerStroke = new Tunable<float>("Pump", "StaminaPerStroke", 3f, 0f, 50f, "Stamina used per pump stroke.");
         /// <summary>
         /// With the defaults, holding the use button for 0.4 s switches to continuous pumping,
         /// which loops until release.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> HoldToCycleSeconds = new KydlCore.Common.Tunable<float>("Pump", "HoldToCycleSeconds", 0.4f, 0.05f, 3f, "Hold the use button (E) this long to switch from single strokes to continuous pumping. Release to stop.");
+        public static readonly Tunable<float> HoldToCycleSeconds = new Tunable<float>("Pump", "HoldToCycleSeconds", 0.4f, 0.05f, 3f, "Hold the use button (E) this long to switch from single strokes to continuous pumping. Release to stop.");
         /// <summary>
         /// 1.2 s per loop is only the fallback; once the Cycle clip is found its real length is
         /// used instead.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> CycleStrokeSeconds = new KydlCore.Common.Tunable<float>("Pump", "CycleStrokeSeconds", 1.2f, 0.2f, 5f, "Fallback seconds per loop while pumping continuously; the real Cycle clip length is used when the clip is found.");
-        public static readonly KydlCore.Common.Tunable<bool> FacePump = new KydlCore.Common.Tunable<bool>("Pump", "FacePump", true, "Turn the player towards the lever when mounting the pump (the stand point is rotated at runtime). Turn off to use the stand_point's own rotation.");
+        public static readonly Tunable<float> CycleStrokeSeconds = new Tunable<float>("Pump", "CycleStrokeSeconds", 1.2f, 0.2f, 5f, "Fallback seconds per loop while pumping continuously; the real Cycle clip length is used when the clip is found.");
+        public static readonly Tunable<bool> FacePump = new Tunable<bool>("Pump", "FacePump", true, "Turn the player towards the lever when mounting the pump (the stand point is rotated at runtime). Turn off to use the stand_point's own rotation.");
         /// <summary>
         /// Added on top of the facing direction, in -180..180 degrees, to correct player models
         /// that face the wrong way.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> StandYawOffset = new KydlCore.Common.Tunable<float>("Pump", "StandYawOffset", 0f, -180f, 180f, "Extra yaw (degrees) added to the facing direction when mounting. Use 90 / -90 / 180 if the player stands sideways or backwards at the pump.");
+        public static readonly Tunable<float> StandYawOffset = new Tunable<float>("Pump", "StandYawOffset", 0f, -180f, 180f, "Extra yaw (degrees) added to the facing direction when mounting. Use 90 / -90 / 180 if the player stands sideways or backwards at the pump.");
         /// <summary>
         /// Holds the name of the vanilla animator bool; the default attach_chair pins the player
         /// while its clip is replaced by the pump clips.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<string> AttachBool = new KydlCore.Common.Tunable<string>("Pump", "AttachBool", "attach_chair", "Vanilla player animator bool used to pin the player in place while pumping. Its clip is replaced by the pump clips.");
+        public static readonly Tunable<string> AttachBool = new Tunable<string>("Pump", "AttachBool", "attach_chair", "Vanilla player animator bool used to pin the player in place while pumping. Its clip is replaced by the pump clips.");
         /// <summary>
         /// Range 0.5..20 m. With the default 3, a mounted player pushed more than 3 m from the
         /// stand point is released at once.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> MaxPumpDistance = new KydlCore.Common.Tunable<float>("Pump", "MaxPumpDistance", 3f, 0.5f, 20f, "If the mounted player ends up further than this (m) from the stand point (pushed, teleported, ...) they are released at once.");
-        public static readonly KydlCore.Common.Tunable<bool> HandIK = new KydlCore.Common.Tunable<bool>("Pump", "HandIK", true, "Pin the player's hands to the lever handle with IK while pumping (stops the hands clipping through the lever).");
+        public static readonly Tunable<float> MaxPumpDistance = new Tunable<float>("Pump", "MaxPumpDistance", 3f, 0.5f, 20f, "If the mounted player ends up further than this (m) from the stand point (pushed, teleported, ...) they are released at once.");
+        public static readonly Tunable<bool> HandIK = new Tunable<bool>("Pump", "HandIK", true, "Pin the player's hands to the lever handle with IK while pumping (stops the hands clipping through the lever).");
         /// <summary>
         /// Range 0..2 s for blending the hands onto and off the handle.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> HandIKBlendSeconds = new KydlCore.Common.Tunable<float>("Pump", "HandIKBlendSeconds", 0.35f, 0f, 2f, "Seconds to blend the hands onto / off the handle when mounting / stepping away.");
+        public static readonly Tunable<float> HandIKBlendSeconds = new Tunable<float>("Pump", "HandIKBlendSeconds", 0.35f, 0f, 2f, "Seconds to blend the hands onto / off the handle when mounting / stepping away.");
         /// <summary>
         /// Half of the hand gap: the default 0.17 puts the two hands 0.34 m apart on the handle.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> GripSpread = new KydlCore.Common.Tunable<float>("Pump", "GripSpread", 0.17f, 0f, 0.5f, "Half the distance (m) between the two hands on the handle.");
-        public static readonly KydlCore.Common.Tunable<float> GripUp = new KydlCore.Common.Tunable<float>("Pump", "GripUp", 0f, -0.5f, 0.5f, "Move the grip point up (+) / down (-) from the lever's interact_point (m). Tweak if the hands sit above/below the handle. The arms can only reach so far: to get the whole player higher use StandHeight.");
+        public static readonly Tunable<float> GripSpread = new Tunable<float>("Pump", "GripSpread", 0.17f, 0f, 0.5f, "Half the distance (m) between the two hands on the handle.");
+        public static readonly Tunable<float> GripUp = new Tunable<float>("Pump", "GripUp", 0f, -0.5f, 0.5f, "Move the grip point up (+) / down (-) from the lever's interact_point (m). Tweak if the hands sit above/below the handle. The arms can only reach so far: to get the whole player higher use StandHeight.");
         /// <summary>
         /// The default -0.025 m moves the grip slightly back towards the player along the lever.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> GripForward = new KydlCore.Common.Tunable<float>("Pump", "GripForward", -0.025f, -0.5f, 0.5f, "Move the grip point along the lever (+ = away from you, towards the pump column, m).");
-        public static readonly KydlCore.Common.Tunable<bool> HandRotate = new KydlCore.Common.Tunable<bool>("Pump", "HandRotate", true, "Turn the hands palm-down onto the handle bar (overhand grip) instead of leaving them in the animation's orientation. Turn off to compare / if the hands twist wrongly on a modded player model.");
+        public static readonly Tunable<float> GripForward = new Tunable<float>("Pump", "GripForward", -0.025f, -0.5f, 0.5f, "Move the grip point along the lever (+ = away from you, towards the pump column, m).");
+        public static readonly Tunable<bool> HandRotate = new Tunable<bool>("Pump", "HandRotate", true, "Turn the hands palm-down onto the handle bar (overhand grip) instead of leaving them in the animation's orientation. Turn off to compare / if the hands twist wrongly on a modded player model.");
         /// <summary>
         /// 0 leaves the hand open and 1 wraps it tight; the default 0.79 is most of the way closed.
         /// Needs a rig with finger bones.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> FingerCurl = new KydlCore.Common.Tunable<float>("Pump", "FingerCurl", 0.79f, 0f, 1f, "How far the fingers curl around the handle bar (0 = open hand, 1 = tight wrap). Needs a player rig with finger bones.");
-        public static readonly KydlCore.Common.Tunable<float> GripPalmOffset = new KydlCore.Common.Tunable<float>("Pump", "GripPalmOffset", -0.002f, -0.2f, 0.2f, "Gap (m) between the palm and the top of the handle bar. Lower = hands sink into the bar, higher = hands float above it.");
-        public static readonly KydlCore.Common.Tunable<float> ThumbCurl = new KydlCore.Common.Tunable<float>("Pump", "ThumbCurl", 0.8f, 0f, 1f, "How far the thumb curls down and under the handle bar (0 = thumb keeps the animation pose, 1 = tight wrap). Needs finger bones.");
-        public static readonly KydlCore.Common.Tunable<float> ThumbSpread = new KydlCore.Common.Tunable<float>("Pump", "ThumbSpread", 25f, 0f, 90f, "Degrees the thumb is swung away from the fist (sideways, before it curls under the bar). Raise it if the thumb still sits against the index finger, lower it if it sticks out.");
+        public static readonly Tunable<float> FingerCurl = new Tunable<float>("Pump", "FingerCurl", 0.79f, 0f, 1f, "How far the fingers curl around the handle bar (0 = open hand, 1 = tight wrap). Needs a player rig with finger bones.");
+        public static readonly Tunable<float> GripPalmOffset = new Tunable<float>("Pump", "GripPalmOffset", -0.002f, -0.2f, 0.2f, "Gap (m) between the palm and the top of the handle bar. Lower = hands sink into the bar, higher = hands float above it.");
+        public static readonly Tunable<float> ThumbCurl = new Tunable<float>("Pump", "ThumbCurl", 0.8f, 0f, 1f, "How far the thumb curls down and under the handle bar (0 = thumb keeps the animation pose, 1 = tight wrap). Needs finger bones.");
+        public static readonly Tunable<float> ThumbSpread = new Tunable<float>("Pump", "ThumbSpread", 25f, 0f, 90f, "Degrees the thumb is swung away from the fist (sideways, before it curls under the bar). Raise it if the thumb still sits against the index finger, lower it if it sticks out.");
         /// <summary>
         /// 0 gives hard cuts between clips; the default 0.12 s cross-fades each phase change.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> ClipBlendSeconds = new KydlCore.Common.Tunable<float>("Pump", "ClipBlendSeconds", 0.12f, 0f, 1f, "Seconds to cross-fade between the pump clips (Enter / Idle / Push / Pull / Cycle / Exit). 0 = hard cuts like before. Removes the pose popping at every phase change.");
+        public static readonly Tunable<float> ClipBlendSeconds = new Tunable<float>("Pump", "ClipBlendSeconds", 0.12f, 0f, 1f, "Seconds to cross-fade between the pump clips (Enter / Idle / Push / Pull / Cycle / Exit). 0 = hard cuts like before. Removes the pose popping at every phase change.");
         /// <summary>
         /// When on, MaxBackBend and MaxKneeBend cap the bend. The back is used first, and the knees
         /// only when the back alone is not enough.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<bool> BendToReach = new KydlCore.Common.Tunable<bool>("Pump", "BendToReach", true, "When the hands cannot reach the lever handle (typically at the bottom of the stroke), bend the player to get there: first forward from the back (spine), then down at the knees. The bend follows the lever, so it is deepest when the lever is down. Turn off for the plain clips.");
-        public static readonly KydlCore.Common.Tunable<float> MaxBackBend = new KydlCore.Common.Tunable<float>("Pump", "MaxBackBend", 45f, 0f, 90f, "Most (degrees, spread over spine / chest / upper chest) the player may bend forward from the back to reach the handle.");
-        public static readonly KydlCore.Common.Tunable<float> MaxKneeBend = new KydlCore.Common.Tunable<float>("Pump", "MaxKneeBend", 0.08f, 0f, 0.5f, "Most (m) the hips may sink with bent knees (feet stay on the ground) when the back bend alone is not enough.");
+        public static readonly Tunable<bool> BendToReach = new Tunable<bool>("Pump", "BendToReach", true, "When the hands cannot reach the lever handle (typically at the bottom of the stroke), bend the player to get there: first forward from the back (spine), then down at the knees. The bend follows the lever, so it is deepest when the lever is down. Turn off for the plain clips.");
+        public static readonly Tunable<float> MaxBackBend = new Tunable<float>("Pump", "MaxBackBend", 45f, 0f, 90f, "Most (degrees, spread over spine / chest / upper chest) the player may bend forward from the back to reach the handle.");
+        public static readonly Tunable<float> MaxKneeBend = new Tunable<float>("Pump", "MaxKneeBend", 0.08f, 0f, 0.5f, "Most (m) the hips may sink with bent knees (feet stay on the ground) when the back bend alone is not enough.");
         /// <summary>
         /// Only takes effect with BendToReach on. 0 lets the hips follow the clips, while the
         /// default 0.85 holds them nearly still.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> HipLock = new KydlCore.Common.Tunable<float>("Pump", "HipLock", 0.85f, 0f, 1f, "How much the hips are held still while pumping (0 = they follow the clips like before, 1 = fixed at their calm position; the feet stay planted by leg IK). The stroke then comes from the upper body: the back bends towards the lever and the arms push. Needs BendToReach.");
+        public static readonly Tunable<float> HipLock = new Tunable<float>("Pump", "HipLock", 0.85f, 0f, 1f, "How much the hips are held still while pumping (0 = they follow the clips like before, 1 = fixed at their calm position; the feet stay planted by leg IK). The stroke then comes from the upper body: the back bends towards the lever and the arms push. Needs BendToReach.");
         /// <summary>
         /// Rate in 1/s within 0.5..30; the default 8 is a middle ground between soft and snappy.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> BendSmooth = new KydlCore.Common.Tunable<float>("Pump", "BendSmooth", 8f, 0.5f, 30f, "How fast (1/s) the back bend follows the lever. Lower = softer, more rounded movement; higher = snappier.");
-        public static readonly KydlCore.Common.Tunable<bool> FreezeIdle = new KydlCore.Common.Tunable<bool>("Pump", "FreezeIdle", true, "Hold the Idle pose still instead of looping the Idle clip. The Idle clip makes the left leg twitch every loop; with this on the legs stay calm (the arms follow the lever IK anyway).");
+        public static readonly Tunable<float> BendSmooth = new Tunable<float>("Pump", "BendSmooth", 8f, 0.5f, 30f, "How fast (1/s) the back bend follows the lever. Lower = softer, more rounded movement; higher = snappier.");
+        public static readonly Tunable<bool> FreezeIdle = new Tunable<bool>("Pump", "FreezeIdle", true, "Hold the Idle pose still instead of looping the Idle clip. The Idle clip makes the left leg twitch every loop; with this on the legs stay calm (the arms follow the lever IK anyway).");
         /// <summary>
         /// Offsets from the stand point, each within -1..1 m. The default StandForward of -0.28
         /// places the player a little back from the lever. Per AutoReach's description, turning
         /// AutoReach off leaves only these offsets.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> StandHeight = new KydlCore.Common.Tunable<float>("Pump", "StandHeight", 0f, -1f, 1f, "Lifts (+) or lowers (-) the player at the pump (m). Raise it if the hands cannot reach the handle (arms stretched, hands below the lever). Applied when you step onto the pump.");
-        public static readonly KydlCore.Common.Tunable<float> StandForward = new KydlCore.Common.Tunable<float>("Pump", "StandForward", -0.28f, -1f, 1f, "Moves the player towards (+) or away from (-) the lever (m).");
-        public static readonly KydlCore.Common.Tunable<float> StandSide = new KydlCore.Common.Tunable<float>("Pump", "StandSide", 0f, -1f, 1f, "Moves the player sideways (m). + = to the player's right when facing the lever.");
+        public static readonly Tunable<float> StandHeight = new Tunable<float>("Pump", "StandHeight", 0f, -1f, 1f, "Lifts (+) or lowers (-) the player at the pump (m). Raise it if the hands cannot reach the handle (arms stretched, hands below the lever). Applied when you step onto the pump.");
+        public static readonly Tunable<float> StandForward = new Tunable<float>("Pump", "StandForward", -0.28f, -1f, 1f, "Moves the player towards (+) or away from (-) the lever (m).");
+        public static readonly Tunable<float> StandSide = new Tunable<float>("Pump", "StandSide", 0f, -1f, 1f, "Moves the player sideways (m). + = to the player's right when facing the lever.");
         /// <summary>
         /// These cap AutoReach: with the defaults the player moves at most 0.25 m towards the
         /// lever, then at most 0.15 m up.
         /// </summary>
-        public static readonly KydlCore.Common.Tunable<float> MaxAutoStep = new KydlCore.Common.Tunable<float>("Pump", "MaxAutoStep", 0.25f, 0f, 1f, "Most (m) AutoReach may step the player towards the lever.");
-        public static readonly KydlCore.Common.Tunable<float> MaxAutoRaise = new KydlCore.Common.Tunable<float>("Pump", "MaxAutoRaise", 0.15f, 0f, 1f, "Most (m) AutoReach may then lift the player (a standing player should barely float).");
+        public static readonly Tunable<float> MaxAutoStep = new Tunable<float>("Pump", "MaxAutoStep", 0.25f, 0f, 1f, "Most (m) AutoReach may step the player towards the lever.");
+        public static readonly Tunable<float> MaxAutoRaise = new Tunable<float>("Pump", "MaxAutoRaise", 0.15f, 0f, 1f, "Most (m) AutoReach may then lift the player (a standing player should barely float).");
     }
 }

@@ -1,13 +1,4 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Configs.Converters;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using UnityEngine;
+using KydlCore.Common;
 
 namespace DrainTarPit {
     public sealed class Tunable<T>
@@ -30,10 +21,15 @@ namespace DrainTarPit {
             _value = value;
         }
 
+        public Tunable(string section, string name, T value, T min, T max, string description = "")
+            : this(section, name, value, description)
+        {
+        }
+
         public Tunable<T> SetFromConfigOf(string mod)
         {
             External = true;
-            Logging.ModLog.Verbose($"Tunable: {Section}.{Name} is set from the config of {mod}");
+            ModLog.Verbose($"Tunable: {Section}.{Name} is set from the config of {mod}");
             return this;
         }
 
@@ -43,7 +39,7 @@ namespace DrainTarPit {
                 if (Equals(_value, value)) return;
                 T old = _value;
                 _value = value;
-                Logging.ModLog.Verbose($"Tunable: {Section}.{Name} = {value} (was {old}, fixed value {_fixed})");
+                ModLog.Verbose($"Tunable: {Section}.{Name} = {value} (was {old}, fixed value {_fixed})");
                 SettingChanged?.Invoke(this, System.EventArgs.Empty);
             }
         }

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using DrainTarPit.Core;
 using DrainTarPit.Drain;
 using DrainTarPit.Visuals;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace DrainTarPit.Building

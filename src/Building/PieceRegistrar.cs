@@ -12,8 +12,8 @@ using System.Collections.Generic;
 using DrainTarPit.Core;
 using DrainTarPit.Pump;
 using DrainTarPit.Visuals;
-using FensaroCore.Common;
-using FensaroCore.Features.Items.Contracts;
+using KydlCore.Common;
+using KydlCore.Features.Items.Contracts;
 using UnityEngine;
 
 namespace DrainTarPit.Building

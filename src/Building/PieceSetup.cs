@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using DrainTarPit.Core;
 using DrainTarPit.Drain;
 using DrainTarPit.Pump;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace DrainTarPit.Building

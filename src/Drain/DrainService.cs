@@ -11,7 +11,7 @@
 using System;
 using System.Text;
 using UnityEngine;
-using FensaroCore.Common;
+using KydlCore.Common;
 using DrainTarPit.Building;
 using DrainTarPit.Core;
 using DrainTarPit.Effects;

@@ -9,7 +9,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using DrainTarPit.Building;
-using FensaroCore.Common;
+using KydlCore.Common;
 using DrainTarPit.Core;
 
 namespace DrainTarPit.Drain

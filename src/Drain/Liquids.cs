@@ -5,7 +5,7 @@
  * ZoneSystem's private field by reflection and falls back to a fixed default. Name turns a
  * detection result into a localized label.
  */
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace DrainTarPit.Drain
 {

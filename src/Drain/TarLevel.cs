@@ -6,7 +6,7 @@
  * and cleared by the finalizer, so exit levels sent at other times take the immediate path.
  * Trigger enter and exit defer to TarPitTracking, and a destroyed surface is released from it.
  */
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace DrainTarPit.Drain
 {

@@ -4,7 +4,7 @@
  * key, the grid size and scale, and whether this peer owns the pool.
  */
 using System.Collections.Generic;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace DrainTarPit.Drain
 {

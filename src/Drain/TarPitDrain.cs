@@ -10,7 +10,7 @@
 using System;
 using System.Collections.Generic;
 using DrainTarPit.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace DrainTarPit.Drain

@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using DrainTarPit.Core;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace DrainTarPit.Drain

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using DrainTarPit.Core;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace DrainTarPit.Drain

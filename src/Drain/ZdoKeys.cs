@@ -3,7 +3,7 @@
  * counts as unset. A null object always gives false or zero.
  */
 using DrainTarPit.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace DrainTarPit.Drain
 {

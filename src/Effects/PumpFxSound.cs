@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Audio;
-using FensaroCore.Common;
+using KydlCore.Common;
 using DrainTarPit.Core;
 
 namespace DrainTarPit.Effects

@@ -11,7 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Common = FensaroCore.Common;
+using Common = KydlCore.Common;
 using HarmonyLib;
 using UnityEngine;
 

@@ -66,7 +66,7 @@ namespace DrainTarPit.Pump
         /// scaled per segment, per finger and by <paramref name="curl"/>.</summary>
         public static void Curl(Animator a, bool isRight, Vector3 f, Vector3 n, float curl)
         {
-            if (RuleLog.IsOn()) { FensaroCore.Common.ModLog.Every("PumpFingers.Curl", 2.0, $"PumpFingers.Curl(a={a}, isRight={isRight}, f={f}, n={n}, curl={curl})"); }
+            if (RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("PumpFingers.Curl", 2.0, $"PumpFingers.Curl(a={a}, isRight={isRight}, f={f}, n={n}, curl={curl})"); }
             // b lies perpendicular to both the finger direction and the palm normal, so every
             // segment of every finger bends in one shared plane.
             var b = Vector3.Cross(f, n).normalized;   // finger flex axis
@@ -91,12 +91,12 @@ namespace DrainTarPit.Pump
         /// chain against the index–little line of the hand and cached per thumb.</summary>
         public static void Thumb(Animator a, bool isRight, Vector3 f, Vector3 n, float curl, float spread)
         {
-            if (RuleLog.IsOn()) { FensaroCore.Common.ModLog.Every("PumpFingers.Thumb", 2.0, $"PumpFingers.Thumb(a={a}, isRight={isRight}, f={f}, n={n}, curl={curl}, spread={spread})"); }
+            if (RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("PumpFingers.Thumb", 2.0, $"PumpFingers.Thumb(a={a}, isRight={isRight}, f={f}, n={n}, curl={curl}, spread={spread})"); }
             var thumb = isRight ? RightThumb : LeftThumb;
             var prox = a.GetBoneTransform(thumb[0]);
             // Without the proximal bone there is no cache key and no joint to spread, so the whole
             // thumb is left as it is.
-            if (prox == null) { if (RuleLog.IsOn()) { FensaroCore.Common.ModLog.Every("PumpFingers.Thumb:54", 2.0, $"PumpFingers.Thumb: returns (line 54) - inputs (a={a}, isRight={isRight}, f={f}, n={n}, curl={curl}, spread={spread})"); } return; }
+            if (prox == null) { if (RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("PumpFingers.Thumb:54", 2.0, $"PumpFingers.Thumb: returns (line 54) - inputs (a={a}, isRight={isRight}, f={f}, n={n}, curl={curl}, spread={spread})"); } return; }
             var indexP = a.GetBoneTransform(isRight ? HumanBodyBones.RightIndexProximal : HumanBodyBones.LeftIndexProximal);
             var littleP = a.GetBoneTransform(isRight ? HumanBodyBones.RightLittleProximal : HumanBodyBones.LeftLittleProximal);
             // This is the same axis as in Curl, so the thumb folds in the fingers' plane. At curl
@@ -139,8 +139,8 @@ namespace DrainTarPit.Pump
 
         public static void Release(Player p)
         {
-            if (RuleLog.IsOn()) { FensaroCore.Common.ModLog.Every("PumpFingers.Release", 2.0, $"PumpFingers.Release(p={p})"); }
-            if (ThumbSign.Count == 0) { if (RuleLog.IsOn()) { FensaroCore.Common.ModLog.Every("PumpFingers.Release:85", 2.0, $"PumpFingers.Release: returns (line 85) - inputs (p={p})"); } return; }
+            if (RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("PumpFingers.Release", 2.0, $"PumpFingers.Release(p={p})"); }
+            if (ThumbSign.Count == 0) { if (RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("PumpFingers.Release:85", 2.0, $"PumpFingers.Release: returns (line 85) - inputs (p={p})"); } return; }
             // Drop only the cached spread signs of THIS player's bones (and destroyed ones) —
             // keyed by the proximal thumb transform, which sits in the player's avatar hierarchy.
             // They re-detect on the next grip.

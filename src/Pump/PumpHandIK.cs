@@ -9,7 +9,7 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using DrainTarPit.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace DrainTarPit.Pump
@@ -114,7 +114,7 @@ namespace DrainTarPit.Pump
             // for the rotated palm to land on the bar; otherwise it sits a palm's length back
             // along the forearm.
             var target = Quaternion.LookRotation(handle.forward, -handle.up);
-            Vector3 f, n, palm;
+            Vector3 f = default, n = default, palm = default;
             // poseOK is false when hand rotation is off or the finger bones cannot be read. The
             // hand then keeps its animated orientation, and everything after the arm solve is
             // skipped.

@@ -4,7 +4,7 @@
  */
 using DrainTarPit.Building;
 using DrainTarPit.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace DrainTarPit.Pump

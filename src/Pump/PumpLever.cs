@@ -5,7 +5,7 @@
  */
 using System.Collections.Generic;
 using DrainTarPit.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace DrainTarPit.Pump
