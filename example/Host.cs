@@ -250,6 +250,12 @@ namespace DrainTarPit.Example
                 case "quit":
                     Shutdown();
                     break;
+                case "pit":
+                    LiquidVolume pit = LiquidVolume.CreateTarPit(Vec(w, 1), type: w.Length > 4 && w[4] == "water" ? LiquidType.Water : LiquidType.Tar,
+                        name: w.Length > 4 && w[4] == "water" ? "WaterPool" : "TarPit");
+                    Frame();
+                    Show("host: " + pit.name + " at " + pit.transform.position);
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
