@@ -256,6 +256,12 @@ namespace DrainTarPit.Example
                     Frame();
                     Show("host: " + pit.name + " at " + pit.transform.position);
                     break;
+                case "network":
+                    Show(KydlCore.ServerSync.KyNetwork.Describe());
+                    break;
+                case "cfg":
+                    ShowConfigFile();
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
@@ -388,6 +394,19 @@ namespace DrainTarPit.Example
             Object.Destroy(Chainloader.ManagerObject);
             Frame();
             Flush();
+        }
+
+        /// <summary>cfg: the .cfg on disk as an editor shows it, without the comment and blank lines.</summary>
+        private void ShowConfigFile()
+        {
+            if (!File.Exists(ConfigFile))
+            {
+                Show("host: no file " + ConfigFile);
+                return;
+            }
+            foreach (string l in File.ReadAllLines(ConfigFile))
+                if (l.Trim().Length > 0 && !l.TrimStart().StartsWith("#"))
+                    Show("cfg: " + l);
         }
 
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);

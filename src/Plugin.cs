@@ -84,6 +84,7 @@ namespace DrainTarPit
             ModSettings.Bind(Config);
             // Settings are shared only after Bind has created the entries.
             ModSync.ShareAdminOnly(Config);
+            ModSync.Start();
             WatchConfigFile();
             KydlCore.Common.Loc.Register(DtpText.WithKeys());
             Bundle = LoadBundle();

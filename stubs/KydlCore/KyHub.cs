@@ -2,7 +2,8 @@
  * Stand-in for KydlCore's settings hub (KydlCore.Features.Hub.Contracts.KyHub / KyTab), from
  * HubTabs and the test hooks: one page per mod id with a title and tabs; a tab has an id, a title,
  * an order and a callback giving its entries when the page is shown (ConfigEntries lists the
- * entries of a config file). There is no hub screen here: Describe (stand-in only) writes the
+ * entries of a config file by section, then by the Order of a tag in their description, highest
+ * first, as the ConfigurationManager convention has it, then by key). There is no hub screen here: Describe (stand-in only) writes the
  * pages, tabs and their entries as text, calling each tab's callback as a screen would.
  */
 using System;
@@ -83,15 +84,30 @@ namespace KydlCore.Features.Hub.Contracts
             return modId != null && Pages.TryGetValue(modId, out Page p) && p.Tabs.Any(t => t.Id == tabId);
         }
 
-        /// <summary>The entries of the config file, in section then key order.</summary>
+        /// <summary>The entries of the config file, by section, then Order (highest first), then key.</summary>
         public static IReadOnlyList<ConfigEntryBase> ConfigEntries(ConfigFile config)
         {
             if (config == null) return new ConfigEntryBase[0];
             return config.Select(kv => kv.Value)
                 .Where(e => e != null)
                 .OrderBy(e => e.Definition.Section, StringComparer.Ordinal)
+                .ThenByDescending(OrderOf)
                 .ThenBy(e => e.Definition.Key, StringComparer.Ordinal)
                 .ToList();
+        }
+
+        /// <summary>The Order field or property of a tag in the entry's description (0 when none).</summary>
+        private static int OrderOf(ConfigEntryBase e)
+        {
+            foreach (object tag in e.Description.Tags)
+            {
+                if (tag == null) continue;
+                const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+                System.Reflection.FieldInfo f = tag.GetType().GetField("Order", flags);
+                object v = f != null ? f.GetValue(tag) : tag.GetType().GetProperty("Order", flags)?.GetValue(tag, null);
+                if (v is int order) return order;
+            }
+            return 0;
         }
 
         /// <summary>

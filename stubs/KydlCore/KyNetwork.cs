@@ -6,6 +6,7 @@
  * entry whose description carries a tag object with a true IsAdminOnly field or property, the
  * BepInEx ConfigurationManager convention) and returns how many it shared. With one local player
  * who is also the server there is nothing to send, so sharing is only recorded.
+ * Stand-in only: Describe writes the registrations and their shared entries as text.
  */
 using System;
 using System.Collections.Generic;
@@ -78,6 +79,24 @@ namespace KydlCore.ServerSync
                 n++;
             }
             return n;
+        }
+
+        /// <summary>
+        /// Stand-in only: one line per registration ("guid name version: required on every player |
+        /// optional, N setting(s) decided by the server") and one per shared entry ("  [Section] Key").
+        /// </summary>
+        public static string Describe()
+        {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            foreach (ConfigSync s in Registered.Values)
+            {
+                sb.Append(s.Guid).Append(' ').Append(s.Name).Append(' ').Append(s.CurrentVersion)
+                  .Append(s.ModRequired ? ": required on every player, " : ": optional, ")
+                  .Append(s.SharedEntries.Count).Append(" setting(s) decided by the server\n");
+                foreach (ConfigEntryBase e in s.SharedEntries)
+                    sb.Append("  [").Append(e.Definition.Section).Append("] ").Append(e.Definition.Key).Append('\n');
+            }
+            return sb.ToString();
         }
 
         private static bool IsAdminOnly(ConfigEntryBase entry)
