@@ -66,7 +66,7 @@ namespace DrainTarPit
             ["dtp_err_nozzle_in_water"] = "The nozzle is in water - move it out of the water",
             ["dtp_err_water_off"] = "Pumping water needs the WaterAndTarPools mod",
             ["dtp_mod_off"] = "DrainTarPit is switched off ([General] Enable Mod)",
-            ["dtp_drain_off"] = "Draining is switched off in the config ([Drain] Enable).",
+            ["dtp_drain_off"] = "Draining is switched off in the config ([General] Enable Drain).",
             ["dtp_liquid_tar"] = "tar",
             ["dtp_liquid_water"] = "water",
             ["dtp_ready_liquid"] = "Ready to pump {0}",

@@ -239,7 +239,7 @@ namespace DrainTarPit.Drain
 			if (!ModSettings.DrainOn)
 			{
 				r.Message = Loc.T(ModSettings.On ? "dtp_drain_off" : "dtp_mod_off");
-				ModLog.Verbose("Stroke refused: " + (ModSettings.On ? "[Drain] Enable is off" : "[General] Enable Mod is off"));
+				ModLog.Verbose("Stroke refused: " + (ModSettings.On ? "[General] Enable Drain is off" : "[General] Enable Mod is off"));
 				return r;
 			}
 
