@@ -256,6 +256,19 @@ namespace DrainTarPit.Example
                     Frame();
                     Show("host: " + pit.name + " at " + pit.transform.position);
                     break;
+                case "zdo":
+                    Zdo(Vec(w, 1), w.Length > 4 ? w[4] : null, w.Length > 5 ? w[5] : null);
+                    break;
+                case "destroy":
+                    DestroyAt(Vec(w, 1));
+                    break;
+                case "peer":
+                    ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = long.Parse(w[1], CultureInfo.InvariantCulture), m_refPos = Vec(w, 2) });
+                    Show("host: peer " + w[1] + " joined at " + Vec(w, 2));
+                    break;
+                case "rpc":
+                    DrainRequest(w[1], Vec(w, 2), w.Length > 5 ? (int)Num(w, 5) : 1);
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
@@ -393,5 +406,95 @@ namespace DrainTarPit.Example
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);
         private static Vector3 Vec(string[] w, int i) => new Vector3(Num(w, i), Num(w, i + 1), Num(w, i + 2));
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        /// <summary>The networked object nearest the point (within 1 m), else the pool whose grid holds it (the nearest centre).</summary>
+        private static ZNetView NetObjectAt(Vector3 point)
+        {
+            ZNetView best = null;
+            float bestD = 1.5f;
+            foreach (ZNetView nv in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+            {
+                if (!nv.IsValid() || nv.GetComponent<Player>() != null)
+                    continue;
+                LiquidVolume v = nv.GetComponent<LiquidVolume>();
+                Vector3 d3 = nv.transform.position - point;
+                float d = v != null && Mathf.Abs(d3.x) <= v.m_width * v.m_scale / 2f && Mathf.Abs(d3.z) <= v.m_width * v.m_scale / 2f ? 1f + 0.01f * d3.magnitude : d3.magnitude;
+                if (d < bestD) { bestD = d; best = nv; }
+            }
+            return best;
+        }
+
+        /// <summary>
+        /// zdo x y z KEY [VALUE]: shows (or, with VALUE, writes as a saved world would hold it) a key of
+        /// the ZDO of the object at the point; VALUE true/false is a bool, 12L a long, 1.5 a float, 2 an int.
+        /// </summary>
+        private void Zdo(Vector3 point, string key, string value)
+        {
+            ZNetView nv = NetObjectAt(point);
+            if (nv == null || key == null)
+            {
+                Show("host: no networked object there");
+                return;
+            }
+            ZDO z = nv.GetZDO();
+            if (value != null)
+            {
+                if (value == "true" || value == "false") z.Set(key, value == "true");
+                else if (value.EndsWith("L")) z.Set(key, long.Parse(value.TrimEnd('L'), CultureInfo.InvariantCulture));
+                else if (value.Contains(".")) z.Set(key, float.Parse(value, CultureInfo.InvariantCulture));
+                else z.Set(key, int.Parse(value, CultureInfo.InvariantCulture));
+                Frame();
+            }
+            string shown = z.GetInt(key, 0) != 0 ? z.GetInt(key, 0).ToString(CultureInfo.InvariantCulture)
+                : z.GetFloat(key, 0f) != 0f ? z.GetFloat(key, 0f).ToString("0.###", CultureInfo.InvariantCulture)
+                : z.GetLong(key, 0L) != 0L ? z.GetLong(key, 0L).ToString(CultureInfo.InvariantCulture) + "L"
+                : z.GetVec3(key, Vector3.zero) != Vector3.zero ? z.GetVec3(key, Vector3.zero).ToString() : "unset";
+            Show("host: " + nv.name + " " + key + " = " + shown);
+        }
+
+        /// <summary>destroy x y z: the object at the point is removed with its ZDO, as the game removes a piece or a pool.</summary>
+        private void DestroyAt(Vector3 point)
+        {
+            ZNetView nv = NetObjectAt(point);
+            if (nv == null)
+            {
+                Show("host: nothing to destroy there");
+                return;
+            }
+            string name = nv.name;
+            ZNetScene.instance.Destroy(nv.gameObject);
+            Frame();
+            Show("host: destroyed " + name);
+        }
+
+        /// <summary>
+        /// rpc SENDER x y z [N]: the pool at the point gets N drain requests (centre x y z, radius 4 m,
+        /// 6 m3, the pump's defaults) from peer SENDER ("self" = this session) in one frame, as the
+        /// network would deliver them; shows the pool's volume before and after.
+        /// </summary>
+        private void DrainRequest(string sender, Vector3 centre, int count)
+        {
+            ZNetView nv = NetObjectAt(centre);
+            LiquidVolume v = nv != null ? nv.GetComponent<LiquidVolume>() : null;
+            if (v == null)
+            {
+                Show("host: no pool there");
+                return;
+            }
+            long from = sender == "self" ? ZDOMan.GetSessionID() : long.Parse(sender, CultureInfo.InvariantCulture);
+            float before = v.GetTotalVolume();
+            for (int i = 0; i < count; i++)
+            {
+                ZPackage pkg = new ZPackage();
+                pkg.Write(centre);
+                pkg.Write(4f);
+                pkg.Write(6f);
+                pkg.Write(centre + Vector3.up * 2f);
+                pkg.Write(ZDOID.None);
+                nv.ReceiveRPC(from, "DTP_Drain", pkg);
+            }
+            Frame();
+            Show("host: " + v.name + " " + before.ToString("0.0", CultureInfo.InvariantCulture) + " m3 -> " + v.GetTotalVolume().ToString("0.0", CultureInfo.InvariantCulture) + " m3");
+        }
     }
 }

@@ -545,6 +545,15 @@ namespace UnityEngine
                         mb.m_OnEnableCalled = false;
                         Call(mb, MessageKind.OnDisable);
                     }
+            // As in Unity, every OnDestroy of the hierarchy runs before any of its objects counts as destroyed.
+            foreach (var g in all)
+                foreach (var c in g.m_Components.ToArray())
+                    if (c is MonoBehaviour mb && mb.m_Awoken && !mb.m_Destroyed)
+                    {
+                        Coroutines.StopAllOf(mb);
+                        mb.m_Awoken = false;
+                        Call(mb, MessageKind.OnDestroy);
+                    }
             foreach (var g in all)
             {
                 foreach (var c in g.m_Components.ToArray())

@@ -7,6 +7,8 @@
  * - An RPC is dispatched at once to the handler registered on the view, with the local session id
  *   as sender; a ZPackage argument reaches the handler as a package over the same bytes, read from
  *   its start. An RPC to a peer that is not the local session goes nowhere (there is no other peer).
+ * - Stand-in only: ZNetView.ReceiveRPC(sender, ...) delivers an RPC as if it came from another peer
+ *   (a peer is added through ZNet.GetPeers()).
  * - ZDO keeps typed values by key hash and counts DataRevision up on every Set.
  * - ZPackage is a real byte buffer.
  */
@@ -649,8 +651,15 @@ public class ZNetView : MonoBehaviour
         if (m_zdo == null) return;
         long self = ZDOMan.GetSessionID();
         if (targetID != self && targetID != Everybody) return;
+        ReceiveRPC(self, method, parameters);
+    }
+
+    /// <summary>Stand-in only: an RPC arriving from the peer sender runs the handler registered here.</summary>
+    public void ReceiveRPC(long sender, string method, params object[] parameters)
+    {
+        if (m_zdo == null) return;
         if (!m_functions.TryGetValue(method.GetStableHashCode(), out RoutedMethod f)) return;
-        f.Invoke(self, parameters ?? new object[0]);
+        f.Invoke(sender, parameters ?? new object[0]);
     }
 
     private sealed class RoutedMethod
