@@ -32,6 +32,8 @@ namespace DrainTarPit.Example
         public bool Bundle = true;
         public bool Headless;
         public bool Pools;
+        /// <summary>--bundle=FILE: the mod's DLL with FILE as its art bundle beside it.</summary>
+        public string BundleFile;
         /// <summary>Folder that holds BepInEx/config; the working directory when null.</summary>
         public string Root;
 
@@ -46,7 +48,9 @@ namespace DrainTarPit.Example
                     case "--no-bundle": o.Bundle = false; break;
                     case "--headless": o.Headless = true; break;
                     case "--pools": o.Pools = true; break;
-                    default: throw new ArgumentException("unknown flag " + a + " (--no-tools, --no-bundle, --headless, --pools)");
+                    default:
+                        if (a.StartsWith("--bundle=")) { o.BundleFile = a.Substring("--bundle=".Length); break; }
+                        throw new ArgumentException("unknown flag " + a + " (--no-tools, --no-bundle, --bundle=FILE, --headless, --pools)");
                 }
             }
             return o;
@@ -99,17 +103,20 @@ namespace DrainTarPit.Example
 
         /// <summary>
         /// The mod's DLL as the loader finds it: beside the placeholder bundle, or, with --no-bundle,
-        /// a copy alone in the plug-in folder, loaded from there (the libraries it uses stay shared).
+        /// a copy alone in the plug-in folder (with --bundle=FILE, beside a copy of FILE), loaded
+        /// from there (the libraries it uses stay shared).
         /// </summary>
         private Assembly LoadMod()
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "DrainTarPit.dll");
-            if (Options.Bundle)
+            if (Options.Bundle && Options.BundleFile == null)
                 return Assembly.LoadFrom(dll);
             Directory.CreateDirectory(Paths.PluginPath);
             string copy = Path.Combine(Paths.PluginPath, "DrainTarPit.dll");
             File.Copy(dll, copy, true);
             File.Delete(Path.Combine(Paths.PluginPath, "draintarpit"));
+            if (Options.Bundle)
+                File.Copy(Path.GetFullPath(Options.BundleFile), Path.Combine(Paths.PluginPath, "draintarpit"));
             return new PluginContext().LoadFromAssemblyPath(copy);
         }
 
@@ -211,8 +218,7 @@ namespace DrainTarPit.Example
                     Press(() => Input.SetKey(k, true), () => Input.SetKey(k, false));
                     break;
                 case "scroll":
-                    ZInput.SetScroll(Num(w, 1));
-                    Frame();
+                    ScrollWith(Num(w, 1), w.Skip(2).Select(Key).ToArray());
                     break;
                 case "select":
                     Player.EquipHammer();
@@ -255,6 +261,9 @@ namespace DrainTarPit.Example
                         name: w.Length > 4 && w[4] == "water" ? "WaterPool" : "TarPit");
                     Frame();
                     Show("host: " + pit.name + " at " + pit.transform.position);
+                    break;
+                case "remove":
+                    Remove(Vec(w, 1));
                     break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
@@ -323,7 +332,8 @@ namespace DrainTarPit.Example
             }
             Player.SetPlacementTarget(Vec(w, 2));
             Frame();
-            Steps(w.Length > 5 ? Num(w, 5) : 0f, 22.5f);
+            int turned = (int)typeof(Player).GetField("m_placeRotation", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Player);
+            Steps((w.Length > 5 ? Num(w, 5) : 0f) - turned * 22.5f, 22.5f);
             Input.SetKey(KeyCode.LeftAlt, true);
             Steps(w.Length > 6 ? Num(w, 6) : 0f, 45f);
             Input.SetKey(KeyCode.LeftControl, true);
@@ -359,7 +369,7 @@ namespace DrainTarPit.Example
         /// <summary>edit SECTION KEY VALUE: writes the value into the .cfg on disk, as an editor would.</summary>
         private void Edit(string section, string key, string value)
         {
-            section = section.Trim('[', ']');
+            section = section.Trim('[', ']').Replace('_', ' ');
             key = key.Replace('_', ' ');
             List<string> lines = File.ReadAllLines(ConfigFile).ToList();
             string current = "";
@@ -388,6 +398,42 @@ namespace DrainTarPit.Example
             Object.Destroy(Chainloader.ManagerObject);
             Frame();
             Flush();
+        }
+
+        /// <summary>scroll +1|-1 [KEY ...]: one step of the mouse wheel with the keys held.</summary>
+        private void ScrollWith(float step, KeyCode[] keys)
+        {
+            foreach (KeyCode k in keys)
+                Input.SetKey(k, true);
+            ZInput.SetScroll(step);
+            Frame();
+            foreach (KeyCode k in keys)
+                Input.SetKey(k, false);
+            Frame();
+        }
+
+        /// <summary>remove x y z: the player takes down with the hammer the placed piece nearest the point (within 1 m).</summary>
+        private void Remove(Vector3 point)
+        {
+            Piece best = null;
+            float bestD = 1f;
+            foreach (Piece p in Piece.GetAllPieces())
+            {
+                if (p == null || !p.IsPlacedByPlayer() || !p.CanBeRemoved()) continue;
+                float d = Vector3.Distance(p.transform.position, point);
+                if (d < bestD) { bestD = d; best = p; }
+            }
+            if (best == null)
+            {
+                Show("host: no piece to remove there");
+                return;
+            }
+            string name = best.name;
+            WearNTear wear = best.GetComponent<WearNTear>();
+            if (wear != null) wear.Remove();
+            else ZNetScene.instance.Destroy(best.gameObject);
+            Frame();
+            Show("host: removed " + name);
         }
 
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);

@@ -7,7 +7,7 @@
  *   prefab PATH                               a prefab asset; its root follows one level deeper
  *     go NAME [pos=x,y,z] [rot=ex,ey,ez] [scale=x,y,z] [active=false] [layer=N] [tag=T]
  *       meshfilter box=sx,sy,sz [center=x,y,z] [mesh=NAME]
- *       meshrenderer material=NAME[|NAME2...] [shader="Shader/Name"] [color=r,g,b,a]
+ *       meshrenderer material=NAME[|NAME2...] [shader="Shader/Name"] [color=r,g,b,a] [texture=NAME:r,g,b]
  *       meshcollider box=sx,sy,sz [center=x,y,z] [convex=true]
  *       boxcollider [center=x,y,z] [size=x,y,z]
  *       capsulecollider [center=x,y,z] [radius=r] [height=h] [direction=0|1|2]
@@ -19,6 +19,7 @@
  * Asset paths are lower case; LoadAsset finds an asset by its path or by its file name without
  * extension (case-insensitive) and returns the same object every time. Prefabs are marked as assets
  * (no life-cycle messages); materials with the same name are one shared object, as in a real bundle.
+ * A texture is a 4x4 colour texture (0-255 channels) put in the material's _MainTex.
  * Audio is silence of the given length, with an optional single short peak.
  */
 using System;
@@ -411,6 +412,17 @@ namespace UnityEngine
             {
                 var p = c.Split(',');
                 m.color = new Color(F(p[0], l), F(p[1], l), F(p[2], l), p.Length > 3 ? F(p[3], l) : 1f);
+            }
+            if (l.Opts.TryGetValue("texture", out var t))
+            {
+                var parts = t.Split(':');
+                var rgb = (parts.Length > 1 ? parts[1] : "128,128,128").Split(',');
+                var tex = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = parts[0] };
+                var px = new Color32[16];
+                for (int i = 0; i < px.Length; i++) px[i] = new Color32((byte)F(rgb[0], l), (byte)F(rgb[1], l), (byte)F(rgb[2], l), 255);
+                tex.SetPixels32(px);
+                tex.Apply();
+                m.SetTexture("_MainTex", tex);
             }
             m_Materials[name] = m;
             return m;

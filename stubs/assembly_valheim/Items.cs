@@ -2,7 +2,8 @@
  * Stand-in for the game's items (assembly_valheim): ItemDrop with its ItemData/SharedData,
  * ObjectDB (item prefabs by name) and the Inventory a player carries and pays recipes from.
  * ObjectDB.CreateVanilla() (stand-in only) makes the ObjectDB with the items the mod's recipes and
- * self-test name: Hammer (holding the build PieceTable), Wood, Iron, LeatherScraps, Resin, Tar.
+ * self-test name: Hammer (holding the build PieceTable), Wood, Iron, LeatherScraps, Resin, Tar;
+ * the hammer also holds one of the game's own pieces, wood_pole (Wood 1), in the network scene too.
  * Prefabs made here are marked as assets (GameObject.MarkAsAsset of the engine stand-in): they
  * get no Awake or Update, and instances cloned from them are live scene objects.
  */
@@ -186,6 +187,16 @@ public class ObjectDB : MonoBehaviour
         l.AddWord("item_leatherscraps", "Leather scraps");
         l.AddWord("item_resin", "Resin");
         l.AddWord("item_tar", "Tar");
+
+        GameObject pole = NewPrefab("wood_pole");
+        pole.AddComponent<ZNetView>().m_persistent = true;
+        pole.AddComponent<BoxCollider>().size = new Vector3(0.2f, 2f, 0.2f);
+        Piece polePiece = pole.AddComponent<Piece>();
+        polePiece.m_name = "$piece_woodpole";
+        polePiece.m_resources = new[] { new Piece.Requirement { m_resItem = items[1].GetComponent<ItemDrop>(), m_amount = 1 } };
+        table.GetComponent<PieceTable>().m_pieces.Add(pole);
+        if (ZNetScene.instance != null) ZNetScene.instance.AddPrefab(pole);
+        l.AddWord("piece_woodpole", "Wood pole");
 
         GameObject go = new GameObject("_ObjectDB");
         go.SetActive(false);
