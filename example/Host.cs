@@ -387,6 +387,9 @@ namespace DrainTarPit.Example
             else if (sectionEnd >= 0) lines.Insert(sectionEnd, entry);
             else { lines.Add("[" + section + "]"); lines.Add(entry); }
             File.WriteAllLines(ConfigFile, lines);
+            // The game runs on while the file is saved: the mod's file watcher hears of it on its
+            // own thread, before the next frames.
+            System.Threading.Thread.Sleep(200);
             Show("host: wrote [" + section + "] " + entry);
         }
 
