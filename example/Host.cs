@@ -21,6 +21,7 @@ using BepInEx.Logging;
 using KydlCore.Common;
 using KydlCore.Features.Hub.Contracts;
 using UnityEngine;
+using UnityEngine.Playables;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 
@@ -32,6 +33,8 @@ namespace DrainTarPit.Example
         public bool Bundle = true;
         public bool Headless;
         public bool Pools;
+        /// <summary>Names of bundle objects (children, clips, prefabs) left out of the placeholder bundle, or null.</summary>
+        public string[] BundleWithout;
         /// <summary>Folder that holds BepInEx/config; the working directory when null.</summary>
         public string Root;
 
@@ -46,7 +49,8 @@ namespace DrainTarPit.Example
                     case "--no-bundle": o.Bundle = false; break;
                     case "--headless": o.Headless = true; break;
                     case "--pools": o.Pools = true; break;
-                    default: throw new ArgumentException("unknown flag " + a + " (--no-tools, --no-bundle, --headless, --pools)");
+                    case var w when w.StartsWith("--bundle-without="): o.BundleWithout = w.Substring(17).Split(','); break;
+                    default: throw new ArgumentException("unknown flag " + a + " (--no-tools, --no-bundle, --headless, --pools, --bundle-without=NAME[,NAME])");
                 }
             }
             return o;
@@ -99,17 +103,20 @@ namespace DrainTarPit.Example
 
         /// <summary>
         /// The mod's DLL as the loader finds it: beside the placeholder bundle, or, with --no-bundle,
-        /// a copy alone in the plug-in folder, loaded from there (the libraries it uses stay shared).
+        /// a copy alone in the plug-in folder, loaded from there (the libraries it uses stay shared);
+        /// with --bundle-without, the copy sits beside a copy of the bundle that lacks those objects.
         /// </summary>
         private Assembly LoadMod()
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "DrainTarPit.dll");
-            if (Options.Bundle)
+            if (Options.Bundle && Options.BundleWithout == null)
                 return Assembly.LoadFrom(dll);
             Directory.CreateDirectory(Paths.PluginPath);
             string copy = Path.Combine(Paths.PluginPath, "DrainTarPit.dll");
             File.Copy(dll, copy, true);
             File.Delete(Path.Combine(Paths.PluginPath, "draintarpit"));
+            if (Options.Bundle)
+                File.WriteAllLines(Path.Combine(Paths.PluginPath, "draintarpit"), BundleWithout(Path.Combine(AppContext.BaseDirectory, "draintarpit"), Options.BundleWithout));
             return new PluginContext().LoadFromAssemblyPath(copy);
         }
 
@@ -256,6 +263,21 @@ namespace DrainTarPit.Example
                     Frame();
                     Show("host: " + pit.name + " at " + pit.transform.position);
                     break;
+                case "remote":
+                    AddRemote(w[1], Vec(w, 2));
+                    break;
+                case "net":
+                    NetWrite(w);
+                    break;
+                case "remove":
+                    Remove(Vec(w, 1));
+                    break;
+                case "show":
+                    ShowPlayer(w.Length > 1 ? w[1] : null);
+                    break;
+                case "lever":
+                    ShowLever(Vec(w, 1));
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
@@ -388,6 +410,143 @@ namespace DrainTarPit.Example
             Object.Destroy(Chainloader.ManagerObject);
             Frame();
             Flush();
+        }
+
+        /// <summary>remote NAME x y z: another player joins, standing at the point; his client is another session.</summary>
+        private void AddRemote(string name, Vector3 at)
+        {
+            long id = Player.GetAllPlayers().Count + 1;
+            Player p = Player.CreateRemote(at, id, name);
+            Frame();
+            Show("host: remote player " + name + " (id " + id + ") at " + p.transform.position);
+        }
+
+        /// <summary>
+        /// net NAME x y z KEY VALUE [KEY VALUE...]: the values NAME's client wrote into the ZDO of the
+        /// piece nearest the point arrive here (NAME's session owns it then). VALUE: true/false (bool),
+        /// x,y,z (Vector3), a number with a point (float), a number ending in L (long), +N (the int
+        /// plus N), a whole number (int), anything else a string.
+        /// </summary>
+        private void NetWrite(string[] w)
+        {
+            Player p = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName() == w[1] && x != Player);
+            ZNetView nview = NearestPiece(Vec(w, 2))?.GetComponent<ZNetView>();
+            if (p == null || nview == null || !nview.IsValid())
+            {
+                Show("host: no remote player " + w[1] + " or no piece there");
+                return;
+            }
+            ZDO zdo = nview.GetZDO();
+            zdo.SetOwner(p.GetComponent<ZNetView>().GetZDO().GetOwner());
+            var set = new List<string>();
+            for (int i = 5; i + 1 < w.Length; i += 2)
+            {
+                string k = w[i], v = w[i + 1];
+                if (v == "true" || v == "false") zdo.Set(k, v == "true");
+                else if (v.Count(c => c == ',') == 2) zdo.Set(k, Vec(v.Split(','), 0));
+                else if (v.StartsWith("+")) zdo.Set(k, zdo.GetInt(k, 0) + int.Parse(v.Substring(1), CultureInfo.InvariantCulture));
+                else if (v.EndsWith("L")) zdo.Set(k, long.Parse(v.TrimEnd('L'), CultureInfo.InvariantCulture));
+                else if (v.Contains('.')) zdo.Set(k, Num(w, i + 1));
+                else if (int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)) zdo.Set(k, n);
+                else zdo.Set(k, v);
+                set.Add(k + "=" + v);
+            }
+            Frame();
+            Show("host: " + w[1] + "'s client wrote " + string.Join(" ", set) + " on " + nview.name);
+        }
+
+        /// <summary>The built piece nearest the point, within 2 m.</summary>
+        private static Piece NearestPiece(Vector3 point)
+        {
+            return Object.FindObjectsByType<Piece>(FindObjectsSortMode.None)
+                .Where(x => x.GetComponent<ZNetView>() != null && x.GetComponent<ZNetView>().IsValid() && Vector3.Distance(x.transform.position, point) < 2f)
+                .OrderBy(x => Vector3.Distance(x.transform.position, point)).FirstOrDefault();
+        }
+
+        /// <summary>remove x y z: the hammer removes the piece nearest the point.</summary>
+        private void Remove(Vector3 point)
+        {
+            Piece piece = NearestPiece(point);
+            if (piece == null)
+            {
+                Show("host: nothing to remove there");
+                return;
+            }
+            string name = piece.name;
+            piece.GetComponent<WearNTear>().Remove();
+            Frame();
+            Show("host: removed " + name);
+        }
+
+        /// <summary>
+        /// show [NAME]: the local (or the named) player: where he is and what he is attached to, his
+        /// stamina, the clips playing on his model, and, near a pump, how far each palm centre is
+        /// from the lever's bar (the line through interact_point along its right axis) and how far
+        /// the fingers and thumbs are bent.
+        /// </summary>
+        private void ShowPlayer(string name)
+        {
+            Player p = name == null ? Player : Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName() == name);
+            if (p == null)
+            {
+                Show("host: no player " + name);
+                return;
+            }
+            var attach = (Transform)typeof(Player).GetField("m_attachPoint", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p);
+            Show("host: " + p.GetPlayerName() + " at " + p.transform.position + (p.IsAttached() && attach != null ? ", attached to " + attach.name + " of " + attach.root.name : ", not attached")
+                 + ", stamina " + p.GetStamina().ToString("0.0", CultureInfo.InvariantCulture));
+            Animator a = p.GetComponentInChildren<Animator>();
+            var clips = PlayableLog.ClipsOn(a).Where(c => c.weight > 0.005f).Select(c => c.clip.name + " " + c.weight.ToString("0.00", CultureInfo.InvariantCulture));
+            Show("host: clips on " + p.GetPlayerName() + ": " + (clips.Any() ? string.Join(", ", clips) : "none"));
+            Transform bar = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .Where(t => t.name == "interact_point" && Vector3.Distance(t.position, p.transform.position) < 3f)
+                .OrderBy(t => Vector3.Distance(t.position, p.transform.position)).FirstOrDefault();
+            if (bar == null)
+                return;
+            string Hand(HumanBodyBones hand, HumanBodyBones middle)
+            {
+                Vector3 palm = a.GetBoneTransform(hand).position + (a.GetBoneTransform(middle).position - a.GetBoneTransform(hand).position) * 0.6f;
+                Vector3 off = palm - bar.position;
+                return (off - Vector3.Project(off, bar.right)).magnitude.ToString("0.00", CultureInfo.InvariantCulture) + " m";
+            }
+            string Bend(HumanBodyBones bone) => Quaternion.Angle(Quaternion.identity, a.GetBoneTransform(bone).localRotation).ToString("0", CultureInfo.InvariantCulture) + "°";
+            Show("host: palms from the lever bar: right " + Hand(HumanBodyBones.RightHand, HumanBodyBones.RightMiddleProximal)
+                 + ", left " + Hand(HumanBodyBones.LeftHand, HumanBodyBones.LeftMiddleProximal)
+                 + "; fingers bent " + Bend(HumanBodyBones.RightMiddleIntermediate) + " / " + Bend(HumanBodyBones.LeftMiddleIntermediate)
+                 + ", thumbs " + Bend(HumanBodyBones.RightThumbIntermediate) + " / " + Bend(HumanBodyBones.LeftThumbIntermediate));
+        }
+
+        /// <summary>lever x y z: the parameters of the Animator of the piece nearest the point, and the triggers it got so far.</summary>
+        private void ShowLever(Vector3 point)
+        {
+            Animator a = NearestPiece(point)?.GetComponentInChildren<Animator>(true);
+            if (a == null)
+            {
+                Show("host: no animator there");
+                return;
+            }
+            var ps = a.parameters.Where(x => x.type != AnimatorControllerParameterType.Trigger).Select(x => x.name + "=" + a.GetBool(x.name));
+            Show("host: lever " + string.Join(" ", ps) + ", triggers so far: " + string.Join(" ", a.triggerHistory.GroupBy(t => t).Select(g => g.Key + " x" + g.Count())));
+        }
+
+        /// <summary>The placeholder bundle's lines without the named objects (a "go", "clip", "audio" or "prefab" line and the lines nested under it).</summary>
+        private static IEnumerable<string> BundleWithout(string bundle, string[] names)
+        {
+            int skipDeeper = -1;
+            foreach (string line in File.ReadAllLines(bundle))
+            {
+                int indent = line.Length - line.TrimStart().Length;
+                if (skipDeeper >= 0 && indent > skipDeeper && line.Trim().Length > 0)
+                    continue;
+                skipDeeper = -1;
+                string[] t = line.Trim().Split(' ');
+                if (t.Length > 1 && names.Any(n => t[1] == n || Path.GetFileNameWithoutExtension(t[1]) == n))
+                {
+                    skipDeeper = indent;
+                    continue;
+                }
+                yield return line;
+            }
         }
 
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);

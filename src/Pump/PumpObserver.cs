@@ -84,11 +84,11 @@ namespace DrainTarPit.Pump
             {
                 // End runs only when something is left to undo, so an idle pump doesn't reset the
                 // lever and IK on every frame.
-                if (Remote != null || _seenPhaseSeq != -1 || _owner.IsActive)
+                if (Remote != null || _seenPhaseSeq != -1)
                 {
                     End();
                 }
-                if (RuleLog.IsOn()) ModLog.Every("PumpObserver.Update:43", 2, $"PumpObserver.Update: returns (line 43) - when Remote != null || _seenPhaseSeq != -1 || _owner.IsActive: Remote={Remote}, _seenPhaseSeq={_seenPhaseSeq}, _owner.IsActive={_owner.IsActive}");
+                if (RuleLog.IsOn()) ModLog.Every("PumpObserver.Update:43", 2, $"PumpObserver.Update: returns (line 43) - when Remote != null || _seenPhaseSeq != -1: Remote={Remote}, _seenPhaseSeq={_seenPhaseSeq}");
                 return;
             }
 
