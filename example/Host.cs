@@ -33,7 +33,7 @@ namespace DrainTarPit.Example
         public bool Bundle = true;
         public bool Headless;
         public bool Pools;
-        /// <summary>Names of bundle objects (children, clips, prefabs) left out of the placeholder bundle, or null.</summary>
+        /// <summary>Names of bundle objects (children, clips, prefabs, animator parameters) left out of the placeholder bundle, or null.</summary>
         public string[] BundleWithout;
         /// <summary>Folder that holds BepInEx/config; the working directory when null.</summary>
         public string Root;
@@ -314,15 +314,15 @@ namespace DrainTarPit.Example
             Frame();
         }
 
-        /// <summary>The player looks at the nearest thing with a hover text within 2 m of the point.</summary>
+        /// <summary>The player looks at the nearest built thing with a hover text within 2 m of the point.</summary>
         private void Look(Vector3 point)
         {
             GameObject best = null;
             float bestD = 2f;
             foreach (MonoBehaviour mb in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
             {
-                if (!(mb is Hoverable))
-                    continue;
+                if (!(mb is Hoverable) || mb.GetComponent<ZNetView>() == null || !mb.GetComponent<ZNetView>().IsValid())
+                    continue; // the placement ghost is no built piece
                 float d = Vector3.Distance(mb.transform.position, point);
                 if (d < bestD) { bestD = d; best = mb.gameObject; }
             }
@@ -425,7 +425,7 @@ namespace DrainTarPit.Example
         /// net NAME x y z KEY VALUE [KEY VALUE...]: the values NAME's client wrote into the ZDO of the
         /// piece nearest the point arrive here (NAME's session owns it then). VALUE: true/false (bool),
         /// x,y,z (Vector3), a number with a point (float), a number ending in L (long), +N (the int
-        /// plus N), a whole number (int), anything else a string.
+        /// plus N), a whole number (int), anything else a string ("" the empty one).
         /// </summary>
         private void NetWrite(string[] w)
         {
@@ -448,7 +448,7 @@ namespace DrainTarPit.Example
                 else if (v.EndsWith("L")) zdo.Set(k, long.Parse(v.TrimEnd('L'), CultureInfo.InvariantCulture));
                 else if (v.Contains('.')) zdo.Set(k, Num(w, i + 1));
                 else if (int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)) zdo.Set(k, n);
-                else zdo.Set(k, v);
+                else zdo.Set(k, v == "\"\"" ? "" : v);
                 set.Add(k + "=" + v);
             }
             Frame();
@@ -529,7 +529,7 @@ namespace DrainTarPit.Example
             Show("host: lever " + string.Join(" ", ps) + ", triggers so far: " + string.Join(" ", a.triggerHistory.GroupBy(t => t).Select(g => g.Key + " x" + g.Count())));
         }
 
-        /// <summary>The placeholder bundle's lines without the named objects (a "go", "clip", "audio" or "prefab" line and the lines nested under it).</summary>
+        /// <summary>The placeholder bundle's lines without the named objects (a "go", "clip", "audio" or "prefab" line and the lines nested under it, or an animator parameter).</summary>
         private static IEnumerable<string> BundleWithout(string bundle, string[] names)
         {
             int skipDeeper = -1;
@@ -543,6 +543,14 @@ namespace DrainTarPit.Example
                 if (t.Length > 1 && names.Any(n => t[1] == n || Path.GetFileNameWithoutExtension(t[1]) == n))
                 {
                     skipDeeper = indent;
+                    continue;
+                }
+                int at = line.IndexOf(" params=", StringComparison.Ordinal);
+                if (at >= 0)
+                {
+                    string[] ps = line.Substring(at + 8).Split(' ')[0].Split(',');
+                    string kept = string.Join(",", ps.Where(x => !names.Contains(x.Split(':')[0])));
+                    yield return line.Replace(" params=" + string.Join(",", ps), " params=" + kept);
                     continue;
                 }
                 yield return line;

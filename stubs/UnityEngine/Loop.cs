@@ -545,12 +545,11 @@ namespace UnityEngine
                         mb.m_OnEnableCalled = false;
                         Call(mb, MessageKind.OnDisable);
                     }
+            // The transforms go last, so OnDestroy still sees the hierarchy standing, as in Unity.
+            foreach (var c in all.SelectMany(g => g.m_Components.ToArray()).OrderBy(c => c is Transform ? 1 : 0).ToList())
+                DestroyComponent(c, false);
             foreach (var g in all)
-            {
-                foreach (var c in g.m_Components.ToArray())
-                    DestroyComponent(c, false);
                 MarkDestroyed(g);
-            }
             Transform t = go.transform;
             t.m_Parent?.m_Children.Remove(t);
         }

@@ -339,7 +339,6 @@ public class Player : Humanoid
         base.Update();
         float dt = Time.deltaTime;
         UpdateStamina(dt);
-        if (m_attached) UpdateAttach();
         if (this != m_localPlayer) return;
         bool takeInput = TakeInput();
         if (takeInput && m_attached && ZInput.GetButtonDown("Jump")) AttachStop();
@@ -348,6 +347,7 @@ public class Player : Humanoid
         UpdatePlacement(takeInput, dt);
     }
 
+    /// <summary>An attached player is put back on the attach point after the frame's updates (a move or teleport during the frame stays visible to them).</summary>
     private void LateUpdate()
     {
         if (m_attached) UpdateAttach();
