@@ -278,6 +278,10 @@ namespace DrainTarPit.Example
                 case "lever":
                     ShowLever(Vec(w, 1));
                     break;
+                case "tire":
+                    Player.UseStamina(Num(w, 1));
+                    Show("host: " + Player.GetPlayerName() + " spent " + w[1] + " stamina (as running would), stamina " + Player.GetStamina().ToString("0.0", CultureInfo.InvariantCulture));
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
