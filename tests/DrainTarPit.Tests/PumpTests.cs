@@ -63,7 +63,8 @@ namespace DrainTarPit.Tests
 
         private static float Num(string text, string pattern) => float.Parse(Regex.Match(text, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
 
-        private static string Setup(params string[] more) => string.Join("\n", SetUp.Concat(new[] { "goto -30 0 4", "look -30 1.5 6" }).Concat(more));
+        /// <summary>The lines of a fresh host run: the set-up, the player at the pump, then more.</summary>
+        private static string[] Script(params string[] more) => SetUp.Concat(new[] { "goto -30 0 4", "look -30 1.5 6" }).Concat(more).ToArray();
 
         [Fact]
         public void HoverShowsTheUsePromptTheStrokesAndTheSetUpVerdict()
@@ -112,9 +113,9 @@ namespace DrainTarPit.Tests
         [Fact]
         public void ModOffTooTiredAndTooHeavyAreRefused()
         {
-            string o = World.RunHost("", Setup("use", "wait 1", "tire 98", "use", "dtp state", "altuse", "wait 2",
+            string o = World.RunHost("", Script("use", "wait 1", "tire 98", "use", "dtp state", "altuse", "wait 2",
                 "edit General Enable_Mod false", "wait 1", "use", "edit General Enable_Mod true", "wait 1",
-                "learn Iron 400", "use", "show", "quit").Split('\n'));
+                "learn Iron 400", "use", "show", "quit"));
             Assert.Contains("> tire 98", o);
             string tired = o.Substring(o.IndexOf("> tire 98"));
             Assert.Contains("message (Center): You are too tired to pump", tired);
@@ -147,9 +148,10 @@ namespace DrainTarPit.Tests
         [Fact]
         public void HoldingUsePumpsOneStrokePerCycleLoopUntilReleased()
         {
-            Mount();
-            Do("wait 1");
             int before = Strokes();
+            Assert.Contains("Player mounted the pump", Do("hold use 3"));
+            Assert.Equal(before, Strokes()); // the press that mounted never cycles, even held
+            Do("wait 0.5");
             Do("hold use 4");
             string during = Do("dtp state");
             Assert.Contains("phase=Cycle", during);
@@ -215,7 +217,7 @@ namespace DrainTarPit.Tests
         [Fact]
         public void WithoutAStandPointUsePrimesThenStrokesAndShiftUseStops()
         {
-            string o = World.RunHost("--bundle-without=stand_point", Setup("use", "hover", "lever " + At, "use", "dtp state", "altuse", "hover", "quit").Split('\n'));
+            string o = World.RunHost("--bundle-without=stand_point", Script("use", "hover", "lever " + At, "use", "dtp state", "altuse", "hover", "quit"));
             string run = o.Substring(o.IndexOf("> look"));
             Assert.Contains("[Warning:DrainTarPit] Pump: prefab DTP_Pump_Manual(Clone) has no 'stand_point' - mounting disabled.", run);
             Assert.Contains("[<color=yellow><b>E</b></color>] Pump / [<color=yellow><b>Shift + E</b></color>] Stop", run);
@@ -241,7 +243,7 @@ namespace DrainTarPit.Tests
         public void WithoutTheIdleClipUseStrokesDirectlyAndShiftUseStepsOffAtOnce()
         {
             string o = World.RunHost("--bundle-without=dtp_player_pumpidle",
-                Setup("use", "wait 1", "show", "use", "use", "dtp state", "wait 1.2", "use", "dtp state", "altuse", "show", "quit").Split('\n'));
+                Script("use", "wait 1", "show", "use", "use", "dtp state", "wait 1.2", "use", "dtp state", "altuse", "show", "quit"));
             string run = o.Substring(o.IndexOf("> look"));
             Assert.Contains("Player mounted the pump (attach bool 'attach_chair', clips ready: False)", run);
             Assert.Contains("clips on Player: none", run);
@@ -280,7 +282,7 @@ namespace DrainTarPit.Tests
             Assert.Equal(pumps + 1, (int)Num(Do("lever " + At), @"pump x(\d+)"));
             StepAway();
             Assert.Contains("host: lever active=False pumping=False", Do("lever " + At));
-            string o = World.RunHost("--bundle-without=pumping", Setup("use", "wait 1", "hold use 3", "altuse", "wait 2.5", "use", "wait 1", "altuse", "wait 2", "quit").Split('\n'));
+            string o = World.RunHost("--bundle-without=pumping", Script("use", "wait 1", "hold use 3", "altuse", "wait 2.5", "use", "wait 1", "altuse", "wait 2", "quit"));
             Assert.Single(Regex.Matches(o, "Pump animator has no parameter 'pumping'"));
         }
 
