@@ -83,12 +83,7 @@ namespace DrainTarPit.Tests
         [Fact]
         public void APrefabMissingFromTheBundleIsLoggedAndTheCheckReportsFiveOfSix()
         {
-            string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "draintarpit"));
-            int from = text.IndexOf("prefab assets/prefabs/dtp_hose_elbow90.prefab", StringComparison.Ordinal);
-            string bundle = Path.Combine(Path.GetTempPath(), "dtp-bundle-" + Guid.NewGuid().ToString("N"));
-            File.WriteAllText(bundle, text.Remove(from, text.IndexOf("\n\n", from, StringComparison.Ordinal) + 2 - from));
-            string output = World.RunHost("--bundle=" + bundle, "dtp info");
-            File.Delete(bundle);
+            string output = World.RunHost("--bundle-without=dtp_hose_elbow90", "dtp info");
             Assert.Contains("Missing in bundle: assets/prefabs/dtp_hose_elbow90.prefab", output);
             Assert.Contains("PieceRegistrar: pieces registered: 5, expected 6", output);
             Assert.Contains("DTP_Hose_Elbow90: MISSING", output);
