@@ -32,6 +32,12 @@ namespace DrainTarPit.Example
         public bool Bundle = true;
         public bool Headless;
         public bool Pools;
+        /// <summary>A placeholder bundle file put beside the mod instead of the shipped one (--bundle=FILE).</summary>
+        public string BundleFile;
+        /// <summary>The game's sound prefabs play into no mixer group (--no-mixer).</summary>
+        public bool NoMixer;
+        /// <summary>The game has none of the sprite, UI and particle shaders (--no-particle-shaders).</summary>
+        public bool NoParticleShaders;
         /// <summary>Folder that holds BepInEx/config; the working directory when null.</summary>
         public string Root;
 
@@ -46,7 +52,10 @@ namespace DrainTarPit.Example
                     case "--no-bundle": o.Bundle = false; break;
                     case "--headless": o.Headless = true; break;
                     case "--pools": o.Pools = true; break;
-                    default: throw new ArgumentException("unknown flag " + a + " (--no-tools, --no-bundle, --headless, --pools)");
+                    case "--no-mixer": o.NoMixer = true; break;
+                    case "--no-particle-shaders": o.NoParticleShaders = true; break;
+                    case string b when b.StartsWith("--bundle="): o.BundleFile = Path.GetFullPath(b.Substring(9)); break;
+                    default: throw new ArgumentException("unknown flag " + a + " (--no-tools, --no-bundle, --headless, --pools, --bundle=FILE, --no-mixer, --no-particle-shaders)");
                 }
             }
             return o;
@@ -86,6 +95,9 @@ namespace DrainTarPit.Example
             Logger.Listeners.Add(host);
             if (options.Headless)
                 SystemInfo.SetGraphicsDeviceType(GraphicsDeviceType.Null);
+            if (options.NoParticleShaders)
+                foreach (string shader in new[] { "Sprites/Default", "UI/Default", "Legacy Shaders/Particles/Alpha Blended", "Particles/Standard Unlit" })
+                    Object.DestroyImmediate(Shader.Find(shader));
             var plugins = new List<Type> { typeof(KydlCore.KydlCorePlugin) };
             if (options.Tools)
                 plugins.Add(typeof(KydlTools.KydlToolsPlugin));
@@ -99,17 +111,21 @@ namespace DrainTarPit.Example
 
         /// <summary>
         /// The mod's DLL as the loader finds it: beside the placeholder bundle, or, with --no-bundle,
-        /// a copy alone in the plug-in folder, loaded from there (the libraries it uses stay shared).
+        /// a copy alone in the plug-in folder, loaded from there (the libraries it uses stay shared);
+        /// with --bundle=FILE, that copy has FILE beside it as its bundle.
         /// </summary>
         private Assembly LoadMod()
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "DrainTarPit.dll");
-            if (Options.Bundle)
+            if (Options.Bundle && Options.BundleFile == null)
                 return Assembly.LoadFrom(dll);
             Directory.CreateDirectory(Paths.PluginPath);
             string copy = Path.Combine(Paths.PluginPath, "DrainTarPit.dll");
             File.Copy(dll, copy, true);
-            File.Delete(Path.Combine(Paths.PluginPath, "draintarpit"));
+            if (Options.BundleFile != null)
+                File.Copy(Options.BundleFile, Path.Combine(Paths.PluginPath, "draintarpit"), true);
+            else
+                File.Delete(Path.Combine(Paths.PluginPath, "draintarpit"));
             return new PluginContext().LoadFromAssemblyPath(copy);
         }
 
@@ -121,6 +137,9 @@ namespace DrainTarPit.Example
         private void MakeWorld()
         {
             ZNet.StartLocalWorld();
+            if (Options.NoMixer)
+                foreach (AudioSource source in Resources.FindObjectsOfTypeAll<AudioSource>())
+                    source.outputAudioMixerGroup = null;
             Terminal.m_cheat = true;
             Player = Player.CreateLocal(new Vector3(0f, 0f, 10f));
             Pit = LiquidVolume.CreateTarPit(Vector3.zero);
@@ -256,6 +275,9 @@ namespace DrainTarPit.Example
                     Frame();
                     Show("host: " + pit.name + " at " + pit.transform.position);
                     break;
+                case "fx":
+                    ShowFx();
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
@@ -388,6 +410,31 @@ namespace DrainTarPit.Example
             Object.Destroy(Chainloader.ManagerObject);
             Frame();
             Flush();
+        }
+
+        private int _soundsShown;
+
+        /// <summary>
+        /// fx: the sounds the engine played since the last fx line (clip, where, clip time it started
+        /// from, volume, pitch, mixer group) and the mod's effect objects alive now (pour, splash,
+        /// puddle, droplets, slugs).
+        /// </summary>
+        private void ShowFx()
+        {
+            IReadOnlyList<AudioSource.PlayRecord> played = AudioSource.history;
+            for (int i = _soundsShown; i < played.Count; i++)
+            {
+                AudioSource.PlayRecord r = played[i];
+                Show(string.Format(CultureInfo.InvariantCulture, "host: sound {0} at {1}, time {2:0.00} s, clip from {3:0.00} s, volume {4:0.00}, pitch {5:0.00}, group {6}",
+                    r.clipName, r.position, r.time, r.startTime, r.volume, r.pitch, r.group ?? "none"));
+            }
+            _soundsShown = played.Count;
+            foreach (ParticleSystem ps in Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.InstanceID))
+                if (ps.name.StartsWith("DTP_"))
+                    Show("host: " + ps.name + " at " + ps.transform.position + " pointing " + ps.transform.forward + ", " + ps.particleCount + " particles");
+            foreach (MeshFilter mf in Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.InstanceID))
+                if (mf.name == "slug" && mf.sharedMesh != null)
+                    Show("host: slug " + mf.sharedMesh.name + " of " + mf.sharedMesh.vertexCount + " vertices around " + mf.sharedMesh.bounds.center);
         }
 
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);

@@ -1,6 +1,6 @@
 /*
  * Starts the example host: boots the game with the mod (flags --no-tools, --no-bundle, --headless,
- * --pools), then reads lines from standard input until `quit` or the end of input, running each and
+ * --pools, --bundle=FILE, --no-mixer, --no-particle-shaders), then reads lines from standard input until `quit` or the end of input, running each and
  * printing what the game shows. The end of input quits too, so the plug-in is always destroyed.
  */
 using System;
