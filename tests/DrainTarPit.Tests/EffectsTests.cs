@@ -228,6 +228,7 @@ namespace DrainTarPit.Tests
                 .Where(l => !l.StartsWith("audio assets/audio/pump_up.ogg")));
             string output = World.RunHostWithConfig("--bundle=" + bundle + " --no-mixer --no-particle-shaders", DebugCfg,
                 SetUp.Concat(Mount).Concat(new[] { "use", "wait 2", "fx", "altuse", "quit" }).ToArray());
+            File.Delete(bundle);
             Assert.Contains("Sound 'pump_up' is not available (not in the bundle)", output);
             Assert.Contains("Sound: SFX mixer group not found (sounds play without a group)", output);
             Assert.Contains("Pour stream: no particle material, nothing shown", output);
