@@ -35,6 +35,10 @@ namespace DrainTarPit.Example
         public bool Pools;
         /// <summary>Names of bundle objects (children, clips, prefabs, animator parameters) left out of the placeholder bundle, or null.</summary>
         public string[] BundleWithout;
+        /// <summary>The game's sound prefabs play into no mixer group (--no-mixer).</summary>
+        public bool NoMixer;
+        /// <summary>The game has none of the sprite, UI and particle shaders (--no-particle-shaders).</summary>
+        public bool NoParticleShaders;
         /// <summary>Folder that holds BepInEx/config; the working directory when null.</summary>
         public string Root;
 
@@ -49,8 +53,10 @@ namespace DrainTarPit.Example
                     case "--no-bundle": o.Bundle = false; break;
                     case "--headless": o.Headless = true; break;
                     case "--pools": o.Pools = true; break;
+                    case "--no-mixer": o.NoMixer = true; break;
+                    case "--no-particle-shaders": o.NoParticleShaders = true; break;
                     case var w when w.StartsWith("--bundle-without="): o.BundleWithout = w.Substring(17).Split(','); break;
-                    default: throw new ArgumentException("unknown flag " + a + " (--no-tools, --no-bundle, --headless, --pools, --bundle-without=NAME[,NAME])");
+                    default: throw new ArgumentException("unknown flag " + a + " (--no-tools, --no-bundle, --headless, --pools, --bundle-without=NAME[,NAME], --no-mixer, --no-particle-shaders)");
                 }
             }
             return o;
@@ -90,6 +96,9 @@ namespace DrainTarPit.Example
             Logger.Listeners.Add(host);
             if (options.Headless)
                 SystemInfo.SetGraphicsDeviceType(GraphicsDeviceType.Null);
+            if (options.NoParticleShaders)
+                foreach (string shader in new[] { "Sprites/Default", "UI/Default", "Legacy Shaders/Particles/Alpha Blended", "Particles/Standard Unlit" })
+                    Object.DestroyImmediate(Shader.Find(shader));
             var plugins = new List<Type> { typeof(KydlCore.KydlCorePlugin) };
             if (options.Tools)
                 plugins.Add(typeof(KydlTools.KydlToolsPlugin));
@@ -128,6 +137,9 @@ namespace DrainTarPit.Example
         private void MakeWorld()
         {
             ZNet.StartLocalWorld();
+            if (Options.NoMixer)
+                foreach (AudioSource source in Resources.FindObjectsOfTypeAll<AudioSource>())
+                    source.outputAudioMixerGroup = null;
             Terminal.m_cheat = true;
             Player = Player.CreateLocal(new Vector3(0f, 0f, 10f));
             Pit = LiquidVolume.CreateTarPit(Vector3.zero);
@@ -299,6 +311,9 @@ namespace DrainTarPit.Example
                 case "tire":
                     Player.UseStamina(Num(w, 1));
                     Show("host: " + Player.GetPlayerName() + " spent " + w[1] + " stamina (as running would), stamina " + Player.GetStamina().ToString("0.0", CultureInfo.InvariantCulture));
+                    break;
+                case "fx":
+                    ShowFx();
                     break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
@@ -608,6 +623,31 @@ namespace DrainTarPit.Example
                 }
                 yield return line;
             }
+        }
+
+        private int _soundsShown;
+
+        /// <summary>
+        /// fx: the sounds the engine played since the last fx line (clip, where, clip time it started
+        /// from, volume, pitch, mixer group) and the mod's effect objects alive now (pour, splash,
+        /// puddle, droplets, slugs).
+        /// </summary>
+        private void ShowFx()
+        {
+            IReadOnlyList<AudioSource.PlayRecord> played = AudioSource.history;
+            for (int i = _soundsShown; i < played.Count; i++)
+            {
+                AudioSource.PlayRecord r = played[i];
+                Show(string.Format(CultureInfo.InvariantCulture, "host: sound {0} at {1}, time {2:0.00} s, clip from {3:0.00} s, volume {4:0.00}, pitch {5:0.00}, group {6}",
+                    r.clipName, r.position, r.time, r.startTime, r.volume, r.pitch, r.group ?? "none"));
+            }
+            _soundsShown = played.Count;
+            foreach (ParticleSystem ps in Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.InstanceID))
+                if (ps.name.StartsWith("DTP_"))
+                    Show("host: " + ps.name + " at " + ps.transform.position + " pointing " + ps.transform.forward + ", " + ps.particleCount + " particles");
+            foreach (MeshFilter mf in Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.InstanceID))
+                if (mf.name == "slug" && mf.sharedMesh != null)
+                    Show("host: slug " + mf.sharedMesh.name + " of " + mf.sharedMesh.vertexCount + " vertices around " + mf.sharedMesh.bounds.center);
         }
 
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);
