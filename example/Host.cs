@@ -451,6 +451,9 @@ namespace DrainTarPit.Example
             Object.Destroy(Chainloader.ManagerObject);
             Frame();
             Flush();
+            int patched = HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(ModGuid));
+            Show("host: game closed - plug-ins destroyed, " + patched + " method(s) still patched by the mod, settings tab "
+                 + (KyHub.HasTab(ModGuid, "settings") ? "still there" : "gone"));
         }
 
         /// <summary>cfg: the .cfg on disk as an editor shows it, without the comment and blank lines.</summary>

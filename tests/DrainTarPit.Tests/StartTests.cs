@@ -40,6 +40,7 @@ namespace DrainTarPit.Tests
             string shutdown = output.Substring(output.IndexOf("> quit"));
             Assert.Contains("FeatureRegistry: feature 'draintarpit' stopped", shutdown);
             Assert.Contains("HubTabs.UnregisterModPage: returns True", shutdown);
+            Assert.Contains("0 method(s) still patched by the mod, settings tab gone", shutdown);
         }
 
         [Fact]
