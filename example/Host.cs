@@ -89,6 +89,8 @@ namespace DrainTarPit.Example
             var plugins = new List<Type> { typeof(KydlCore.KydlCorePlugin) };
             if (options.Tools)
                 plugins.Add(typeof(KydlTools.KydlToolsPlugin));
+            if (options.Pools)
+                plugins.Add(typeof(WaterAndTarPools.PoolsPlugin));
             plugins.Add(host.LoadMod().GetType("DrainTarPit.Plugin", true));
             Chainloader.Load(plugins.ToArray());
             EngineLoop.Frame(FrameTime);
@@ -256,6 +258,9 @@ namespace DrainTarPit.Example
                     Frame();
                     Show("host: " + pit.name + " at " + pit.transform.position);
                     break;
+                case "remove":
+                    Remove(Vec(w, 1));
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
@@ -388,6 +393,23 @@ namespace DrainTarPit.Example
             Object.Destroy(Chainloader.ManagerObject);
             Frame();
             Flush();
+        }
+
+        /// <summary>remove x y z: the nearest networked object within 2 m of the point is destroyed through the network scene.</summary>
+        private void Remove(Vector3 point)
+        {
+            ZNetView best = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
+                .Where(v => v.gameObject != Player.gameObject && Vector3.Distance(v.transform.position, point) < 2f)
+                .OrderBy(v => Vector3.Distance(v.transform.position, point)).FirstOrDefault();
+            if (best == null)
+            {
+                Show("host: nothing to remove there");
+                return;
+            }
+            string name = best.name;
+            ZNetScene.instance.Destroy(best.gameObject);
+            Frame();
+            Show("host: removed " + name);
         }
 
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);
