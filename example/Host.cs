@@ -261,6 +261,9 @@ namespace DrainTarPit.Example
                 case "remove":
                     Remove(Vec(w, 1));
                     break;
+                case "logout":
+                    Logout();
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
@@ -410,6 +413,18 @@ namespace DrainTarPit.Example
             ZNetScene.instance.Destroy(best.gameObject);
             Frame();
             Show("host: removed " + name);
+        }
+
+        /// <summary>logout: the player leaves to the main menu; the player, the networked objects and the network scene go, the console stays.</summary>
+        private void Logout()
+        {
+            Object.Destroy(Player.gameObject);
+            foreach (ZNetView v in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+                Object.Destroy(v.gameObject);
+            if (ZNetScene.instance != null)
+                Object.Destroy(ZNetScene.instance.gameObject);
+            Frame();
+            Show("host: logged out (no world, no player)");
         }
 
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);

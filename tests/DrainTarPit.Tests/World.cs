@@ -50,10 +50,10 @@ namespace DrainTarPit.Tests
                 foreach (string l in lines)
                     p.StandardInput.WriteLine(l);
                 p.StandardInput.Close();
-                string err = p.StandardError.ReadToEndAsync().Result;
+                var err = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit(60000);
-                return output + err;
+                return output + err.Result;
             }
         }
 
