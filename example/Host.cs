@@ -102,6 +102,8 @@ namespace DrainTarPit.Example
             var plugins = new List<Type> { typeof(KydlCore.KydlCorePlugin) };
             if (options.Tools)
                 plugins.Add(typeof(KydlTools.KydlToolsPlugin));
+            if (options.Pools)
+                plugins.Add(typeof(WaterAndTarPools.PoolsPlugin));
             plugins.Add(host.LoadMod().GetType("DrainTarPit.Plugin", true));
             Chainloader.Load(plugins.ToArray());
             EngineLoop.Frame(FrameTime);
@@ -314,6 +316,9 @@ namespace DrainTarPit.Example
                     break;
                 case "fx":
                     ShowFx();
+                    break;
+                case "logout":
+                    Logout();
                     break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
@@ -651,6 +656,18 @@ namespace DrainTarPit.Example
             foreach (MeshFilter mf in Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.InstanceID))
                 if (mf.name == "slug" && mf.sharedMesh != null)
                     Show("host: slug " + mf.sharedMesh.name + " of " + mf.sharedMesh.vertexCount + " vertices around " + mf.sharedMesh.bounds.center);
+        }
+
+        /// <summary>logout: the player leaves to the main menu; the player, the networked objects and the network scene go, the console stays.</summary>
+        private void Logout()
+        {
+            Object.Destroy(Player.gameObject);
+            foreach (ZNetView v in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+                Object.Destroy(v.gameObject);
+            if (ZNetScene.instance != null)
+                Object.Destroy(ZNetScene.instance.gameObject);
+            Frame();
+            Show("host: logged out (no world, no player)");
         }
 
         private static float Num(string[] w, int i) => float.Parse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture);
