@@ -315,6 +315,15 @@ namespace DrainTarPit.Example
                 case "fx":
                     ShowFx();
                     break;
+                case "drop":
+                    Drop(w[1], Vec(w, 2));
+                    break;
+                case "items":
+                    ShowItems();
+                    break;
+                case "depth":
+                    ShowDepth(Vec(w, 1));
+                    break;
                 default:
                     Console.instance.TryRunCommand(string.Join(" ", w));
                     Frame();
@@ -742,6 +751,74 @@ namespace DrainTarPit.Example
             }
             Frame();
             Show("host: " + v.name + " " + before.ToString("0.0", CultureInfo.InvariantCulture) + " m3 -> " + v.GetTotalVolume().ToString("0.0", CultureInfo.InvariantCulture) + " m3");
+        }
+
+        /// <summary>
+        /// drop ITEM x y z: one ITEM (an ObjectDB item prefab) is dropped into the world at the point,
+        /// as the game drops it; the engine then tells the triggers it lies in (a pool's surface) that
+        /// it entered them, as its next physics step would.
+        /// </summary>
+        private void Drop(string name, Vector3 at)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
+            if (prefab == null || prefab.GetComponent<ItemDrop>() == null)
+            {
+                Show("host: no item " + name);
+                return;
+            }
+            ItemDrop item = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData, 1, at, Quaternion.identity);
+            foreach (Collider body in item.GetComponentsInChildren<Collider>())
+                foreach (Collider t in Physics.OverlapBox(body.bounds.center, body.bounds.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Collide))
+                    if (t.isTrigger)
+                        t.SendMessage("OnTriggerEnter", body, SendMessageOptions.DontRequireReceiver);
+            Frame();
+            Show("host: dropped " + item.name + " at " + item.transform.position);
+        }
+
+        /// <summary>items: every item lying in the world: where, its liquid level (tar or water, the higher) and whether its body sleeps.</summary>
+        private void ShowItems()
+        {
+            FieldInfo tar = typeof(Floating).GetField("m_tarLevel", BindingFlags.Instance | BindingFlags.NonPublic);
+            FieldInfo water = typeof(Floating).GetField("m_waterLevel", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (ItemDrop item in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.InstanceID))
+            {
+                Floating f = item.GetComponent<Floating>();
+                Rigidbody rb = item.GetComponent<Rigidbody>();
+                string level = f == null ? "none" : Mathf.Max((float)tar.GetValue(f), (float)water.GetValue(f)).ToString("0.00", CultureInfo.InvariantCulture);
+                Show("host: item " + item.name + " at " + item.transform.position + ", liquid level " + level + ", " + (rb != null && rb.IsSleeping() ? "asleep" : "awake"));
+            }
+        }
+
+        /// <summary>
+        /// depth x y z: the pool whose grid holds the point, at the grid point nearest it: the liquid
+        /// depth now, the depth its ZDO has saved, and how often its surface mesh was rebuilt.
+        /// </summary>
+        private void ShowDepth(Vector3 point)
+        {
+            LiquidVolume v = NetObjectAt(point)?.GetComponent<LiquidVolume>();
+            if (v == null)
+            {
+                Show("host: no pool there");
+                return;
+            }
+            float half = v.m_width * v.m_scale * 0.5f;
+            int i = Mathf.Clamp(Mathf.RoundToInt((point.x - (v.transform.position.x - half)) / v.m_scale), 0, v.m_width);
+            int j = Mathf.Clamp(Mathf.RoundToInt((point.z - (v.transform.position.z - half)) / v.m_scale), 0, v.m_width);
+            int index = j * (v.m_width + 1) + i;
+            var depths = (List<float>)typeof(LiquidVolume).GetField("m_depths", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(v);
+            string saved = "none";
+            byte[] data = v.GetComponent<ZNetView>().GetZDO().GetByteArray("LiquidData");
+            if (data != null)
+            {
+                ZPackage pkg = new ZPackage(data);
+                pkg.ReadInt();
+                pkg.ReadInt();
+                for (int k = 0; k < index; k++)
+                    pkg.ReadSingle();
+                saved = pkg.ReadSingle().ToString("0.000", CultureInfo.InvariantCulture);
+            }
+            Show("host: " + v.name + " depth " + depths[index].ToString("0.000", CultureInfo.InvariantCulture) + " m at grid point " + i + "," + j
+                 + ", saved " + saved + ", surface mesh rebuilt " + v.GetMeshUpdateCount() + " times");
         }
     }
 }

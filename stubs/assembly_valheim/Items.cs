@@ -5,7 +5,9 @@
  * self-test name: Hammer (holding the build PieceTable), Wood, Iron, LeatherScraps, Resin, Tar;
  * the hammer also holds one of the game's own pieces, wood_pole (Wood 1), in the network scene too.
  * Prefabs made here are marked as assets (GameObject.MarkAsAsset of the engine stand-in): they
- * get no Awake or Update, and instances cloned from them are live scene objects.
+ * get no Awake or Update, and instances cloned from them are live scene objects. An item prefab
+ * carries what the game's item prefabs carry to lie in the world: ZNetView, a small BoxCollider,
+ * Rigidbody and Floating; ItemDrop.DropItem puts one into the world, as a player's drop does.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -39,6 +41,16 @@ public class ItemDrop : MonoBehaviour
     }
 
     public ItemData m_itemData = new ItemData();
+
+    /// <summary>Puts the item's drop prefab into the world at the pose, carrying amount of the item.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = Object.Instantiate(item.m_dropPrefab, position, rotation);
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        if (amount > 0) drop.m_itemData.m_stack = amount;
+        return drop;
+    }
 
     [System.Serializable]
     public class SharedData
@@ -147,10 +159,14 @@ public class ObjectDB : MonoBehaviour
         return go;
     }
 
-    /// <summary>Stand-in only: an item prefab with its ItemDrop.</summary>
+    /// <summary>Stand-in only: an item prefab with its ZNetView, BoxCollider, Rigidbody, Floating and ItemDrop.</summary>
     public static GameObject NewItemPrefab(string prefabName, string sharedName, ItemDrop.ItemType type, int maxStack, float weight)
     {
         GameObject go = NewPrefab(prefabName);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<Floating>();
         ItemDrop drop = go.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = sharedName;
         drop.m_itemData.m_shared.m_itemType = type;

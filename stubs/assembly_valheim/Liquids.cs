@@ -4,7 +4,10 @@
  * depths, row-major j*(width+1)+i, grid centre = transform.position; the owner lets the liquid
  * level out between neighbouring cells at a speed set by m_viscocity, and saves the depths in its
  * ZDO; a changed ZDO revision is loaded back), LiquidSurface (tells the characters in it the
- * surface height), Floating and ZoneSystem (flat ground at m_groundHeight, sea at m_waterLevel).
+ * surface height), Floating (with no physics simulation, an awake body that has a liquid level is
+ * put on that level and then lies still, asleep as the engine lets a body at rest sleep; a
+ * sleeping one stays where it is until something wakes it) and ZoneSystem (flat ground at
+ * m_groundHeight, sea at m_waterLevel).
  * Stand-in only: LiquidVolume.CreateTarPit builds a pit with its ZNetView and child LiquidSurface;
  * ZoneSystem.m_groundHeight.
  */
@@ -393,7 +396,9 @@ public class Floating : MonoBehaviour, IWaterInteractable, IMonoUpdater
     private float m_tarLevel = -10000f;
     private int[] m_liquids = new int[2];
     private bool m_beenFloating;
+    private Rigidbody m_body;
 
+    private void Awake() => m_body = GetComponent<Rigidbody>();
     private void OnEnable() => Instances.Add(this);
     private void OnDisable() => Instances.Remove(this);
 
@@ -401,7 +406,12 @@ public class Floating : MonoBehaviour, IWaterInteractable, IMonoUpdater
 
     public void CustomFixedUpdate(float deltaTime)
     {
-        if (Mathf.Max(m_waterLevel, m_tarLevel) + m_waterLevelOffset > transform.position.y) m_beenFloating = true;
+        float level = Mathf.Max(m_waterLevel, m_tarLevel) + m_waterLevelOffset;
+        if (level > transform.position.y) m_beenFloating = true;
+        if (m_body == null || m_body.isKinematic || m_body.IsSleeping() || !HaveLiquidLevel()) return;
+        Vector3 p = transform.position;
+        transform.position = new Vector3(p.x, level, p.z);
+        m_body.Sleep();
     }
 
     public void CustomUpdate(float deltaTime, float time)

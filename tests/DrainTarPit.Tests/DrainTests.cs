@@ -394,5 +394,103 @@ namespace DrainTarPit.Tests
                 Do("destroy 20 0 50");
             }
         }
+
+        [Fact]
+        public void APumpWithoutAnIntakeSnapOrWithAOneSnapHoseSaysSo()
+        {
+            string o = World.RunHost("--bundle-without=snappoint_intake,snappoint_b",
+                "learn Iron", "learn Tar", "learn Wood", "learn LeatherScraps", "learn Resin",
+                "build DTP_Pump_Manual 20 0 30", "build DTP_Hose_Straight_1m 21 0.3 30 -90", "wait 0.3", "look 20 0 30", "quit");
+            Assert.Contains("Intake: Pump has no intake snap point", o);
+            Assert.Contains("Outlet: Broken hose piece", o);
+        }
+
+        /// <summary>What `depth` shows at the grid point nearest (x, 50): depth now, depth saved in the ZDO (-1: none), surface mesh rebuilds.</summary>
+        private (float now, float saved, int rebuilt) Depth(float x)
+        {
+            string o = Do("depth " + At(x, 1f, 50f));
+            Match m = Regex.Match(o, @"TarPit depth ([\d.]+) m at grid point \d+,\d+, saved (none|[\d.]+), surface mesh rebuilt (\d+) times");
+            Assert.True(m.Success, o);
+            return (float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture),
+                m.Groups[2].Value == "none" ? -1f : float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), int.Parse(m.Groups[3].Value));
+        }
+
+        [Fact]
+        public void AStrokeDrainsAFunnelAtTheTipAndMarksThePitForRedrawAndSaving()
+        {
+            Do("pit 0 0 50");
+            try
+            {
+                PoolAt(new Vector3(0f, 0f, 50f)).m_viscocity = 0f; // a still pit keeps the drain's own shape
+                Do("wait 0.1");
+                var start = Depth(0f);
+                Assert.Equal((1f, -1f), (start.now, start.saved));
+                Assert.Matches(@"TarPit 289\.0 m3 -> 283\.0 m3", Do("rpc self 0 1 50"));
+                var tip = Depth(0f);
+                var edge = Depth(3f);
+                var beyond = Depth(5f);
+                Assert.True(1f - tip.now > 2f * (1f - edge.now) && edge.now < 1f, tip.now + " / " + edge.now);
+                Assert.Equal(1f, beyond.now);
+                Assert.Equal(start.rebuilt + 1, tip.rebuilt);
+                Assert.Equal((tip.now, edge.now), (tip.saved, edge.saved));
+                // The second drain sticks: the pit does not reload its saved depths over it.
+                Do("wait 1.2");
+                Assert.Matches(@"TarPit 283\.0 m3 -> 277\.0 m3", Do("rpc self 0 1 50"));
+                var tip2 = Depth(0f);
+                Assert.True(tip2.now < tip.now - 0.05f, tip2.now + " / " + tip.now);
+                Assert.Equal(tip2.now, tip2.saved);
+                Assert.Equal(tip.rebuilt + 1, tip2.rebuilt);
+            }
+            finally
+            {
+                Do("destroy 0 0 50");
+            }
+        }
+
+        /// <summary>The item `items` shows at (x, _, z): its height, its liquid level and whether it sleeps.</summary>
+        private static (float y, float level, bool asleep) Item(string items, string x, string z)
+        {
+            Match m = Regex.Match(items, @"item Wood\(Clone\) at \(" + Regex.Escape(x) + @", ([-\d.]+), " + Regex.Escape(z) + @"\), liquid level ([-\d.]+), (asleep|awake)");
+            Assert.True(m.Success, items);
+            return (float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), m.Groups[3].Value == "asleep");
+        }
+
+        [Fact]
+        public void ItemsInADrainedPitWakeAndSettleOnTheLoweredSurface()
+        {
+            Do("pit 0 0 50");
+            try
+            {
+                Do("drop Wood 1.5 1 50");
+                Do("drop Wood 4.5 1 54.5");
+                string o = Do("items");
+                Assert.Equal((1f, 1f, true), Item(o, "1.50", "50.00"));
+                Assert.Equal((1f, 1f, true), Item(o, "4.50", "54.50"));
+                // Near the strainer tip: woken by the drain, it settles into the funnel.
+                Do("rpc self 0 1 50");
+                o = Do("items");
+                var near = Item(o, "1.50", "50.00");
+                Assert.InRange(near.y, 0.7f, 0.9f);
+                Assert.Equal(near.level, near.y);
+                Assert.Equal((1f, true), (Item(o, "4.50", "54.50").y, Item(o, "4.50", "54.50").asleep));
+                // Away from it: once the whole pit has sunk well below it, the settle pass wakes it.
+                for (int i = 0; i < 17; i++)
+                {
+                    Do("wait 0.25");
+                    Do("rpc self 0 1 50");
+                }
+                Do("wait 3");
+                var far = Item(Do("items"), "4.50", "54.50");
+                Assert.True(far.asleep);
+                Assert.InRange(far.y, 0.5f, 0.75f);
+                Assert.InRange(far.y - far.level, -0.02f, 0.1f);
+            }
+            finally
+            {
+                Do("destroy 1.5 1 50");
+                Do("destroy 4.5 1 54.5");
+                Do("destroy 0 0 50");
+            }
+        }
     }
 }
