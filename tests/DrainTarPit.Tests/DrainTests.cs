@@ -405,10 +405,10 @@ namespace DrainTarPit.Tests
             Assert.Contains("Outlet: Broken hose piece", o);
         }
 
-        /// <summary>What `depth` shows at the grid point nearest (x, 50): depth now, depth saved in the ZDO (-1: none), surface mesh rebuilds.</summary>
-        private (float now, float saved, int rebuilt) Depth(float x)
+        /// <summary>What `depth` shows at the grid point nearest (x, z): depth now, depth saved in the ZDO (-1: none), surface mesh rebuilds.</summary>
+        private (float now, float saved, int rebuilt) Depth(float x, float z = 50f)
         {
-            string o = Do("depth " + At(x, 1f, 50f));
+            string o = Do("depth " + At(x, 1f, z));
             Match m = Regex.Match(o, @"TarPit depth ([\d.]+) m at grid point \d+,\d+, saved (none|[\d.]+), surface mesh rebuilt (\d+) times");
             Assert.True(m.Success, o);
             return (float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture),
@@ -422,13 +422,13 @@ namespace DrainTarPit.Tests
             try
             {
                 PoolAt(new Vector3(0f, 0f, 50f)).m_viscocity = 0f; // a still pit keeps the drain's own shape
-                Do("wait 0.1");
+                Do("wait 0.25"); // past the throttle of an earlier request from this session
                 var start = Depth(0f);
                 Assert.Equal((1f, -1f), (start.now, start.saved));
                 Assert.Matches(@"TarPit 289\.0 m3 -> 283\.0 m3", Do("rpc self 0 1 50"));
                 var tip = Depth(0f);
                 var edge = Depth(3f);
-                var beyond = Depth(5f);
+                var beyond = Depth(3f, 53f); // 4.2 m from the tip, inside the square the drain scans
                 Assert.True(1f - tip.now > 2f * (1f - edge.now) && edge.now < 1f, tip.now + " / " + edge.now);
                 Assert.Equal(1f, beyond.now);
                 Assert.Equal(start.rebuilt + 1, tip.rebuilt);
@@ -443,6 +443,7 @@ namespace DrainTarPit.Tests
             }
             finally
             {
+                Do("wait 0.25");
                 Do("destroy 0 0 50");
             }
         }
@@ -466,6 +467,7 @@ namespace DrainTarPit.Tests
                 string o = Do("items");
                 Assert.Equal((1f, 1f, true), Item(o, "1.50", "50.00"));
                 Assert.Equal((1f, 1f, true), Item(o, "4.50", "54.50"));
+                Do("wait 0.25");
                 // Near the strainer tip: woken by the drain, it settles into the funnel.
                 Do("rpc self 0 1 50");
                 o = Do("items");
