@@ -42,11 +42,7 @@ namespace DrainTarPit.Tests
 
         private static int ZInt(GameObject go, string key) => go.GetComponent<ZNetView>().GetZDO().GetInt(key, -1);
 
-        private string Edit(string line)
-        {
-            _w.Do("edit " + line);
-            return _w.Do("wait 1");
-        }
+        private string Edit(string line) => _w.Edit(line);
 
         [Fact]
         public void TheSixPiecesAreInTheSceneAndHammerWithRecipesNamesAndParts()

@@ -51,17 +51,7 @@ namespace DrainTarPit.Tests
         }
 
         /// <summary>Writes the .cfg and runs frames until the mod has reloaded it (the file watcher reports from another thread).</summary>
-        private void Edit(string line)
-        {
-            Do("edit " + line);
-            string o = "";
-            for (int i = 0; i < 60 && !o.Contains("reloaded"); i++)
-            {
-                System.Threading.Thread.Sleep(50);
-                o += Do("wait 0.2");
-            }
-            Assert.Contains("Config file changed on disk - reloaded", o);
-        }
+        private void Edit(string line) => _w.Edit(line);
 
         private string Hover(float x, float y, float z)
         {

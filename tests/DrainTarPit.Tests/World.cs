@@ -6,6 +6,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using DrainTarPit.Example;
 using Xunit;
 
@@ -26,6 +28,23 @@ namespace DrainTarPit.Tests
         }
 
         public string Do(string line) => Host.Do(line);
+
+        /// <summary>
+        /// edit SECTION KEY VALUE, then frames until the mod has reloaded the file (its watcher
+        /// reports in real time) and a few more; returns all that was shown.
+        /// </summary>
+        public string Edit(string line)
+        {
+            var o = new StringBuilder(Host.Do("edit " + line));
+            var clock = Stopwatch.StartNew();
+            while (!o.ToString().Contains("Config file changed on disk - reloaded") && clock.ElapsedMilliseconds < 5000)
+            {
+                Thread.Sleep(20);
+                o.Append(Host.Do("wait 0.1"));
+            }
+            Assert.Contains("Config file changed on disk - reloaded", o.ToString());
+            return o.Append(Host.Do("wait 0.2")).ToString();
+        }
 
         /// <summary>Runs the example host as its own process with the flags and input lines; returns all it printed.</summary>
         public static string RunHost(string flags, params string[] lines) => RunHostWithConfig(flags, null, lines);
