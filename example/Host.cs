@@ -638,7 +638,7 @@ namespace DrainTarPit.Example
         /// <summary>
         /// fx: the sounds the engine played since the last fx line (clip, where, clip time it started
         /// from, volume, pitch, mixer group) and the mod's effect objects alive now (pour, splash,
-        /// puddle, droplets, slugs).
+        /// puddle, droplets, slugs) with their colours (start colour, or the slug's material colour).
         /// </summary>
         private void ShowFx()
         {
@@ -652,10 +652,11 @@ namespace DrainTarPit.Example
             _soundsShown = played.Count;
             foreach (ParticleSystem ps in Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.InstanceID))
                 if (ps.name.StartsWith("DTP_"))
-                    Show("host: " + ps.name + " at " + ps.transform.position + " pointing " + ps.transform.forward + ", " + ps.particleCount + " particles");
+                    Show("host: " + ps.name + " at " + ps.transform.position + " pointing " + ps.transform.forward + ", " + ps.particleCount + " particles, colour " + Colour(ps.main.startColor));
             foreach (MeshFilter mf in Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.InstanceID))
                 if (mf.name == "slug" && mf.sharedMesh != null)
-                    Show("host: slug " + mf.sharedMesh.name + " of " + mf.sharedMesh.vertexCount + " vertices around " + mf.sharedMesh.bounds.center);
+                    Show("host: slug " + mf.sharedMesh.name + " of " + mf.sharedMesh.vertexCount + " vertices around " + mf.sharedMesh.bounds.center
+                         + ", colour " + mf.GetComponent<MeshRenderer>().sharedMaterial.color);
         }
 
         /// <summary>logout: the player leaves to the main menu; the player, the networked objects and the network scene go, the console stays.</summary>
@@ -763,5 +764,9 @@ namespace DrainTarPit.Example
             Frame();
             Show("host: " + v.name + " " + before.ToString("0.0", CultureInfo.InvariantCulture) + " m3 -> " + v.GetTotalVolume().ToString("0.0", CultureInfo.InvariantCulture) + " m3");
         }
+
+        /// <summary>A particle start colour: one colour, or "min - max" for two.</summary>
+        private static string Colour(ParticleSystem.MinMaxGradient g)
+            => g.mode == ParticleSystemGradientMode.TwoColors ? g.colorMin + " - " + g.colorMax : g.color.ToString();
     }
 }

@@ -557,9 +557,9 @@ namespace UnityEngine
             // The transforms go last, so OnDestroy still sees the hierarchy standing, as in Unity.
             foreach (var c in all.SelectMany(g => g.m_Components.ToArray()).OrderBy(c => c is Transform ? 1 : 0).ToList())
                 DestroyComponent(c, false);
+            Transform t = go.transform;
             foreach (var g in all)
                 MarkDestroyed(g);
-            Transform t = go.transform;
             t.m_Parent?.m_Children.Remove(t);
         }
     }

@@ -1,6 +1,7 @@
 /*
  * Stand-in for Unity's object model: UnityEngine.Object (instance ids, the == / bool overloads that
- * make destroyed objects equal null, Instantiate, Destroy, DestroyImmediate, DontDestroyOnLoad,
+ * make destroyed objects equal null, MissingReferenceException from transform / gameObject /
+ * GetComponent of a destroyed object, Instantiate, Destroy, DestroyImmediate, DontDestroyOnLoad,
  * FindObjectsByType...), GameObject, Component, Behaviour and MonoBehaviour with Unity's life-cycle
  * messages (Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy), called by
  * reflection on private or public methods. A GameObject marked as an asset (stand-in-only
@@ -69,6 +70,13 @@ namespace UnityEngine
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         internal static bool IsAlive(Object o) => !ReferenceEquals(o, null) && !o.m_Destroyed;
+
+        /// <summary>What Unity throws when script touches an engine member of a destroyed object.</summary>
+        internal void ThrowIfDestroyed()
+        {
+            if (m_Destroyed)
+                throw new MissingReferenceException("The object of type '" + GetType().Name + "' has been destroyed but you are still trying to access it.");
+        }
 
         private static bool CompareBaseObjects(Object lhs, Object rhs)
         {
@@ -222,7 +230,7 @@ namespace UnityEngine
             foreach (Type t in components) AddComponent(t);
         }
 
-        public Transform transform => m_Transform;
+        public Transform transform { get { ThrowIfDestroyed(); return m_Transform; } }
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag
@@ -290,16 +298,19 @@ namespace UnityEngine
 
         public Component GetComponent(Type type)
         {
+            ThrowIfDestroyed();
             foreach (var c in m_Components) if (Object.IsAlive(c) && type.IsInstanceOfType(c)) return c;
             return null;
         }
         public T GetComponent<T>()
         {
+            ThrowIfDestroyed();
             foreach (var c in m_Components) if (Object.IsAlive(c) && c is T t) return t;
             return default;
         }
         public Component GetComponent(string type)
         {
+            ThrowIfDestroyed();
             foreach (var c in m_Components) if (Object.IsAlive(c) && c.GetType().Name == type) return c;
             return null;
         }
@@ -422,14 +433,14 @@ namespace UnityEngine
     {
         internal GameObject m_GameObject;
 
-        public GameObject gameObject => m_GameObject;
-        public Transform transform => m_GameObject?.transform;
+        public GameObject gameObject { get { ThrowIfDestroyed(); return m_GameObject; } }
+        public Transform transform { get { ThrowIfDestroyed(); return m_GameObject?.transform; } }
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(string type) => m_GameObject.GetComponent(type);
+        public Component GetComponent(Type type) { ThrowIfDestroyed(); return m_GameObject.GetComponent(type); }
+        public T GetComponent<T>() { ThrowIfDestroyed(); return m_GameObject.GetComponent<T>(); }
+        public Component GetComponent(string type) { ThrowIfDestroyed(); return m_GameObject.GetComponent(type); }
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
         public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);

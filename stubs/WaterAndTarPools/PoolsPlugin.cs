@@ -5,6 +5,10 @@
  * PoolsMod, Deposit, WaterColourFor, a water_splash clip in Clips, a "pools" command in Commands and
  * handlers on VolumeRegister / VolumeUpdate / VolumeDestroyed; it also turns ModSettings.AllowWater
  * on. It keeps no pools of its own: it logs what it receives, and `dtp pools` prints the tally.
+ * The colour lookup logs which water pool a pump's water comes from: the registered water pool
+ * nearest the pump, remembered per pump. That cache is not cleared when the pool is destroyed and
+ * is read with ?. (which sees a destroyed Unity object as still there), so a pump whose pool was
+ * removed makes the lookup touch a removed object.
  */
 using System;
 using System.Collections;
@@ -26,6 +30,8 @@ namespace WaterAndTarPools
         private static readonly List<string> Registered = new List<string>();
         private static readonly List<string> Destroyed = new List<string>();
         private static readonly Dictionary<string, int> Updates = new Dictionary<string, int>();
+        private static readonly List<LiquidVolume> WaterPools = new List<LiquidVolume>();
+        private static readonly Dictionary<object, LiquidVolume> PoolOfPump = new Dictionary<object, LiquidVolume>();
         private static int _colours;
         private static Type _colourType;
         /// <summary>The colour it answers for pumped water: a green-blue pool water.</summary>
@@ -82,6 +88,12 @@ namespace WaterAndTarPools
         private static object ColourFor(object pump, Vector3? source, Vector3? dest)
         {
             _colours++;
+            if (pump is Component p)
+            {
+                if (!PoolOfPump.TryGetValue(p, out LiquidVolume pool))
+                    PoolOfPump[p] = pool = WaterPools.OrderBy(v => Vector3.Distance(v.transform.position, p.transform.position)).FirstOrDefault();
+                _self.Logger.LogInfo("water for " + p.name + " from " + (pool?.name ?? "no pool") + " at " + pool?.transform.position.ToString("0"));
+            }
             Type t = _colourType;
             object c = Activator.CreateInstance(t);
             t.GetField("Key").SetValue(c, "Pool");
@@ -93,6 +105,8 @@ namespace WaterAndTarPools
         private static void OnRegister(LiquidVolume v, ZNetView nv)
         {
             Registered.Add(v.name);
+            if (v.m_liquidType == LiquidType.Water)
+                WaterPools.Add(v);
             _self.Logger.LogInfo("register " + v.name + " at " + v.transform.position.ToString("0"));
         }
 
@@ -105,6 +119,7 @@ namespace WaterAndTarPools
         private static void OnDestroyed(LiquidVolume v)
         {
             Destroyed.Add(v.name);
+            WaterPools.Remove(v);
             _self.Logger.LogInfo("destroyed " + v.name);
         }
 
