@@ -2,13 +2,17 @@
  * Effects of a pump stroke (issue 7): the stroke sounds, the pour at the nozzle timed to the slug,
  * the slug in the hoses, effects switched off, the fallbacks (missing clip, no mixer group, no
  * particle shader) and a server without graphics. Area: x 60..90, z -10..10, own pit at (75, 0, 0)
- * with the set-up of code-expects 4.3 moved to x 75 and 0.5 m down (pump (75, 1.5, 6)).
+ * with the set-up of code-expects 4.3 moved to x 75 and 0.5 m down (pump (75, 1.5, 6)); a second
+ * pump with an elbow in its outlet chain at (70, 1.5, -6), removed again. Water (with the pools
+ * mod) runs in its own host.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -252,6 +256,67 @@ namespace DrainTarPit.Tests
             Assert.DoesNotContain("host: sound", fx);
             Assert.DoesNotContain("host: DTP_", fx);
             Assert.DoesNotContain("host: slug", fx);
+        }
+
+        [Fact]
+        public void SlugFollowsTheElbowsBendAndThePourWaitsForTheLongerChain()
+        {
+            // outlet (70.5, 1.8, -6) -> elbow with its corner at (71, 1.8, -6), turning to +z -> 1 m hose -> nozzle at (71, 1.8, -4.5) pouring along +z
+            string[] pieces = { "DTP_Pump_Manual 70 1.5 -6", "DTP_Hose_IntakeStrainer 69.5 1.8 -6 0 -90", "DTP_Hose_Elbow90 70.69 1.69 -5.69",
+                "DTP_Hose_Straight_1m 71 1.8 -5", "DTP_Hose_OutletNozzle 71 1.8 -4.5 180" };
+            foreach (string p in pieces)
+                _w.Do("build " + p);
+            _w.Do("goto 70 0 -8");
+            Assert.Contains("Outlet: nozzle connected", _w.Do("look 70 1.5 -6"));
+            _w.Do("use");
+            _w.Do("wait 1.5");
+            try
+            {
+                Edit("Effects", "NozzleFlowAmount", "0");   // no stream objects left behind for the other tests
+                int n = AudioSource.history.Count;
+                _w.Do("use");
+                float stroke = PlayedSince(n).First(r => r.clipName == "pump_scratch_up").time;
+                _w.Do("wait 0.6");
+                // the middle of the quarter circle (radius 0.45) round the corner: 0.17 m off the straight line between the ports
+                Vector3 bend = new Vector3(70.868f, 1.8f, -5.868f);
+                Assert.Contains(Assert.Single(Slugs()).vertices, v => Vector3.Distance(v, bend) < 0.07f);
+                _w.Do("wait 0.8");
+                // 0.9 m intake + 0.6 m at the pump + 2.27 m outlet (0.1 + the 0.71 m bend + 1 m hose + 0.46 m nozzle) at 3.5 m/s
+                AudioSource.PlayRecord sound = PlayedSince(n).Single(r => r.clipName == "oil_pumped");
+                Near(new Vector3(71f, 1.8f, -3.84f), sound.position);
+                Close(3.77f / 3.5f, sound.time - stroke);
+            }
+            finally
+            {
+                Edit("Effects", "NozzleFlowAmount", "1");
+                StepAway();
+                foreach (string p in pieces)
+                    _w.Do("remove " + string.Join(" ", p.Split(' ').Skip(1).Take(3)));
+            }
+        }
+
+        [Fact]
+        public void WithThePoolsModWaterPoursInItsColourAndSplashesWhereItLands()
+        {
+            // the water set-up of CommandTests (the strainer tip in a water pool); EffectsVolume 0.3 tells the splash's own volume apart
+            string o = World.RunHostWithConfig("--pools", DebugCfg + "[Effects]\nEffectsVolume = 0.3\n",
+                SetUp.Take(5).Concat(new[] { "pit 31.6 31 0 water", "goto 40 33 9", "build DTP_Pump_Manual 40 33 6",
+                    "build DTP_Hose_IntakeStrainer 39.5 33.3 6 0 -90", "build DTP_Hose_OutletNozzle 40.5 33.3 6",
+                    "look 40 33 6", "use", "wait 1.5", "use", "wait 0.7", "fx", "wait 1.5", "fx", "quit" }).ToArray());
+            string[] fx = o.Split("> fx");
+            const string pool = "RGBA(0.200, 0.600, 0.500, 1.000)";   // the colour the pools mod answers
+            Assert.Matches(@"host: slug DTP_slug of \d+ vertices around .*, colour " + Regex.Escape(pool), fx[1]);
+            Assert.Contains("particles, colour RGBA(0.170, 0.510, 0.425, 0.900) - RGBA(0.560, 0.780, 0.725, 0.950)", fx[1]);
+            Assert.Contains("particles, colour RGBA(0.200, 0.600, 0.500, 0.550)", fx[1]);
+            Assert.DoesNotContain("host: sound oil_pumped", o);
+            // the splash sound: at the splash's landing point, WaterSplashVolume 0.6, the fall (0.82 s from 3.3 m) plus WaterSplashOffset -0.3 s after the pour
+            Match splash = Regex.Match(fx[1], @"DTP_pourSplash at \(([\d.]+), ([\d.]+), ([\d.]+)\)");
+            string landed = "(" + splash.Groups[1].Value + ", " + (float.Parse(splash.Groups[2].Value, CultureInfo.InvariantCulture) - 0.03f).ToString("0.00", CultureInfo.InvariantCulture) + ", " + splash.Groups[3].Value + ")";
+            Match sound = Regex.Match(fx[2], @"host: sound water_splash at (\(.*?\)), time ([\d.]+) s, clip from 0.00 s, volume 0.60, pitch 1.00, group Effects");
+            Assert.True(sound.Success, fx[2]);
+            Assert.Equal(landed, sound.Groups[1].Value);
+            float stroke = float.Parse(Regex.Match(fx[1], @"sound pump_scratch_up at .*?, time ([\d.]+) s, clip from 0.00 s, volume 0.30").Groups[1].Value, CultureInfo.InvariantCulture);
+            Close(0.56f + 0.82f - 0.3f, float.Parse(sound.Groups[2].Value, CultureInfo.InvariantCulture) - stroke);
         }
     }
 }
