@@ -173,5 +173,22 @@ namespace DrainTarPit.Tests
             Assert.Contains("test: True", Run("edit General Enable_Mod true\nwait 2\ntest draintarpit.featureRunning draintarpit"));
             Assert.Contains("Startup_BundleLoaded: FAIL: Plugin.Bundle is null", World.RunHost("--no-bundle", "test draintarpit.selftest", "quit"));
         }
+
+        [Fact]
+        public void ThePoolsModsClipServesWaterSplashAndARemovedPoolInItsColourLookupFallsBackToTheGamesBlue()
+        {
+            string o = World.RunHostWithConfig("--pools --bundle-without=water_splash", "[DebugLog]\nEnable = true\n",
+                Learn, "pit 31.6 31 0 water", "goto 40 33 9",
+                "build DTP_Pump_Manual 40 33 6", "build DTP_Hose_IntakeStrainer 39.5 33.3 6 0 -90", "build DTP_Hose_OutletNozzle 40.5 33.3 6",
+                "look 40 33 6", "use", "wait 1.5", "use", "wait 2", "fx",
+                // the pools mod remembers the pump's pool; a new pool in its place leaves the removed one in that lookup
+                "destroy 31.6 31 0", "pit 31.6 31 0 water", "use", "wait 0.7", "fx", "quit");
+            string[] fx = o.Split("> fx");
+            Assert.Contains("Sound 'water_splash' from WaterAndTarPools (0.50 s)", o);
+            Assert.Contains("host: sound water_splash at ", fx[1]);
+            Assert.Contains("water colour lookup hit a removed object (UnityEngine.MissingReferenceException: The object of type 'LiquidVolume' has been destroyed", o.Substring(o.IndexOf("> destroy")));
+            Assert.Matches(@"host: slug DTP_slug .*, colour RGBA\(0\.300, 0\.550, 0\.720, 1\.000\)", fx[2]);
+            Assert.Contains("host: DTP_pour at (40.50, 33.30, 5.34) pointing (0.00, 0.00, -1.00), 90 particles, colour RGBA(0.300, 0.520, 0.680, 0.900)", fx[2]);
+        }
     }
 }
