@@ -154,25 +154,9 @@ public class ZPackage
         m_writer.Write(q.w);
     }
 
-    public ZPackage ReadPackage()
-    {
-        int count = m_reader.ReadInt32();
-        return new ZPackage(m_reader.ReadBytes(count));
-    }
-
-    public byte[] ReadByteArray()
-    {
-        int count = m_reader.ReadInt32();
-        return m_reader.ReadBytes(count);
-    }
-
-    public byte ReadByte() => m_reader.ReadByte();
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
 
@@ -189,22 +173,6 @@ public class ZPackage
         float y = m_reader.ReadSingle();
         float z = m_reader.ReadSingle();
         return new Vector3(x, y, z);
-    }
-
-    public Vector2 ReadVector2()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        return new Vector2(x, y);
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        float z = m_reader.ReadSingle();
-        float w = m_reader.ReadSingle();
-        return new Quaternion(x, y, z, w);
     }
 
     public string GetBase64() => Convert.ToBase64String(GetArray());
