@@ -36,7 +36,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -59,8 +58,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + TomlTypeConverter.ToText(MinValue) + " to " + TomlTypeConverter.ToText(MaxValue);
     }
 
@@ -296,8 +293,6 @@ namespace BepInEx.Configuration
             get { lock (_ioLock) return _entries[key]; }
             set => throw new InvalidOperationException("Directly setting a config entry is not supported");
         }
-
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
         public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return _entries.Keys.ToList(); } }
         public ICollection<ConfigEntryBase> Values { get { lock (_ioLock) return _entries.Values.ToList(); } }
         public int Count { get { lock (_ioLock) return _entries.Count; } }

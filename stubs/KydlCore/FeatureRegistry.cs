@@ -1,8 +1,8 @@
 /*
  * Stand-in for KydlCore's feature system (KydlCore.Core), from ModInstaller and the mod's
  * feature: an IFeature has an id, says whether it should be on, and starts and stops. A
- * FeatureRegistry holds features by id: Add, Remove, Start, Stop, Refresh (starts the enabled
- * ones that are not running and stops the running ones no longer enabled), StopAll and IsRunning.
+ * FeatureRegistry holds features by id: Add, Refresh (starts the enabled ones that are not
+ * running and stops the running ones no longer enabled), StopAll and IsRunning.
  * Each call answers with a FeatureResponse: Success, PartialFailure (some steps failed) or Failure
  * (every step failed), with the reason.
  */
@@ -63,33 +63,6 @@ namespace KydlCore.Core
             _features.Add(feature);
             Log("feature '" + feature.Id + "' added");
             return new FeatureResponse(ResponseStatus.Success, "feature '" + feature.Id + "' added");
-        }
-
-        public FeatureResponse Remove(string id)
-        {
-            IFeature f = Find(id);
-            if (f == null) return Fail("no feature '" + id + "'");
-            FeatureResponse stop = IsRunning(id) ? Stop(id) : null;
-            _features.Remove(f);
-            _running.Remove(id);
-            Log("feature '" + id + "' removed");
-            return stop != null && !stop.IsSuccess
-                ? new FeatureResponse(ResponseStatus.PartialFailure, "feature '" + id + "' removed, but " + stop.Reason)
-                : new FeatureResponse(ResponseStatus.Success, "feature '" + id + "' removed");
-        }
-
-        public FeatureResponse Start(string id)
-        {
-            IFeature f = Find(id);
-            if (f == null) return Fail("no feature '" + id + "'");
-            return Combine(new[] { StartOne(f) }, "started");
-        }
-
-        public FeatureResponse Stop(string id)
-        {
-            IFeature f = Find(id);
-            if (f == null) return Fail("no feature '" + id + "'");
-            return Combine(new[] { StopOne(f) }, "stopped");
         }
 
         public FeatureResponse Refresh()

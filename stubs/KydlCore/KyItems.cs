@@ -7,10 +7,8 @@
  * as the Piece's m_resources. The KyResult says whether it was accepted and why not.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using KydlCore.Common;
 using UnityEngine;
 
@@ -137,18 +135,14 @@ namespace KydlCore.Features.Items.Contracts
         }
 
         /// <summary>
-        /// Adds the prefab to the scene's prefab list and to its name table, then asks the scene
+        /// Adds the prefab to the scene (its prefab list and name table), then asks the scene
         /// whether it finds it by name.
         /// </summary>
         private static bool AddToScene(GameObject prefab)
         {
             ZNetScene scene = ZNetScene.instance;
             if (scene.GetPrefab(prefab.name) == prefab) return true;
-            if (scene.m_prefabs == null) scene.m_prefabs = new List<GameObject>();
-            if (!scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab);
-            FieldInfo f = typeof(ZNetScene).GetField("m_namedPrefabs", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (f != null && f.GetValue(scene) is IDictionary named)
-                named[prefab.name.GetStableHashCode()] = prefab;
+            scene.AddPrefab(prefab);
             return scene.GetPrefab(prefab.name) == prefab;
         }
     }

@@ -17,7 +17,6 @@ namespace KydlCore.ServerSync
 {
     public enum KyNetworkLevel
     {
-        None,
         Mod,
     }
 

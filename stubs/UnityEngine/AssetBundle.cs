@@ -5,13 +5,12 @@
  *   UnityStandInBundle 1                      first non-comment line (magic); '#' starts a comment
  *   bundle NAME
  *   prefab PATH                               a prefab asset; its root follows one level deeper
- *     go NAME [pos=x,y,z] [rot=ex,ey,ez] [scale=x,y,z] [active=false] [layer=N] [tag=T]
+ *     go NAME [pos=x,y,z]
  *       meshfilter box=sx,sy,sz [center=x,y,z] [mesh=NAME]
- *       meshrenderer material=NAME[|NAME2...] [shader="Shader/Name"] [color=r,g,b,a] [texture=NAME:r,g,b]
- *       meshcollider box=sx,sy,sz [center=x,y,z] [convex=true]
+ *       meshrenderer material=NAME[|NAME2...] [shader="Shader/Name"] [texture=NAME:r,g,b]
+ *       meshcollider box=sx,sy,sz [center=x,y,z]
  *       boxcollider [center=x,y,z] [size=x,y,z]
- *       capsulecollider [center=x,y,z] [radius=r] [height=h] [direction=0|1|2]
- *       animator controller=NAME params=name:Bool[:default],name:Trigger,name:Float[:default],name:Int[:default]
+ *       animator controller=NAME params=name:Type,...
  *       go CHILD ...                          children one level (two spaces) deeper
  *   clip PATH name=NAME length=SECONDS [loop=true]
  *   audio PATH name=NAME samples=N [channels=1] [frequency=44100] [peak=SECONDS:AMPLITUDE]
@@ -31,16 +30,6 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public class AssetBundleCreateRequest : AsyncOperation
-    {
-        public AssetBundle assetBundle { get; internal set; }
-    }
-
-    public class AssetBundleRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-        public Object[] allAssets { get; internal set; } = new Object[0];
-    }
 
     public sealed class AssetBundle : Object
     {
@@ -52,10 +41,7 @@ namespace UnityEngine
 
         private AssetBundle() { }
 
-        public bool isStreamedSceneAssetBundle => false;
-
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0UL);
-        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0UL);
         public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
@@ -78,25 +64,7 @@ namespace UnityEngine
             return b;
         }
 
-        public static AssetBundle LoadFromStream(Stream stream)
-        {
-            using var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            return LoadFromMemory(ms.ToArray());
-        }
-
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) };
-        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary) => new AssetBundleCreateRequest { assetBundle = LoadFromMemory(binary) };
-
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_Loaded.Where(b => Object.IsAlive(b)).ToList();
-        public static void UnloadAllAssetBundles(bool unloadAllObjects)
-        {
-            foreach (var b in s_Loaded.ToArray()) if (Object.IsAlive(b)) b.Unload(unloadAllObjects);
-        }
-
         public string[] GetAllAssetNames() => m_Assets.Select(a => a.path).ToArray();
-        public string[] GetAllScenePaths() => new string[0];
-        public bool Contains(string name) => FindEntry(name) != null;
 
         private Object FindEntry(string name)
         {
@@ -116,8 +84,6 @@ namespace UnityEngine
             if (asset is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
             return null;
         }
-
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
         public Object LoadAsset(string name, Type type)
         {
@@ -125,27 +91,6 @@ namespace UnityEngine
             if (name.Length == 0) throw new ArgumentException("The input asset name cannot be empty.");
             if (m_Destroyed) throw new InvalidOperationException("This AssetBundle has been unloaded.");
             return AsType(FindEntry(name), type);
-        }
-        public AssetBundleRequest LoadAssetAsync(string name) => new AssetBundleRequest { asset = LoadAsset(name) };
-        public AssetBundleRequest LoadAssetAsync<T>(string name) => new AssetBundleRequest { asset = LoadAsset(name, typeof(T)) };
-        public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
-        public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
-        public Object[] LoadAllAssets(Type type) => m_Assets.Select(a => AsType(a.asset, type)).Where(a => a != null).ToArray();
-        public Object[] LoadAssetWithSubAssets(string name) => new[] { LoadAsset(name) }.Where(a => a != null).ToArray();
-        public T[] LoadAssetWithSubAssets<T>(string name) where T : Object => LoadAssetWithSubAssets(name).OfType<T>().ToArray();
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (m_Destroyed) return;
-            if (unloadAllLoadedObjects)
-            {
-                foreach (var (_, asset) in m_Assets)
-                    if (Object.IsAlive(asset)) DestroyImmediate(asset, true);
-                foreach (var m in m_Materials.Values) if (Object.IsAlive(m)) DestroyImmediate(m, true);
-            }
-            s_Loaded.Remove(this);
-            DestroyImmediate(this, true);
         }
 
         // ---- the placeholder text format ---------------------------------------------------------
@@ -304,11 +249,6 @@ namespace UnityEngine
                     if (level == 0) { root = go; go.MarkAsAsset(); }
                     else go.transform.SetParentSilently(stack[level - 1].transform, false);
                     go.transform.m_LocalPosition = V3(l, "pos", Vector3.zero);
-                    go.transform.m_LocalRotation = Quaternion.Euler(V3(l, "rot", Vector3.zero));
-                    go.transform.m_LocalScale = V3(l, "scale", Vector3.one);
-                    go.m_ActiveSelf = B(l, "active", true);
-                    if (l.Opts.TryGetValue("layer", out var layer)) go.layer = (int)F(layer, l);
-                    if (l.Opts.TryGetValue("tag", out var tag)) go.tag = tag;
                     stack.RemoveRange(level, stack.Count - level);
                     stack.Add(go);
                 }
@@ -345,7 +285,6 @@ namespace UnityEngine
                 {
                     var mc = go.AddComponent<MeshCollider>();
                     mc.sharedMesh = BoxMesh(l, go.name + "_Collider");
-                    mc.convex = B(l, "convex", false);
                     break;
                 }
                 case "boxcollider":
@@ -353,15 +292,6 @@ namespace UnityEngine
                     var bc = go.AddComponent<BoxCollider>();
                     bc.center = V3(l, "center", Vector3.zero);
                     bc.size = V3(l, "size", Vector3.one);
-                    break;
-                }
-                case "capsulecollider":
-                {
-                    var cc = go.AddComponent<CapsuleCollider>();
-                    cc.center = V3(l, "center", Vector3.zero);
-                    cc.radius = F(l, "radius", 0.5f);
-                    cc.height = F(l, "height", 2f);
-                    cc.direction = (int)F(l, "direction", 1f);
                     break;
                 }
                 case "animator":
@@ -375,14 +305,7 @@ namespace UnityEngine
                             var parts = entry.Split(':');
                             if (parts.Length < 2 || !Enum.TryParse(parts[1], true, out AnimatorControllerParameterType type))
                                 throw new FormatException("line " + l.Number + ": parameter '" + entry + "' needs name:Type");
-                            var p = new AnimatorControllerParameter { name = parts[0], type = type };
-                            if (parts.Length > 2)
-                            {
-                                if (type == AnimatorControllerParameterType.Bool) p.defaultBool = parts[2].Equals("true", StringComparison.OrdinalIgnoreCase);
-                                else if (type == AnimatorControllerParameterType.Float) p.defaultFloat = F(parts[2], l);
-                                else if (type == AnimatorControllerParameterType.Int) p.defaultInt = (int)F(parts[2], l);
-                            }
-                            ps.Add(p);
+                            ps.Add(new AnimatorControllerParameter { name = parts[0], type = type });
                         }
                     }
                     an.runtimeAnimatorController = RuntimeAnimatorController.Create(l.Opts.TryGetValue("controller", out var cn) ? cn : go.name + "_Controller", ps.ToArray());
@@ -408,11 +331,6 @@ namespace UnityEngine
         {
             if (m_Materials.TryGetValue(name, out var existing)) return existing;
             var m = new Material(Shader.Bundled(shaderName)) { name = name };
-            if (l.Opts.TryGetValue("color", out var c))
-            {
-                var p = c.Split(',');
-                m.color = new Color(F(p[0], l), F(p[1], l), F(p[2], l), p.Length > 3 ? F(p[3], l) : 1f);
-            }
             if (l.Opts.TryGetValue("texture", out var t))
             {
                 var parts = t.Split(':');

@@ -1,7 +1,7 @@
 /*
  * Stand-in for Unity's audio: AudioClip (real sample storage: GetData/SetData, AudioClip.Create with
  * an optional PCM reader), AudioSource (keeps every setting the mod makes and records what it plays;
- * playback position follows Time, nothing is heard), AudioListener, AudioSettings and, in
+ * playback position follows Time, nothing is heard) and, in
  * UnityEngine.Audio, AudioMixer/AudioMixerGroup with exposed float parameters (stand-in only
  * AudioMixer.CreateForHost / AddGroup / ExposeParameter so a host can build the game's SFX mixer).
  */
@@ -44,32 +44,13 @@ namespace UnityEngine.Audio
             m_Defaults[name] = value;
         }
 
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AudioMixerUpdateMode updateMode { get; set; }
-
         public AudioMixerGroup[] FindMatchingGroups(string subPath)
         {
             if (string.IsNullOrEmpty(subPath)) return m_Groups.ToArray();
             return m_Groups.Where(g => g.m_Path.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
         }
-        public bool SetFloat(string name, float value)
-        {
-            if (!m_Exposed.ContainsKey(name)) return false;
-            m_Exposed[name] = value;
-            return true;
-        }
         public bool GetFloat(string name, out float value) => m_Exposed.TryGetValue(name, out value);
-        public bool ClearFloat(string name)
-        {
-            if (!m_Defaults.TryGetValue(name, out float d)) return false;
-            m_Exposed[name] = d;
-            return true;
-        }
-        public AudioMixerSnapshot FindSnapshot(string name) => null;
-        public void TransitionToSnapshots(AudioMixerSnapshot[] snapshots, float[] weights, float timeToReach) { }
     }
-
-    public enum AudioMixerUpdateMode { Normal = 0, UnscaledTime = 1 }
 
     public class AudioMixerGroup : Object
     {
@@ -78,22 +59,11 @@ namespace UnityEngine.Audio
         internal AudioMixerGroup() { }
         public AudioMixer audioMixer => m_Mixer;
     }
-
-    public class AudioMixerSnapshot : Object
-    {
-        internal AudioMixerSnapshot() { }
-        public AudioMixer audioMixer { get; internal set; }
-        public void TransitionTo(float timeToReach) { }
-    }
 }
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioVelocityUpdateMode { Auto = 0, Fixed = 1, Dynamic = 2 }
-    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
     public sealed class AudioClip : Object
     {
@@ -111,14 +81,6 @@ namespace UnityEngine
         public int samples => m_Samples;
         public int channels => m_Channels;
         public int frequency => m_Frequency;
-        public bool isReadyToPlay => true;
-        public AudioClipLoadType loadType => m_Stream ? AudioClipLoadType.Streaming : AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
-        public bool ambisonic => false;
-        public bool loadInBackground => false;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => Create(name, lengthSamples, channels, frequency, stream, null, null);
@@ -173,21 +135,9 @@ namespace UnityEngine
 
     public class AudioBehaviour : Behaviour { }
 
-    public sealed class AudioListener : AudioBehaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
-
-    public static class AudioSettings
-    {
-        public static int outputSampleRate { get; set; } = 48000;
-        public static double dspTime => Time.unscaledTime;
-    }
-
     public sealed class AudioSource : AudioBehaviour
     {
-        /// <summary>Stand-in only: one entry per Play/PlayOneShot/PlayClipAtPoint.</summary>
+        /// <summary>Stand-in only: one entry per Play.</summary>
         public struct PlayRecord
         {
             public string clipName;
@@ -202,10 +152,8 @@ namespace UnityEngine
         }
 
         private static readonly List<PlayRecord> s_History = new List<PlayRecord>();
-        /// <summary>Stand-in only: everything played since start (or since ClearHistory).</summary>
+        /// <summary>Stand-in only: everything played since start.</summary>
         public static IReadOnlyList<PlayRecord> history => s_History;
-        /// <summary>Stand-in only.</summary>
-        public static void ClearHistory() => s_History.Clear();
 
         private bool m_Playing;
         private bool m_Paused;
@@ -218,24 +166,14 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public int priority { get; set; } = 128;
-        public float panStereo { get; set; }
         public float spatialBlend { get; set; }
-        public bool spatialize { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public float reverbZoneMix { get; set; } = 1f;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
         public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         /// <summary>Stand-in only: how many times Play was called.</summary>
         public int playCount { get; private set; }
 
@@ -263,16 +201,6 @@ namespace UnityEngine
             get => clip != null ? (int)(time * clip.frequency) : 0;
             set => time = clip != null && clip.frequency > 0 ? (float)value / clip.frequency : 0f;
         }
-        public bool isPlaying
-        {
-            get
-            {
-                if (!m_Playing || m_Paused || clip == null) return false;
-                if (loop) return true;
-                return Position() < clip.length;
-            }
-        }
-        public bool isVirtual => false;
 
         private void Record(AudioClip c, bool oneShot, float scale)
         {
@@ -299,49 +227,12 @@ namespace UnityEngine
             m_Paused = false;
             Record(clip, false, 1f);
         }
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
-        public void PlayScheduled(double time) => Play();
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale) => Record(clip, true, volumeScale);
         public void Stop()
         {
             m_Playing = false;
             m_Paused = false;
             m_PausedPos = 0f;
         }
-        public void Stop(bool stopOneShots) => Stop();
-        public void Pause()
-        {
-            if (!m_Playing) return;
-            m_PausedPos = Position();
-            m_Paused = true;
-        }
-        public void UnPause()
-        {
-            if (!m_Paused) return;
-            m_Paused = false;
-            m_StartPos = m_PausedPos;
-            m_StartedAt = Time.time;
-        }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var src = go.AddComponent<AudioSource>();
-            src.clip = clip;
-            src.spatialBlend = 1f;
-            src.volume = volume;
-            src.Play();
-            Destroy(go, clip != null ? clip.length : 0f);
-        }
-        public void SetScheduledStartTime(double time) { }
-        public void SetScheduledEndTime(double time) { }
-        public void GetOutputData(float[] samples, int channel) { Array.Clear(samples, 0, samples.Length); }
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { Array.Clear(samples, 0, samples.Length); }
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { }
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => new AnimationCurve();
 
         internal override void OnClonedComponent(Component source, Func<Object, Object> remap)
         {
@@ -351,6 +242,4 @@ namespace UnityEngine
             playCount = 0;
         }
     }
-
-    public enum FFTWindow { Rectangular = 0, Triangle = 1, Hamming = 2, Hanning = 3, Blackman = 4, BlackmanHarris = 5 }
 }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Unity's player loop and the services driven by it: UnityEngine.Time, coroutines and
- * yield instructions (WaitForSeconds, WaitForEndOfFrame, WaitUntil...), the life-cycle dispatcher
+ * yield instructions (WaitForSeconds, WaitForEndOfFrame), the life-cycle dispatcher
  * (Awake/OnEnable/Start/Update/LateUpdate/FixedUpdate/OnDisable/OnDestroy by reflection) and the
  * deferred Destroy queue. Stand-in only: EngineLoop.Frame(deltaTime) and EngineLoop.Run(seconds, dt),
  * which the host and tests call instead of Unity's native loop.
@@ -22,23 +22,13 @@ namespace UnityEngine
         private static float s_TimeScale = 1f;
 
         public static float time => s_InFixedStep ? s_FixedTime : s_Time;
-        public static double timeAsDouble => time;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
-        public static float unscaledDeltaTime => s_UnscaledDeltaTime;
         public static float fixedTime => s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledTime => s_FixedTime;
-        public static float smoothDeltaTime => s_DeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float timeSinceLevelLoad => s_TimeSinceLevelLoad;
         /// <summary>Follows the frame loop (simulated), so runs are repeatable.</summary>
         public static float realtimeSinceStartup => s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
         public static int frameCount => s_FrameCount;
-        public static bool inFixedTimeStep => s_InFixedStep;
         public static float timeScale
         {
             get => s_TimeScale;
@@ -48,7 +38,6 @@ namespace UnityEngine
                 s_TimeScale = value;
             }
         }
-        public static int captureFramerate { get; set; }
     }
 
     /// <summary>
@@ -124,25 +113,7 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private float m_WaitUntil = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_WaitUntil < 0f) m_WaitUntil = Time.realtimeSinceStartup + waitTime;
-                bool wait = Time.realtimeSinceStartup < m_WaitUntil;
-                if (!wait) m_WaitUntil = -1f;
-                return wait;
-            }
-        }
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -152,31 +123,9 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { value?.Invoke(this); }
-            remove { }
-        }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -184,7 +133,6 @@ namespace UnityEngine
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Root;
         internal string m_MethodName;
-        internal string m_InvokeName;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
         internal float m_ResumeAt;
@@ -227,7 +175,6 @@ namespace UnityEngine
                     continue;
                 }
                 object y = top.Current;
-                if (y is InvokeMarker im) { c.m_InvokeName = im.Method; continue; }
                 if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { c.m_Stack.Push(nested); continue; }
                 c.m_Wait = y;
                 c.m_YieldFrame = Time.frameCount;
@@ -271,30 +218,6 @@ namespace UnityEngine
                 if (Ready(c, endOfFrame)) Step(c);
             }
         }
-
-        public static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var c in s_Active.ToArray()) if (c.m_Owner == owner && ReferenceEquals(c.m_Root, routine)) Finish(c);
-        }
-        public static void Stop(MonoBehaviour owner, Coroutine routine)
-        {
-            if (routine != null && routine.m_Owner == owner) Finish(routine);
-        }
-        public static void Stop(MonoBehaviour owner, string method)
-        {
-            foreach (var c in s_Active.ToArray()) if (c.m_Owner == owner && c.m_MethodName == method) Finish(c);
-        }
-        public static void StopAll(MonoBehaviour owner)
-        {
-            foreach (var c in s_Active.ToArray()) if (ReferenceEquals(c.m_Owner, owner) && c.m_InvokeName == null) Finish(c);
-        }
-        public static void StopInvokes(MonoBehaviour owner, string method)
-        {
-            foreach (var c in s_Active.ToArray())
-                if (ReferenceEquals(c.m_Owner, owner) && c.m_InvokeName != null && (method == null || c.m_InvokeName == method)) Finish(c);
-        }
-        public static bool IsInvoking(MonoBehaviour owner, string method)
-            => s_Active.Any(c => ReferenceEquals(c.m_Owner, owner) && c.m_InvokeName != null && (method == null || c.m_InvokeName == method));
         public static void StopAllOf(MonoBehaviour owner)
         {
             foreach (var c in s_Active.ToArray()) if (ReferenceEquals(c.m_Owner, owner)) Finish(c);

@@ -17,23 +17,11 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
+    public enum HideFlags { }
 
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
     public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
 
     public class Object
     {
@@ -88,20 +76,11 @@ namespace UnityEngine
 
         public static bool operator ==(Object x, Object y) => CompareBaseObjects(x, y);
         public static bool operator !=(Object x, Object y) => !CompareBaseObjects(x, y);
-        public static implicit operator bool(Object exists) => IsAlive(exists);
 
         // ---- Instantiate -------------------------------------------------------------------------
 
-        public static Object Instantiate(Object original) => InstantiateInternal(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => InstantiateInternal(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => InstantiateInternal(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => InstantiateInternal(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => InstantiateInternal(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)InstantiateInternal(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)InstantiateInternal(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)InstantiateInternal(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)InstantiateInternal(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)InstantiateInternal(original, parent, true, position, rotation);
 
         private static Object InstantiateInternal(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
         {
@@ -140,8 +119,6 @@ namespace UnityEngine
         /// <summary>Called when a non-GameObject object (material, mesh...) is destroyed.</summary>
         internal virtual void OnDestroyAsset() { }
 
-        internal static int NewInstanceId() => ++s_NextId;
-
         /// <summary>Memberwise copy registered under a new instance id (built-in component shells).</summary>
         internal Object CloneShell()
         {
@@ -169,7 +146,6 @@ namespace UnityEngine
                 throw new InvalidOperationException("Destroying assets is not permitted to avoid data loss.\nIf you really want to remove an asset use DestroyImmediate (theObject, true);");
             Lifecycle.DestroyNow(obj);
         }
-        public static void DestroyObject(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -194,19 +170,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => LiveObjects().OfType<T>().Where(o => InScene(o, findObjectsInactive == FindObjectsInactive.Include)).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => LiveObjects().Where(o => type.IsInstanceOfType(o) && InScene(o, findObjectsInactive == FindObjectsInactive.Include)).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirstObjectByType<T>(findObjectsInactive);
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsByType(type, FindObjectsSortMode.None);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        public static Object FindObjectOfType(Type type) => FindObjectsByType(type, FindObjectsSortMode.None).FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -225,20 +188,14 @@ namespace UnityEngine
             m_Transform.m_GameObject = this;
             m_Components.Add(m_Transform);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
 
         public Transform transform { get { ThrowIfDestroyed(); return m_Transform; } }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag
         {
             get => m_Tag;
             set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value;
         }
-        public bool CompareTag(string tag) => m_Tag == tag;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
         {
@@ -250,7 +207,6 @@ namespace UnityEngine
             }
         }
         public bool isStatic { get; set; }
-        public bool active { get => activeInHierarchy; set => SetActive(value); }
 
         /// <summary>Stand-in only: true for an asset (prefab) and everything under it: no life-cycle messages.</summary>
         public bool isAsset
@@ -308,19 +264,7 @@ namespace UnityEngine
             foreach (var c in m_Components) if (Object.IsAlive(c) && c is T t) return t;
             return default;
         }
-        public Component GetComponent(string type)
-        {
-            ThrowIfDestroyed();
-            foreach (var c in m_Components) if (Object.IsAlive(c) && c.GetType().Name == type) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
-
-        public Component[] GetComponents(Type type) => m_Components.Where(c => Object.IsAlive(c) && type.IsInstanceOfType(c)).ToArray();
         public T[] GetComponents<T>() => m_Components.Where(c => Object.IsAlive(c)).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public void GetComponents(Type type, List<Component> results) { results.Clear(); results.AddRange(GetComponents(type)); }
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -336,18 +280,8 @@ namespace UnityEngine
             foreach (var g in SelfAndDescendants(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            foreach (var g in SelfAndDescendants(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
 
         internal IEnumerable<GameObject> SelfAndAncestors(bool includeInactive)
         {
@@ -360,18 +294,6 @@ namespace UnityEngine
             foreach (var g in SelfAndAncestors(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            foreach (var g in SelfAndAncestors(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => SelfAndAncestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
@@ -379,53 +301,6 @@ namespace UnityEngine
             foreach (var mb in GetComponents<MonoBehaviour>()) any |= Lifecycle.InvokeMessage(mb, methodName, value);
             if (!any && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void BroadcastMessage(string methodName) => BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, object parameter) => BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-        {
-            foreach (var g in SelfAndDescendants(false)) g.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in Object.LiveObjects().OfType<GameObject>())
-            {
-                if (go.isAsset || !go.activeInHierarchy) continue;
-                if (name.Contains("/"))
-                {
-                    string path = name.TrimStart('/');
-                    if (go.transform.parent != null) continue;
-                    int slash = path.IndexOf('/');
-                    if (go.m_Name != path.Substring(0, slash)) continue;
-                    var t = go.transform.Find(path.Substring(slash + 1));
-                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-                else if (go.m_Name == name) return go;
-            }
-            return null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-            => Object.LiveObjects().OfType<GameObject>().Where(g => !g.isAsset && g.activeInHierarchy && g.m_Tag == tag).ToArray();
-
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            var mesh = Mesh.CreateBox(new Vector3(1f, 1f, 1f));
-            mesh.name = type.ToString();
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
-            }
-            return go;
         }
     }
 
@@ -436,39 +311,13 @@ namespace UnityEngine
         public GameObject gameObject { get { ThrowIfDestroyed(); return m_GameObject; } }
         public Transform transform { get { ThrowIfDestroyed(); return m_GameObject?.transform; } }
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
-
-        public Component GetComponent(Type type) { ThrowIfDestroyed(); return m_GameObject.GetComponent(type); }
         public T GetComponent<T>() { ThrowIfDestroyed(); return m_GameObject.GetComponent<T>(); }
-        public Component GetComponent(string type) { ThrowIfDestroyed(); return m_GameObject.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
-        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t);
-        public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_GameObject.GetComponentsInChildren(includeInactive, result);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(results);
-        public Component[] GetComponentsInChildren(Type t) => m_GameObject.GetComponentsInChildren(t);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
         public void SendMessage(string methodName, object value, SendMessageOptions options) => m_GameObject.SendMessage(methodName, value, options);
-        public void SendMessage(string methodName, SendMessageOptions options) => m_GameObject.SendMessage(methodName, options);
-        public void BroadcastMessage(string methodName) => m_GameObject.BroadcastMessage(methodName);
-        public void BroadcastMessage(string methodName, object parameter) => m_GameObject.BroadcastMessage(methodName, parameter);
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options) => m_GameObject.BroadcastMessage(methodName, parameter, options);
 
         /// <summary>Called on a built-in component's memberwise copy during Instantiate; remaps its references.</summary>
         internal virtual void OnClonedComponent(Component source, Func<Object, Object> remap) { }
@@ -494,7 +343,6 @@ namespace UnityEngine
                 if (this is MonoBehaviour mb) Lifecycle.EnabledChanged(mb);
             }
         }
-        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -502,8 +350,6 @@ namespace UnityEngine
         internal bool m_Awoken;
         internal bool m_Started;
         internal bool m_OnEnableCalled;
-
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -515,46 +361,6 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine, null);
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo m = Lifecycle.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-            if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-            var routine = (IEnumerator)m.Invoke(this, value == null ? null : new[] { value });
-            var c = StartCoroutine(routine);
-            if (c != null) c.m_MethodName = methodName;
-            return c;
-        }
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine);
-        public void StopCoroutine(string methodName) => Coroutines.Stop(this, methodName);
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(InvokeLater(methodName, time, repeatRate));
-        public void CancelInvoke() => Coroutines.StopInvokes(this, null);
-        public void CancelInvoke(string methodName) => Coroutines.StopInvokes(this, methodName);
-        public bool IsInvoking(string methodName) => Coroutines.IsInvoking(this, methodName);
-        private IEnumerator InvokeLater(string methodName, float time, float repeat)
-        {
-            var marker = new InvokeMarker(methodName);
-            yield return marker;
-            if (time > 0f) yield return new WaitForSeconds(time);
-            while (true)
-            {
-                Lifecycle.InvokeMessage(this, methodName, null);
-                if (repeat < 0f) yield break;
-                yield return new WaitForSeconds(Mathf.Max(repeat, 0.0001f));
-            }
-        }
-
-        public static void print(object message) => Debug.Log(message);
-    }
-
-    internal sealed class InvokeMarker
-    {
-        public readonly string Method;
-        public InvokeMarker(string method) { Method = method; }
     }
 
     // ---- Attributes --------------------------------------------------------------------------------
@@ -569,49 +375,9 @@ namespace UnityEngine
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
-    }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class AddComponentMenu : Attribute
-    {
-        public AddComponentMenu(string menuName) { componentMenu = menuName; }
-        public AddComponentMenu(string menuName, int order) { componentMenu = menuName; componentOrder = order; }
-        public string componentMenu { get; }
-        public int componentOrder { get; }
     }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class PropertyAttribute : Attribute { public int order { get; set; } }
-    public sealed class HeaderAttribute : PropertyAttribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    public sealed class TooltipAttribute : PropertyAttribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    public sealed class RangeAttribute : PropertyAttribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    public sealed class MinAttribute : PropertyAttribute { public readonly float min; public MinAttribute(float min) { this.min = min; } }
-    public sealed class SpaceAttribute : PropertyAttribute { public readonly float height; public SpaceAttribute() { height = 8f; } public SpaceAttribute(float height) { this.height = height; } }
-    public sealed class TextAreaAttribute : PropertyAttribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    public sealed class MultilineAttribute : PropertyAttribute { public MultilineAttribute() { } public MultilineAttribute(int lines) { } }
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)] public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } public int order { get; set; } }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute { public RuntimeInitializeOnLoadMethodAttribute() { } public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { } }
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
-
-    /// <summary>Unity's ScriptableObject; CreateInstance makes one (no Awake messages are sent).</summary>
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            Lifecycle.InvokeMessage(so, "Awake", null);
-            Lifecycle.InvokeMessage(so, "OnEnable", null);
-            return so;
-        }
-    }
 
     // ---- Instantiate: hierarchy cloning ------------------------------------------------------------
 

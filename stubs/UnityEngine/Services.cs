@@ -2,8 +2,7 @@
  * Stand-in for Unity's engine services: UnityEngine.Debug (prints to the console and raises
  * Application.logMessageReceived), Application, SystemInfo (reports a graphics device; stand-in
  * only SystemInfo.SetGraphicsDeviceType for a headless host), Input and KeyCode (stand-in only
- * Input.SetKey / Input.SetScroll for the host), LayerMask (the game's fixed layer table), Screen,
- * Cursor and Resources.
+ * Input.SetKey for the host), LayerMask (the game's fixed layer table) and Resources.
  */
 using System;
 using System.Collections.Generic;
@@ -12,11 +11,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
 
         private static void Write(LogType type, object message, Object context)
         {
@@ -26,32 +24,10 @@ namespace UnityEngine
             else Console.Error.WriteLine(prefix + text);
             Application.RaiseLog(text, type == LogType.Exception ? text : "", type);
         }
-
-        public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
         public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-        public static void Break() { }
     }
-
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
-    public enum SystemLanguage { English = 10, Unknown = 43 }
 
     public static class Application
     {
@@ -59,36 +35,12 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
-        public static event Action quitting;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             logMessageReceived?.Invoke(condition, stackTrace, type);
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
         }
-
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static string version => "0.0.0";
-        public static string unityVersion => "2022.3.50f1";
-        public static string productName => "valheim";
-        public static string companyName => "IronGate";
-        public static string identifier => "";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static string dataPath => System.IO.Path.Combine(AppContext.BaseDirectory, "valheim_Data");
-        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-standin-persistent");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
-
-        /// <summary>Raises quitting (the host decides what else quitting means).</summary>
-        public static void Quit() => quitting?.Invoke();
-        public static void Quit(int exitCode) => Quit();
-        public static void OpenURL(string url) { }
     }
 
     /// <summary>Reports a real graphics device by default; the host can switch to Null (headless).</summary>
@@ -100,26 +52,10 @@ namespace UnityEngine
 
         /// <summary>Stand-in only: sets what graphicsDeviceType reports (Null for a headless/server host).</summary>
         public static void SetGraphicsDeviceType(GraphicsDeviceType type) { s_Device = type; }
-
-        public static string graphicsDeviceName => s_Device == GraphicsDeviceType.Null ? "Null Device" : "Stand-in GPU";
-        public static string graphicsDeviceVersion => s_Device.ToString();
-        public static int graphicsMemorySize => s_Device == GraphicsDeviceType.Null ? 0 : 4096;
-        public static int graphicsShaderLevel => s_Device == GraphicsDeviceType.Null ? 0 : 50;
-        public static bool supportsComputeShaders => s_Device != GraphicsDeviceType.Null;
-        public static bool supportsInstancing => s_Device != GraphicsDeviceType.Null;
-        public static int maxTextureSize => 16384;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static string deviceName => Environment.MachineName;
-        public static string deviceUniqueIdentifier => "standin-device";
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 16384;
-        public static bool SupportsTextureFormat(TextureFormat format) => true;
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
     }
 
     public struct LayerMask
     {
-        private int m_Mask;
 
         // The game's layer table (fixed numbers).
         private static readonly string[] s_Layers = BuildLayers();
@@ -136,22 +72,10 @@ namespace UnityEngine
             return l;
         }
 
-        public LayerMask(int mask) { m_Mask = mask; }
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask(intVal);
-
         public static int NameToLayer(string layerName)
         {
             for (int i = 0; i < s_Layers.Length; i++) if (s_Layers[i] != null && s_Layers[i] == layerName) return i;
             return -1;
-        }
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Layers[layer] ?? "" : "";
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; }
-            return mask;
         }
     }
 
@@ -178,8 +102,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Keyboard/mouse state set by the host (stand-in only SetKey / SetScroll). GetKeyDown is true in
-    /// the first frame after a key went down, GetKeyUp in the first frame after it went up.
+    /// Keyboard state set by the host (stand-in only SetKey); the mouse wheel stands still. GetKeyDown
+    /// is true in the first frame after a key went down, GetKeyUp in the first frame after it went up.
     /// </summary>
     public static class Input
     {
@@ -188,7 +112,6 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> s_PendingUp = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
-        private static float s_PendingScroll, s_Scroll;
 
         /// <summary>Stand-in only: presses (down = true) or releases a key; seen from the next frame on.</summary>
         public static void SetKey(KeyCode key, bool down)
@@ -200,9 +123,6 @@ namespace UnityEngine
             else if (s_Held.Remove(key)) s_PendingUp.Add(key);
         }
 
-        /// <summary>Stand-in only: the mouse scroll wheel value for the next frame.</summary>
-        public static void SetScroll(float value) { s_PendingScroll = value; }
-
         internal static void BeginFrame()
         {
             s_Down.Clear();
@@ -211,60 +131,16 @@ namespace UnityEngine
             s_Up.UnionWith(s_PendingUp);
             s_PendingDown.Clear();
             s_PendingUp.Clear();
-            s_Scroll = s_PendingScroll;
-            s_PendingScroll = 0f;
         }
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key) || s_Up.Contains(key) && s_Down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetKey(string name) => TryKey(name, out var k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
-        private static bool TryKey(string name, out KeyCode k) => Enum.TryParse(name?.Replace(" ", ""), true, out k);
-
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? s_Scroll : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
-        public static Vector2 mouseScrollDelta => new Vector2(0f, s_Scroll);
-        public static Vector3 mousePosition => new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
-        public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
-        public static string inputString => "";
-        public static bool mousePresent => true;
-    }
-
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
-
-    public static class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-    }
-
-    public static class Screen
-    {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
+        public static Vector2 mouseScrollDelta => new Vector2(0f, 0f);
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.LiveObjects().OfType<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.LiveObjects().Where(type.IsInstanceOfType).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static Object Load(string path, Type systemTypeInstance) => null;
-        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
-        public static T GetBuiltinResource<T>(string path) where T : Object => null;
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

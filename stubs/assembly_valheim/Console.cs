@@ -13,7 +13,6 @@ using UnityEngine;
 public class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
-    public delegate object ConsoleEventFailable(ConsoleEventArgs args);
     public delegate List<string> ConsoleOptionsFetcher();
 
     /// <summary>The typed line split at spaces; Args[0] is the command itself.</summary>
@@ -29,29 +28,6 @@ public class Terminal : MonoBehaviour
             FullLine = line;
             Args = line.Split(' ');
         }
-
-        public int Length => Args.Length;
-        public string this[int i] => Args[i];
-
-        public int TryParameterInt(int parameterIndex, int defaultValue = 1)
-        {
-            if (Args.Length > parameterIndex && int.TryParse(Args[parameterIndex], out int r)) return r;
-            return defaultValue;
-        }
-
-        public float TryParameterFloat(int parameterIndex, float defaultValue = 1f)
-        {
-            if (Args.Length > parameterIndex && float.TryParse(Args[parameterIndex], System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out float r)) return r;
-            return defaultValue;
-        }
-
-        public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true)
-        {
-            for (int i = firstIndexToCheck; i < Args.Length; i++)
-                if ((toLower ? Args[i].ToLower() : Args[i]) == value) return true;
-            return false;
-        }
     }
 
     /// <summary>A console command; making one registers it in Terminal.commands under its lower-case name.</summary>
@@ -66,7 +42,6 @@ public class Terminal : MonoBehaviour
         public bool OnlyAdmin;
 
         private readonly ConsoleEvent action;
-        private readonly ConsoleEventFailable actionFailable;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
             bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null,
@@ -83,21 +58,6 @@ public class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false, bool isNetwork = false,
-            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null,
-            bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
-        {
-            Command = command.ToLower();
-            Description = description;
-            actionFailable = action;
-            IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
-            IsSecret = isSecret;
-            OnlyAdmin = onlyAdmin;
-            commands[Command] = this;
-        }
-
         public object RunAction(ConsoleEventArgs args)
         {
             if (action != null)
@@ -105,7 +65,7 @@ public class Terminal : MonoBehaviour
                 action(args);
                 return true;
             }
-            return actionFailable != null ? actionFailable(args) : false;
+            return false;
         }
 
         public bool IsValid(Terminal context) => !IsCheat || m_cheat;

@@ -18,26 +18,12 @@ public class ItemDrop : MonoBehaviour
 {
     public enum ItemType
     {
-        None = 0,
         Material = 1,
-        Consumable = 2,
         OneHandedWeapon = 3,
-        Bow = 4,
-        Shield = 5,
-        Helmet = 6,
-        Chest = 7,
-        Ammo = 9,
-        Customization = 10,
-        Legs = 11,
-        Hands = 12,
-        Trophy = 13,
         TwoHandedWeapon = 14,
         Torch = 15,
         Misc = 16,
-        Shoulder = 17,
-        Utility = 18,
-        Tool = 19,
-        Attach_Atgeir = 20
+        Tool = 19
     }
 
     public ItemData m_itemData = new ItemData();
@@ -56,22 +42,16 @@ public class ItemDrop : MonoBehaviour
     public class SharedData
     {
         public string m_name = "";
-        public string m_description = "";
         public ItemType m_itemType = ItemType.Misc;
-        public Sprite[] m_icons = new Sprite[0];
         public int m_maxStackSize = 1;
         public float m_weight = 1f;
         public PieceTable m_buildPieces;
-        public bool m_useDurability;
-        public float m_maxDurability = 100f;
     }
 
     [System.Serializable]
     public class ItemData
     {
         public int m_stack = 1;
-        public float m_durability = 100f;
-        public int m_quality = 1;
         public bool m_equipped;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
@@ -132,17 +112,6 @@ public class ObjectDB : MonoBehaviour
         // Items added to m_items after Awake are found too.
         foreach (GameObject item in m_items)
             if (item != null && item.name.GetStableHashCode() == hash) { m_itemByHash[hash] = item; return item; }
-        return null;
-    }
-
-    /// <summary>The item prefab whose shared name (e.g. "$item_iron") is given.</summary>
-    public ItemDrop.ItemData GetItemBySharedName(string sharedName)
-    {
-        foreach (GameObject item in m_items)
-        {
-            ItemDrop d = item != null ? item.GetComponent<ItemDrop>() : null;
-            if (d != null && d.m_itemData.m_shared.m_name == sharedName) return d.m_itemData;
-        }
         return null;
     }
 
@@ -227,14 +196,12 @@ public class ObjectDB : MonoBehaviour
 /// <summary>The items a character carries, stacked by item.</summary>
 public class Inventory
 {
-    private readonly string m_name;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public System.Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
     }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -300,21 +267,12 @@ public class Inventory
         Changed();
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        bool r = m_inventory.Remove(item);
-        if (r) Changed();
-        return r;
-    }
-
     public float GetTotalWeight()
     {
         float w = 0f;
         foreach (ItemDrop.ItemData i in m_inventory) w += i.GetWeight();
         return w;
     }
-
-    public string GetName() => m_name;
 
     private void Changed()
     {

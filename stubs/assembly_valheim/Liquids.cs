@@ -35,9 +35,6 @@ public interface IWaterInteractable
 /// <summary>An object the game updates from its own lists rather than by Unity messages.</summary>
 public interface IMonoUpdater
 {
-    void CustomFixedUpdate(float deltaTime);
-    void CustomUpdate(float deltaTime, float time);
-    void CustomLateUpdate(float deltaTime);
 }
 
 /// <summary>A pool of tar or water over a grid of depths.</summary>
@@ -68,8 +65,6 @@ public class LiquidVolume : MonoBehaviour
     private Mutex m_meshDataLock = new Mutex();
     private float[] m_flow;
     private int m_meshUpdates;
-
-    public static List<LiquidVolume> GetInstances() => s_instances;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -331,9 +326,6 @@ public class LiquidSurface : MonoBehaviour
         UpdateFloaters();
     }
 
-    public LiquidType GetLiquidType() => m_liquid.m_liquidType;
-    public float GetSurface(Vector3 p) => m_liquid.GetSurface(p);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateFloaters()
     {
@@ -395,7 +387,6 @@ public class Floating : MonoBehaviour, IWaterInteractable, IMonoUpdater
     private float m_waterLevel = -10000f;
     private float m_tarLevel = -10000f;
     private int[] m_liquids = new int[2];
-    private bool m_beenFloating;
     private Rigidbody m_body;
 
     private void Awake() => m_body = GetComponent<Rigidbody>();
@@ -407,23 +398,13 @@ public class Floating : MonoBehaviour, IWaterInteractable, IMonoUpdater
     public void CustomFixedUpdate(float deltaTime)
     {
         float level = Mathf.Max(m_waterLevel, m_tarLevel) + m_waterLevelOffset;
-        if (level > transform.position.y) m_beenFloating = true;
         if (m_body == null || m_body.isKinematic || m_body.IsSleeping() || !HaveLiquidLevel()) return;
         Vector3 p = transform.position;
         transform.position = new Vector3(p.x, level, p.z);
         m_body.Sleep();
     }
 
-    public void CustomUpdate(float deltaTime, float time)
-    {
-    }
-
-    public void CustomLateUpdate(float deltaTime)
-    {
-    }
-
     public bool HaveLiquidLevel() => m_waterLevel > -10000f || m_tarLevel > -10000f;
-    public bool BeenFloating() => m_beenFloating;
 
     public void SetLiquidLevel(float level, LiquidType type, Component liquidObj)
     {
@@ -457,12 +438,4 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public float GetGroundHeight(Vector3 p) => m_groundHeight;
-
-    public bool GetGroundHeight(Vector3 p, out float height)
-    {
-        height = m_groundHeight;
-        return true;
-    }
-
-    public float GetSolidHeight(Vector3 p) => m_groundHeight;
 }

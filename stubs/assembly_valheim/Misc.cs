@@ -114,12 +114,6 @@ public static class ZInput
         return s_keys.TryGetValue(name, out KeyCode k) && Input.GetKeyDown(k);
     }
 
-    public static bool GetButtonUp(string name)
-    {
-        if (s_buttons.TryGetValue(name, out Button b) && b.Up) return true;
-        return s_keys.TryGetValue(name, out KeyCode k) && Input.GetKeyUp(k);
-    }
-
     /// <summary>The name of the key a button is bound to ("E" for Use), as the hover texts show it.</summary>
     public static string GetBoundKeyString(string name)
     {
@@ -134,8 +128,6 @@ public static class ZInput
     }
 
     public static float GetMouseScrollWheel() => s_scroll != 0f ? s_scroll : Input.mouseScrollDelta.y;
-
-    public static bool IsGamepadActive() => false;
 
     /// <summary>
     /// Stand-in only: presses (down = true) or releases a named button. A press shows as
@@ -199,8 +191,6 @@ public class Localization
         AddWord("msg_youdied", "You died");
     }
 
-    public string GetSelectedLanguage() => "English";
-
     public void AddWord(string key, string value)
     {
         m_translations[key] = value;
@@ -217,12 +207,6 @@ public class Localization
         if (word.StartsWith("$")) word = word.Substring(1);
         if (word.StartsWith("KEY_")) return ZInput.GetBoundKeyString(word.Substring(4));
         return m_translations.TryGetValue(word, out string text) ? text : "[" + word + "]";
-    }
-
-    public bool TryTranslate(string word, out string translated)
-    {
-        if (word.StartsWith("$")) word = word.Substring(1);
-        return m_translations.TryGetValue(word, out translated);
     }
 }
 

@@ -57,8 +57,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID => m_userID;
     public uint ID => m_id;
 
-    public bool IsNone() => m_userID == 0L && m_id == 0u;
-
     public static bool operator ==(ZDOID a, ZDOID b) => a.m_userID == b.m_userID && a.m_id == b.m_id;
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
     public bool Equals(ZDOID other) => this == other;
@@ -85,11 +83,6 @@ public class ZPackage
         Load(data);
     }
 
-    public ZPackage(string base64String) : this()
-    {
-        if (!string.IsNullOrEmpty(base64String)) Load(Convert.FromBase64String(base64String));
-    }
-
     public void Load(byte[] data)
     {
         Clear();
@@ -103,27 +96,9 @@ public class ZPackage
         m_stream.SetLength(0L);
         m_stream.Position = 0L;
     }
-
-    public void Write(ZPackage pkg)
-    {
-        byte[] array = pkg.GetArray();
-        m_writer.Write(array.Length);
-        m_writer.Write(array);
-    }
-
-    public void Write(byte[] array)
-    {
-        m_writer.Write(array.Length);
-        m_writer.Write(array);
-    }
-
-    public void Write(byte data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
 
@@ -138,20 +113,6 @@ public class ZPackage
         m_writer.Write(v3.x);
         m_writer.Write(v3.y);
         m_writer.Write(v3.z);
-    }
-
-    public void Write(Vector2 v2)
-    {
-        m_writer.Write(v2.x);
-        m_writer.Write(v2.y);
-    }
-
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
     }
 
     public int ReadInt() => m_reader.ReadInt32();
@@ -175,20 +136,10 @@ public class ZPackage
         return new Vector3(x, y, z);
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
-
     public byte[] GetArray()
     {
         m_writer.Flush();
         return m_stream.ToArray();
-    }
-
-    public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
     }
 }
 
@@ -206,7 +157,6 @@ public class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
     public bool Persistent { get; set; }
@@ -223,7 +173,6 @@ public class ZDO
     private void Changed() => DataRevision++;
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid)
     {
@@ -231,12 +180,6 @@ public class ZDO
         m_owner = uid;
         OwnerRevision++;
     }
-
-    public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) { m_prefab = prefab; Changed(); }
-    public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) { m_position = pos; }
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { m_rotation = rot; }
 
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
@@ -250,21 +193,12 @@ public class ZDO
     public void Set(int hash, string value) { m_strings[hash] = value; Changed(); }
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, Vector3 value) { m_vec3[hash] = value; Changed(); }
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; Changed(); }
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, byte[] value) { m_byteArrays[hash] = value; Changed(); }
-
-    public void Set(string name, ZDOID id)
-    {
-        Set(name + "_u", id.UserID);
-        Set(name + "_i", (long)id.ID);
-    }
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => GetInt(name, defaultValue ? 1 : 0) != 0;
-    public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
@@ -273,16 +207,8 @@ public class ZDO
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => m_quats.TryGetValue(name.GetStableHashCode(), out Quaternion v) ? v : defaultValue;
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-
-    public ZDOID GetZDOID(string name)
-    {
-        long user = GetLong(name + "_u", 0L);
-        long id = GetLong(name + "_i", 0L);
-        return user == 0L || id == 0L ? ZDOID.None : new ZDOID(user, (uint)id);
-    }
 
     public override string ToString() => "ZDO " + m_uid + " owner " + m_owner + " rev " + DataRevision;
 }
@@ -326,8 +252,6 @@ public class ZDOMan
         if (zdo != null) m_objectsByID.Remove(zdo.m_uid);
     }
 
-    public int NrOfObjects() => m_objectsByID.Count;
-
     /// <summary>Stand-in only: forgets the manager (the world is closed).</summary>
     public void ShutDown()
     {
@@ -340,9 +264,7 @@ public class ZDOMan
 public class ZNetPeer
 {
     public long m_uid;
-    public string m_playerName = "";
     public Vector3 m_refPos;
-    public ZDOID m_characterID = ZDOID.None;
 }
 
 /// <summary>The network session: the local player is the server and the only peer.</summary>
@@ -369,12 +291,7 @@ public class ZNet : MonoBehaviour
         if (m_zdoMan != null) m_zdoMan.ShutDown();
         if (m_instance == this) m_instance = null;
     }
-
-    public bool IsServer() => true;
-    public bool IsDedicated() => false;
-    public long GetUID() => ZDOMan.GetSessionID();
     public double GetTimeSeconds() => Time.time;
-    public float GetWrappedDayTimeSeconds() => Time.time % 1800f;
 
     public ZNetPeer GetPeer(long uid)
     {
@@ -384,7 +301,6 @@ public class ZNet : MonoBehaviour
     }
 
     public List<ZNetPeer> GetPeers() => m_peers;
-    public int GetNrOfPlayers() => 1;
 
     /// <summary>
     /// Stand-in only: makes the network scene of a local world, a "_NetScene" object holding ZNet
@@ -487,8 +403,6 @@ public class ZNetScene : MonoBehaviour
         return null;
     }
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-
     internal void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
 
     internal void RemoveInstance(ZDO zdo, ZNetView nview)
@@ -509,8 +423,6 @@ public class ZNetScene : MonoBehaviour
         return v != null ? v.gameObject : null;
     }
 
-    public bool IsAreaReady(Vector3 point) => true;
-
     /// <summary>Destroys a networked object and its ZDO, as the game does for the owner.</summary>
     public void Destroy(GameObject go)
     {
@@ -524,8 +436,6 @@ public class ZNetScene : MonoBehaviour
         }
         if (go != null) Object.Destroy(go);
     }
-
-    public int NrOfInstances() => m_instances.Count;
 }
 
 /// <summary>Small helpers of the game used here.</summary>
@@ -539,13 +449,6 @@ public static class Utils
         int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
         return i >= 0 ? name.Substring(0, i) : name;
     }
-
-    public static float DistanceXZ(Vector3 v0, Vector3 v1)
-    {
-        float dx = v1.x - v0.x;
-        float dz = v1.z - v0.z;
-        return Mathf.Sqrt(dx * dx + dz * dz);
-    }
 }
 
 /// <summary>Ties a scene object to its ZDO and carries its RPCs.</summary>
@@ -557,8 +460,6 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     public bool m_persistent;
-    public bool m_distant;
-    public bool m_syncInitialScale;
 
     private ZDO m_zdo;
     private readonly Dictionary<int, RoutedMethod> m_functions = new Dictionary<int, RoutedMethod>();
@@ -586,24 +487,12 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     internal void ResetZDO() => m_zdo = null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
 
     public void ClaimOwnership()
     {
         if (m_zdo != null && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
-
-    public void Destroy()
-    {
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Object.Destroy(gameObject);
-    }
-
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Calls the RPC on the ZDO's owner: in this world always the local session.</summary>
     public void InvokeRPC(string method, params object[] parameters)

@@ -6,7 +6,7 @@
  * CharacterAnimEvent (the animator's IK callback).
  * Stand-in only: Player.CreateLocal builds the local player with a humanoid skeleton; the host
  * sets what the player looks at (m_hovering) and where the placement ghost goes
- * (SetPlacementTarget); PickUp/LearnItem give items and knowledge; Damage(float) hurts.
+ * (SetPlacementTarget); PickUp gives items and knowledge; Damage(float) hurts.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -22,8 +22,6 @@ public class HitData
         public float m_blunt;
         public float m_slash;
         public float m_pierce;
-        public float m_chop;
-        public float m_pickaxe;
         public float m_fire;
         public float m_frost;
         public float m_lightning;
@@ -36,8 +34,6 @@ public class HitData
     public DamageTypes m_damage;
     public Vector3 m_point;
     public Vector3 m_dir;
-    public float m_pushForce;
-    public ZDOID m_attacker = ZDOID.None;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
@@ -86,13 +82,8 @@ public class Character : MonoBehaviour, IWaterInteractable
 
     public static List<Character> GetAllCharacters() => s_characters;
 
-    public virtual bool IsPlayer() => false;
-
     // ---------------------------------------------------------------- health
 
-    public float GetHealth() => m_currentHealth;
-    public float GetMaxHealth() => m_health;
-    public void SetHealth(float health) => m_currentHealth = Mathf.Min(health, m_health);
     public virtual bool IsDead() => m_dead;
 
     /// <summary>A hit on this character: health goes down by its total damage; at zero it dies.</summary>
@@ -161,10 +152,6 @@ public class Character : MonoBehaviour, IWaterInteractable
         m_liquids[(int)type]--;
         return m_liquids[(int)type];
     }
-
-    public float GetLiquidLevel() => m_liquidLevel;
-    public bool InLiquid() => m_liquidLevel > transform.position.y;
-    public bool InWater() => m_waterLevel > transform.position.y;
     public bool InTar() => m_tarLevel > transform.position.y;
     public bool IsSwimming() => m_liquidLevel - transform.position.y > m_swimDepth;
 
@@ -187,12 +174,9 @@ public class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_rightItem;
-    protected ItemDrop.ItemData m_leftItem;
     protected ItemDrop.ItemData m_hiddenRightItem;
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -211,8 +195,6 @@ public class Humanoid : Character
         m_rightItem = null;
         SetPlaceMode(null);
     }
-
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item == m_rightItem;
 
     public void HideHandItems()
     {
@@ -259,7 +241,6 @@ public class Player : Humanoid
     private float m_staminaRegenTimer;
 
     private bool m_attached;
-    private bool m_attachedToShip;
     private Transform m_attachPoint;
     private Vector3 m_detachOffset;
     private string m_attachAnimation = "";
@@ -305,8 +286,6 @@ public class Player : Humanoid
         if (m_placementGhost != null) Object.Destroy(m_placementGhost);
     }
 
-    public void SetLocalPlayer() => m_localPlayer = this;
-
     public static List<Player> GetAllPlayers() => s_players;
 
     public static Player GetPlayer(long playerID)
@@ -315,8 +294,6 @@ public class Player : Humanoid
             if (p != null && p.GetPlayerID() == playerID) return p;
         return null;
     }
-
-    public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
 
@@ -372,7 +349,6 @@ public class Player : Humanoid
     }
 
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
 
     private void UpdateStamina(float dt)
     {
@@ -411,7 +387,6 @@ public class Player : Humanoid
     {
         if (m_attached || attachPoint == null) return;
         m_attached = true;
-        m_attachedToShip = onShip;
         m_attachPoint = attachPoint;
         m_detachOffset = detachOffset;
         m_attachAnimation = attachAnimation ?? "";
@@ -438,7 +413,6 @@ public class Player : Humanoid
     }
 
     public override bool IsAttached() => m_attached;
-    public bool IsAttachedToShip() => m_attached && m_attachedToShip;
 
     private void UpdateAttach()
     {
@@ -471,8 +445,6 @@ public class Player : Humanoid
         Hoverable h = m_hovering != null ? m_hovering.GetComponentInParent<Hoverable>() : null;
         m_hoverText = h != null ? h.GetHoverText() ?? "" : "";
     }
-
-    public GameObject GetHoverObject() => m_hovering;
 
     private void UpdateUse()
     {
@@ -514,10 +486,6 @@ public class Player : Humanoid
     }
 
     public bool InPlaceMode() => m_buildPieces != null;
-    public PieceTable GetBuildPieces() => m_buildPieces;
-    public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-    public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
-    public bool NoCostCheat() => m_noPlacementCost;
 
     private void UpdateAvailablePieces()
     {
@@ -668,12 +636,6 @@ public class Player : Humanoid
     public bool IsMaterialKnown(string sharedItemName) => m_knownMaterial.Contains(sharedItemName);
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
 
-    public void AddKnownItem(ItemDrop.ItemData item)
-    {
-        if (item == null) return;
-        if (m_knownMaterial.Add(item.m_shared.m_name)) UpdateKnownRecipesList();
-    }
-
     public void AddKnownPiece(Piece piece)
     {
         if (piece == null || !m_knownRecipes.Add(piece.m_name)) return;
@@ -714,16 +676,6 @@ public class Player : Humanoid
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemPrefabName) : null;
         return prefab != null ? m_inventory.AddItem(prefab, amount) : null;
-    }
-
-    /// <summary>Stand-in only: learns the ObjectDB item named itemPrefabName without carrying it.</summary>
-    public bool LearnItem(string itemPrefabName)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemPrefabName) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return false;
-        AddKnownItem(drop.m_itemData);
-        return true;
     }
 
     /// <summary>Stand-in only: puts the ObjectDB Hammer in the inventory and equips it.</summary>
