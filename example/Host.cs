@@ -298,6 +298,9 @@ namespace DrainTarPit.Example
                 case "remote":
                     AddRemote(w[1], Vec(w, 2));
                     break;
+                case "leave":
+                    Leave(w[1]);
+                    break;
                 case "net":
                     NetWrite(w);
                     break;
@@ -502,6 +505,20 @@ namespace DrainTarPit.Example
             Player p = Player.CreateRemote(at, id, name);
             Frame();
             Show("host: remote player " + name + " (id " + id + ") at " + p.transform.position);
+        }
+
+        /// <summary>leave NAME: another player's client drops out (a crash or a drop-out); the game removes his object with its ZDO.</summary>
+        private void Leave(string name)
+        {
+            Player p = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName() == name && x != Player);
+            if (p == null)
+            {
+                Show("host: no remote player " + name);
+                return;
+            }
+            ZNetScene.instance.Destroy(p.gameObject);
+            Frame();
+            Show("host: " + name + " left, his object is gone");
         }
 
         /// <summary>

@@ -84,11 +84,11 @@ namespace DrainTarPit.Pump
             {
                 // End runs only when something is left to undo, so an idle pump doesn't reset the
                 // lever and IK on every frame.
-                if (Remote != null || _seenPhaseSeq != -1)
+                if (Remote != null || _seenPhaseSeq != -1 || _seenStrokes != -1)
                 {
                     End();
                 }
-                if (RuleLog.IsOn()) ModLog.Every("PumpObserver.Update:43", 2, $"PumpObserver.Update: returns (line 43) - when Remote != null || _seenPhaseSeq != -1: Remote={Remote}, _seenPhaseSeq={_seenPhaseSeq}");
+                if (RuleLog.IsOn()) ModLog.Every("PumpObserver.Update:43", 2, $"PumpObserver.Update: returns (line 43) - when Remote != null || _seenPhaseSeq != -1 || _seenStrokes != -1: Remote={Remote}, _seenPhaseSeq={_seenPhaseSeq}, _seenStrokes={_seenStrokes}");
                 return;
             }
 

@@ -321,5 +321,17 @@ namespace DrainTarPit.Tests
             Assert.Single(Regex.Matches(Do("wait 3.2"), "The pump did not answer"));
             Do("remove " + pump);
         }
+
+        [Fact]
+        public void AnotherPlayerWhoVanishesWhilePumpingUnseenLeavesTheLeverIdle()
+        {
+            string o = World.RunHost("--bundle-without=dtp_player_pumpidle", Script("remote Ann -31 1 5",
+                "net Ann " + At + " DTP_user 2L DTP_userName Ann DTP_phase 5 DTP_phaseSeq +1 DTP_active true DTP_pumping true DTP_strokes +1",
+                "wait 0.5", "lever " + At, "leave Ann", "wait 0.5", "lever " + At, "quit"));
+            string left = o.Substring(o.IndexOf("> leave Ann"));
+            Assert.Contains("host: lever active=True pumping=True", o.Substring(0, o.Length - left.Length));
+            Assert.Contains("host: Ann left, his object is gone", left);
+            Assert.Contains("host: lever active=False pumping=False", left);
+        }
     }
 }
