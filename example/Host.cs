@@ -206,7 +206,9 @@ namespace DrainTarPit.Example
             switch (w[0].ToLowerInvariant())
             {
                 case "goto":
+                    var was = Touching(Player);
                     Player.transform.position = Vec(w, 1);
+                    TellTriggers(Player, was);
                     Frame();
                     break;
                 case "look":
@@ -805,12 +807,29 @@ namespace DrainTarPit.Example
                 return;
             }
             ItemDrop item = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData, 1, at, Quaternion.identity);
-            foreach (Collider body in item.GetComponentsInChildren<Collider>())
-                foreach (Collider t in Physics.OverlapBox(body.bounds.center, body.bounds.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Collide))
-                    if (t.isTrigger)
-                        t.SendMessage("OnTriggerEnter", body, SendMessageOptions.DontRequireReceiver);
+            TellTriggers(item, new HashSet<(Collider, Collider)>());
             Frame();
             Show("host: dropped " + item.name + " at " + item.transform.position);
+        }
+
+        /// <summary>Each of the object's colliders paired with every other trigger collider its bounds overlap now.</summary>
+        private static HashSet<(Collider body, Collider trigger)> Touching(Component obj)
+            => new HashSet<(Collider, Collider)>(obj.GetComponentsInChildren<Collider>().SelectMany(body =>
+                Physics.OverlapBox(body.bounds.center, body.bounds.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Collide)
+                    .Where(t => t.isTrigger && t != body).Select(t => (body, t))));
+
+        /// <summary>
+        /// What the engine's next physics step does for an object moved without it: the triggers it
+        /// touched before (was) and no longer touches get OnTriggerExit, the ones it touches now
+        /// and did not before get OnTriggerEnter.
+        /// </summary>
+        private static void TellTriggers(Component obj, HashSet<(Collider body, Collider trigger)> was)
+        {
+            var now = Touching(obj);
+            foreach (var (body, t) in was.Where(x => !now.Contains(x)))
+                t.SendMessage("OnTriggerExit", body, SendMessageOptions.DontRequireReceiver);
+            foreach (var (body, t) in now.Where(x => !was.Contains(x)))
+                t.SendMessage("OnTriggerEnter", body, SendMessageOptions.DontRequireReceiver);
         }
 
         /// <summary>items: every item lying in the world: where, its liquid level (tar or water, the higher) and whether its body sleeps.</summary>

@@ -336,6 +336,21 @@ namespace DrainTarPit.Tests
         }
 
         [Fact]
+        public void APlayerWalkingIntoTheNaturalPitGetsItsLevelUntilHeWalksOut()
+        {
+            Do("goto 0 0 0");
+            Do("wait 0.5");
+            string o = Do("dtp pits");
+            Match m = Regex.Match(o, @"TarPit @ \(0, 0, 0\) .*\n.*tracks you: True, under you: depth [\d.]+ m, surface y ([\d.]+) \(you y 0\.00\)");
+            Assert.True(m.Success, o);
+            Assert.Contains("player waterLevel -10000.00 tarLevel " + m.Groups[1].Value + " feet y 0.00 counters water 0 tar 1", o);
+            Do("goto 0 0 10");
+            o = Do("dtp pits");
+            Assert.Contains("tarLevel -10000.00 feet y 0.00 counters water 0 tar 0", o);
+            Assert.Matches(@"TarPit @ \(0, 0, 0\) .*\n.*tracks you: False", o);
+        }
+
+        [Fact]
         public void AStrainerLockedToWaterIsRefusedWithoutThePoolsMod()
         {
             Do("pit 0 0 50 water");
