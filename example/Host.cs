@@ -206,7 +206,9 @@ namespace DrainTarPit.Example
             switch (w[0].ToLowerInvariant())
             {
                 case "goto":
+                    var was = Touching(Player);
                     Player.transform.position = Vec(w, 1);
+                    TellTriggers(Player, was);
                     Frame();
                     break;
                 case "look":
@@ -297,6 +299,9 @@ namespace DrainTarPit.Example
                     break;
                 case "remote":
                     AddRemote(w[1], Vec(w, 2));
+                    break;
+                case "leave":
+                    Leave(w[1]);
                     break;
                 case "net":
                     NetWrite(w);
@@ -502,6 +507,20 @@ namespace DrainTarPit.Example
             Player p = Player.CreateRemote(at, id, name);
             Frame();
             Show("host: remote player " + name + " (id " + id + ") at " + p.transform.position);
+        }
+
+        /// <summary>leave NAME: another player's client drops out (a crash or a drop-out); the game removes his object with its ZDO.</summary>
+        private void Leave(string name)
+        {
+            Player p = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName() == name && x != Player);
+            if (p == null)
+            {
+                Show("host: no remote player " + name);
+                return;
+            }
+            ZNetScene.instance.Destroy(p.gameObject);
+            Frame();
+            Show("host: " + name + " left, his object is gone");
         }
 
         /// <summary>
@@ -788,12 +807,29 @@ namespace DrainTarPit.Example
                 return;
             }
             ItemDrop item = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData, 1, at, Quaternion.identity);
-            foreach (Collider body in item.GetComponentsInChildren<Collider>())
-                foreach (Collider t in Physics.OverlapBox(body.bounds.center, body.bounds.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Collide))
-                    if (t.isTrigger)
-                        t.SendMessage("OnTriggerEnter", body, SendMessageOptions.DontRequireReceiver);
+            TellTriggers(item, new HashSet<(Collider, Collider)>());
             Frame();
             Show("host: dropped " + item.name + " at " + item.transform.position);
+        }
+
+        /// <summary>Each of the object's colliders paired with every other trigger collider its bounds overlap now.</summary>
+        private static HashSet<(Collider body, Collider trigger)> Touching(Component obj)
+            => new HashSet<(Collider, Collider)>(obj.GetComponentsInChildren<Collider>().SelectMany(body =>
+                Physics.OverlapBox(body.bounds.center, body.bounds.extents, Quaternion.identity, ~0, QueryTriggerInteraction.Collide)
+                    .Where(t => t.isTrigger && t != body).Select(t => (body, t))));
+
+        /// <summary>
+        /// What the engine's next physics step does for an object moved without it: the triggers it
+        /// touched before (was) and no longer touches get OnTriggerExit, the ones it touches now
+        /// and did not before get OnTriggerEnter.
+        /// </summary>
+        private static void TellTriggers(Component obj, HashSet<(Collider body, Collider trigger)> was)
+        {
+            var now = Touching(obj);
+            foreach (var (body, t) in was.Where(x => !now.Contains(x)))
+                t.SendMessage("OnTriggerExit", body, SendMessageOptions.DontRequireReceiver);
+            foreach (var (body, t) in now.Where(x => !was.Contains(x)))
+                t.SendMessage("OnTriggerEnter", body, SendMessageOptions.DontRequireReceiver);
         }
 
         /// <summary>items: every item lying in the world: where, its liquid level (tar or water, the higher) and whether its body sleeps.</summary>
