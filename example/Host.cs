@@ -451,10 +451,33 @@ namespace DrainTarPit.Example
             else if (sectionEnd >= 0) lines.Insert(sectionEnd, entry);
             else { lines.Add("[" + section + "]"); lines.Add(entry); }
             File.WriteAllLines(ConfigFile, lines);
-            // The game runs on while the file is saved: the mod's file watcher hears of it on its
-            // own thread, before the next frames.
-            System.Threading.Thread.Sleep(200);
             Show("host: wrote [" + section + "] " + entry);
+            // The game runs on while the mod's file watcher hears of the write on its own thread, in
+            // real time: frames until the mod has reloaded the file, and again when it wrote the file
+            // itself while reloading (a setting changed), at most 5 s for each.
+            DateTime written = File.GetLastWriteTimeUtc(ConfigFile);
+            int reloads = Reloads();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < 5000)
+            {
+                System.Threading.Thread.Sleep(20);
+                Wait(0.1f);
+                if (Reloads() == reloads)
+                    continue;
+                reloads = Reloads();
+                if (File.GetLastWriteTimeUtc(ConfigFile) == written)
+                    return;
+                written = File.GetLastWriteTimeUtc(ConfigFile);
+                clock.Restart();
+            }
+            Show("host: the mod did not reload the file within 5 s");
+        }
+
+        /// <summary>How many times the mod has said it reloaded the .cfg in the output of this line so far.</summary>
+        private int Reloads()
+        {
+            lock (_pending)
+                return _pending.ToString().Split("Config file changed on disk - reloaded").Length - 1;
         }
 
         public void Shutdown()

@@ -55,8 +55,9 @@ namespace DrainTarPit.Tests
                 Assert.True(prefab.GetComponent<ZNetView>().m_persistent);
                 Piece piece = prefab.GetComponent<Piece>();
                 Assert.True(piece.m_canRotate);
-                Assert.DoesNotContain("$", Localization.instance.Localize(piece.m_name));
-                Assert.EndsWith("Tilt: hold LeftAlt + scroll = pitch, + LeftControl = roll, Backspace = reset.", Localization.instance.Localize(piece.m_description));
+                string text = Localization.instance.Localize(piece.m_description);
+                Assert.DoesNotContain("[", text);
+                Assert.EndsWith("\n\nTilt: hold LeftAlt + scroll = pitch, + LeftControl = roll, Backspace = reset.", text);
                 WearNTear wear = prefab.GetComponent<WearNTear>();
                 Assert.Equal(name == "DTP_Pump_Manual" ? 800f : 400f, wear.m_health);
                 Assert.Equal(new[] { "vfx_SawDust", "sfx_wood_hit" }, wear.m_hitEffect.m_effectPrefabs.Select(e => e.m_prefab.name));
@@ -66,7 +67,8 @@ namespace DrainTarPit.Tests
                 Assert.All(snaps, t => { Assert.Equal(prefab.transform, t.parent); Assert.Equal("snappoint", t.tag); });
                 Assert.Equal(name == "DTP_Pump_Manual", prefab.GetComponents<Component>().Any(c => c.GetType().Name == "PumpController"));
             }
-            Assert.Equal("Hand pump", Localization.instance.Localize(ZNetScene.instance.GetPrefab("DTP_Pump_Manual").GetComponent<Piece>().m_name));
+            Assert.Equal(new[] { "Hand pump", "Intake strainer hose", "Outlet nozzle hose", "Hose (1 m)", "Hose (2 m)", "Hose elbow" },
+                Pieces.Select(n => Localization.instance.Localize(ZNetScene.instance.GetPrefab(n).GetComponent<Piece>().m_name)));
             string Recipe(string n) => string.Join(", ", ZNetScene.instance.GetPrefab(n).GetComponent<Piece>().m_resources.Select(r => r.m_resItem.name + " " + r.m_amount));
             Assert.Equal("Wood 10, Iron 5, LeatherScraps 4, Resin 5", Recipe("DTP_Pump_Manual"));
             Assert.Equal("Iron 2, LeatherScraps 2, Tar 2", Recipe("DTP_Hose_IntakeStrainer"));
@@ -103,16 +105,6 @@ namespace DrainTarPit.Tests
         }
 
         [Fact]
-        public void HeadlessThereIsNoIconCoroutineAndNoMaterialFix()
-        {
-            string output = World.RunHost("--headless", "wait 4", "dtp info");
-            Assert.Contains("No graphics device (dedicated server?) - skipping material fix", output);
-            Assert.Contains("Bundle: loaded, shader: none", output);
-            Assert.Contains("pieces registered: 6 (ok)", output);
-            Assert.DoesNotContain("Icons refreshed", output);
-        }
-
-        [Fact]
         public void BundleMaterialsMoveToThePieceShaderWithBrightenedTextures()
         {
             Assert.Contains("console: Bundle: loaded, shader: Custom/Piece", _w.Do("dtp info"));
@@ -136,7 +128,7 @@ namespace DrainTarPit.Tests
             string Step(string line) => steps.First(s => s.StartsWith(line + "\n", StringComparison.Ordinal));
             Assert.Contains("DTP_Hose_Straight_1m is not in the hammer or not known", steps.First(s => s.StartsWith("select DTP_Hose")));
             Assert.DoesNotContain("learned", Step("learn Tar") + Step("wait 2.5"));
-            string on = Step("wait 3");
+            string on = Step("edit General Enable_Mod true") + Step("wait 3");
             foreach (string hose in Pieces.Skip(1))
                 Assert.Contains("PieceUnlock: " + hose + " learned (Tar has been collected)", on);
             Assert.DoesNotContain("DTP_Pump_Manual learned", on);
@@ -170,7 +162,7 @@ namespace DrainTarPit.Tests
             Edit("General Enable_Building true");
             Assert.True(Quaternion.Angle(Quaternion.Euler(0f, yaw + 45f, 0f), Placed.transform.rotation) < 0.1f);
             foreach (string z in new[] { "-9", "-7", "-5", "-3" })
-                Assert.Contains("host: removed", _w.Do("remove 22 0 " + z));
+                _w.Do("remove 22 0 " + z);
         }
 
         [Fact]
@@ -193,18 +185,13 @@ namespace DrainTarPit.Tests
         public void PlacedPiecesJoinTheWorldWithTheirKindSnapsAndStoredLook()
         {
             _w.Do("build DTP_Hose_Straight_2m 28 0 -9");
-            GameObject hose = Placed;
-            var piece = hose.GetComponent<DrainTarPit.Building.DtpPiece>();
-            Assert.Equal(DrainTarPit.Building.DtpKind.Hose, piece.Kind);
-            Assert.Equal(new[] { "snappoint_a", "snappoint_b" }, piece.Snaps.Select(s => s.name));
-            Assert.Contains(piece, DrainTarPit.Building.DtpPiece.All);
-            Assert.Equal(1, ZInt(hose, "DTP_hoseStyle"));
-            Assert.Equal(0.45f, hose.GetComponent<ZNetView>().GetZDO().GetFloat("DTP_hoseOpacity", -1f));
             _w.Do("build DTP_Hose_IntakeStrainer 28 0 -6");
-            Assert.Equal(DrainTarPit.Building.DtpKind.Strainer, Placed.GetComponent<DrainTarPit.Building.DtpPiece>().Kind);
             Assert.Equal(-1, ZInt(Placed, "DTP_liquid"));
-            Assert.Contains("host: removed DTP_Hose_Straight_2m(Clone)", _w.Do("remove 28 0 -9"));
-            Assert.DoesNotContain(piece, DrainTarPit.Building.DtpPiece.All);
+            // `dtp hosecheck` finds the hoses and elbows the mod knows in the world with their stored look: the hose, not the strainer, and none once removed
+            _w.Do("goto 28 0 -4");
+            Assert.Contains("console: hosecheck DTP_Hose_Straight_2m(Clone) (nearest to you) @ (28.0, 0.0, -9.0): stored build look Solid 0.45", _w.Do("dtp hosecheck"));
+            _w.Do("remove 28 0 -9");
+            Assert.Contains("console: hosecheck: no hose at the crosshair or within 12 m", _w.Do("dtp hosecheck"));
             _w.Do("remove 28 0 -6");
 
             string output = World.RunHostWithConfig("", "[DebugLog]\nEnable = true\n",

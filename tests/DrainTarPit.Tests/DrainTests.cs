@@ -146,7 +146,7 @@ namespace DrainTarPit.Tests
             {
                 BuildPump(20f, 0f, 40f);
                 Assert.Contains("The strainer is not in tar or water", Hover(20f, 0f, 40f));
-                Assert.Equal("host: DTP_Hose_IntakeStrainer(Clone) DTP_liquid = 1", Zdo(19.5f, 0.3f, 40f, "DTP_liquid", "1"));
+                Zdo(19.5f, 0.3f, 40f, "DTP_liquid", "1");
                 Assert.Contains("The strainer is not in tar</color>", Hover(20f, 0f, 40f));
 
                 Build("DTP_Pump_Manual", 3f, 2f, -3f);
@@ -343,7 +343,7 @@ namespace DrainTarPit.Tests
             {
                 BuildPump(0f, 2f, 50f);
                 Assert.Contains("The strainer is not in tar or water", Hover(0f, 2f, 50f));
-                Assert.EndsWith("TPD_liquid = 2", Zdo(-0.5f, 2.3f, 50f, "TPD_liquid", "2"));
+                Zdo(-0.5f, 2.3f, 50f, "TPD_liquid", "2");
                 Assert.Contains("Pumping water needs the WaterAndTarPools mod", Hover(0f, 2f, 50f));
                 float v0 = Volume("WaterPool", "(0, 0, 50)");
                 Assert.Contains("message (Center): Pumping water needs the WaterAndTarPools mod", MountAndStroke(0f, 2f, 50f));

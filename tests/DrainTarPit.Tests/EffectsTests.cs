@@ -4,7 +4,7 @@
  * particle shader) and a server without graphics. Area: x 60..90, z -10..10, own pit at (75, 0, 0)
  * with the set-up of code-expects 4.3 moved to x 75 and 0.5 m down (pump (75, 1.5, 6)); a second
  * pump with an elbow in its outlet chain at (70, 1.5, -6), removed again. Water (with the pools
- * mod) runs in its own host.
+ * mod) is read from World.PoolsRun.
  */
 using System;
 using System.Collections.Generic;
@@ -235,9 +235,10 @@ namespace DrainTarPit.Tests
         public void HeadlessServerDrainsWithoutIconsMaterialFixEffectsOrMirroring()
         {
             string output = World.RunHostWithConfig("--headless", DebugCfg,
-                SetUp.Concat(Mount).Concat(new[] { "use", "wait 0.1", "fx", "wait 4", "look 75 1.5 6", "altuse", "quit" }).ToArray());
+                SetUp.Concat(Mount).Concat(new[] { "use", "wait 0.1", "fx", "wait 4", "look 75 1.5 6", "altuse", "dtp info", "quit" }).ToArray());
             Assert.Contains("PieceRegistrar: pieces registered: 6 (ok)", output);
             Assert.Contains("No graphics device (dedicated server?) - skipping material fix (device=Null).", output);
+            Assert.Contains("console: Bundle: loaded, shader: none", output);
             Assert.Contains("Pit TarPit: drained 6.00 m3", output);
             Assert.Contains("Pump sound: stroke not played (effects off)", output);
             Assert.Contains("TarFlow: stroke not shown (TarFlow / Effects off or no graphics)", output);
@@ -290,11 +291,8 @@ namespace DrainTarPit.Tests
         [Fact]
         public void WithThePoolsModWaterPoursInItsColourAndSplashesWhereItLands()
         {
-            // the water set-up of CommandTests (the strainer tip in a water pool); EffectsVolume 0.3 tells the splash's own volume apart
-            string o = World.RunHostWithConfig("--pools", DebugCfg + "[Effects]\nEffectsVolume = 0.3\n",
-                SetUp.Take(5).Concat(new[] { "pit 31.6 31 0 water", "goto 40 33 9", "build DTP_Pump_Manual 40 33 6",
-                    "build DTP_Hose_IntakeStrainer 39.5 33.3 6 0 -90", "build DTP_Hose_OutletNozzle 40.5 33.3 6",
-                    "look 40 33 6", "use", "wait 1.5", "use", "wait 0.7", "fx", "wait 1.5", "fx", "quit" }).ToArray());
+            // the water part of the pools mod's run, up to the pool's removal (the strainer tip in a water pool); EffectsVolume 0.3 tells the splash's own volume apart
+            string o = World.PoolsRun.Value.Split("> pit")[1];
             string[] fx = o.Split("> fx");
             const string pool = "RGBA(0.200, 0.600, 0.500, 1.000)";   // the colour the pools mod answers
             Assert.Matches(@"host: slug DTP_slug of \d+ vertices around .*, colour " + Regex.Escape(pool), fx[1]);

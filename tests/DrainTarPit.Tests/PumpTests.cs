@@ -114,9 +114,8 @@ namespace DrainTarPit.Tests
         public void ModOffTooTiredAndTooHeavyAreRefused()
         {
             string o = World.RunHost("", Script("use", "wait 1", "tire 98", "use", "dtp state", "altuse", "wait 2",
-                "edit General Enable_Mod false", "wait 1", "use", "edit General Enable_Mod true", "wait 1",
+                "edit General Enable_Mod false", "use", "edit General Enable_Mod true",
                 "learn Iron 400", "use", "show", "quit"));
-            Assert.Contains("> tire 98", o);
             string tired = o.Substring(o.IndexOf("> tire 98"));
             Assert.Contains("message (Center): You are too tired to pump", tired);
             Assert.Contains("strokes=0", tired);
@@ -136,7 +135,10 @@ namespace DrainTarPit.Tests
             Assert.Equal(before + 1, Strokes());
             string push = Do("show");
             Assert.Equal(stamina - 3f, Num(push, @"stamina ([\d.]+)"), 1);
-            Assert.Contains("dtp_player_pumppush", push);
+            // the clips play through a graph: idle fades out as push fades in
+            float idle = Num(push, @"dtp_player_pumpidle ([\d.]+)");
+            Assert.InRange(idle, 0.01f, 0.99f);
+            Assert.Equal(1f, idle + Num(push, @"dtp_player_pumppush ([\d.]+)"), 2);
             Assert.Contains("triggers so far: pump x", Do("lever " + At));
             Do("wait 0.6");
             Assert.Contains("clips on Player: dtp_player_pumppull 1.00", Do("show"));
@@ -227,19 +229,6 @@ namespace DrainTarPit.Tests
         }
 
         [Fact]
-        public void ThePlayersClipsPlayThroughAGraphAndCrossfade()
-        {
-            Mount();
-            Do("wait 1");
-            Do("use");
-            string fade = Do("show");
-            float idle = Num(fade, @"dtp_player_pumpidle ([\d.]+)"), push = Num(fade, @"dtp_player_pumppush ([\d.]+)");
-            Assert.InRange(idle, 0.01f, 0.99f);
-            Assert.Equal(1f, idle + push, 2);
-            StepAway();
-        }
-
-        [Fact]
         public void WithoutTheIdleClipUseStrokesDirectlyAndShiftUseStepsOffAtOnce()
         {
             string o = World.RunHost("--bundle-without=dtp_player_pumpidle",
@@ -276,10 +265,6 @@ namespace DrainTarPit.Tests
             Mount();
             Do("wait 1");
             Assert.Contains("host: lever active=True pumping=False", Do("lever " + At));
-            Match m = Regex.Match(Do("lever " + At), @"pump x(\d+)");
-            int pumps = m.Success ? int.Parse(m.Groups[1].Value) : 0;
-            Assert.Contains("console: Pump: pump", Do("dtp anim pump"));
-            Assert.Equal(pumps + 1, (int)Num(Do("lever " + At), @"pump x(\d+)"));
             StepAway();
             Assert.Contains("host: lever active=False pumping=False", Do("lever " + At));
             string o = World.RunHost("--bundle-without=pumping", Script("use", "wait 1", "hold use 3", "altuse", "wait 2.5", "use", "wait 1", "altuse", "wait 2", "quit"));

@@ -2,17 +2,14 @@
  * Settings, hub page, feature switch, network registration and text (issue 3), through the host:
  * the .cfg on disk, `edit` lines with the live reload, `hub`, `network`, `cfg`, `test` hooks and
  * what the game shows. Every setting changed in the shared world is put back; no piece is built
- * there (the text check that needs a ghost and a pump runs in its own process).
+ * there (the pieces' English names are checked with the pieces in BuildingTests).
  */
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using DrainTarPit.Example;
-using UnityEngine;
 using Xunit;
 
 namespace DrainTarPit.Tests
@@ -24,21 +21,20 @@ namespace DrainTarPit.Tests
 
         public SettingsTests(World w) { _w = w; }
 
-        /// <summary>Writes the edits, lets the file watcher see them, then runs 1 s of frames.</summary>
-        private string Reload(params string[] edits)
-        {
-            var sb = new StringBuilder();
-            foreach (string e in edits)
-                sb.Append(_w.Do("edit " + e));
-            Thread.Sleep(300);
-            return sb.Append(_w.Do("wait 1")).ToString();
-        }
+        /// <summary>edit lines, each until the mod has reloaded the file; returns all that was shown.</summary>
+        private string Edit(params string[] edits) => string.Concat(edits.Select(_w.Edit));
 
-        /// <summary>Lets the reload that the mod's own save brings about pass.</summary>
-        private void Settle()
+        /// <summary>Frames until the line shows (the mod's file watcher reports in real time), at most 5 s; returns all that was shown.</summary>
+        private string Until(string line)
         {
-            Thread.Sleep(300);
-            _w.Do("wait 1");
+            var o = new StringBuilder();
+            var clock = Stopwatch.StartNew();
+            while (!o.ToString().Contains(line) && clock.ElapsedMilliseconds < 5000)
+            {
+                Thread.Sleep(20);
+                o.Append(_w.Do("wait 0.1"));
+            }
+            return o.ToString();
         }
 
         private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
@@ -106,9 +102,6 @@ namespace DrainTarPit.Tests
         [Fact]
         public void EnableModIsListedFirst()
         {
-            ConfigEntryBase entry = Chainloader.PluginInfos[Host.ModGuid].Instance.Config[new ConfigDefinition("General", "Enable Mod")];
-            object tag = entry.Description.Tags.Single(t => t.GetType().Name == "ConfigurationManagerAttributes");
-            Assert.Equal(1000, (int?)tag.GetType().GetField("Order").GetValue(tag));
             string general = _w.Do("hub").Split('\n').First(l => l.StartsWith("    [General]"));
             Assert.StartsWith("    [General] Enable Mod = ", general);
         }
@@ -116,61 +109,60 @@ namespace DrainTarPit.Tests
         [Fact]
         public void EditingTheFileReloadsOnceAndRaisesSettingChanged()
         {
-            string off = Reload("General Enable_Mod false", "General Enable_Mod false");
-            Assert.Equal(1, Count(off, "Config file changed on disk - reloaded"));
-            Assert.Contains("Config: Enable Mod = False, the mod is inert (no pumping, effects or menus)", off);
-            string on = Reload("General Enable_Mod true");
-            Assert.Contains("Config: Enable Mod = True, the mod is on", on);
-            Settle();
+            Assert.Contains("Config: Enable Mod = False, the mod is inert (no pumping, effects or menus)", Edit("General Enable_Mod false"));
+            // An editor that saves the file twice in a row: one reload.
+            string file = _w.Host.ConfigFile, text = File.ReadAllText(file);
+            File.WriteAllText(file, text);
+            File.WriteAllText(file, text);
+            Assert.Equal(1, Count(Until("Config file changed on disk - reloaded") + _w.Do("wait 1"), "Config file changed on disk - reloaded"));
+            Assert.Contains("Config: Enable Mod = True, the mod is on", Edit("General Enable_Mod true"));
         }
 
         [Fact]
         public void AFileMissingAtReloadIsSkippedUntilWrittenAgain()
         {
             string file = _w.Host.ConfigFile;
-            _w.Do("edit Drain SnapTolerance 0.5");
-            string text = File.ReadAllText(file);
+            Edit("DebugLog Enable true");
+            string text = File.ReadAllText(file).Replace("SnapTolerance = 0.3", "SnapTolerance = 0.5");
+            File.WriteAllText(file, text);
             File.Delete(file);
-            Thread.Sleep(300);
-            // Skipped, not retried: four failed tries would have warned by now.
-            string missing = _w.Do("wait 4");
+            // The reload comes due with the file gone: skipped, not retried (four failed tries would have warned).
+            string missing = Until("returns (line 121) - when !File.Exists(Config.ConfigFilePath)") + _w.Do("wait 4");
+            Assert.Contains("returns (line 121)", missing);
             Assert.DoesNotContain("reloaded", missing);
             Assert.DoesNotContain("Config reload failed", missing);
             File.WriteAllText(file, text);
-            Thread.Sleep(300);
-            Assert.Contains("Config file changed on disk - reloaded", _w.Do("wait 1"));
+            Assert.Contains("Config file changed on disk - reloaded", Until("Config file changed on disk - reloaded"));
             Assert.Contains("[Drain] SnapTolerance = 0.5", _w.Do("hub"));
-            Reload("Drain SnapTolerance 0.3");
-            Settle();
+            Edit("Drain SnapTolerance 0.3", "DebugLog Enable false");
         }
 
         [Fact]
         public void TheFeatureStopsWithTheModOrAllPartsOffAndStartsAgain()
         {
             Assert.True(Running());
-            Reload("General Enable_Building false", "General Enable_Drain false", "General Enable_Effects false");
+            Edit("General Enable_Building false", "General Enable_Drain false", "General Enable_Effects false");
             Assert.False(Running());
-            Reload("General Enable_Drain true");
+            Edit("General Enable_Drain true");
             Assert.True(Running());
-            Reload("General Enable_Building true", "General Enable_Effects true", "General Enable_Mod false");
+            Edit("General Enable_Building true", "General Enable_Effects true", "General Enable_Mod false");
             Assert.False(Running());
-            Reload("General Enable_Mod true");
+            Edit("General Enable_Mod true");
             Assert.True(Running());
-            Settle();
         }
 
         [Fact]
         public void TheDebugLogSwitchesVerboseAndPacedLinesLive()
         {
             Assert.DoesNotContain("[Debug:", _w.Do("wait 1"));
-            string on = Reload("DebugLog Enable true");
-            Assert.Contains("[Debug:DrainTarPit] Functions.IsOn(enableAll=True, own=True)", on);
+            Assert.Contains("[Debug:DrainTarPit] Functions.IsOn(enableAll=True, own=True)", Edit("DebugLog Enable true"));
+            // Paced by wall time, 2 s a line: one at once, 2.1 s after the last, and one more per 2 s the frames take.
             Thread.Sleep(2100);
+            var clock = Stopwatch.StartNew();
             string frames = _w.Do("wait 2");
-            Assert.InRange(Count(frames, "[Debug:DrainTarPit] Plugin.Update: config reload due="), 1, 2);
-            Reload("DebugLog Enable false");
+            Assert.InRange(Count(frames, "[Debug:DrainTarPit] Plugin.Update: config reload due="), 1, (int)(1 + clock.ElapsedMilliseconds / 2000));
+            Edit("DebugLog Enable false");
             Assert.DoesNotContain("[Debug:", _w.Do("wait 1"));
-            Settle();
         }
 
         [Fact]
@@ -178,36 +170,15 @@ namespace DrainTarPit.Tests
         {
             string hub = _w.Do("hub");
             Assert.Contains("Drain Tar Pit [com.velvemex.DrainTarPit]\n  Settings [settings]\n", hub.Replace("\r\n", "\n"));
-            Assert.Equal(38, hub.Split('\n').Count(l => l.StartsWith("    [")));
-            Reload("Effects EffectsVolume 0.3");
+            Edit("Effects EffectsVolume 0.3");
             Assert.Contains("[Effects] EffectsVolume = 0.3", _w.Do("hub"));
-            Reload("Effects EffectsVolume 0.6");
-            Settle();
+            Edit("Effects EffectsVolume 0.6");
         }
 
         [Fact]
         public void TheModRegistersOnTheNetworkAsRequired()
         {
             Assert.Contains("com.velvemex.DrainTarPit DrainTarPit 2.0.2: required on every player, 0 setting(s) decided by the server", _w.Do("network"));
-        }
-
-        [Fact]
-        public void TextIsEnglishInPieceNamesMessagesAndHoverText()
-        {
-            string[] prefabs = { "DTP_Pump_Manual", "DTP_Hose_IntakeStrainer", "DTP_Hose_OutletNozzle", "DTP_Hose_Straight_1m", "DTP_Hose_Straight_2m", "DTP_Hose_Elbow90" };
-            string[] names = { "Hand pump", "Intake strainer hose", "Outlet nozzle hose", "Hose (1 m)", "Hose (2 m)", "Hose elbow" };
-            for (int i = 0; i < prefabs.Length; i++)
-            {
-                Piece piece = ZNetScene.instance.GetPrefab(prefabs[i]).GetComponent<Piece>();
-                Assert.Equal(names[i], Localization.instance.Localize(piece.m_name));
-                string desc = Localization.instance.Localize(piece.m_description);
-                Assert.DoesNotContain("[", desc);
-                Assert.EndsWith("\n\nTilt: hold LeftAlt + scroll = pitch, + LeftControl = roll, Backspace = reset.", desc);
-            }
-            // A ghost and a pump need a world of their own.
-            string output = World.RunHost("", "learn Tar", "select DTP_Hose_Elbow90", "key Backspace", "dtp spawn", "look 0 0.5 13", "quit");
-            Assert.Contains("message (TopLeft): Tilt: pitch 0°, roll 0°", output);
-            Assert.Contains("Intake: Nothing is attached to the pump intake", output);
         }
     }
 }

@@ -46,10 +46,11 @@ namespace DrainTarPit.Tests
         [Fact]
         public void WithoutTheBundleAwakeStopsAfterTheSettings()
         {
-            string output = World.RunHost("--no-bundle", "dtp info", "quit");
+            string output = World.RunHost("--no-bundle", "dtp info", "test draintarpit.selftest", "quit");
             Assert.Contains("Could not load asset bundle 'draintarpit'.", output);
             Assert.DoesNotContain("Registered piece", output);
             Assert.Contains("Bundle: NOT loaded", output);
+            Assert.Contains("Startup_BundleLoaded: FAIL: Plugin.Bundle is null", output);
         }
     }
 }
