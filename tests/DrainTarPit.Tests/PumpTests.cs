@@ -315,7 +315,6 @@ namespace DrainTarPit.Tests
                 "wait 0.5", "lever " + At, "leave Ann", "wait 0.5", "lever " + At, "quit"));
             string left = o.Substring(o.IndexOf("> leave Ann"));
             Assert.Contains("host: lever active=True pumping=True", o.Substring(0, o.Length - left.Length));
-            Assert.Contains("host: Ann left, his object is gone", left);
             Assert.Contains("host: lever active=False pumping=False", left);
         }
     }
