@@ -532,7 +532,10 @@ namespace DrainTarPit.Example
             Show("host: remote player " + name + " (id " + id + ") at " + p.transform.position);
         }
 
-        /// <summary>leave NAME: another player's client drops out (a crash or a drop-out); the game removes his object with its ZDO.</summary>
+        /// <summary>
+        /// leave NAME: another player's client drops out (a crash or a drop-out); the game removes his
+        /// object with its ZDO, and the server hands what his session owned to the player who stays.
+        /// </summary>
         private void Leave(string name)
         {
             Player p = Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName() == name && x != Player);
@@ -541,7 +544,10 @@ namespace DrainTarPit.Example
                 Show("host: no remote player " + name);
                 return;
             }
+            long session = p.GetComponent<ZNetView>().GetZDO().GetOwner();
             ZNetScene.instance.Destroy(p.gameObject);
+            foreach (ZNetView nview in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+                if (nview.IsValid() && nview.GetZDO().GetOwner() == session) nview.GetZDO().SetOwner(ZDOMan.GetSessionID());
             Frame();
             Show("host: " + name + " left, his object is gone");
         }

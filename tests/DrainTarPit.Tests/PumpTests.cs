@@ -308,14 +308,16 @@ namespace DrainTarPit.Tests
         }
 
         [Fact]
-        public void AnotherPlayerWhoVanishesWhilePumpingUnseenLeavesTheLeverIdle()
+        public void AnotherPlayerWhoVanishesWhilePumpingUnseenLeavesTheLeverIdleAndThePlayerWhoStaysMountsIt()
         {
             string o = World.RunHost("--bundle-without=dtp_player_pumpidle", Script("remote Ann -31 1 5",
                 "net Ann " + At + " DTP_user 2L DTP_userName Ann DTP_phase 5 DTP_phaseSeq +1 DTP_active true DTP_pumping true DTP_strokes +1",
-                "wait 0.5", "lever " + At, "leave Ann", "wait 0.5", "lever " + At, "quit"));
+                "wait 0.5", "lever " + At, "leave Ann", "wait 0.5", "lever " + At, "goto -30 0 4", "look -30 1.5 6", "use", "dtp state", "quit"));
             string left = o.Substring(o.IndexOf("> leave Ann"));
             Assert.Contains("host: lever active=True pumping=True", o.Substring(0, o.Length - left.Length));
             Assert.Contains("host: lever active=False pumping=False", left);
+            Assert.Contains("Pump: Player mounted the pump", left);
+            Assert.Contains("Pump state: user=1 (Player) owner=True", left);
         }
     }
 }
