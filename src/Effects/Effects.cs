@@ -493,7 +493,8 @@ namespace DrainTarPit.Effects
             for (int i = 0; i < d.Length; i++) { d[i] *= scale; }
             int fade = Mathf.Min(64, d.Length);
             for (int i = 0; i < fade; i++) { d[d.Length - 1 - i] *= i / (float)fade; }
-            return AudioClip.Create(name, d.Length, 1, Rate, false, buf => Array.Copy(d, 0, buf, 0, Math.Min(buf.Length, d.Length)));
+            int pos = 0;   // the engine reads the clip in blocks, each going on from the last
+            return AudioClip.Create(name, d.Length, 1, Rate, false, buf => { int n = Math.Min(buf.Length, d.Length - pos); Array.Copy(d, pos, buf, 0, n); pos += n; }, p => pos = p);
         }
 
         /// <summary>Which part of a clip to play and how fast; negative StartAt/EndAt = not set.</summary>

@@ -503,12 +503,16 @@ namespace DrainTarPit.Effects
             // sample is multiplied by 0, the one before it by 1/64, and so on.
             for (int i = 0; i < fade; i++)
                 d[d.Length - 1 - i] *= (float)i / fade;
-            // The clip is mono and not streamed. The reader callback copies no more than the
-            // buffer can hold.
+            // The clip is mono and not streamed. The engine reads it in blocks: each call of the
+            // reader goes on from where the last one ended (the position callback moves that
+            // point) and copies no more than the buffer can hold.
+            int pos = 0;
             return AudioClip.Create(name, d.Length, 1, Rate, false, buf =>
             {
-                System.Array.Copy(d, 0, buf, 0, System.Math.Min(buf.Length, d.Length));
-            });
+                int n = System.Math.Min(buf.Length, d.Length - pos);
+                System.Array.Copy(d, pos, buf, 0, n);
+                pos += n;
+            }, p => pos = p);
         }
 
         /// <summary>

@@ -441,7 +441,8 @@ namespace DrainTarPit.Pump
             _cycleStopping = false;
             _ikWeight = 0f;
             _holdStart = -1f;
-            if (p != null)
+            // A destroyed player compares equal to null, yet his entry still has to go.
+            if (!ReferenceEquals(p, null))
             {
                 Users.Remove(p);
                 if (p != null) PlayerPumpAnimations.Release(p);

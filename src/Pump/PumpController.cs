@@ -730,7 +730,7 @@ namespace DrainTarPit.Pump
             if (_piece == null || _nview == null || !_nview.IsValid())
             {
                 ModLog.Verbose("Pump: stroke not validated (no piece / ZNetView)");
-                return _piece == null || _nview == null || !_nview.IsValid();
+                return false;
             }
 
             var player = user as Player;

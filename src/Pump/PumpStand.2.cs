@@ -36,13 +36,14 @@ namespace DrainTarPit.Pump
         private Vector3 BaseWorld()
         {
             if (_point == null) return Vector3.zero;
-            if (_point.parent == null || !_baseKnown) return _point.position;
+            if (!_baseKnown) return _point.position;
+            if (_point.parent == null) return _baseLocal;
             return _point.parent.TransformPoint(_baseLocal);
         }
 
         public void Begin()
         {
-            if (ModSettings.FacePump.Value && _lever != null)
+            if (ModSettings.FacePump.Value && _lever != null && _point != null)
             {
                 Vector3 to = _lever.position - _point.position;
                 to.y = 0f;

@@ -44,8 +44,8 @@ namespace DrainTarPit.Pump
             if (point != null) { _baseLocal = point.localPosition; _baseKnown = true; }
         }
 
-        // World position of the saved base: the saved local offset under the current parent, or the
-        // point's own position when there is no parent or no saved base.
+        // World position of the saved base: the saved local offset under the current parent (the
+        // offset itself when there is no parent), or the point's own position with no saved base.
         private UnityEngine.Vector3 BaseWorld()
         {
             if (RuleLog.IsOn())
@@ -57,9 +57,10 @@ namespace DrainTarPit.Pump
                     ModLog.Every("PumpStand.BaseWorld:29", 2d, string.Format("PumpStand.BaseWorld: returns {0} (line 29)", none));
                 return none;
             }
-            // The saved local offset under the parent follows the parent if it moves. The point's
-            // own, possibly already shifted, position is used only as a fallback.
-            UnityEngine.Vector3 world = _point.parent != null && _baseKnown ? _point.parent.TransformPoint(_baseLocal) : _point.position;
+            // The saved local offset under the parent follows the parent if it moves; without a
+            // parent it is the world position itself. The point's own, possibly already shifted,
+            // position is used only when no base was saved.
+            UnityEngine.Vector3 world = !_baseKnown ? _point.position : _point.parent != null ? _point.parent.TransformPoint(_baseLocal) : _baseLocal;
             if (RuleLog.IsOn())
                 ModLog.Every("PumpStand.BaseWorld:30", 2d, string.Format("PumpStand.BaseWorld: returns {0} (line 30)", world));
             return world;
@@ -69,7 +70,7 @@ namespace DrainTarPit.Pump
         {
             if (RuleLog.IsOn())
                 ModLog.Every("PumpStand.Begin", 2d, string.Format("PumpStand.Begin: point={0}, face pump={1}", _point != null, ModSettings.FacePump.Value));
-            if (ModSettings.FacePump.Value && _lever != null)
+            if (ModSettings.FacePump.Value && _lever != null && _point != null)
             {
                 // Face the lever, turned by StandYawOffset degrees.
                 UnityEngine.Vector3 toLever = _lever.position - _point.position; toLever.y = 0f;

@@ -21,7 +21,7 @@ namespace DrainTarPit.Pump
             if (piece == null || nview == null || !nview.IsValid())
             {
                 ModLog.Verbose("Pump: stroke not validated (piece=" + (piece != null) + ", view=" + (nview != null) + ")");
-                return piece == null || nview == null || !nview.IsValid();
+                return false;
             }
 
             Player player = user as Player;

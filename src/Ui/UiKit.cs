@@ -297,6 +297,8 @@ namespace DrainTarPit.Ui
                 dragging = true;
                 pointerAnchor = e.position;
                 panelAnchor = new Vector2(target.layout.x, target.layout.y);
+                // Pinned by its left edge where it stands now, so a press with no move leaves it put.
+                target.style.left = panelAnchor.x;
                 target.style.right = StyleKeyword.Auto;
                 PointerCaptureHelper.CapturePointer(handle, e.pointerId);
             }, TrickleDown.NoTrickleDown);
