@@ -11,7 +11,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using KydlCore.Common;
-using DtpRuleLog = DrainTarPit.Core.RuleLog;
+using DrainTarPit.Core;
 
 namespace DrainTarPit
 {
@@ -42,7 +42,7 @@ namespace DrainTarPit
                 string[] result = c != null && !string.IsNullOrEmpty(c.ConfigFilePath) && File.Exists(c.ConfigFilePath)
                     ? File.ReadAllLines(c.ConfigFilePath)
                     : null;
-                if (DtpRuleLog.IsOn()) ModLog.Verbose(
+                if (RuleLog.IsOn()) ModLog.Verbose(
                     $"ModSettingsCommaFix.Capture: returns {result} (line 26)");
                 return result;
             }
@@ -59,7 +59,7 @@ namespace DrainTarPit
             {
                 if (c == null || lines == null)
                 {
-                    if (DtpRuleLog.IsOn()) ModLog.Every("ModSettingsCommaFix.Apply:35", 2.0, $"ModSettingsCommaFix.Apply: returns (line 35) - inputs (c={c}, lines={lines})");
+                    if (RuleLog.IsOn()) ModLog.Every("ModSettingsCommaFix.Apply:35", 2.0, $"ModSettingsCommaFix.Apply: returns (line 35) - inputs (c={c}, lines={lines})");
                     return;
                 }
                 string section = "";

@@ -9,7 +9,7 @@ using BepInEx.Configuration;
 using DrainTarPit.Visuals;
 using KydlCore.Common;
 using KydlCore.ServerSync;
-using DtpRuleLog = DrainTarPit.Core.RuleLog;
+using DrainTarPit.Core;
 
 namespace DrainTarPit
 {
@@ -31,7 +31,7 @@ namespace DrainTarPit
 
         public static void Bind(ConfigFile c)
         {
-            if (DtpRuleLog.IsOn()) ModLog.Verbose($"ModSettingsHose.Bind(c={c})");
+            if (RuleLog.IsOn()) ModLog.Verbose($"ModSettingsHose.Bind(c={c})");
 
             // The default is whatever ModSettings.Old returns for this section's "Enable" key, not
             // a fixed value.

@@ -6,7 +6,7 @@ using BepInEx.Configuration;
 using KydlCore.Features.Hub.Contracts;
 using KydlCore.Common;
 using UnityEngine;
-using DtpRuleLog = DrainTarPit.Core.RuleLog;
+using DrainTarPit.Core;
 
 namespace DrainTarPit.Presentation.Hub.Registration
 {
@@ -27,12 +27,12 @@ namespace DrainTarPit.Presentation.Hub.Registration
 
         internal static bool UnregisterModPage()
         {
-            if (DtpRuleLog.IsOn()) ModLog.Verbose($"HubTabs.UnregisterModPage: tab present before={KyHub.HasTab("com.velvemex.DrainTarPit", SettingsId)}");
+            if (RuleLog.IsOn()) ModLog.Verbose($"HubTabs.UnregisterModPage: tab present before={KyHub.HasTab("com.velvemex.DrainTarPit", SettingsId)}");
             KyHub.RemoveTab("com.velvemex.DrainTarPit", SettingsId);
             // Success means the tab is gone afterwards, so removing a tab that was never added
             // also returns true.
             bool result = !KyHub.HasTab("com.velvemex.DrainTarPit", SettingsId);
-            if (DtpRuleLog.IsOn()) ModLog.Verbose($"HubTabs.UnregisterModPage: returns {result} (line 24)");
+            if (RuleLog.IsOn()) ModLog.Verbose($"HubTabs.UnregisterModPage: returns {result} (line 24)");
             return result;
         }
     }
