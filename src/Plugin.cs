@@ -62,8 +62,7 @@ namespace DrainTarPit
         {
             if (Chainloader.PluginInfos.ContainsKey(KydlToolsGuid))
             {
-                DtpCommands cmds = new DtpCommands();
-                KyCommands.Add(cmds);
+                KyCommands.Add(new DtpCommands());
                 ModLog.Verbose("Plugin: KydlTools is loaded - console commands registered (" + Chainloader.PluginInfos.Count + " plugins loaded)");
             }
             else
@@ -90,7 +89,7 @@ namespace DrainTarPit
             Bundle = LoadBundle();
             // A missing bundle stops setup here, so the installer and Harmony stay null; OnDestroy
             // checks both for null before using them.
-            if ((UnityEngine.Object)Bundle == (UnityEngine.Object)null)
+            if (Bundle == null)
             {
                 ModLog.Error("Could not load asset bundle '" + BundleName + "'.");
                 return;
@@ -100,7 +99,7 @@ namespace DrainTarPit
             PumpFx.Preload();
             // Piece registration is handed to KyPrefabs.WhenVanillaAvailable instead of running
             // now.
-            KyPrefabs.WhenVanillaAvailable((Action)(() => PieceRegistrar.RegisterAll()));
+            KyPrefabs.WhenVanillaAvailable(() => PieceRegistrar.RegisterAll());
             _installer = new ModInstaller(Config);
             bool installReady = _installer.Install();
             // Every setting change, including ones a reload from disk brings in, makes the
@@ -137,7 +136,7 @@ namespace DrainTarPit
                         AssetBundle b = AssetBundle.LoadFromMemory(ms.ToArray());
                         // If an embedded match gives no bundle, the loop goes on to other
                         // resources and then to the file next to the DLL.
-                        if ((UnityEngine.Object)b != (UnityEngine.Object)null)
+                        if (b != null)
                         {
                             if (RuleLog.IsOn())
                                 ModLog.Verbose("Plugin.LoadBundle: returns " + b + " (line 82)");
@@ -225,11 +224,11 @@ namespace DrainTarPit
         private void OnDestroy()
         {
             if (RuleLog.IsOn())
-                ModLog.Verbose("Plugin.OnDestroy: watcher=" + (_cfgWatcher != null) + ", installer=" + (_installer != null) + ", harmony=" + ((object)_harmony != null));
+                ModLog.Verbose("Plugin.OnDestroy: watcher=" + (_cfgWatcher != null) + ", installer=" + (_installer != null) + ", harmony=" + (_harmony != null));
             // The watcher is stopped first so no event can arrive while the rest is torn down.
             if (_cfgWatcher != null) { _cfgWatcher.EnableRaisingEvents = false; _cfgWatcher.Dispose(); _cfgWatcher = null; }
             if (_installer != null) { _installer.Uninstall(); _installer = null; }
-            if ((object)_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchSelf();
         }
 
         private void Update()
