@@ -248,8 +248,8 @@ namespace DrainTarPit
             ModSettingsHose.Hook();
             // Logs each change of the master switch at info level. The handler stays attached for
             // the life of the entry.
-            EnableMod.SettingChanged += (s, e) => KydlCore.Common.ModLog.Info("Config: Enable Mod = " + EnableMod.Value + (EnableMod.Value ? ", the mod is on" : ", the mod is inert (no pumping, effects or menus)"));
-            KydlCore.Common.ModLog.Verbose("Config: bound (Enable Mod " + EnableMod.Value + ", debug log " + DebugLog.Value + ")");
+            EnableMod.SettingChanged += (s, e) => ModLog.Info("Config: Enable Mod = " + EnableMod.Value + (EnableMod.Value ? ", the mod is on" : ", the mod is inert (no pumping, effects or menus)"));
+            ModLog.Verbose("Config: bound (Enable Mod " + EnableMod.Value + ", debug log " + DebugLog.Value + ")");
         }
 
         /// <summary>Drops the orphaned entries (settings no longer bound) and saves the file; returns how many were removed.</summary>
@@ -271,10 +271,10 @@ namespace DrainTarPit
                 // BepInEx writes both bound and orphaned entries on save. With the orphans
                 // cleared, only current settings are written back to disk.
                 c.Save();
-                if (n > 0) KydlCore.Common.ModLog.Info("Config: " + n + " entry(ies) that are no longer settings were removed from the file");
+                if (n > 0) ModLog.Info("Config: " + n + " entry(ies) that are no longer settings were removed from the file");
             }
-            catch (TargetInvocationException e) { KydlCore.Common.ModLog.Warn("Config: old entries could not be removed: " + e.InnerException?.Message); }
-            catch (System.IO.IOException e) { KydlCore.Common.ModLog.Warn("Config: the file could not be saved after removing old entries: " + e.Message); }
+            catch (TargetInvocationException e) { ModLog.Warn("Config: old entries could not be removed: " + e.InnerException?.Message); }
+            catch (System.IO.IOException e) { ModLog.Warn("Config: the file could not be saved after removing old entries: " + e.Message); }
             // If Save throws an IOException after the clear, the cleared count is still returned,
             // and the orphans are already gone from memory.
             return n;

@@ -85,7 +85,7 @@ namespace DrainTarPit
             ModSync.ShareAdminOnly(Config);
             ModSync.Start();
             WatchConfigFile();
-            KydlCore.Common.Loc.Register(DtpText.WithKeys());
+            Loc.Register(DtpText.WithKeys());
             Bundle = LoadBundle();
             // A missing bundle stops setup here, so the installer and Harmony stay null; OnDestroy
             // checks both for null before using them.
