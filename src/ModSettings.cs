@@ -52,14 +52,14 @@ namespace DrainTarPit
                 // trimming is skipped, and the next pair is tried instead of throwing.
                 if (orph.Contains(def) && bool.TryParse(((orph[def] as string) ?? "").Trim(), out bool v))
                 {
-                    if (RuleLog.IsOn()) ModLog.Verbose($"ModSettings.Old: returns {v} (line {129})");
+                    if (RuleLog.IsOn()) ModLog.Verbose($"ModSettings.Old: returns {v} (line 129)");
                     return v;
                 }
             }
             // With no usable old value every switch fed by Old defaults to on in a fresh file. The
             // result only serves as the default of the new entry: when the new key is already in
             // the file, BepInEx uses that stored value instead.
-            if (RuleLog.IsOn()) ModLog.Verbose($"ModSettings.Old: returns true (line {133}) - inputs (c={c})");
+            if (RuleLog.IsOn()) ModLog.Verbose($"ModSettings.Old: returns true (line 133) - inputs (c={c})");
             return true;
         }
 
