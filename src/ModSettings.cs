@@ -173,7 +173,7 @@ namespace DrainTarPit
         {
             // The array returned here is held until the end of Bind and handed to Apply once every
             // entry is bound.
-            string[] pend = ModSettingsCommaFix.Capture(c);
+            string[] capturedLines = ModSettingsCommaFix.Capture(c);
             // The default comes from the earlier keys "Enable mod" or "EnableAll" in General,
             // checked in that order. ConfigOrder.First builds the description for this entry.
             EnableMod = c.Bind("General", "Enable Mod", Old(c, "General", "Enable mod", "General", "EnableAll"),
@@ -239,7 +239,7 @@ namespace DrainTarPit
 
             // Apply receives the array captured at the start of Bind, now that every entry it may
             // touch exists.
-            ModSettingsCommaFix.Apply(c, pend);
+            ModSettingsCommaFix.Apply(c, capturedLines);
             // Runs after every Old lookup, because it empties the orphan table those lookups read.
             // An Old-based entry bound after this point would always fall back to true.
             DropRemoved(c);
