@@ -89,15 +89,14 @@ namespace DrainTarPit
             if (RuleLog.IsOn()) ModLog.Verbose($"DtpText.WithKeys: tilt key={ModSettings.TiltKey.Value}, roll key={ModSettings.RollKey.Value}, reset key={ModSettings.TiltResetKey.Value}");
             // Copies En so the filled-in text never overwrites the shared template; each call
             // returns a new dictionary.
-            var d = new Dictionary<string, string>(En);
+            var result = new Dictionary<string, string>(En);
             // Replaces the three slots with each key's ToString text instead of using
             // string.Format. With keys printing as A, B and C, the line reads "Tilt: hold A +
             // scroll = pitch, + B = roll, C = reset." dtp_tilt_hud keeps its own {0} and {1}.
-            d["dtp_tilt_help"] = En["dtp_tilt_help"]
+            result["dtp_tilt_help"] = En["dtp_tilt_help"]
                 .Replace("{0}", ModSettings.TiltKey.Value.ToString())
                 .Replace("{1}", ModSettings.RollKey.Value.ToString())
                 .Replace("{2}", ModSettings.TiltResetKey.Value.ToString());
-            Dictionary<string, string> result = d;
             if (RuleLog.IsOn()) ModLog.Verbose($"DtpText.WithKeys: returns {result} (line 78)");
             return result;
         }
