@@ -36,8 +36,8 @@ namespace DrainTarPit.Bootstrap
             var allOk = true;
             foreach (var feature in new IFeature[] { new DrainTarPitFeature() })
             {
-                var r = Features.Add(feature);
-                if (!r.IsSuccess) { allOk = false; ModLog.Error($"ModInstaller: {r.Reason}"); }
+                var added = Features.Add(feature);
+                if (!added.IsSuccess) { allOk = false; ModLog.Error($"ModInstaller: {added.Reason}"); }
             }
 
             // & binds tighter than &&, so Refresh runs only when the tab and every feature
