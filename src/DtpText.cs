@@ -18,12 +18,12 @@ namespace DrainTarPit
         /// </summary>
         internal static System.Collections.Generic.Dictionary<string, string> WithKeys()
         {
-            var f = new System.Collections.Generic.Dictionary<string, string>(En);
-            f["dtp_tilt_help"] = En["dtp_tilt_help"]
+            var result = new System.Collections.Generic.Dictionary<string, string>(En);
+            result["dtp_tilt_help"] = En["dtp_tilt_help"]
                 .Replace("{0}", ModSettings.TiltKey.Value.ToString())
                 .Replace("{1}", ModSettings.RollKey.Value.ToString())
                 .Replace("{2}", ModSettings.TiltResetKey.Value.ToString());
-            return f;
+            return result;
         }
         internal static readonly System.Collections.Generic.Dictionary<string, string> En = new System.Collections.Generic.Dictionary<string, string>
         {

@@ -41,22 +41,22 @@ namespace DrainTarPit
                     Match s = Section.Match(line);
                     if (s.Success) { section = s.Groups["s"].Value.Trim(); continue; }
 
-                    Match h = CommaNumber.Match(line);
-                    if (!h.Success) continue;
+                    Match kv = CommaNumber.Match(line);
+                    if (!kv.Success) continue;
 
-                    ConfigDefinition def = new ConfigDefinition(section, h.Groups["k"].Value);
+                    ConfigDefinition def = new ConfigDefinition(section, kv.Groups["k"].Value);
                     if (!c.ContainsKey(def)) continue;
 
                     ConfigEntryBase row = c[def];
                     if (row.SettingType != typeof(float) && row.SettingType != typeof(double)) continue;
 
                     double v;
-                    if (!double.TryParse(h.Groups["v"].Value.Replace(',', '.'),
+                    if (!double.TryParse(kv.Groups["v"].Value.Replace(',', '.'),
                         NumberStyles.Float, CultureInfo.InvariantCulture, out v)) continue;
 
                     object wrong = row.BoxedValue;
                     row.BoxedValue = row.SettingType == typeof(float) ? (object)(float)v : (object)v;
-                    ModLog.Warn("Config [" + section + "] " + def.Key + " = " + h.Groups["v"].Value
+                    ModLog.Warn("Config [" + section + "] " + def.Key + " = " + kv.Groups["v"].Value
                         + ": a comma is read as the decimal point -> " + Convert.ToString(row.BoxedValue, CultureInfo.InvariantCulture)
                         + " (BepInEx had read " + Convert.ToString(wrong, CultureInfo.InvariantCulture)
                         + "). Please use a dot in the config file.");
