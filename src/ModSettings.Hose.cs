@@ -1,9 +1,0 @@
-using BepInEx.Configuration;
-using KydlCore.Common;
-
-namespace DrainTarPit
-{
-    internal static partial class ModSettings
-    {
-    }
-}
