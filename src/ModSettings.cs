@@ -52,14 +52,14 @@ namespace DrainTarPit
                 // trimming is skipped, and the next pair is tried instead of throwing.
                 if (orph.Contains(def) && bool.TryParse(((orph[def] as string) ?? "").Trim(), out bool v))
                 {
-                    if (RuleLog.IsOn()) ModLog.Verbose($"ModSettings.Old: returns {v} (line {129})");
+                    if (RuleLog.IsOn()) ModLog.Verbose($"ModSettings.Old: returns {v} (line 129)");
                     return v;
                 }
             }
             // With no usable old value every switch fed by Old defaults to on in a fresh file. The
             // result only serves as the default of the new entry: when the new key is already in
             // the file, BepInEx uses that stored value instead.
-            if (RuleLog.IsOn()) ModLog.Verbose($"ModSettings.Old: returns true (line {133}) - inputs (c={c})");
+            if (RuleLog.IsOn()) ModLog.Verbose($"ModSettings.Old: returns true (line 133) - inputs (c={c})");
             return true;
         }
 
@@ -173,7 +173,7 @@ namespace DrainTarPit
         {
             // The array returned here is held until the end of Bind and handed to Apply once every
             // entry is bound.
-            string[] pend = ModSettingsCommaFix.Capture(c);
+            string[] capturedLines = ModSettingsCommaFix.Capture(c);
             // The default comes from the earlier keys "Enable mod" or "EnableAll" in General,
             // checked in that order. ConfigOrder.First builds the description for this entry.
             EnableMod = c.Bind("General", "Enable Mod", Old(c, "General", "Enable mod", "General", "EnableAll"),
@@ -239,7 +239,7 @@ namespace DrainTarPit
 
             // Apply receives the array captured at the start of Bind, now that every entry it may
             // touch exists.
-            ModSettingsCommaFix.Apply(c, pend);
+            ModSettingsCommaFix.Apply(c, capturedLines);
             // Runs after every Old lookup, because it empties the orphan table those lookups read.
             // An Old-based entry bound after this point would always fall back to true.
             DropRemoved(c);
@@ -248,8 +248,8 @@ namespace DrainTarPit
             ModSettingsHose.Hook();
             // Logs each change of the master switch at info level. The handler stays attached for
             // the life of the entry.
-            EnableMod.SettingChanged += (s, e) => KydlCore.Common.ModLog.Info("Config: Enable Mod = " + EnableMod.Value + (EnableMod.Value ? ", the mod is on" : ", the mod is inert (no pumping, effects or menus)"));
-            KydlCore.Common.ModLog.Verbose("Config: bound (Enable Mod " + EnableMod.Value + ", debug log " + DebugLog.Value + ")");
+            EnableMod.SettingChanged += (s, e) => ModLog.Info("Config: Enable Mod = " + EnableMod.Value + (EnableMod.Value ? ", the mod is on" : ", the mod is inert (no pumping, effects or menus)"));
+            ModLog.Verbose("Config: bound (Enable Mod " + EnableMod.Value + ", debug log " + DebugLog.Value + ")");
         }
 
         /// <summary>Drops the orphaned entries (settings no longer bound) and saves the file; returns how many were removed.</summary>
@@ -271,10 +271,10 @@ namespace DrainTarPit
                 // BepInEx writes both bound and orphaned entries on save. With the orphans
                 // cleared, only current settings are written back to disk.
                 c.Save();
-                if (n > 0) KydlCore.Common.ModLog.Info("Config: " + n + " entry(ies) that are no longer settings were removed from the file");
+                if (n > 0) ModLog.Info("Config: " + n + " entry(ies) that are no longer settings were removed from the file");
             }
-            catch (TargetInvocationException e) { KydlCore.Common.ModLog.Warn("Config: old entries could not be removed: " + e.InnerException?.Message); }
-            catch (System.IO.IOException e) { KydlCore.Common.ModLog.Warn("Config: the file could not be saved after removing old entries: " + e.Message); }
+            catch (TargetInvocationException e) { ModLog.Warn("Config: old entries could not be removed: " + e.InnerException?.Message); }
+            catch (System.IO.IOException e) { ModLog.Warn("Config: the file could not be saved after removing old entries: " + e.Message); }
             // If Save throws an IOException after the clear, the cleared count is still returned,
             // and the orphans are already gone from memory.
             return n;
