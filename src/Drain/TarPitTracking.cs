@@ -19,8 +19,6 @@ namespace DrainTarPit.Drain
 {
     // Ownership of the *names* in m_inWater, which is keyed by IWaterInteractable, not
     // by Collider.
-    //
-    //   Wrapped in RuleLog for RULE verification (Drain).
     internal static class TarPitTracking
     {
         /// <summary>
