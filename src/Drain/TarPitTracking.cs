@@ -68,9 +68,9 @@ namespace DrainTarPit.Drain
             if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.NearGrid", 2.0, $"TarPitTracking.NearGrid(v={v}, p={p}, margin={margin})");
             var g = TarPits.ToGrid(v, p);
             float m = margin / v.m_scale;
-            var trueResult = g.x >= -m && g.y >= -m && g.x <= v.m_width + m && g.y <= v.m_width + m;
-            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.NearGrid:45", 2.0, $"TarPitTracking.NearGrid: returns {trueResult} (line 45)");
-            return trueResult;
+            var result = g.x >= -m && g.y >= -m && g.x <= v.m_width + m && g.y <= v.m_width + m;
+            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.NearGrid:45", 2.0, $"TarPitTracking.NearGrid: returns {result} (line 45)");
+            return result;
         }
 
         /// <summary>
@@ -81,9 +81,9 @@ namespace DrainTarPit.Drain
         {
             if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Of", 2.0, $"TarPitTracking.Of(col={col})");
             var rb = col != null ? col.attachedRigidbody : null;
-            var trueResult = rb != null ? rb.GetComponent<IWaterInteractable>() : null;
-            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Of:63", 2.0, $"TarPitTracking.Of: returns {trueResult} (line 63)");
-            return trueResult;
+            var result = rb != null ? rb.GetComponent<IWaterInteractable>() : null;
+            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Of:63", 2.0, $"TarPitTracking.Of: returns {result} (line 63)");
+            return result;
         }
 
         /// <summary>
@@ -151,9 +151,8 @@ namespace DrainTarPit.Drain
             // a counter of 3 leave 1, so there is no reset; on a counter of 1 they reach -1, are
             // raised to 0 and the level is reset.
             if (d == 0) { w.SetLiquidLevel(-10000f, type, ls); }
-            var trueResult = d;
-            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Release:107", 2.0, $"TarPitTracking.Release: returns {trueResult} (line 107)");
-            return trueResult;
+            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Release:107", 2.0, $"TarPitTracking.Release: returns {d} (line 107)");
+            return d;
         }
 
         /// <summary>
@@ -223,9 +222,9 @@ namespace DrainTarPit.Drain
             // volume yields an empty list.
             if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll(v={v})");
             var lines = new List<string>();
-            if (v == null) { var trueResult = lines; if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {trueResult} (line 172)"); return trueResult; }
+            if (v == null) { if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {lines} (line 172)"); return lines; }
             foreach (var ls in v.GetComponentsInChildren<LiquidSurface>(true)) { ReleaseSurface(ls, lines); }
-            {var trueResult = lines; if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {trueResult} (line 174)"); return trueResult;}
+            {if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {lines} (line 174)"); return lines;}
         }
 
         // Returns every name it held to zero and reports which.
