@@ -259,11 +259,11 @@ namespace DrainTarPit.Drain
         private static string Counters(Character p)
         {
             if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.Counters(p={p})");
-            var l = FLiquids != null ? FLiquids.GetValue(p) as int[] : null;
-            if (l == null) { if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.Counters: returns \"\" (line 208) - inputs (p={p})"); return ""; }
-            int w = 0, t = 1;
-            var s = " counters water " + (w < l.Length ? l[w].ToString() : "?")
-                  + " tar " + (t < l.Length ? l[t].ToString() : "?") + " (must be 0 on dry ground)";
+            var counts = FLiquids != null ? FLiquids.GetValue(p) as int[] : null;
+            if (counts == null) { if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.Counters: returns \"\" (line 208) - inputs (p={p})"); return ""; }
+            int w = (int)LiquidType.Water, t = (int)LiquidType.Tar;
+            var s = " counters water " + (w < counts.Length ? counts[w].ToString() : "?")
+                  + " tar " + (t < counts.Length ? counts[t].ToString() : "?") + " (must be 0 on dry ground)";
             if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.Counters: returns {s} (line 210)");
             return s;
         }
@@ -275,9 +275,9 @@ namespace DrainTarPit.Drain
         {
             if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.PlayerLiquidLine: local player={Player.m_localPlayer != null}");
             var p = Player.m_localPlayer;
-            string Lv(FieldInfo i)
+            string Lv(FieldInfo field)
             {
-                var v = i != null ? i.GetValue(p) : null;
+                var v = field != null ? field.GetValue(p) : null;
                 var r = v is float f ? f.ToString("0.00") : "n/a";
                 if (RuleLog.IsOn()) ModLog.Verbose("TarPitTracking.PlayerLiquidLine: returns " + r + " (line 219)");
                 return r;
