@@ -180,9 +180,9 @@ namespace DrainTarPit.Drain
                     IWaterInteractable w = ins[i];
                     if (!(w is Component c) || c == null) continue;
 
-                    int v2 = Release(ls, w, v.m_liquidType);
-                    lines?.Add(c.name + " released (" + v.m_liquidType + " counter now " + v2
-                        + (v2 == 0 ? ", level reset" : ", NOT reset: another volume still counts") + ")");
+                    int counter = Release(ls, w, v.m_liquidType);
+                    lines?.Add(c.name + " released (" + v.m_liquidType + " counter now " + counter
+                        + (counter == 0 ? ", level reset" : ", NOT reset: another volume still counts") + ")");
                 }
                 ins.Clear();
             }
