@@ -51,12 +51,12 @@ namespace DrainTarPit.Drain
                     float top = v.GetSurface(tp);
                     if (tp.y <= top + 0.3f) continue;
 
-                    FieldInfo fl2 = v.m_liquidType == LiquidType.Water ? FFloatWater : FFloatTar;
-                    bool rose = fl2 != null && (float)fl2.GetValue(fl) > top + 0.02f;
+                    FieldInfo levelField = v.m_liquidType == LiquidType.Water ? FFloatWater : FFloatTar;
+                    bool rose = levelField != null && (float)levelField.GetValue(fl) > top + 0.02f;
                     if (!rose && (!rb.IsSleeping() || Physics.Raycast(tp, Vector3.down, 0.35f, ~0, QueryTriggerInteraction.Ignore))) continue;
 
                     if (rose)
-                        fl2.SetValue(fl, top);
+                        levelField.SetValue(fl, top);
                     rb.WakeUp();
                 }
             }

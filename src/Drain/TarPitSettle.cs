@@ -17,9 +17,9 @@ namespace DrainTarPit.Drain
     /// After a pit's surface has dropped, the bodies resting on it have to be made to notice.
     ///
     ///   <list type="bullet">
-    ///     <item><description>{@link WakeItems}: wakes every non-kinematic dropped item around a
+    ///     <item><description><see cref="WakeItems"/>: wakes every non-kinematic dropped item around a
     ///     point.</description></item>
-    ///     <item><description>{@link SettleFloaters}: a Floating body well above the pit's surface
+    ///     <item><description><see cref="SettleFloaters"/>: a Floating body well above the pit's surface
     ///     that still holds a higher liquid level, or sleeps with nothing right below it, gets the
     ///     new level and is woken.</description></item>
     ///   </list>
@@ -69,14 +69,14 @@ namespace DrainTarPit.Drain
                     if (pos.y <= s + 0.3f) continue; // at or near the surface: left to the game
                     // Either Floating still holds a level above the new surface, or the body sleeps
                     // with nothing right below it.
-                    var f2 = v.m_liquidType == LiquidType.Water ? FFloatWater : FFloatTar;
+                    var levelField = v.m_liquidType == LiquidType.Water ? FFloatWater : FFloatTar;
                     // A stored level more than 0.02 above the surface counts as stale. Example:
                     // surface 10 with a stored tar level of 11 is reset to 10 and woken. A
                     // sleeping body with no stale level is woken only if a 0.35 downward ray hits
                     // nothing.
-                    bool holdsOldLevel = f2 != null && (float)f2.GetValue(f) > s + 0.02f;
+                    bool holdsOldLevel = levelField != null && (float)levelField.GetValue(f) > s + 0.02f;
                     if (!holdsOldLevel && !(rb.IsSleeping() && !Physics.Raycast(pos, Vector3.down, 0.35f, ~0, QueryTriggerInteraction.Ignore))) continue;
-                    if (holdsOldLevel) f2.SetValue(f, s);
+                    if (holdsOldLevel) levelField.SetValue(f, s);
                     rb.WakeUp();
                 }
             }
