@@ -17,13 +17,13 @@ namespace DrainTarPit.Drain
     /// <summary>
     /// Bog tar pits - vanilla pools that will take tar.
     ///
-    /// {@link TrySample} reads the tar depth at any point, {@link TotalVolume} sums what is held,
-    /// {@link MarkPool} sets the flag that marks a pool as pumped.
+    /// <see cref="TrySample"/> reads the tar depth at any point, <see cref="TotalVolume"/> sums what is held,
+    /// <see cref="MarkPool"/> sets the flag that marks a pool as pumped.
     ///
     /// The LiquidVolume internals are reached through reflection fields declared here. The
-    /// per-grid-point lists are read through {@link Depths}/{@link Heights} (the field itself is
+    /// per-grid-point lists are read through <see cref="Depths"/>/<see cref="Heights"/> (the field itself is
     /// re-read every time and never held), and every reader holds the pool's own lock
-    /// ({@link Hold}) while it uses them.
+    /// (<see cref="Hold"/>) while it uses them.
     /// </summary>
     internal static class TarPits
     {
