@@ -47,26 +47,26 @@ namespace DrainTarPit.Drain
         // ------------------------------------------------------------------
         internal sealed class Held : IDisposable
         {
-            private readonly object _o;
+            private readonly object _lock;
             private bool _taken;
 
             public Held(object o)
             {
-                _o = o;
-                if (_o == null) return;
-                if (_o is System.Threading.Mutex m)
+                _lock = o;
+                if (_lock == null) return;
+                if (_lock is System.Threading.Mutex m)
                 {
                     m.WaitOne();
                     _taken = true;
                 }
-                else System.Threading.Monitor.Enter(_o, ref _taken);
+                else System.Threading.Monitor.Enter(_lock, ref _taken);
             }
 
             public void Dispose()
             {
                 if (!_taken) return;
-                if (_o is System.Threading.Mutex m) m.ReleaseMutex();
-                else System.Threading.Monitor.Exit(_o);
+                if (_lock is System.Threading.Mutex m) m.ReleaseMutex();
+                else System.Threading.Monitor.Exit(_lock);
             }
         }
 
@@ -238,8 +238,8 @@ namespace DrainTarPit.Drain
         {
             ZNetView nv = Nview(v);
             if (nv == null || !nv.IsValid()) return;
-            ZDO o = nv.GetZDO();
-            o.Set(ZPool, true);
+            ZDO zdo = nv.GetZDO();
+            zdo.Set(ZPool, true);
             SyncRevision(v);
         }
 

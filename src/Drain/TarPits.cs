@@ -70,21 +70,21 @@ namespace DrainTarPit.Drain
         /// </summary>
         internal sealed class Held : IDisposable
         {
-            private readonly object _o;
+            private readonly object _lock;
             private bool _taken;
             public Held(object o)
             {
                 if (Core.RuleLog.IsOn()) { KydlCore.Common.ModLog.Verbose($"Held.Held(o={o})"); }
-                _o = o;
-                if (_o == null)
+                _lock = o;
+                if (_lock == null)
                 {
                     if (Core.RuleLog.IsOn()) { KydlCore.Common.ModLog.Verbose($"Held.Held: returns (line 58) - inputs (o={o})"); }
                     return;
                 }
                 // Monitor.Enter sets _taken only once the lock is actually held, so Dispose never
                 // exits a monitor that was not entered.
-                if (_o is System.Threading.Mutex m) { m.WaitOne(); _taken = true; }
-                else System.Threading.Monitor.Enter(_o, ref _taken);
+                if (_lock is System.Threading.Mutex m) { m.WaitOne(); _taken = true; }
+                else System.Threading.Monitor.Enter(_lock, ref _taken);
             }
             public void Dispose()
             {
@@ -94,8 +94,8 @@ namespace DrainTarPit.Drain
                     if (Core.RuleLog.IsOn()) { KydlCore.Common.ModLog.Verbose($"Held.Dispose: returns (line 66) - when !_taken: _taken={_taken}"); }
                     return;
                 }
-                if (_o is System.Threading.Mutex m) m.ReleaseMutex();
-                else System.Threading.Monitor.Exit(_o);
+                if (_lock is System.Threading.Mutex m) m.ReleaseMutex();
+                else System.Threading.Monitor.Exit(_lock);
             }
         }
 
@@ -171,8 +171,8 @@ namespace DrainTarPit.Drain
             int j  = Mathf.Min((int)gy, v.m_width - 1);
             float fx = gx - i, fy = gy - j;
             float a  = Mathf.Lerp(d[j * stride + i],       d[j * stride + i + 1],       fx);
-            float bb = Mathf.Lerp(d[(j + 1) * stride + i], d[(j + 1) * stride + i + 1], fx);
-            float r = Mathf.Lerp(a, bb, fy);
+            float b  = Mathf.Lerp(d[(j + 1) * stride + i], d[(j + 1) * stride + i + 1], fx);
+            float r = Mathf.Lerp(a, b, fy);
             if (Core.RuleLog.IsOn()) { KydlCore.Common.ModLog.Every("Held.DepthAt:112", 2.0, $"Held.DepthAt: returns {r} (line 112)"); }
             return r;
         }
@@ -231,12 +231,12 @@ namespace DrainTarPit.Drain
                     float ang = k * Mathf.PI * 0.25f;
                     float r   = radius * ring * 0.5f;
                     Vector3 q = p + new Vector3(Mathf.Cos(ang) * r, 0f, Mathf.Sin(ang) * r);
-                    if (TrySample(q, out LiquidVolume v2, out float dd, out float sy, type))
+                    if (TrySample(q, out LiquidVolume ringVol, out float ringDepth, out float ringSurfaceY, type))
                     {
                         // A ring point must be more than 0.001 deeper to replace the current best,
                         // so near-equal depths keep the earlier point. at records where the winner
                         // was found.
-                        if (vol == null || dd > depth + 0.001f) { vol = v2; depth = dd; surfaceY = sy; at = q; }
+                        if (vol == null || ringDepth > depth + 0.001f) { vol = ringVol; depth = ringDepth; surfaceY = ringSurfaceY; at = q; }
                     }
                 }
             }
