@@ -99,8 +99,8 @@ namespace DrainTarPit.Drain
             {
                 for (int gx = minX; gx <= maxX; gx++)
                 {
-                    float dx = (float)gx - g.x;
-                    float dz = (float)gz - g.y;
+                    float dx = gx - g.x;
+                    float dz = gz - g.y;
                     // The distance is normalised to the radius, so a value of 1 lies exactly on
                     // the circle. Anything beyond that is skipped.
                     float distSq = (dx * dx + dz * dz) / (cellRadius * cellRadius);
@@ -412,7 +412,7 @@ namespace DrainTarPit.Drain
                 // The rate is the baseline spread over RefillMinutes, so an empty pit would refill
                 // in that many minutes. Example: a baseline of 120 m3 over 10 minutes gives 0.2
                 // m3/s, so 2.5 s elapsed adds 0.5 m3, never more than what is missing.
-                float add = Mathf.Min(missing, baseline / (minutes * 60f) * ((float)(now - last) / 1000f));
+                float add = Mathf.Min(missing, baseline / (minutes * 60f) * ((now - last) / 1000f));
                 if (add <= 0f)
                 {
                     if (RuleLog.IsOn()) { ModLog.Every("TarPitDrain.RefillTick:187", 2.0, $"TarPitDrain.RefillTick: returns (line 187) - inputs (v={v}, dt={dt})"); }
