@@ -232,10 +232,10 @@ namespace DrainTarPit.Drain
             // The owner never takes more than one stroke's volume per request.
             removed = Mathf.Min(removed, ModSettings.VolumePerStroke.Value * 1.01f + 0.001f);
             // The pump is looked up by its id in the scene.
-            GameObject obj = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(pump) : null;
+            GameObject pumpObject = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(pump) : null;
             // If the pump cannot be found in the scene, Poured receives a null view; the amount
             // and the pit's liquid are passed either way.
-            DrainService.Poured(obj != null ? obj.GetComponent<ZNetView>() : null, tip, removed, TarPits.LiquidOf(v));
+            DrainService.Poured(pumpObject != null ? pumpObject.GetComponent<ZNetView>() : null, tip, removed, TarPits.LiquidOf(v));
         }
 
         /// <summary>
