@@ -187,7 +187,7 @@ namespace DrainTarPit.Drain
 			c.Center = c.Tip;
 
 			// Only plain water is checked at the nozzle on this path, not water pits.
-			if (Liquids.WaterDepthAt(c.Nozzle, out float nd2, out float ns2) && c.Nozzle.y <= ns2 + 0.05f)
+			if (Liquids.WaterDepthAt(c.Nozzle, out _, out float nozzleSurface) && c.Nozzle.y <= nozzleSurface + 0.05f)
 			{
 				c.Problem = Loc.T("dtp_err_nozzle_in_water"); if (RuleLog.IsOn()) ModLog.Every("Check.CheckWater:104", 2d, "Check.CheckWater: returns " + c + " (line 104)"); return c;
 			}
