@@ -83,11 +83,11 @@ namespace DrainTarPit.Drain
                 return c;
             }
             c.Pit = null;
-            if (!Liquids.WaterDepthAt(c.Tip, out var wd, out var ws2))
+            if (!Liquids.WaterDepthAt(c.Tip, out var depth, out var surface))
             { c.Problem = Loc.T("dtp_err_not_in_water"); return c; }
-            if (c.Tip.y > ws2 + ModSettings.StrainerReach.Value)
+            if (c.Tip.y > surface + ModSettings.StrainerReach.Value)
             { c.Problem = Loc.T("dtp_err_above_water"); return c; }
-            c.Depth = wd; c.Surface = ws2; c.Center = c.Tip;
+            c.Depth = depth; c.Surface = surface; c.Center = c.Tip;
             if (Liquids.WaterDepthAt(c.Nozzle, out _, out var nws) && c.Nozzle.y <= nws + 0.05f)
             { c.Problem = Loc.T("dtp_err_nozzle_in_water"); return c; }
             return c;
