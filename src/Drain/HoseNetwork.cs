@@ -54,9 +54,9 @@ namespace DrainTarPit.Drain
 			if (RuleLog.IsOn()) ModLog.Every("HoseNetwork.Trace", 2d, "HoseNetwork.Trace(pump=" + pump + ", snapKey=" + snapKey + ", wantedTerminal=" + wantedTerminal + ")");
 			HoseWalk w = Walk(pump, snapKey, wantedTerminal);
 			// Pieces counts hose links only. A strainer snapped straight onto the pump gives 0.
-			ChainResult _r0 = new ChainResult { Ok = w.Ok, Reason = w.Reason, Terminal = w.Terminal, Pieces = w.Links.Count };
-			if (RuleLog.IsOn()) ModLog.Every("HoseNetwork.Trace:40", 2d, "HoseNetwork.Trace: returns " + _r0 + " (line 40)");
-			return _r0;
+			ChainResult result = new ChainResult { Ok = w.Ok, Reason = w.Reason, Terminal = w.Terminal, Pieces = w.Links.Count };
+			if (RuleLog.IsOn()) ModLog.Every("HoseNetwork.Trace:40", 2d, "HoseNetwork.Trace: returns " + result + " (line 40)");
+			return result;
 		}
 
 		public static HoseWalk Walk(DtpPiece pump, string snapKey, DtpKind wantedTerminal)
