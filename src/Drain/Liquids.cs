@@ -108,14 +108,14 @@ namespace DrainTarPit.Drain
             // water level stands deep enough above the ground.
             if (ModSettings.AllowWater.Value && WaterDepthAt(tip, out d, out s) && tip.y <= s + ModSettings.StrainerReach.Value)
             {
-                PumpLiquid r2 = PumpLiquid.Water;
-                if (Core.RuleLog.IsOn()) { ModLog.Every("Liquids.Detect:58", 2.0, $"Liquids.Detect: returns {r2} (line 58)"); }
-                return r2;
+                PumpLiquid r = PumpLiquid.Water;
+                if (Core.RuleLog.IsOn()) { ModLog.Every("Liquids.Detect:58", 2.0, $"Liquids.Detect: returns {r} (line 58)"); }
+                return r;
             }
 
-            PumpLiquid r3 = PumpLiquid.None;
-            if (Core.RuleLog.IsOn()) { ModLog.Every("Liquids.Detect:59", 2.0, $"Liquids.Detect: returns {r3} (line 59)"); }
-            return r3;
+            PumpLiquid none = PumpLiquid.None;
+            if (Core.RuleLog.IsOn()) { ModLog.Every("Liquids.Detect:59", 2.0, $"Liquids.Detect: returns {none} (line 59)"); }
+            return none;
         }
 
         public static string Name(PumpLiquid l)
