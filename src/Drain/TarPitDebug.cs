@@ -23,9 +23,9 @@ namespace DrainTarPit.Drain
             {
                 // Outside the grid there is no depth to read, so only the header and the tracking
                 // state are returned.
-                string r1 = $"{head}, tracks you: {TarPitTracking.Tracks(v, Player.m_localPlayer)}, you are outside its grid";
-                if (Core.RuleLog.IsOn()) { ModLog.Verbose($"TarPitDebug.DescribeAt: returns {r1} (line 24)"); }
-                return r1;
+                string outside = $"{head}, tracks you: {TarPitTracking.Tracks(v, Player.m_localPlayer)}, you are outside its grid";
+                if (Core.RuleLog.IsOn()) { ModLog.Verbose($"TarPitDebug.DescribeAt: returns {outside} (line 24)"); }
+                return outside;
             }
 
             List<float> depths;
@@ -40,10 +40,10 @@ namespace DrainTarPit.Drain
                 under = depths != null && depths.Count >= (v.m_width + 1) * (v.m_width + 1) ? TarPits.DepthAt(v, depths, pos.x, pos.y) : -1f;
             }
 
-            string r2 = $"{head}, tracks you: {TarPitTracking.Tracks(v, Player.m_localPlayer)}" +
+            string inside = $"{head}, tracks you: {TarPitTracking.Tracks(v, Player.m_localPlayer)}" +
                 $", under you: depth {under:0.00} m, surface y {v.GetSurface(p):0.00} (you y {p.y:0.00})";
-            if (Core.RuleLog.IsOn()) { ModLog.Verbose($"TarPitDebug.DescribeAt: returns {r2} (line 26)"); }
-            return r2;
+            if (Core.RuleLog.IsOn()) { ModLog.Verbose($"TarPitDebug.DescribeAt: returns {inside} (line 26)"); }
+            return inside;
         }
     }
 }
