@@ -55,13 +55,13 @@ namespace DrainTarPit.Drain
             {
                 LastReason = "sender " + sender + " asked again after " + (now - last).ToString("0.000") +
                              " s (< " + _minGap.ToString("0.00") + " s): refused";
-                bool result1 = false;
+                bool allowed = false;
                 if (RuleLog.IsOn())
                 {
                     RuleLog.Every("SenderThrottle.Allow:40", 2,
-                        $"SenderThrottle.Allow: returns {result1} (line 40)");
+                        $"SenderThrottle.Allow: returns {allowed} (line 40)");
                 }
-                return result1;
+                return allowed;
             }
 
             _last[sender] = now;
