@@ -68,7 +68,7 @@ namespace DrainTarPit.Drain
             // Pool handlers register here too
             int extra = PoolHooks.RaiseRegister(vol, nv);
             ModLog.Verbose("TarPits: RPCs registered on '" + vol.name + "' @ " +
-                ((Component)vol).transform.position.ToString("0") +
+                vol.transform.position.ToString("0") +
                 (extra > 0 ? " (+ " + extra + " pool handler(s))" : ""));
         }
 
