@@ -40,10 +40,10 @@ namespace DrainTarPit.Drain
             if (!Boosted.TryGetValue(v, out mark))
             {
                 // Without a viscosity of its own there is nothing to boost.
-                float g = (float)FVisc.GetValue(v);
-                if (g <= 0f) return;
-                Boosted[v] = mark = new[] { g, 0f };
-                FVisc.SetValue(v, g * factor);
+                float orig = (float)FVisc.GetValue(v);
+                if (orig <= 0f) return;
+                Boosted[v] = mark = new[] { orig, 0f };
+                FVisc.SetValue(v, orig * factor);
             }
             mark[1] = Time.time + seconds; // a further drain only extends the boost
         }
