@@ -99,8 +99,8 @@ namespace DrainTarPit.Drain
             {
                 for (int gx = minX; gx <= maxX; gx++)
                 {
-                    float dx = (float)gx - g.x;
-                    float dz = (float)gz - g.y;
+                    float dx = gx - g.x;
+                    float dz = gz - g.y;
                     // The distance is normalised to the radius, so a value of 1 lies exactly on
                     // the circle. Anything beyond that is skipped.
                     float distSq = (dx * dx + dz * dz) / (cellRadius * cellRadius);
@@ -232,10 +232,10 @@ namespace DrainTarPit.Drain
             // The owner never takes more than one stroke's volume per request.
             removed = Mathf.Min(removed, ModSettings.VolumePerStroke.Value * 1.01f + 0.001f);
             // The pump is looked up by its id in the scene.
-            GameObject obj = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(pump) : null;
+            GameObject pumpObject = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(pump) : null;
             // If the pump cannot be found in the scene, Poured receives a null view; the amount
             // and the pit's liquid are passed either way.
-            DrainService.Poured(obj != null ? obj.GetComponent<ZNetView>() : null, tip, removed, TarPits.LiquidOf(v));
+            DrainService.Poured(pumpObject != null ? pumpObject.GetComponent<ZNetView>() : null, tip, removed, TarPits.LiquidOf(v));
         }
 
         /// <summary>
@@ -412,7 +412,7 @@ namespace DrainTarPit.Drain
                 // The rate is the baseline spread over RefillMinutes, so an empty pit would refill
                 // in that many minutes. Example: a baseline of 120 m3 over 10 minutes gives 0.2
                 // m3/s, so 2.5 s elapsed adds 0.5 m3, never more than what is missing.
-                float add = Mathf.Min(missing, baseline / (minutes * 60f) * ((float)(now - last) / 1000f));
+                float add = Mathf.Min(missing, baseline / (minutes * 60f) * ((now - last) / 1000f));
                 if (add <= 0f)
                 {
                     if (RuleLog.IsOn()) { ModLog.Every("TarPitDrain.RefillTick:187", 2.0, $"TarPitDrain.RefillTick: returns (line 187) - inputs (v={v}, dt={dt})"); }

@@ -19,8 +19,6 @@ namespace DrainTarPit.Drain
 {
     // Ownership of the *names* in m_inWater, which is keyed by IWaterInteractable, not
     // by Collider.
-    //
-    //   Wrapped in RuleLog for RULE verification (Drain).
     internal static class TarPitTracking
     {
         /// <summary>
@@ -70,9 +68,9 @@ namespace DrainTarPit.Drain
             if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.NearGrid", 2.0, $"TarPitTracking.NearGrid(v={v}, p={p}, margin={margin})");
             var g = TarPits.ToGrid(v, p);
             float m = margin / v.m_scale;
-            var trueResult = g.x >= -m && g.y >= -m && g.x <= v.m_width + m && g.y <= v.m_width + m;
-            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.NearGrid:45", 2.0, $"TarPitTracking.NearGrid: returns {trueResult} (line 45)");
-            return trueResult;
+            var result = g.x >= -m && g.y >= -m && g.x <= v.m_width + m && g.y <= v.m_width + m;
+            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.NearGrid:45", 2.0, $"TarPitTracking.NearGrid: returns {result} (line 45)");
+            return result;
         }
 
         /// <summary>
@@ -83,9 +81,9 @@ namespace DrainTarPit.Drain
         {
             if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Of", 2.0, $"TarPitTracking.Of(col={col})");
             var rb = col != null ? col.attachedRigidbody : null;
-            var trueResult = rb != null ? rb.GetComponent<IWaterInteractable>() : null;
-            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Of:63", 2.0, $"TarPitTracking.Of: returns {trueResult} (line 63)");
-            return trueResult;
+            var result = rb != null ? rb.GetComponent<IWaterInteractable>() : null;
+            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Of:63", 2.0, $"TarPitTracking.Of: returns {result} (line 63)");
+            return result;
         }
 
         /// <summary>
@@ -153,9 +151,8 @@ namespace DrainTarPit.Drain
             // a counter of 3 leave 1, so there is no reset; on a counter of 1 they reach -1, are
             // raised to 0 and the level is reset.
             if (d == 0) { w.SetLiquidLevel(-10000f, type, ls); }
-            var trueResult = d;
-            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Release:107", 2.0, $"TarPitTracking.Release: returns {trueResult} (line 107)");
-            return trueResult;
+            if (RuleLog.IsOn()) ModLog.Every("TarPitTracking.Release:107", 2.0, $"TarPitTracking.Release: returns {d} (line 107)");
+            return d;
         }
 
         /// <summary>
@@ -225,9 +222,9 @@ namespace DrainTarPit.Drain
             // volume yields an empty list.
             if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll(v={v})");
             var lines = new List<string>();
-            if (v == null) { var trueResult = lines; if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {trueResult} (line 172)"); return trueResult; }
+            if (v == null) { if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {lines} (line 172)"); return lines; }
             foreach (var ls in v.GetComponentsInChildren<LiquidSurface>(true)) { ReleaseSurface(ls, lines); }
-            {var trueResult = lines; if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {trueResult} (line 174)"); return trueResult;}
+            {if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {lines} (line 174)"); return lines;}
         }
 
         // Returns every name it held to zero and reports which.
@@ -262,11 +259,11 @@ namespace DrainTarPit.Drain
         private static string Counters(Character p)
         {
             if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.Counters(p={p})");
-            var l = FLiquids != null ? FLiquids.GetValue(p) as int[] : null;
-            if (l == null) { if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.Counters: returns \"\" (line 208) - inputs (p={p})"); return ""; }
-            int w = 0, t = 1;
-            var s = " counters water " + (w < l.Length ? l[w].ToString() : "?")
-                  + " tar " + (t < l.Length ? l[t].ToString() : "?") + " (must be 0 on dry ground)";
+            var counts = FLiquids != null ? FLiquids.GetValue(p) as int[] : null;
+            if (counts == null) { if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.Counters: returns \"\" (line 208) - inputs (p={p})"); return ""; }
+            int w = (int)LiquidType.Water, t = (int)LiquidType.Tar;
+            var s = " counters water " + (w < counts.Length ? counts[w].ToString() : "?")
+                  + " tar " + (t < counts.Length ? counts[t].ToString() : "?") + " (must be 0 on dry ground)";
             if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.Counters: returns {s} (line 210)");
             return s;
         }
@@ -278,9 +275,9 @@ namespace DrainTarPit.Drain
         {
             if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.PlayerLiquidLine: local player={Player.m_localPlayer != null}");
             var p = Player.m_localPlayer;
-            string Lv(FieldInfo i)
+            string Lv(FieldInfo field)
             {
-                var v = i != null ? i.GetValue(p) : null;
+                var v = field != null ? field.GetValue(p) : null;
                 var r = v is float f ? f.ToString("0.00") : "n/a";
                 if (RuleLog.IsOn()) ModLog.Verbose("TarPitTracking.PlayerLiquidLine: returns " + r + " (line 219)");
                 return r;
