@@ -1,7 +1,7 @@
 namespace DrainTarPit.Drain
 {
     /// <summary>
-    /// What liquid a dump pile currently holds.
+    /// The liquid a pump draws and pours: tar, water, or None where there is neither.
     /// </summary>
     public enum PumpLiquid { None, Tar, Water }
 
