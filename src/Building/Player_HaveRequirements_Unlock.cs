@@ -28,13 +28,12 @@ namespace DrainTarPit.Building
                 return;
             }
 
-            // The GameObject name is the prefab name that IsOurs and Open match against; the cast
-            // selects UnityEngine.Object's name.
-            var needs = ((Object)piece.gameObject).name;
-            var ours = PieceUnlock.IsOurs(needs);
+            // The GameObject name is the prefab name that IsOurs and Open match against.
+            var pieceName = piece.gameObject.name;
+            var ours = PieceUnlock.IsOurs(pieceName);
             // The && keeps Open, and its material lookup, from running for pieces that are not
             // ours.
-            __result = PieceUnlockRules.KnownAnswer(__result, ModSettings.On, ours, ours && PieceUnlock.Open(__instance, needs));
+            __result = PieceUnlockRules.KnownAnswer(__result, ModSettings.On, ours, ours && PieceUnlock.Open(__instance, pieceName));
         }
     }
 }
