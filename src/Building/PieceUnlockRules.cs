@@ -29,11 +29,11 @@ namespace DrainTarPit.Building
         {
             if (RuleLog.IsOn()) RuleLog.Every("PieceUnlockRules.Clean", 2.0, $"PieceUnlockRules.Clean(name={name})");
             // m_buildPieces can hold both the registered prefab and an instance.
-            var trueResult = name != null && name.EndsWith("(Clone)", System.StringComparison.Ordinal)
+            var result = name != null && name.EndsWith("(Clone)", System.StringComparison.Ordinal)
                 ? name.Substring(0, name.Length - 7)   // "(Clone)".Length
                 : name;
-            if (RuleLog.IsOn()) RuleLog.Every("PieceUnlockRules.Clean:19", 2.0, $"PieceUnlockRules.Clean: returns {trueResult} (line 19)");
-            return trueResult;
+            if (RuleLog.IsOn()) RuleLog.Every("PieceUnlockRules.Clean:19", 2.0, $"PieceUnlockRules.Clean: returns {result} (line 19)");
+            return result;
         }
 
         // Membership is keyed by the clean prefab name.
@@ -71,12 +71,11 @@ namespace DrainTarPit.Building
         internal static bool KnownAnswer(bool gameAnswer, bool modOn, bool isOurs, bool unlockItemCollected)
         {
             if (RuleLog.IsOn()) RuleLog.Every("PieceUnlockRules.KnownAnswer", 2.0, $"PieceUnlockRules.KnownAnswer(gameAnswer={gameAnswer}, modOn={modOn}, isOurs={isOurs}, unlockItemCollected={unlockItemCollected})");
-            if (!modOn || !isOurs) { var trueResult = gameAnswer; if (RuleLog.IsOn()) RuleLog.Every("PieceUnlockRules.KnownAnswer:60", 2.0, $"PieceUnlockRules.KnownAnswer: returns {trueResult} (line 60)"); return trueResult; }   // foreign, or mod opted out
+            if (!modOn || !isOurs) { if (RuleLog.IsOn()) RuleLog.Every("PieceUnlockRules.KnownAnswer:60", 2.0, $"PieceUnlockRules.KnownAnswer: returns {gameAnswer} (line 60)"); return gameAnswer; }   // foreign, or mod opted out
             // Past the guard the game's answer is ignored: a piece the game allows stays locked
             // until the item is collected, and one it forbids unlocks once it is.
-            var trueResult_1 = unlockItemCollected;
-            if (RuleLog.IsOn()) RuleLog.Every("PieceUnlockRules.KnownAnswer:63", 2.0, $"PieceUnlockRules.KnownAnswer: returns {trueResult_1} (line 63)");
-            return trueResult_1;
+            if (RuleLog.IsOn()) RuleLog.Every("PieceUnlockRules.KnownAnswer:63", 2.0, $"PieceUnlockRules.KnownAnswer: returns {unlockItemCollected} (line 63)");
+            return unlockItemCollected;
         }
     }
 }
