@@ -11,8 +11,6 @@ namespace DrainTarPit.Building
 {
     // The pure unlock rules: which requirement a piece name means and how
     // the answer is derived. No HarmonyLib, no game state.
-    //
-    //   Wrapped in RuleLog for RULE verification (Building).
     internal static class PieceUnlockRules
     {
         /// <summary>
