@@ -70,15 +70,15 @@ namespace DrainTarPit.Building
             if (RuleLog.IsOn()) ModLog.Every("PieceTilt.Euler", 2.0, $"PieceTilt.Euler(x={x}, y={y}, z={z})");
             if (!GhostIsDtp)
             {
-                var resultA = Quaternion.Euler(x, y, z);
-                if (RuleLog.IsOn()) ModLog.Every("PieceTilt.Euler:47", 2.0, $"PieceTilt.Euler: returns {resultA} (line 47)");
-                return resultA;
+                var plain = Quaternion.Euler(x, y, z);
+                if (RuleLog.IsOn()) ModLog.Every("PieceTilt.Euler:47", 2.0, $"PieceTilt.Euler: returns {plain} (line 47)");
+                return plain;
             }
             // If the game passes (0, 90, 0) with Pitch 15 and Roll 30, the result is
             // Quaternion.Euler(15, 90, 30), so the heading is kept and the tilt is layered on.
-            var resultB = Quaternion.Euler(x + Pitch, y, z + Roll);
-            if (RuleLog.IsOn()) ModLog.Every("PieceTilt.Euler:48", 2.0, $"PieceTilt.Euler: returns {resultB} (line 48)");
-            return resultB;
+            var tilted = Quaternion.Euler(x + Pitch, y, z + Roll);
+            if (RuleLog.IsOn()) ModLog.Every("PieceTilt.Euler:48", 2.0, $"PieceTilt.Euler: returns {tilted} (line 48)");
+            return tilted;
         }
 
         /// Postfix: adjust the tilt from <TiltKey>/<TiltResetKey> or their gamepad buttons
