@@ -189,9 +189,8 @@ namespace DrainTarPit.Building
                 try { if (d.ShowHoseLook()) n++; }
                 catch (System.Exception ex) { if (RuleLog.IsOn()) ModLog.Warn("ShowHoseLook " + d.name + ": " + ex.Message); }
             }
-            int res = n;
-            if (RuleLog.IsOn()) ModLog.Every("DtpPiece.ShowAllHoseLooks:109", 2, "DtpPiece.ShowAllHoseLooks: returns " + res + " (line 109)");
-            return res;
+            if (RuleLog.IsOn()) ModLog.Every("DtpPiece.ShowAllHoseLooks:109", 2, "DtpPiece.ShowAllHoseLooks: returns " + n + " (line 109)");
+            return n;
         }
 
         public const string ZLiquid = "DTP_liquid";
