@@ -72,7 +72,7 @@ namespace DrainTarPit.Visuals
             }
 
             if (_shader == null)
-                ModLog.Error($"No usable replacement shader found; materials will render pink (shader={((UnityEngine.Object)_shader != (UnityEngine.Object)null)}).");
+                ModLog.Error($"No usable replacement shader found; materials will render pink (shader={_shader != null}).");
             else
             {
                 ModLog.Info($"Material shader: {_shader.name}");
@@ -608,7 +608,7 @@ namespace DrainTarPit.Visuals
                     // Set before logging, so the warning appears once per session even though
                     // every later call with no shader reaches this branch.
                     _noStandardLogged = true;
-                    ModLog.Warn($"ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid (shader={(UnityEngine.Object)std != (UnityEngine.Object)null}).");
+                    ModLog.Warn($"ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid (shader={std != null}).");
                 }
                 // From here on the request is treated as solid, so every wall slot is set back to
                 // its solid material.
