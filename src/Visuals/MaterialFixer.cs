@@ -79,9 +79,8 @@ namespace DrainTarPit.Visuals
                 // This writes nothing unless the DebugLog setting is on.
                 LogShaderProperties(_shader);
             }
-            var result = _shader;
-            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.ResolveShader:52", 2d, $"MaterialFixer.ResolveShader: returns {result} (line 52)");
-            return result;
+            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.ResolveShader:52", 2d, $"MaterialFixer.ResolveShader: returns {_shader} (line 52)");
+            return _shader;
         }
 
         /// <summary>Shader.Find, then the game's prefabs. Any failure is logged.</summary>
@@ -636,8 +635,8 @@ namespace DrainTarPit.Visuals
                 r.sharedMaterials = mats;
                 touched++;
             }
-            { int __dtpRet = touched; if (DrainTarPit.Core.RuleLog.IsOn()) { ModLog.Every("MaterialFixer.ApplyLook:321", 2d, $"MaterialFixer.ApplyLook: returns {__dtpRet} (line 321)"); } return __dtpRet; }
-
+            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.ApplyLook:321", 2d, $"MaterialFixer.ApplyLook: returns {touched} (line 321)");
+            return touched;
         }
 
         // The shader the translucent copies are built on.
@@ -679,8 +678,8 @@ namespace DrainTarPit.Visuals
                 var s = FindShader(name);
                 if (s != null) { _clearShader = s; ModLog.Info($"ClearHoses shader: {s.name}"); break; }
             }
-            { var __dtpRet = _clearShader; if (DrainTarPit.Core.RuleLog.IsOn()) { ModLog.Every("MaterialFixer.ResolveClearShader:336", 2d, $"MaterialFixer.ResolveClearShader: returns {__dtpRet} (line 336)"); } return __dtpRet; }
-
+            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.ResolveClearShader:336", 2d, $"MaterialFixer.ResolveClearShader: returns {_clearShader} (line 336)");
+            return _clearShader;
         }
 
         /// <summary>A translucent copy of src: same main texture, alpha blended.
