@@ -386,17 +386,17 @@ namespace DrainTarPit.Visuals
                 c.SetColor("_Color", sn == "Sprites/Default" ? new Color(1f, 1f, 1f, a) : new Color(0.55f, 0.5f, 0.4f, a));
         }
 
-        private static Material Clear(Material src, Shader std, float opacity)
+        private static Material Clear(Material src, Shader clearShader, float opacity)
         {
             // Opacity steps get rounded to 1% and kept in the cache key.
             opacity = Mathf.Clamp(Mathf.Round(opacity * 100f) / 100f, 0.01f, 1f);
             string key = src.GetInstanceID() + "|" + Mathf.RoundToInt(opacity * 100f);
             if (ClearCache.TryGetValue(key, out Material cached) && cached != null) return cached;
 
-            var m = new Material(std) { name = src.name + "_clear" };
+            var m = new Material(clearShader) { name = src.name + "_clear" };
             Texture mossy = src.HasProperty("_MainTex") ? src.GetTexture("_MainTex") : null;
             if (mossy != null && m.HasProperty("_MainTex")) m.mainTexture = mossy;
-            if (std.name != "Standard")
+            if (clearShader.name != "Standard")
             {
                 if (m.HasProperty("_SrcBlend")) m.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
                 if (m.HasProperty("_DstBlend")) m.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);

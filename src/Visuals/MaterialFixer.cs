@@ -598,8 +598,8 @@ namespace DrainTarPit.Visuals
                               && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null;
             // The clear shader is looked up only when a translucent look is wanted, and
             // ResolveClearShader caches it after the first lookup.
-            Shader std = wantsClear ? ResolveClearShader() : null;
-            if (wantsClear && std == null)
+            Shader clearShader = wantsClear ? ResolveClearShader() : null;
+            if (wantsClear && clearShader == null)
             {
                 // No transparency-capable shader at all: the hoses keep their solid look.
                 if (!_noStandardLogged)
@@ -607,7 +607,7 @@ namespace DrainTarPit.Visuals
                     // Set before logging, so the warning appears once per session even though
                     // every later call with no shader reaches this branch.
                     _noStandardLogged = true;
-                    ModLog.Warn($"ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid (shader={std != null}).");
+                    ModLog.Warn($"ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid (shader={clearShader != null}).");
                 }
                 // From here on the request is treated as solid, so every wall slot is set back to
                 // its solid material.
@@ -627,7 +627,7 @@ namespace DrainTarPit.Visuals
                 // The copy is always built from the solid material, so changing opacity never
                 // makes a copy of a copy. Going from 0.5 to 0.3 maps the 0.5 copy back to its
                 // origin, then to the cached or new 0.3 copy.
-                var target = wantsClear ? Clear(solid, std, opacity) : solid;
+                var target = wantsClear ? Clear(solid, clearShader, opacity) : solid;
                 if (target == current) continue;     // shared material already at this look: nothing to change
                 mats[wall] = target;
                 // The sharedMaterials getter hands back a new array, so the edited array must be
@@ -684,9 +684,9 @@ namespace DrainTarPit.Visuals
 
         /// <summary>A translucent copy of src: same main texture, alpha blended.
         /// The result is cached per source material and opacity so repeated calls do not pile up copies.</summary>
-        private static Material Clear(Material src, Shader std, float opacity)
+        private static Material Clear(Material src, Shader clearShader, float opacity)
         {
-            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.Clear", 2d, $"MaterialFixer.Clear(src={src}, std={std}, opacity={opacity})");
+            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.Clear", 2d, $"MaterialFixer.Clear(src={src}, clearShader={clearShader}, opacity={opacity})");
             // Round the opacity to hundredths so that it works as a stable cache key.
             opacity = Mathf.Clamp(Mathf.Round(opacity * 100f) / 100f, 0.01f, 1f);
             // Example: an opacity of 0.456 rounds to 0.46 and gives the key "<id>|46", while 0
@@ -703,13 +703,13 @@ namespace DrainTarPit.Visuals
 
             // The copy is built fresh from the shader, so only the main texture is carried over
             // from src; normal and mask maps are not.
-            var c = new Material(std) { name = src.name + "_clear" };
+            var c = new Material(clearShader) { name = src.name + "_clear" };
             var albedo = src.HasProperty("_MainTex") ? src.GetTexture("_MainTex") : null;
             if (albedo != null && c.HasProperty("_MainTex")) c.mainTexture = albedo;
 
             // Alpha blending, no depth writes, transparent queue. Each toggle is guarded with HasProperty on
             // shaders other than Standard, so a shader that lacks one keeps its own default.
-            if (std.name != "Standard")
+            if (clearShader.name != "Standard")
             {
                 // SrcAlpha with OneMinusSrcAlpha is ordinary alpha blending. Cull Off draws back
                 // faces too.
