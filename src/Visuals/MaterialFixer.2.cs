@@ -20,7 +20,7 @@ namespace DrainTarPit.Visuals
         private static Shader _shader;
         private static bool _resolved;
         private static volatile bool _worldRefreshPending;
-        private static bool _noStandardLogged;
+        private static bool _noClearShaderLogged;
         private static volatile bool _refreshPending;
         private static Shader _clearShader;
         private static bool _clearResolved;
@@ -339,7 +339,7 @@ namespace DrainTarPit.Visuals
             Shader clearShader = wantClear ? ResolveClearShader() : null;
             if (wantClear && clearShader == null)
             {
-                if (!_noStandardLogged) { _noStandardLogged = true; ModLog.Warn("ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid."); }
+                if (!_noClearShaderLogged) { _noClearShaderLogged = true; ModLog.Warn("ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid."); }
                 wantClear = false;
             }
 

@@ -499,7 +499,7 @@ namespace DrainTarPit.Visuals
         }
 
         // Set once the missing transparent shader has been reported, so it is logged only once.
-        private static bool _noStandardLogged;
+        private static bool _noClearShaderLogged;
 
         /// <summary>Called every frame. Runs the queued world-look and build-look refreshes.</summary>
         public static void Tick()
@@ -602,11 +602,11 @@ namespace DrainTarPit.Visuals
             if (wantsClear && clearShader == null)
             {
                 // No transparency-capable shader at all: the hoses keep their solid look.
-                if (!_noStandardLogged)
+                if (!_noClearShaderLogged)
                 {
                     // Set before logging, so the warning appears once per session even though
                     // every later call with no shader reaches this branch.
-                    _noStandardLogged = true;
+                    _noClearShaderLogged = true;
                     ModLog.Warn($"ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid (shader={clearShader != null}).");
                 }
                 // From here on the request is treated as solid, so every wall slot is set back to
