@@ -652,13 +652,13 @@ namespace DrainTarPit.Visuals
             if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.SetOpacity", 2d, $"MaterialFixer.SetOpacity(c={c}, a={a})");
             // A material without a shader gives an empty name and takes the brownish tint, if it
             // has _Color.
-            var clearName = c.shader != null ? c.shader.name : "";
+            var shaderName = c.shader != null ? c.shader.name : "";
             // For Standard, Material.color writes _Color, whose alpha becomes the opacity under
             // alpha blending. A non-Standard shader without _Color gets no tint, and its opacity
             // is left at the shader default.
-            if (clearName == "Standard") c.color = new Color(1f, 1f, 1f, a);
+            if (shaderName == "Standard") c.color = new Color(1f, 1f, 1f, a);
             else if (c.HasProperty("_Color")) c.SetColor("_Color",
-                     clearName == "Sprites/Default" ? new Color(1f, 1f, 1f, a) : new Color(0.55f, 0.5f, 0.4f, a));
+                     shaderName == "Sprites/Default" ? new Color(1f, 1f, 1f, a) : new Color(0.55f, 0.5f, 0.4f, a));
         }
 
         /// <summary>
