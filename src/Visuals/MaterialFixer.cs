@@ -425,15 +425,15 @@ namespace DrainTarPit.Visuals
             if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.BaseName", 2d, $"MaterialFixer.BaseName(m={m})");
             // A null material gives an empty name.
             var n = m != null ? m.name : "";
-            bool grew = true;
+            bool stripped = true;
             // Both suffixes are stripped repeatedly, in any nesting, until neither is left.
             // Example: "Leather_clear (Instance)" loses " (Instance)", then "_clear", and the next
             // pass finds nothing, giving "Leather".
-            while (grew)
+            while (stripped)
             {
-                grew = false;
-                if (n.EndsWith(" (Instance)")) { n = n.Substring(0, n.Length - " (Instance)".Length); grew = true; }
-                if (n.EndsWith("_clear"))      { n = n.Substring(0, n.Length - "_clear".Length); grew = true; }
+                stripped = false;
+                if (n.EndsWith(" (Instance)")) { n = n.Substring(0, n.Length - " (Instance)".Length); stripped = true; }
+                if (n.EndsWith("_clear"))      { n = n.Substring(0, n.Length - "_clear".Length); stripped = true; }
             }
             if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.BaseName:233", 2d, $"MaterialFixer.BaseName: returns {n} (line 233)");
             return n;
