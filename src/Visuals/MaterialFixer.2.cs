@@ -394,8 +394,8 @@ namespace DrainTarPit.Visuals
             if (ClearCache.TryGetValue(key, out Material cached) && cached != null) return cached;
 
             var m = new Material(clearShader) { name = src.name + "_clear" };
-            Texture mossy = src.HasProperty("_MainTex") ? src.GetTexture("_MainTex") : null;
-            if (mossy != null && m.HasProperty("_MainTex")) m.mainTexture = mossy;
+            Texture albedo = src.HasProperty("_MainTex") ? src.GetTexture("_MainTex") : null;
+            if (albedo != null && m.HasProperty("_MainTex")) m.mainTexture = albedo;
             if (clearShader.name != "Standard")
             {
                 if (m.HasProperty("_SrcBlend")) m.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
