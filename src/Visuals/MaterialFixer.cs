@@ -72,16 +72,15 @@ namespace DrainTarPit.Visuals
             }
 
             if (_shader == null)
-                ModLog.Error($"No usable replacement shader found; materials will render pink (shader={((UnityEngine.Object)_shader != (UnityEngine.Object)null)}).");
+                ModLog.Error($"No usable replacement shader found; materials will render pink (shader={_shader != null}).");
             else
             {
                 ModLog.Info($"Material shader: {_shader.name}");
                 // This writes nothing unless the DebugLog setting is on.
                 LogShaderProperties(_shader);
             }
-            var result = _shader;
-            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.ResolveShader:52", 2d, $"MaterialFixer.ResolveShader: returns {result} (line 52)");
-            return result;
+            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.ResolveShader:52", 2d, $"MaterialFixer.ResolveShader: returns {_shader} (line 52)");
+            return _shader;
         }
 
         /// <summary>Shader.Find, then the game's prefabs. Any failure is logged.</summary>
@@ -426,15 +425,15 @@ namespace DrainTarPit.Visuals
             if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.BaseName", 2d, $"MaterialFixer.BaseName(m={m})");
             // A null material gives an empty name.
             var n = m != null ? m.name : "";
-            bool grew = true;
+            bool stripped = true;
             // Both suffixes are stripped repeatedly, in any nesting, until neither is left.
             // Example: "Leather_clear (Instance)" loses " (Instance)", then "_clear", and the next
             // pass finds nothing, giving "Leather".
-            while (grew)
+            while (stripped)
             {
-                grew = false;
-                if (n.EndsWith(" (Instance)")) { n = n.Substring(0, n.Length - " (Instance)".Length); grew = true; }
-                if (n.EndsWith("_clear"))      { n = n.Substring(0, n.Length - "_clear".Length); grew = true; }
+                stripped = false;
+                if (n.EndsWith(" (Instance)")) { n = n.Substring(0, n.Length - " (Instance)".Length); stripped = true; }
+                if (n.EndsWith("_clear"))      { n = n.Substring(0, n.Length - "_clear".Length); stripped = true; }
             }
             if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.BaseName:233", 2d, $"MaterialFixer.BaseName: returns {n} (line 233)");
             return n;
@@ -500,7 +499,7 @@ namespace DrainTarPit.Visuals
         }
 
         // Set once the missing transparent shader has been reported, so it is logged only once.
-        private static bool _noStandardLogged;
+        private static bool _noClearShaderLogged;
 
         /// <summary>Called every frame. Runs the queued world-look and build-look refreshes.</summary>
         public static void Tick()
@@ -599,16 +598,16 @@ namespace DrainTarPit.Visuals
                               && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null;
             // The clear shader is looked up only when a translucent look is wanted, and
             // ResolveClearShader caches it after the first lookup.
-            Shader std = wantsClear ? ResolveClearShader() : null;
-            if (wantsClear && std == null)
+            Shader clearShader = wantsClear ? ResolveClearShader() : null;
+            if (wantsClear && clearShader == null)
             {
                 // No transparency-capable shader at all: the hoses keep their solid look.
-                if (!_noStandardLogged)
+                if (!_noClearShaderLogged)
                 {
                     // Set before logging, so the warning appears once per session even though
                     // every later call with no shader reaches this branch.
-                    _noStandardLogged = true;
-                    ModLog.Warn($"ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid (shader={(UnityEngine.Object)std != (UnityEngine.Object)null}).");
+                    _noClearShaderLogged = true;
+                    ModLog.Warn($"ClearHoses: no transparent-capable shader found (tried Standard, Sprites/Default, Hidden/Internal-Colored) - hoses stay solid (shader={clearShader != null}).");
                 }
                 // From here on the request is treated as solid, so every wall slot is set back to
                 // its solid material.
@@ -628,7 +627,7 @@ namespace DrainTarPit.Visuals
                 // The copy is always built from the solid material, so changing opacity never
                 // makes a copy of a copy. Going from 0.5 to 0.3 maps the 0.5 copy back to its
                 // origin, then to the cached or new 0.3 copy.
-                var target = wantsClear ? Clear(solid, std, opacity) : solid;
+                var target = wantsClear ? Clear(solid, clearShader, opacity) : solid;
                 if (target == current) continue;     // shared material already at this look: nothing to change
                 mats[wall] = target;
                 // The sharedMaterials getter hands back a new array, so the edited array must be
@@ -636,8 +635,8 @@ namespace DrainTarPit.Visuals
                 r.sharedMaterials = mats;
                 touched++;
             }
-            { int __dtpRet = touched; if (DrainTarPit.Core.RuleLog.IsOn()) { ModLog.Every("MaterialFixer.ApplyLook:321", 2d, $"MaterialFixer.ApplyLook: returns {__dtpRet} (line 321)"); } return __dtpRet; }
-
+            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.ApplyLook:321", 2d, $"MaterialFixer.ApplyLook: returns {touched} (line 321)");
+            return touched;
         }
 
         // The shader the translucent copies are built on.
@@ -653,13 +652,13 @@ namespace DrainTarPit.Visuals
             if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.SetOpacity", 2d, $"MaterialFixer.SetOpacity(c={c}, a={a})");
             // A material without a shader gives an empty name and takes the brownish tint, if it
             // has _Color.
-            var clearName = c.shader != null ? c.shader.name : "";
+            var shaderName = c.shader != null ? c.shader.name : "";
             // For Standard, Material.color writes _Color, whose alpha becomes the opacity under
             // alpha blending. A non-Standard shader without _Color gets no tint, and its opacity
             // is left at the shader default.
-            if (clearName == "Standard") c.color = new Color(1f, 1f, 1f, a);
+            if (shaderName == "Standard") c.color = new Color(1f, 1f, 1f, a);
             else if (c.HasProperty("_Color")) c.SetColor("_Color",
-                     clearName == "Sprites/Default" ? new Color(1f, 1f, 1f, a) : new Color(0.55f, 0.5f, 0.4f, a));
+                     shaderName == "Sprites/Default" ? new Color(1f, 1f, 1f, a) : new Color(0.55f, 0.5f, 0.4f, a));
         }
 
         /// <summary>
@@ -679,15 +678,15 @@ namespace DrainTarPit.Visuals
                 var s = FindShader(name);
                 if (s != null) { _clearShader = s; ModLog.Info($"ClearHoses shader: {s.name}"); break; }
             }
-            { var __dtpRet = _clearShader; if (DrainTarPit.Core.RuleLog.IsOn()) { ModLog.Every("MaterialFixer.ResolveClearShader:336", 2d, $"MaterialFixer.ResolveClearShader: returns {__dtpRet} (line 336)"); } return __dtpRet; }
-
+            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.ResolveClearShader:336", 2d, $"MaterialFixer.ResolveClearShader: returns {_clearShader} (line 336)");
+            return _clearShader;
         }
 
         /// <summary>A translucent copy of src: same main texture, alpha blended.
         /// The result is cached per source material and opacity so repeated calls do not pile up copies.</summary>
-        private static Material Clear(Material src, Shader std, float opacity)
+        private static Material Clear(Material src, Shader clearShader, float opacity)
         {
-            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.Clear", 2d, $"MaterialFixer.Clear(src={src}, std={std}, opacity={opacity})");
+            if (DrainTarPit.Core.RuleLog.IsOn()) ModLog.Every("MaterialFixer.Clear", 2d, $"MaterialFixer.Clear(src={src}, clearShader={clearShader}, opacity={opacity})");
             // Round the opacity to hundredths so that it works as a stable cache key.
             opacity = Mathf.Clamp(Mathf.Round(opacity * 100f) / 100f, 0.01f, 1f);
             // Example: an opacity of 0.456 rounds to 0.46 and gives the key "<id>|46", while 0
@@ -704,13 +703,13 @@ namespace DrainTarPit.Visuals
 
             // The copy is built fresh from the shader, so only the main texture is carried over
             // from src; normal and mask maps are not.
-            var c = new Material(std) { name = src.name + "_clear" };
+            var c = new Material(clearShader) { name = src.name + "_clear" };
             var albedo = src.HasProperty("_MainTex") ? src.GetTexture("_MainTex") : null;
             if (albedo != null && c.HasProperty("_MainTex")) c.mainTexture = albedo;
 
             // Alpha blending, no depth writes, transparent queue. Each toggle is guarded with HasProperty on
             // shaders other than Standard, so a shader that lacks one keeps its own default.
-            if (std.name != "Standard")
+            if (clearShader.name != "Standard")
             {
                 // SrcAlpha with OneMinusSrcAlpha is ordinary alpha blending. Cull Off draws back
                 // faces too.
