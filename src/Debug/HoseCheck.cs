@@ -78,12 +78,12 @@ namespace DrainTarPit.Debug
 
             if (target == null)
             {
-                string result1 = "hosecheck: no hose at the crosshair or within " + Reach + " m";
+                string noHose = "hosecheck: no hose at the crosshair or within " + Reach + " m";
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Verbose("HoseCheck.Run: returns " + result1 + " (line 41)");
+                    ModLog.Verbose("HoseCheck.Run: returns " + noHose + " (line 41)");
                 }
-                return result1;
+                return noHose;
             }
 
             var sb = new StringBuilder();
@@ -121,19 +121,19 @@ namespace DrainTarPit.Debug
                 var mats = r.sharedMaterials;
                 for (int i = 0; i < mats.Length; i++)
                 {
-                    var m2 = mats[i];
-                    if (m2 == null)
+                    var mat = mats[i];
+                    if (mat == null)
                     {
                         sb.Append("\n    [" + i + "] null");
                         continue;
                     }
 
                     sb.Append($"\n    [{i}] " +
-                              $"{m2.name} shader {(m2.shader != null ? m2.shader.name : "none")}, " +
-                              $"mode {(m2.HasProperty("_Mode") ? m2.GetFloat("_Mode").ToString("0") : "-")}, queue {m2.renderQueue}, " +
-                              $"colour alpha {(m2.HasProperty("_Color") ? m2.color.a.ToString("0.00") : "-")}, " +
-                              $"ALPHABLEND {m2.IsKeywordEnabled("_ALPHABLEND_ON")}, " +
-                              $"our see-through copy {MaterialFixer.IsClearCopy(m2)}");
+                              $"{mat.name} shader {(mat.shader != null ? mat.shader.name : "none")}, " +
+                              $"mode {(mat.HasProperty("_Mode") ? mat.GetFloat("_Mode").ToString("0") : "-")}, queue {mat.renderQueue}, " +
+                              $"colour alpha {(mat.HasProperty("_Color") ? mat.color.a.ToString("0.00") : "-")}, " +
+                              $"ALPHABLEND {mat.IsKeywordEnabled("_ALPHABLEND_ON")}, " +
+                              $"our see-through copy {MaterialFixer.IsClearCopy(mat)}");
                 }
             }
 
