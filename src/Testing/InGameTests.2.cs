@@ -67,9 +67,9 @@ namespace DrainTarPit.Testing
                 : registered
                     .Where(n => !table.m_pieces.Any(p => p != null && p.name == n)).ToList();
             string verdict;
-            if (registered.Count != 6)
+            if (registered.Count != PieceRegistrar.ExpectedPieces)
             {
-                verdict = "FAIL: " + registered.Count + " of " + 6 + " pieces registered ("
+                verdict = "FAIL: " + registered.Count + " of " + PieceRegistrar.ExpectedPieces + " pieces registered ("
                     + string.Join(", ", registered) + ")";
             }
             else if (missingPrefab.Count > 0)

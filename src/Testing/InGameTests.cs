@@ -52,20 +52,21 @@ namespace DrainTarPit.Testing
             if (ZNetScene.instance == null) return "SKIP: ZNetScene not ready";
             var missing = names.Where(n => ZNetScene.instance.GetPrefab(n) == null).ToList();
             var hammer = HammerPieces();
-            // When HammerPieces finds no table, every registered name counts as unregistered.
-            var unregistered = hammer == null ? names.ToList() : names.Where(n => !hammer.m_pieces.Any(p => p != null && p.name == n)).ToList();
+            // When HammerPieces finds no table, every registered name counts as missing from the
+            // Hammer.
+            var missingFromHammer = hammer == null ? names.ToList() : names.Where(n => !hammer.m_pieces.Any(p => p != null && p.name == n)).ToList();
             string result;
             // The checks run in order: exactly 6 names first, then the scene, then the Hammer, so
             // only the first problem is reported. For example, 5 names give "FAIL: 5 of 6 pieces
             // registered" even if some are also missing from the scene.
-            if (names.Count != 6)
+            if (names.Count != PieceRegistrar.ExpectedPieces)
                 result = "FAIL: " + names.Count + " of 6 pieces registered (" +
                          string.Join(", ", names) + ")";
             else if (missing.Count > 0)
                 result = "FAIL: not in ZNetScene: " + string.Join(", ", missing);
-            else if (unregistered.Count > 0)
+            else if (missingFromHammer.Count > 0)
                 result = "FAIL: not in the Hammer build table" +
-                         (hammer == null ? " (Hammer not found)" : "") + ": " + string.Join(", ", unregistered);
+                         (hammer == null ? " (Hammer not found)" : "") + ": " + string.Join(", ", missingFromHammer);
             else
                 result = "PASS: " + names.Count + " pieces in ZNetScene and the Hammer (" + string.Join(", ", names) + ")";
             ModLog.Verbose("InGameTests: World_PiecesRegistered -> " + result);
