@@ -20,8 +20,8 @@ namespace DrainTarPit.Testing
         private static bool FeatureRunning(string id)
         {
             // With no current ModInstaller the hook answers false instead of throwing.
-            ModInstaller m = ModInstaller.Current;
-            return m != null && m.Features.IsRunning(id);
+            ModInstaller installer = ModInstaller.Current;
+            return installer != null && installer.Features.IsRunning(id);
         }
 
         /// <summary>
