@@ -13,10 +13,10 @@ namespace DrainTarPit.Testing
     // Test lab hooks, found by their hook ids.
     internal static class ModTestHooks
     {
-        [KydlCore.Common.TestHook("draintarpit.arena")]
-        private static string Arena() => KydlCore.Common.TestArena.MovePlayer();
+        [TestHook("draintarpit.arena")]
+        private static string Arena() => TestArena.MovePlayer();
 
-        [KydlCore.Common.TestHook("draintarpit.featureRunning")]
+        [TestHook("draintarpit.featureRunning")]
         private static bool FeatureRunning(string id)
         {
             // With no current ModInstaller the hook answers false instead of throwing.
@@ -27,10 +27,10 @@ namespace DrainTarPit.Testing
         /// <summary>
         /// Uses the same mod id as HubTabs, so passing "settings" checks that page's tab.
         /// </summary>
-        [KydlCore.Common.TestHook("draintarpit.tabRegistered")]
+        [TestHook("draintarpit.tabRegistered")]
         private static bool TabRegistered(string id) => KyHub.HasTab("com.velvemex.DrainTarPit", id);
 
-        [KydlCore.Common.TestHook("draintarpit.selftest")]
-        private static string SelfTest() => KydlCore.Common.TestLabSupport.RunInGameTests(typeof(InGameTests), true);
+        [TestHook("draintarpit.selftest")]
+        private static string SelfTest() => TestLabSupport.RunInGameTests(typeof(InGameTests), true);
     }
 }
