@@ -109,27 +109,27 @@ namespace DrainTarPit.Ui
 
         private static string LoadFonts()
         {
-            Font norseEmoji = null;
+            Font emojiFont = null;
             foreach (Font f in Resources.FindObjectsOfTypeAll<Font>())
             {
                 if (f == null) continue;
                 string n = f.name;
                 if (n == "Norse") _bodyFont = f;
                 else if (n == "Norsebold") _titleFont = f;
-                else if (n == "NotoEmoji-Regular") norseEmoji = f;
+                else if (n == "NotoEmoji-Regular") emojiFont = f;
             }
             if (_titleFont == null) _titleFont = _bodyFont;
             if (_bodyFont == null) _bodyFont = _titleFont;
-            if (norseEmoji == null)
-                norseEmoji = UnityEngine.Font.CreateDynamicFontFromOSFont(
+            if (emojiFont == null)
+                emojiFont = UnityEngine.Font.CreateDynamicFontFromOSFont(
                     new[] { "Segoe UI Emoji", "Segoe UI Symbol", "Noto Emoji" }, 32);
 
-            FontAsset emoji = MakeAsset(norseEmoji, null);
+            FontAsset emoji = MakeAsset(emojiFont, null);
             _bodyAsset = MakeAsset(_bodyFont, emoji);
             _titleAsset = _titleFont == _bodyFont ? _bodyAsset : MakeAsset(_titleFont, emoji);
 
             return "text font " + Describe(_bodyFont, _bodyAsset) + ", title font " + Describe(_titleFont, _titleAsset) +
-                   ", emoji font " + Describe(norseEmoji, emoji);
+                   ", emoji font " + Describe(emojiFont, emoji);
         }
 
         private static string Describe(Font f, FontAsset a)
