@@ -306,12 +306,12 @@ namespace DrainTarPit.Ui
             handle.RegisterCallback<PointerMoveEvent>(e =>
             {
                 if (!dragging) return;
-                Vector2 left = panelAnchor + (Vector2)e.position - pointerAnchor;
+                Vector2 topLeft = panelAnchor + (Vector2)e.position - pointerAnchor;
                 VisualElement parent = target.parent;
                 float maxRight = parent != null ? parent.resolvedStyle.width - 80f : 2000f;
                 float maxDown = parent != null ? parent.resolvedStyle.height - 40f : 2000f;
-                target.style.left = Mathf.Clamp(left.x, -target.resolvedStyle.width + 80f, maxRight);
-                target.style.top = Mathf.Clamp(left.y, 0f, maxDown);
+                target.style.left = Mathf.Clamp(topLeft.x, -target.resolvedStyle.width + 80f, maxRight);
+                target.style.top = Mathf.Clamp(topLeft.y, 0f, maxDown);
             }, TrickleDown.NoTrickleDown);
 
             handle.RegisterCallback<PointerUpEvent>(e =>
