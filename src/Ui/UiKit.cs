@@ -469,7 +469,7 @@ namespace DrainTarPit.Ui
 
             _bar.RegisterCallback<PointerDownEvent>(e =>
             {
-                if ((object)e.target != _bar) return;
+                if (e.target != _bar) return;
                 ScrollBy(e.localPosition.y < _thumb.layout.y ? -ViewH * 0.9f : ViewH * 0.9f);
             }, TrickleDown.NoTrickleDown);
         }
