@@ -23,7 +23,7 @@ namespace DrainTarPit.Ui {
             Color hot = primary ? UiKit.Gold : UiKit.PanelHover;
             b.style.backgroundColor = bg;
             b.style.color           = primary ? UiKit.OnDark : UiKit.Text;
-            b.style.fontSize        = 21f;
+            b.style.fontSize        = UiKit.ButtonSize;
             UiKit.Borders(b, 1f, UiKit.Border);
             UiKit.Radius(b, 4f);
             UiKit.Pad(b, 6f, 14f);
@@ -41,7 +41,7 @@ namespace DrainTarPit.Ui {
             var b = new Button(() => { UiLog.Verbose("Ui: field '" + text + "' opened"); onClick?.Invoke(); }) { text = text };
             b.style.backgroundColor = UiKit.Track;
             b.style.color = UiKit.Gold;
-            b.style.fontSize = 22f;
+            b.style.fontSize = UiKit.FontSize;
             UiKit.Borders(b, 1f, UiKit.Border);
             UiKit.Radius(b, 4f);
             UiKit.Pad(b, 5f, 10f);
@@ -61,7 +61,7 @@ namespace DrainTarPit.Ui {
             box.style.flexShrink = 0f;
             box.style.marginTop = 16f;
             box.style.marginBottom = 6f;
-            var t = UiKit.Label(text.ToUpperInvariant(), 24f, UiKit.Gold, true);
+            var t = UiKit.Label(text.ToUpperInvariant(), UiKit.SectionSize, UiKit.Gold, true);
             t.style.letterSpacing = 1.5f;
             box.Add(t);
             var rule = new VisualElement();
@@ -74,7 +74,7 @@ namespace DrainTarPit.Ui {
 
         // A line of secondary text that wraps across the width it is given.
         internal static Label Note(string text) {
-            var l = UiKit.Label(text, 18f, UiKit.TextDim);
+            var l = UiKit.Label(text, UiKit.SmallSize, UiKit.TextDim);
             l.style.whiteSpace = WhiteSpace.Normal;
             l.style.flexShrink = 0f;
             l.style.marginTop = l.style.marginBottom = 2f;
@@ -89,7 +89,7 @@ namespace DrainTarPit.Ui {
             row.style.alignItems = Align.Center;
             row.style.flexShrink = 0f;
             row.style.marginTop = row.style.marginBottom = 4f;
-            var l = UiKit.Label(label, 22f);
+            var l = UiKit.Label(label, UiKit.FontSize);
             l.style.width = 170f;
             l.style.flexShrink = 0f;
             row.Add(l);
@@ -117,7 +117,7 @@ namespace DrainTarPit.Ui {
             f.style.marginLeft = f.style.marginRight = 0f;
             f.style.marginTop = f.style.marginBottom = 0f;
             f.style.flexShrink = 0f;
-            StyleInput(f, 22);
+            StyleInput(f, UiKit.FontSize);
             f.RegisterValueChangedCallback(e => changed?.Invoke(e.newValue));
             return f;
         }
@@ -170,7 +170,7 @@ namespace DrainTarPit.Ui {
             UiKit.Fade(knob, "left", "background-color");
             sw.Add(knob);
             row.Add(sw);
-            row.Add(UiKit.Label(text, 22f));
+            row.Add(UiKit.Label(text, UiKit.FontSize));
 
             bool state = on;
             void Paint() {
@@ -325,7 +325,7 @@ namespace DrainTarPit.Ui {
                 list.Add(scroll.Root);
                 foreach (string o in options) {
                     string opt = o;
-                    var item = UiKit.Label(label(opt), 22f, opt == cur ? UiKit.Gold : UiKit.Text);
+                    var item = UiKit.Label(label(opt), UiKit.FontSize, opt == cur ? UiKit.Gold : UiKit.Text);
                     item.pickingMode = PickingMode.Position;
                     item.style.height = 36f;
                     item.style.unityTextAlign = TextAnchor.MiddleLeft;
