@@ -366,7 +366,7 @@ namespace DrainTarPit.Ui {
         internal static VisualElement ColorPicker(string hex, Action<string> changed, out Action<string> set) {
             var root = new VisualElement();
             root.style.flexShrink = 0f;
-            var col = ColorUtility.TryParseHtmlString(hex ?? "#FFFFFF", out var c0) ? c0 : Color.white;
+            var col = ColorUtility.TryParseHtmlString(hex ?? "#FFFFFF", out var parsed) ? parsed : Color.white;
             // The preview along the top.
             var preview = new VisualElement();
             preview.style.height = 26f;
@@ -431,7 +431,7 @@ namespace DrainTarPit.Ui {
             root.Add(hexRow);
             Sliders();
             preview.style.backgroundColor = col;
-            set = h => { if (ColorUtility.TryParseHtmlString(h, out var h2)) { col = h2; Sliders(); field.SetValueWithoutNotify(h); preview.style.backgroundColor = col; } };
+            set = h => { if (ColorUtility.TryParseHtmlString(h, out var given)) { col = given; Sliders(); field.SetValueWithoutNotify(h); preview.style.backgroundColor = col; } };
             return root;
         }
     }
