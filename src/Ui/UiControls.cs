@@ -323,8 +323,7 @@ namespace DrainTarPit.Ui {
                 UiKit.Pad(list, 4f, 4f);
                 var scroll = new UiScroll("drop-down");
                 list.Add(scroll.Root);
-                foreach (string o in options) {
-                    string opt = o;
+                foreach (string opt in options) {
                     var item = UiKit.Label(label(opt), UiKit.FontSize, opt == cur ? UiKit.Gold : UiKit.Text);
                     item.pickingMode = PickingMode.Position;
                     item.style.height = 36f;
