@@ -53,16 +53,16 @@ namespace DrainTarPit.Testing
         // Hammer's build table.
         private static string World_PiecesRegistered()
         {
-            System.Collections.Generic.List<string> registered = PieceRegistrar.Registered;
+            List<string> registered = PieceRegistrar.Registered;
             if (ZNetScene.instance == null)
             {
                 return "SKIP: ZNetScene not ready";
             }
 
-            System.Collections.Generic.List<string> missingPrefab = registered
+            List<string> missingPrefab = registered
                 .Where(n => ZNetScene.instance.GetPrefab(n) == null).ToList();
             PieceTable table = HammerPieces();
-            System.Collections.Generic.List<string> missingFromHammer = table == null
+            List<string> missingFromHammer = table == null
                 ? registered.ToList()
                 : registered
                     .Where(n => !table.m_pieces.Any(p => p != null && p.name == n)).ToList();
