@@ -109,27 +109,27 @@ namespace DrainTarPit.Ui
 
         private static string LoadFonts()
         {
-            Font norseEmoji = null;
+            Font emojiFont = null;
             foreach (Font f in Resources.FindObjectsOfTypeAll<Font>())
             {
                 if (f == null) continue;
                 string n = f.name;
                 if (n == "Norse") _bodyFont = f;
                 else if (n == "Norsebold") _titleFont = f;
-                else if (n == "NotoEmoji-Regular") norseEmoji = f;
+                else if (n == "NotoEmoji-Regular") emojiFont = f;
             }
             if (_titleFont == null) _titleFont = _bodyFont;
             if (_bodyFont == null) _bodyFont = _titleFont;
-            if (norseEmoji == null)
-                norseEmoji = UnityEngine.Font.CreateDynamicFontFromOSFont(
+            if (emojiFont == null)
+                emojiFont = UnityEngine.Font.CreateDynamicFontFromOSFont(
                     new[] { "Segoe UI Emoji", "Segoe UI Symbol", "Noto Emoji" }, 32);
 
-            FontAsset emoji = MakeAsset(norseEmoji, null);
+            FontAsset emoji = MakeAsset(emojiFont, null);
             _bodyAsset = MakeAsset(_bodyFont, emoji);
             _titleAsset = _titleFont == _bodyFont ? _bodyAsset : MakeAsset(_titleFont, emoji);
 
             return "text font " + Describe(_bodyFont, _bodyAsset) + ", title font " + Describe(_titleFont, _titleAsset) +
-                   ", emoji font " + Describe(norseEmoji, emoji);
+                   ", emoji font " + Describe(emojiFont, emoji);
         }
 
         private static string Describe(Font f, FontAsset a)
@@ -306,12 +306,12 @@ namespace DrainTarPit.Ui
             handle.RegisterCallback<PointerMoveEvent>(e =>
             {
                 if (!dragging) return;
-                Vector2 left = panelAnchor + (Vector2)e.position - pointerAnchor;
+                Vector2 topLeft = panelAnchor + (Vector2)e.position - pointerAnchor;
                 VisualElement parent = target.parent;
                 float maxRight = parent != null ? parent.resolvedStyle.width - 80f : 2000f;
                 float maxDown = parent != null ? parent.resolvedStyle.height - 40f : 2000f;
-                target.style.left = Mathf.Clamp(left.x, -target.resolvedStyle.width + 80f, maxRight);
-                target.style.top = Mathf.Clamp(left.y, 0f, maxDown);
+                target.style.left = Mathf.Clamp(topLeft.x, -target.resolvedStyle.width + 80f, maxRight);
+                target.style.top = Mathf.Clamp(topLeft.y, 0f, maxDown);
             }, TrickleDown.NoTrickleDown);
 
             handle.RegisterCallback<PointerUpEvent>(e =>
@@ -469,7 +469,7 @@ namespace DrainTarPit.Ui
 
             _bar.RegisterCallback<PointerDownEvent>(e =>
             {
-                if ((object)e.target != _bar) return;
+                if (e.target != _bar) return;
                 ScrollBy(e.localPosition.y < _thumb.layout.y ? -ViewH * 0.9f : ViewH * 0.9f);
             }, TrickleDown.NoTrickleDown);
         }
