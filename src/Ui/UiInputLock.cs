@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using DrainTarPit.Logging;
 using HarmonyLib;
+using KydlCore.Common;
 using UnityEngine;
 
 // Drain Tar Pit UI input lock.
