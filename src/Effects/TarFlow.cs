@@ -16,7 +16,6 @@ using DrainTarPit.Core;
 using DrainTarPit.Drain;
 using KydlCore.Common;
 using UnityEngine;
-using ModLog = KydlCore.Common.ModLog;
 
 /// <summary>
 /// The TarFlow visual: a slug of liquid running along the pump's hoses each
