@@ -707,7 +707,7 @@ internal static class TarFlow
         // Speed is floored at 0.1 so the travel division below stays finite.
         float speed = Mathf.Max(0.1f, ModSettings.LiquidFlowSpeed.Value);
         float now = Time.time;
-        int tooYoung = 0;
+        int tooOld = 0;
         for (int i = 0; i < Slugs.Count; i++)
         {
             Slug s = Slugs[i];
@@ -718,20 +718,20 @@ internal static class TarFlow
             // Example: a 6 m slug at 2 m/s takes 3 s. Started 1 s ago, it matches and the pour
             // waits 2 s; started 4 s ago, it matches with wait 0 (4 is within 3 + 1.5); started 5
             // s ago, it is skipped.
-            if (now - s.T0 > travel + MatchSlack) { tooYoung++; continue; }
+            if (now - s.T0 > travel + MatchSlack) { tooOld++; continue; }
             // Claiming makes a second pour from the same pump pass this slug and take the next
             // one.
             s.Claimed = true;
             float wait = Mathf.Max(0f, s.T0 + travel - now);
             ModLog.Verbose("TarFlow: pour matched to a slug started " + (now - s.T0).ToString("0.00")
                 + " s ago (travel " + travel.ToString("0.00") + " s), waits " + wait.ToString("0.00")
-                + " s" + (tooYoung > 0 ? ", " + tooYoung + " older slugs too old to match" : ""));
+                + " s" + (tooOld > 0 ? ", " + tooOld + " older slugs too old to match" : ""));
             if (RuleLog.IsOn())
                 ModLog.Every("Slug.ClaimArrival:93", 2, "Slug.ClaimArrival: returns " + wait + " (line 93)");
             return wait;
         }
         ModLog.Verbose("TarFlow: pour not matched (no unclaimed slug of this pump"
-            + (tooYoung > 0 ? "; " + tooYoung + " too old" : "") + "), it plays at once");
+            + (tooOld > 0 ? "; " + tooOld + " too old" : "") + "), it plays at once");
         return -1f;
     }
 
