@@ -116,12 +116,12 @@ namespace DrainTarPit.Effects
             {
                 var s = Slugs[i];
                 if (s.Pump != pump || s.Claimed || s.NoPour || s.B == null) continue;
-                var total = s.Total / speed;
-                if (now - s.T0 > total + MatchSlack) { tooOld++; continue; }   // older than its travel plus slack: past its turn
+                var travel = s.Total / speed;
+                if (now - s.T0 > travel + MatchSlack) { tooOld++; continue; }   // older than its travel plus slack: past its turn
                 s.Claimed = true;
-                var wait = Mathf.Max(0f, (s.T0 + total) - now);   // what is left of its travel past now
+                var wait = Mathf.Max(0f, (s.T0 + travel) - now);   // what is left of its travel past now
                 ModLog.Verbose($"TarFlow: pour matched to a slug started {(now - s.T0):0.00} s ago " +
-                               $"(travel {total:0.00} s), waits {wait:0.00} s" +
+                               $"(travel {travel:0.00} s), waits {wait:0.00} s" +
                                (tooOld > 0 ? $", {tooOld} older slugs too old to match" : ""));
                 return wait;
             }
