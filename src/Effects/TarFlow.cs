@@ -397,8 +397,7 @@ internal static class TarFlow
         _mat = new Material(shader) { name = "DTP_TarLiquid" };
         // Slightly brighter than pure black so the river reads against dark
         // wood; still tar (glossy, near-black).
-        var col = new Color(0.035f, 0.028f, 0.02f, 1f);
-        _mat.color = col;
+        _mat.color = new Color(0.035f, 0.028f, 0.02f, 1f);
         if (_mat.HasProperty("_Glossiness")) _mat.SetFloat("_Glossiness", 0.9f);
         if (_mat.HasProperty("_Metallic")) _mat.SetFloat("_Metallic", 0.1f);
         if (RuleLog.IsOn())
