@@ -48,7 +48,7 @@ namespace DrainTarPit.Effects
         }
         private sealed class Slug
         {
-            public Path A, B;          // intake, then outlet
+            public Path Intake, Outlet; // intake, then outlet
             public float T0, Total;
             public bool Claimed;       // a pour has been matched to it and is waiting out the travel
             public bool NoPour;        // nothing to pump, so no pour follows this stroke
@@ -115,7 +115,7 @@ namespace DrainTarPit.Effects
             for (var i = 0; i < Slugs.Count; i++)
             {
                 var s = Slugs[i];
-                if (s.Pump != pump || s.Claimed || s.NoPour || s.B == null) continue;
+                if (s.Pump != pump || s.Claimed || s.NoPour || s.Outlet == null) continue;
                 var travel = s.Total / speed;
                 if (now - s.T0 > travel + MatchSlack) { tooOld++; continue; }   // older than its travel plus slack: past its turn
                 s.Claimed = true;
@@ -183,7 +183,7 @@ namespace DrainTarPit.Effects
                 var lenB = outlet != null ? outlet.Length : 0f;
                 var slug = new Slug
                 {
-                    A = intake, B = outlet, T0 = Time.time, Go = go, Mesh = mesh, Pump = pump,
+                    Intake = intake, Outlet = outlet, T0 = Time.time, Go = go, Mesh = mesh, Pump = pump,
                     NoPour = !takesTar,
                     Total = lenA + (intake != null && outlet != null ? PumpGap : 0f) + lenB
                 };
@@ -418,9 +418,9 @@ namespace DrainTarPit.Effects
             for (var i = Slugs.Count - 1; i >= 0; i--)
             {
                 var s = Slugs[i];
-                var total = (s.A != null ? s.A.Length : 0f) +
-                            (s.A != null && s.B != null ? PumpGap : 0f) +
-                            (s.B != null ? s.B.Length : 0f);
+                var total = (s.Intake != null ? s.Intake.Length : 0f) +
+                            (s.Intake != null && s.Outlet != null ? PumpGap : 0f) +
+                            (s.Outlet != null ? s.Outlet.Length : 0f);
                 var front = (Time.time - s.T0) * speed;
                 var tail = front - length;
                 if (tail >= total)
@@ -430,11 +430,11 @@ namespace DrainTarPit.Effects
                 else
                 {
                     Verts.Clear(); Tris.Clear();
-                    if (s.A != null) AddTube(s.A, tail, front, 0.042f);
-                    if (s.B != null)
+                    if (s.Intake != null) AddTube(s.Intake, tail, front, 0.042f);
+                    if (s.Outlet != null)
                     {
-                        var offset = (s.A != null ? s.A.Length : 0f) + (s.A != null ? PumpGap : 0f);
-                        AddTube(s.B, tail - offset, front - offset, 0.042f);
+                        var offset = (s.Intake != null ? s.Intake.Length : 0f) + (s.Intake != null ? PumpGap : 0f);
+                        AddTube(s.Outlet, tail - offset, front - offset, 0.042f);
                     }
                     s.Mesh.Clear();
                     if (Verts.Count > 0)

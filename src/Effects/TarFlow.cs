@@ -123,7 +123,7 @@ internal static class TarFlow
     /// </summary>
     private sealed class Slug
     {
-        public Path A, B;            // intake chain (strainer side), outlet chain (nozzle side)
+        public Path Intake, Outlet;  // intake chain (strainer side), outlet chain (nozzle side)
         /// <summary>
         /// Total is the intake length, plus PumpGap when both chains exist, plus the outlet length.
         /// </summary>
@@ -302,8 +302,8 @@ internal static class TarFlow
             float la = a != null ? a.Length : 0f, lb = b != null ? b.Length : 0f;
             var s = new Slug
             {
-                A = a,
-                B = b,
+                Intake = a,
+                Outlet = b,
                 T0 = Time.time,
                 Go = created,
                 Mesh = mesh,
@@ -712,7 +712,7 @@ internal static class TarFlow
             Slug s = Slugs[i];
             // Only the outlet chain leads to the trough, so a slug without one, one already
             // claimed, or one with no pour to follow is never matched.
-            if (!ReferenceEquals(s.Pump, pump) || s.Claimed || s.NoPour || s.B == null) continue;
+            if (!ReferenceEquals(s.Pump, pump) || s.Claimed || s.NoPour || s.Outlet == null) continue;
             float travel = s.Total / speed;
             // Example: a 6 m slug at 2 m/s takes 3 s. Started 1 s ago, it matches and the pour
             // waits 2 s; started 4 s ago, it matches with wait 0 (4 is within 3 + 1.5); started 5
@@ -752,9 +752,9 @@ internal static class TarFlow
         for (int i = Slugs.Count - 1; i >= 0; i--)
         {
             Slug s = Slugs[i];
-            float la = s.A != null ? s.A.Length : 0f;
-            float lb = s.B != null ? s.B.Length : 0f;
-            float total = la + (s.A != null && s.B != null ? PumpGap : 0f) + lb;
+            float la = s.Intake != null ? s.Intake.Length : 0f;
+            float lb = s.Outlet != null ? s.Outlet.Length : 0f;
+            float total = la + (s.Intake != null && s.Outlet != null ? PumpGap : 0f) + lb;
             // Example: speed 2 m/s, slug length 0.5 m, age 1.5 s give head 3.0 and tail 2.5.
             float head = (Time.time - s.T0) * speed;       // how far the head has travelled
             float tailArc = head - len;                    // the slug's back end, in path terms
@@ -766,13 +766,13 @@ internal static class TarFlow
             Tris.Clear();
             // Visible stretch of each chain: from tailArc to head, split
             // between the two chains at the pump gap.
-            if (s.A != null) AddTube(s.A, tailArc, head, 0.042f);
-            if (s.B != null)
+            if (s.Intake != null) AddTube(s.Intake, tailArc, head, 0.042f);
+            if (s.Outlet != null)
             {
                 // The outlet path starts after the intake and the gap. With off = 2.6, the
                 // example's outlet stretch runs from -0.1 to 0.4 and clamps to 0 to 0.4.
-                float off = la + (s.A != null ? PumpGap : 0f);
-                AddTube(s.B, tailArc - off, head - off, 0.042f);
+                float off = la + (s.Intake != null ? PumpGap : 0f);
+                AddTube(s.Outlet, tailArc - off, head - off, 0.042f);
             }
             // The mesh is cleared even when nothing is visible, so a slug crossing the pump gap
             // shows nothing instead of its last frame.
