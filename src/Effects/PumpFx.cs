@@ -208,7 +208,7 @@ namespace DrainTarPit.Effects
             // The sound offset is added to the arrival time and then clamped. With t 1.2 and
             // offset −0.3, the visual plays at 1.2 s and the sound at 0.9 s. With no slug and
             // offset 0.2, the visual is now and the sound is at 0.2 s.
-            float munge = Mathf.Max(0f, eta + ModSettings.PourSoundOffset.Value);
+            float soundIn = Mathf.Max(0f, eta + ModSettings.PourSoundOffset.Value);
 
             // water gets its colour from the pool
             WaterColour? style = liquid == PumpLiquid.Water ? PoolHooks.ColourFor(pump, null, pos) : (WaterColour?)null;
@@ -216,7 +216,7 @@ namespace DrainTarPit.Effects
             // The water colour was looked up at call time and is carried into the delayed visual;
             // atNozzle runs right after the visual, at the same moment.
             RunAfter(eta, () => { PourVisual(pos, dir, volume, liquid, style); atNozzle?.Invoke(); });
-            RunAfter(munge, () => PourSound(pos, liquid));
+            RunAfter(soundIn, () => PourSound(pos, liquid));
             ModLog.Verbose("Pour: " + (t >= 0
                 ? "follows the tar slug, reaches the nozzle in " + t.ToString("0.00") + " s"
                 : "no slug to follow, right away"));
