@@ -108,14 +108,13 @@ namespace DrainTarPit.Effects
                 // for 0.5 s.
                 Scratch(pos, "pump_scratch_down", headStart + timing.Up, timing.Down);
 
-                AudioClip? move = stroke;
                 // PeakTime giving a negative value means no blow was found, which selects the
                 // whole-clip branch below.
-                float heavyAt = move != null ? PumpFxSound.PeakTime(move) : -1;   // where the blow is, from the clip's own data
-                if (move == null)
+                float heavyAt = stroke != null ? PumpFxSound.PeakTime(stroke) : -1;   // where the blow is, from the clip's own data
+                if (stroke == null)
                 {
                     ModLog.Verbose("Pump sound: pump_up not loaded yet, no hit this stroke (clip="
-                        + (move != null) + ")");
+                        + (stroke != null) + ")");
                     // The scratch slices are already scheduled by this point, so only the blow is
                     // missing from this stroke.
                     return;
@@ -126,7 +125,7 @@ namespace DrainTarPit.Effects
                 {
                     // Without a known blow, the clip simply starts at the bottom instead of
                     // landing its blow there.
-                    RunAfter(timing.BottomAt, () => PumpFxSound.Sound(pos, move, 1f,
+                    RunAfter(timing.BottomAt, () => PumpFxSound.Sound(pos, stroke, 1f,
                         ModSettings.SoundTailSeconds.Value, false));
                     if (RuleLog.IsOn()) ModLog.Every("StrokeTiming.Stroke:75", 2.0, $"StrokeTiming.Stroke: returns (line 75) - inputs (at={at}, timing={timing})");
                     return;
@@ -140,7 +139,7 @@ namespace DrainTarPit.Effects
                 // on it. With heavyAt 0.3 and the bottom at 1.1, from is 0.22 and the clip starts
                 // at 1.02 s. With heavyAt 0.05, from clamps to 0 and the clip starts at 1.05 s;
                 // either way the blow sounds at 1.1 s.
-                RunAfter(Mathf.Max(0f, timing.BottomAt - (heavyAt - from)), () => PumpFxSound.Sound(pos, move, 1f,
+                RunAfter(Mathf.Max(0f, timing.BottomAt - (heavyAt - from)), () => PumpFxSound.Sound(pos, stroke, 1f,
                     ModSettings.SoundTailSeconds.Value, false, toBlow));
             }
             catch (Exception e)
