@@ -283,27 +283,27 @@ namespace DrainTarPit.Effects
         /// Water has no nozzle sound; its splash plays where it lands.</summary>
         private static void PourSound(Vector3 pos, PumpLiquid liquid)
         {
-            if (!Enabled) { if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("StrokeTiming.PourSound:158", 2.0, $"StrokeTiming.PourSound: returns (line 158) - inputs (pos={pos}, liquid={liquid})"); return; }
+            if (!Enabled) { if (RuleLog.IsOn()) ModLog.Every("StrokeTiming.PourSound:158", 2.0, $"StrokeTiming.PourSound: returns (line 158) - inputs (pos={pos}, liquid={liquid})"); return; }
             try
             {
                 if (liquid == PumpLiquid.Water)
                 {
-                    KydlCore.Common.ModLog.Verbose($"Pour: no nozzle sound for water (the splash plays where it lands), liquid={liquid}");
+                    ModLog.Verbose($"Pour: no nozzle sound for water (the splash plays where it lands), liquid={liquid}");
             return;
                 }     // water has its own splash, where it lands, not a nozzle sound
                 if (!ModSettings.TarSplashSound.Value)
                 {
-            KydlCore.Common.ModLog.Verbose("Pour: tar pour sound off ([Effects] TarSplashSound=" + ModSettings.TarSplashSound.Value + ")");
+            ModLog.Verbose("Pour: tar pour sound off ([Effects] TarSplashSound=" + ModSettings.TarSplashSound.Value + ")");
             return;
                 }
                 // if the pour recording is there it plays, otherwise no sound is made
                 AudioClip? clip = PumpFxSound.Clip("oil_pumped");
-                if (clip == null) { if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("StrokeTiming.PourSound:166", 2.0, $"StrokeTiming.PourSound: returns (line 166) - inputs (pos={pos}, liquid={liquid})"); return; }
+                if (clip == null) { if (RuleLog.IsOn()) ModLog.Every("StrokeTiming.PourSound:166", 2.0, $"StrokeTiming.PourSound: returns (line 166) - inputs (pos={pos}, liquid={liquid})"); return; }
                 // Plays at once; any delay for the tar pour was already applied by the caller
                 // through RunAfter.
                 PumpFxSound.Sound(pos, clip, 1f, 0f, true);
             }
-            catch (Exception e) { KydlCore.Common.ModLog.Warn($"PumpFx: {e.GetType().FullName}: {e.Message} - effects are switched off"); Fail(e); }
+            catch (Exception e) { ModLog.Warn($"PumpFx: {e.GetType().FullName}: {e.Message} - effects are switched off"); Fail(e); }
         }
 
         /// <summary>Read the clips that get reused at once, so the first stroke and the first pour
