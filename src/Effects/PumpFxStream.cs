@@ -180,34 +180,34 @@ namespace DrainTarPit.Effects
             // 0.5 floor.
             Vector3 vel = dir * v;
             // Landing surface below the nozzle, used for the first fall-time estimate.
-            float height1 = HitHeight(pos, GroundBelow(pos));
+            float surfaceY = HitHeight(pos, GroundBelow(pos));
             float fallT = 0.15f;
-            Vector3 impact = new Vector3(pos.x, height1, pos.z);
+            Vector3 impact = new Vector3(pos.x, surfaceY, pos.z);
             // The direction counts as horizontal when the sideways speed exceeds 0.2 m/s (0.04 is
             // its square). Only then does the loop re-aim.
             bool horizontal = vel.x * vel.x + vel.z * vel.z > 0.04f;
             // Each pass solves the fall time to the current surface height, moves the impact by
             // that time, and samples the surface under the new impact for the next pass.
-            for (int bounce = 0; bounce < 3; bounce++) // re-aim at the surface below the estimated impact point
+            for (int pass = 0; pass < 3; pass++) // re-aim at the surface below the estimated impact point
             {
                 // The 0.15 m floor keeps the fall positive even when the surface is at or above
                 // the nozzle.
-                float height = Mathf.Max(0.15f, pos.y - height1);       // outlet height above the surface
+                float height = Mathf.Max(0.15f, pos.y - surfaceY);      // outlet height above the surface
                 // Example: vel.y = 0 and height 2 give sqrt(39.24) / 9.81 ≈ 0.64 s. vel.y = 1
                 // gives (1 + 6.34) / 9.81 ≈ 0.75 s. The result is clamped to 0.1–3 s.
                 fallT = Mathf.Clamp((vel.y + Mathf.Sqrt(vel.y * vel.y + 2f * 9.81f * height)) / 9.81f, 0.1f, 3f);
                 // Horizontal travel is velocity times fall time. For example, 3 m/s sideways over
                 // 0.64 s lands 1.92 m out.
-                impact = new Vector3(pos.x + vel.x * fallT, height1, pos.z + vel.z * fallT);
+                impact = new Vector3(pos.x + vel.x * fallT, surfaceY, pos.z + vel.z * fallT);
                 if (!horizontal) break;                    // straight down → no range scan, fallT final
                 // The probe starts at least at nozzle height and at least 1.5 m above the last
                 // surface, so the downward ray begins above ground that rises toward the impact.
-                Vector3 inAir = new Vector3(impact.x, Mathf.Max(pos.y, height1 + 1.5f), impact.z);
-                height1 = HitHeight(inAir, GroundBelow(inAir));
+                Vector3 inAir = new Vector3(impact.x, Mathf.Max(pos.y, surfaceY + 1.5f), impact.z);
+                surfaceY = HitHeight(inAir, GroundBelow(inAir));
             }
             // The landing uses the last impact x/z and the last sampled surface height, paired
             // with the latest fall time.
-            landing = new StreamLanding(new Vector3(impact.x, height1, impact.z), fallT);
+            landing = new StreamLanding(new Vector3(impact.x, surfaceY, impact.z), fallT);
             // Scales the configured flow time by 0.75 to 1.25 as frac goes from 0 to 1, with a 0.1
             // s floor. For example, 2 s at frac 0.5 stays 2 s.
             float life = Mathf.Max(0.1f, ModSettings.NozzleFlowSeconds.Value * (0.75f + 0.5f * frac)); // hold-scaled
@@ -271,7 +271,7 @@ namespace DrainTarPit.Effects
             // Splash: tiny cone that bounces off the landing surface.
             var goS = new GameObject("DTP_pourSplash");
             // Placed 0.03 m above the landing surface so the splash cone starts just clear of it.
-            goS.transform.position = new Vector3(impact.x, height1 + 0.03f, impact.z);
+            goS.transform.position = new Vector3(impact.x, surfaceY + 0.03f, impact.z);
             goS.transform.rotation = Quaternion.LookRotation(Vector3.up);
             var ss = goS.AddComponent<ParticleSystem>();
             ss.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -310,7 +310,7 @@ namespace DrainTarPit.Effects
             if (!ModSettings.NozzlePuddle.Value) { if (RuleLog.IsOn()) ModLog.Every("PumpFxStream.Stream:154", 2.0, $"PumpFxStream.Stream: returns (line 154) - inputs (pos={pos}, dir={dir}, frac={frac}, amount={amount}, liquid={liquid}, style={style})"); return; }
             var goP = new GameObject("DTP_puddle");
             // Sits 0.025 m above the surface, just under the splash emitter.
-            goP.transform.position = new Vector3(impact.x, height1 + 0.025f, impact.z);
+            goP.transform.position = new Vector3(impact.x, surfaceY + 0.025f, impact.z);
             goP.transform.rotation = Quaternion.LookRotation(Vector3.up);
             var sp = goP.AddComponent<ParticleSystem>();
             sp.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
