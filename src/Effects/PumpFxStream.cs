@@ -394,9 +394,8 @@ namespace DrainTarPit.Effects
             if (RuleLog.IsOn()) ModLog.Every("PumpFxStream.Mat", 2.0, $"PumpFxStream.Mat: cached material={_mat != null}");
             if (_mat != null)
             {
-                var mat = _mat;
-                if (RuleLog.IsOn()) ModLog.Every("PumpFxStream.Mat:202", 2.0, $"PumpFxStream.Mat: returns {(object)mat} (line 202)");
-                return mat;
+                if (RuleLog.IsOn()) ModLog.Every("PumpFxStream.Mat:202", 2.0, $"PumpFxStream.Mat: returns {_mat} (line 202)");
+                return _mat;
             }
             Shader sh = null;
             // Tried in order, and the first shader found wins.
@@ -411,7 +410,7 @@ namespace DrainTarPit.Effects
             }
             if (sh == null)
             {
-                if (RuleLog.IsOn()) ModLog.Every("PumpFxStream.Mat:206", 2.0, $"PumpFxStream.Mat: returns null (line 206) - when sh == null: sh={(object)sh}");
+                if (RuleLog.IsOn()) ModLog.Every("PumpFxStream.Mat:206", 2.0, $"PumpFxStream.Mat: returns null (line 206) - when sh == null: sh={sh}");
                 // A null result is not cached, so the next call searches again.
                 return null;
             }
@@ -431,11 +430,8 @@ namespace DrainTarPit.Effects
             tex.Apply();
             // Cached, so every later call and every effect shares this one material.
             _mat = new Material(sh) { name = "DTP_Droplet", mainTexture = tex };
-            {
-                var mat = _mat;
-                if (RuleLog.IsOn()) ModLog.Every("PumpFxStream.Mat:216", 2.0, $"PumpFxStream.Mat: returns {(object)mat} (line 216)");
-                return mat;
-            }
+            if (RuleLog.IsOn()) ModLog.Every("PumpFxStream.Mat:216", 2.0, $"PumpFxStream.Mat: returns {_mat} (line 216)");
+            return _mat;
         }
 
         /// <summary>
