@@ -125,7 +125,7 @@ namespace DrainTarPit.Effects
             {
                 // Pit / pool surfaces: only when above the ground here and within reach of the point.
                 if (Drain.TarPits.TrySample(p, out var lv, out var d, out float surfY, LiquidType.All)
-                    && d > 0.02f && surfY > h + 0.0f && surfY < p.y + 0.5f)
+                    && d > 0.02f && surfY > h && surfY < p.y + 0.5f)
                 {
                     // Taken only when the sampled depth is over 0.02 m and the surface lies
                     // between the ground and p.y + 0.5. Example: ground 3.0, point 4.0, surface
