@@ -400,7 +400,7 @@ internal static class PumpFxStream
 
         if (shader == null) return null;
 
-        var tex = new Texture2D(16, 16, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
+        var tex = new Texture2D(DROPLET_TEXTURE_SIZE, DROPLET_TEXTURE_SIZE, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
         for (var y = 0; y < DROPLET_TEXTURE_SIZE; y++)
         {
             for (var x = 0; x < DROPLET_TEXTURE_SIZE; x++)
@@ -434,7 +434,7 @@ internal static class PumpFxStream
         main.startLifetime = new ParticleSystem.MinMaxCurve(DROPLET_LIFE_MIN, DROPLET_LIFE_MAX);
         main.startSpeed = new ParticleSystem.MinMaxCurve(0.8f * power, DROPLET_SPEED_MAX * power);
         main.startSize = new ParticleSystem.MinMaxCurve(0.04f, 0.1f);
-        main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.05f, 0.04f, 0.03f, 1f), new Color(0.2f, 0.14f, 0.07f, 1f));
+        main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.05f, 0.04f, 0.03f, 1f), TarLight);
         main.gravityModifier = 1.4f;
         main.simulationSpace = ParticleSystemSimulationSpace.World;
         main.maxParticles = 64;
