@@ -662,20 +662,20 @@ internal static class TarFlow
             Tris.Add(a1); Tris.Add(b1); Tris.Add(b0);
         }
         // Pointed caps at both ends, one tip vertex each.
-        int capStart = Verts.Count;
+        int headTip = Verts.Count;
         // The head tip sits just beyond the last ring, along its tangent; the tail tip sits just
         // behind the first ring.
         Verts.Add(c1 + t1 * radius * 0.9f);
-        int capEndIdx = Verts.Count;
+        int tailTip = Verts.Count;
         Verts.Add(c0 - t0 * radius * 0.9f);
         int last = baseIdx + (n - 1) * Seg;
         for (int j = 0; j < Seg; j++)
         {
             int j1 = (j + 1) % Seg;
-            Tris.Add(last + j); Tris.Add(last + j1); Tris.Add(capStart);
+            Tris.Add(last + j); Tris.Add(last + j1); Tris.Add(headTip);
             // The tail cap lists j1 before j, the reverse of the head cap, because it faces the
             // other way along the path.
-            Tris.Add(baseIdx + j1); Tris.Add(baseIdx + j); Tris.Add(capEndIdx);
+            Tris.Add(baseIdx + j1); Tris.Add(baseIdx + j); Tris.Add(tailTip);
         }
     }
 
