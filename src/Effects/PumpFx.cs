@@ -108,14 +108,13 @@ namespace DrainTarPit.Effects
                 // for 0.5 s.
                 Scratch(pos, "pump_scratch_down", headStart + timing.Up, timing.Down);
 
-                AudioClip? move = stroke;
                 // PeakTime giving a negative value means no blow was found, which selects the
                 // whole-clip branch below.
-                float heavyAt = move != null ? PumpFxSound.PeakTime(move) : -1;   // where the blow is, from the clip's own data
-                if (move == null)
+                float heavyAt = stroke != null ? PumpFxSound.PeakTime(stroke) : -1;   // where the blow is, from the clip's own data
+                if (stroke == null)
                 {
                     ModLog.Verbose("Pump sound: pump_up not loaded yet, no hit this stroke (clip="
-                        + (move != null) + ")");
+                        + (stroke != null) + ")");
                     // The scratch slices are already scheduled by this point, so only the blow is
                     // missing from this stroke.
                     return;
@@ -126,7 +125,7 @@ namespace DrainTarPit.Effects
                 {
                     // Without a known blow, the clip simply starts at the bottom instead of
                     // landing its blow there.
-                    RunAfter(timing.BottomAt, () => PumpFxSound.Sound(pos, move, 1f,
+                    RunAfter(timing.BottomAt, () => PumpFxSound.Sound(pos, stroke, 1f,
                         ModSettings.SoundTailSeconds.Value, false));
                     if (RuleLog.IsOn()) ModLog.Every("StrokeTiming.Stroke:75", 2.0, $"StrokeTiming.Stroke: returns (line 75) - inputs (at={at}, timing={timing})");
                     return;
@@ -140,7 +139,7 @@ namespace DrainTarPit.Effects
                 // on it. With heavyAt 0.3 and the bottom at 1.1, from is 0.22 and the clip starts
                 // at 1.02 s. With heavyAt 0.05, from clamps to 0 and the clip starts at 1.05 s;
                 // either way the blow sounds at 1.1 s.
-                RunAfter(Mathf.Max(0f, timing.BottomAt - (heavyAt - from)), () => PumpFxSound.Sound(pos, move, 1f,
+                RunAfter(Mathf.Max(0f, timing.BottomAt - (heavyAt - from)), () => PumpFxSound.Sound(pos, stroke, 1f,
                     ModSettings.SoundTailSeconds.Value, false, toBlow));
             }
             catch (Exception e)
@@ -208,7 +207,7 @@ namespace DrainTarPit.Effects
             // The sound offset is added to the arrival time and then clamped. With t 1.2 and
             // offset −0.3, the visual plays at 1.2 s and the sound at 0.9 s. With no slug and
             // offset 0.2, the visual is now and the sound is at 0.2 s.
-            float munge = Mathf.Max(0f, eta + ModSettings.PourSoundOffset.Value);
+            float soundIn = Mathf.Max(0f, eta + ModSettings.PourSoundOffset.Value);
 
             // water gets its colour from the pool
             WaterColour? style = liquid == PumpLiquid.Water ? PoolHooks.ColourFor(pump, null, pos) : (WaterColour?)null;
@@ -216,7 +215,7 @@ namespace DrainTarPit.Effects
             // The water colour was looked up at call time and is carried into the delayed visual;
             // atNozzle runs right after the visual, at the same moment.
             RunAfter(eta, () => { PourVisual(pos, dir, volume, liquid, style); atNozzle?.Invoke(); });
-            RunAfter(munge, () => PourSound(pos, liquid));
+            RunAfter(soundIn, () => PourSound(pos, liquid));
             ModLog.Verbose("Pour: " + (t >= 0
                 ? "follows the tar slug, reaches the nozzle in " + t.ToString("0.00") + " s"
                 : "no slug to follow, right away"));
@@ -284,27 +283,27 @@ namespace DrainTarPit.Effects
         /// Water has no nozzle sound; its splash plays where it lands.</summary>
         private static void PourSound(Vector3 pos, PumpLiquid liquid)
         {
-            if (!Enabled) { if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("StrokeTiming.PourSound:158", 2.0, $"StrokeTiming.PourSound: returns (line 158) - inputs (pos={pos}, liquid={liquid})"); return; }
+            if (!Enabled) { if (RuleLog.IsOn()) ModLog.Every("StrokeTiming.PourSound:158", 2.0, $"StrokeTiming.PourSound: returns (line 158) - inputs (pos={pos}, liquid={liquid})"); return; }
             try
             {
                 if (liquid == PumpLiquid.Water)
                 {
-                    KydlCore.Common.ModLog.Verbose($"Pour: no nozzle sound for water (the splash plays where it lands), liquid={liquid}");
+                    ModLog.Verbose($"Pour: no nozzle sound for water (the splash plays where it lands), liquid={liquid}");
             return;
                 }     // water has its own splash, where it lands, not a nozzle sound
                 if (!ModSettings.TarSplashSound.Value)
                 {
-            KydlCore.Common.ModLog.Verbose("Pour: tar pour sound off ([Effects] TarSplashSound=" + ModSettings.TarSplashSound.Value + ")");
+            ModLog.Verbose("Pour: tar pour sound off ([Effects] TarSplashSound=" + ModSettings.TarSplashSound.Value + ")");
             return;
                 }
                 // if the pour recording is there it plays, otherwise no sound is made
                 AudioClip? clip = PumpFxSound.Clip("oil_pumped");
-                if (clip == null) { if (RuleLog.IsOn()) KydlCore.Common.ModLog.Every("StrokeTiming.PourSound:166", 2.0, $"StrokeTiming.PourSound: returns (line 166) - inputs (pos={pos}, liquid={liquid})"); return; }
+                if (clip == null) { if (RuleLog.IsOn()) ModLog.Every("StrokeTiming.PourSound:166", 2.0, $"StrokeTiming.PourSound: returns (line 166) - inputs (pos={pos}, liquid={liquid})"); return; }
                 // Plays at once; any delay for the tar pour was already applied by the caller
                 // through RunAfter.
                 PumpFxSound.Sound(pos, clip, 1f, 0f, true);
             }
-            catch (Exception e) { KydlCore.Common.ModLog.Warn($"PumpFx: {e.GetType().FullName}: {e.Message} - effects are switched off"); Fail(e); }
+            catch (Exception e) { ModLog.Warn($"PumpFx: {e.GetType().FullName}: {e.Message} - effects are switched off"); Fail(e); }
         }
 
         /// <summary>Read the clips that get reused at once, so the first stroke and the first pour

@@ -16,7 +16,6 @@ using DrainTarPit.Core;
 using DrainTarPit.Drain;
 using KydlCore.Common;
 using UnityEngine;
-using ModLog = KydlCore.Common.ModLog;
 
 /// <summary>
 /// The TarFlow visual: a slug of liquid running along the pump's hoses each
@@ -124,7 +123,7 @@ internal static class TarFlow
     /// </summary>
     private sealed class Slug
     {
-        public Path A, B;            // intake chain (strainer side), outlet chain (nozzle side)
+        public Path Intake, Outlet;  // intake chain (strainer side), outlet chain (nozzle side)
         /// <summary>
         /// Total is the intake length, plus PumpGap when both chains exist, plus the outlet length.
         /// </summary>
@@ -303,8 +302,8 @@ internal static class TarFlow
             float la = a != null ? a.Length : 0f, lb = b != null ? b.Length : 0f;
             var s = new Slug
             {
-                A = a,
-                B = b,
+                Intake = a,
+                Outlet = b,
                 T0 = Time.time,
                 Go = created,
                 Mesh = mesh,
@@ -398,8 +397,7 @@ internal static class TarFlow
         _mat = new Material(shader) { name = "DTP_TarLiquid" };
         // Slightly brighter than pure black so the river reads against dark
         // wood; still tar (glossy, near-black).
-        var col = new Color(0.035f, 0.028f, 0.02f, 1f);
-        _mat.color = col;
+        _mat.color = new Color(0.035f, 0.028f, 0.02f, 1f);
         if (_mat.HasProperty("_Glossiness")) _mat.SetFloat("_Glossiness", 0.9f);
         if (_mat.HasProperty("_Metallic")) _mat.SetFloat("_Metallic", 0.1f);
         if (RuleLog.IsOn())
@@ -664,20 +662,20 @@ internal static class TarFlow
             Tris.Add(a1); Tris.Add(b1); Tris.Add(b0);
         }
         // Pointed caps at both ends, one tip vertex each.
-        int capStart = Verts.Count;
+        int headTip = Verts.Count;
         // The head tip sits just beyond the last ring, along its tangent; the tail tip sits just
         // behind the first ring.
         Verts.Add(c1 + t1 * radius * 0.9f);
-        int capEndIdx = Verts.Count;
+        int tailTip = Verts.Count;
         Verts.Add(c0 - t0 * radius * 0.9f);
         int last = baseIdx + (n - 1) * Seg;
         for (int j = 0; j < Seg; j++)
         {
             int j1 = (j + 1) % Seg;
-            Tris.Add(last + j); Tris.Add(last + j1); Tris.Add(capStart);
+            Tris.Add(last + j); Tris.Add(last + j1); Tris.Add(headTip);
             // The tail cap lists j1 before j, the reverse of the head cap, because it faces the
             // other way along the path.
-            Tris.Add(baseIdx + j1); Tris.Add(baseIdx + j); Tris.Add(capEndIdx);
+            Tris.Add(baseIdx + j1); Tris.Add(baseIdx + j); Tris.Add(tailTip);
         }
     }
 
@@ -708,31 +706,31 @@ internal static class TarFlow
         // Speed is floored at 0.1 so the travel division below stays finite.
         float speed = Mathf.Max(0.1f, ModSettings.LiquidFlowSpeed.Value);
         float now = Time.time;
-        int tooYoung = 0;
+        int tooOld = 0;
         for (int i = 0; i < Slugs.Count; i++)
         {
             Slug s = Slugs[i];
             // Only the outlet chain leads to the trough, so a slug without one, one already
             // claimed, or one with no pour to follow is never matched.
-            if (!ReferenceEquals(s.Pump, pump) || s.Claimed || s.NoPour || s.B == null) continue;
+            if (!ReferenceEquals(s.Pump, pump) || s.Claimed || s.NoPour || s.Outlet == null) continue;
             float travel = s.Total / speed;
             // Example: a 6 m slug at 2 m/s takes 3 s. Started 1 s ago, it matches and the pour
             // waits 2 s; started 4 s ago, it matches with wait 0 (4 is within 3 + 1.5); started 5
             // s ago, it is skipped.
-            if (now - s.T0 > travel + MatchSlack) { tooYoung++; continue; }
+            if (now - s.T0 > travel + MatchSlack) { tooOld++; continue; }
             // Claiming makes a second pour from the same pump pass this slug and take the next
             // one.
             s.Claimed = true;
             float wait = Mathf.Max(0f, s.T0 + travel - now);
             ModLog.Verbose("TarFlow: pour matched to a slug started " + (now - s.T0).ToString("0.00")
                 + " s ago (travel " + travel.ToString("0.00") + " s), waits " + wait.ToString("0.00")
-                + " s" + (tooYoung > 0 ? ", " + tooYoung + " older slugs too old to match" : ""));
+                + " s" + (tooOld > 0 ? ", " + tooOld + " older slugs too old to match" : ""));
             if (RuleLog.IsOn())
                 ModLog.Every("Slug.ClaimArrival:93", 2, "Slug.ClaimArrival: returns " + wait + " (line 93)");
             return wait;
         }
         ModLog.Verbose("TarFlow: pour not matched (no unclaimed slug of this pump"
-            + (tooYoung > 0 ? "; " + tooYoung + " too old" : "") + "), it plays at once");
+            + (tooOld > 0 ? "; " + tooOld + " too old" : "") + "), it plays at once");
         return -1f;
     }
 
@@ -754,9 +752,9 @@ internal static class TarFlow
         for (int i = Slugs.Count - 1; i >= 0; i--)
         {
             Slug s = Slugs[i];
-            float la = s.A != null ? s.A.Length : 0f;
-            float lb = s.B != null ? s.B.Length : 0f;
-            float total = la + (s.A != null && s.B != null ? PumpGap : 0f) + lb;
+            float la = s.Intake != null ? s.Intake.Length : 0f;
+            float lb = s.Outlet != null ? s.Outlet.Length : 0f;
+            float total = la + (s.Intake != null && s.Outlet != null ? PumpGap : 0f) + lb;
             // Example: speed 2 m/s, slug length 0.5 m, age 1.5 s give head 3.0 and tail 2.5.
             float head = (Time.time - s.T0) * speed;       // how far the head has travelled
             float tailArc = head - len;                    // the slug's back end, in path terms
@@ -768,13 +766,13 @@ internal static class TarFlow
             Tris.Clear();
             // Visible stretch of each chain: from tailArc to head, split
             // between the two chains at the pump gap.
-            if (s.A != null) AddTube(s.A, tailArc, head, 0.042f);
-            if (s.B != null)
+            if (s.Intake != null) AddTube(s.Intake, tailArc, head, 0.042f);
+            if (s.Outlet != null)
             {
                 // The outlet path starts after the intake and the gap. With off = 2.6, the
                 // example's outlet stretch runs from -0.1 to 0.4 and clamps to 0 to 0.4.
-                float off = la + (s.A != null ? PumpGap : 0f);
-                AddTube(s.B, tailArc - off, head - off, 0.042f);
+                float off = la + (s.Intake != null ? PumpGap : 0f);
+                AddTube(s.Outlet, tailArc - off, head - off, 0.042f);
             }
             // The mesh is cleared even when nothing is visible, so a slug crossing the pump gap
             // shows nothing instead of its last frame.
