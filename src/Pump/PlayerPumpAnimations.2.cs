@@ -14,7 +14,7 @@ namespace DrainTarPit.Pump
     // mixer that cross-fades from the previous clip to the current one.
     internal static class PlayerPumpAnimations
     {
-        private sealed class G
+        private sealed class PlayerGraph
         {
             public Animator Anim;
             public PlayableGraph Graph;
@@ -22,8 +22,8 @@ namespace DrainTarPit.Pump
             public AnimationMixerPlayable Mixer;
             public AnimationClipPlayable[] Clips;
             public bool[] Has;
-            public float[] W;
-            public float[] W0;
+            public float[] Weights;
+            public float[] FromWeights;
             public float BlendDur;
             public AnimationClip Clip;
             public bool Loop;
@@ -45,7 +45,7 @@ namespace DrainTarPit.Pump
 
             private void OnDestroy()
             {
-                foreach (G g in Graphs.Values) Kill(g);
+                foreach (PlayerGraph g in Graphs.Values) Kill(g);
                 Graphs.Clear();
             }
         }
@@ -53,7 +53,7 @@ namespace DrainTarPit.Pump
         private static readonly FieldInfo FAnimator = AccessTools.Field(typeof(Character), "m_animator");
         private static readonly Dictionary<string, AnimationClip> Cache = new Dictionary<string, AnimationClip>();
         private static readonly string[] ClipNames = { "pumpenter", "pumpidle", "pumppush", "pumppull", "pumpcycle", "pumpexit" };
-        private static readonly Dictionary<Player, G> Graphs = new Dictionary<Player, G>();
+        private static readonly Dictionary<Player, PlayerGraph> Graphs = new Dictionary<Player, PlayerGraph>();
 
         private static GameObject _host;
         private const double IdleHoldTime = 0.1;
@@ -100,18 +100,18 @@ namespace DrainTarPit.Pump
             return clip != null ? clip.length : 0f;
         }
 
-        private static G CreateGraph(Animator anim)
+        private static PlayerGraph CreateGraph(Animator anim)
         {
             int count = ClipNames.Length;
-            var g = new G { Anim = anim, Graph = PlayableGraph.Create("DTP_Pump") };
+            var g = new PlayerGraph { Anim = anim, Graph = PlayableGraph.Create("DTP_Pump") };
             g.Graph.SetTimeUpdateMode(DirectorUpdateMode.GameTime);
             g.Out = AnimationPlayableOutput.Create(g.Graph, "DTP", anim);
             g.Mixer = AnimationMixerPlayable.Create(g.Graph, count);
             g.Out.SetSourcePlayable(g.Mixer);
             g.Clips = new AnimationClipPlayable[count];
             g.Has = new bool[count];
-            g.W = new float[count];
-            g.W0 = new float[count];
+            g.Weights = new float[count];
+            g.FromWeights = new float[count];
             for (int i = 0; i < count; i++)
             {
                 AnimationClip clip = Get(ClipNames[i]);
@@ -127,14 +127,14 @@ namespace DrainTarPit.Pump
             return g;
         }
 
-        private static void ApplyWeights(G g)
+        private static void ApplyWeights(PlayerGraph g)
         {
             float t = g.Blend >= 1f ? 1f : g.Blend * g.Blend * (3f - 2f * g.Blend);
-            for (int i = 0; i < g.W.Length; i++)
+            for (int i = 0; i < g.Weights.Length; i++)
             {
                 if (!g.Has[i]) continue;
-                float w = Mathf.Lerp(g.W0[i], i == g.Cur ? 1f : 0f, t);
-                g.W[i] = w;
+                float w = Mathf.Lerp(g.FromWeights[i], i == g.Cur ? 1f : 0f, t);
+                g.Weights[i] = w;
                 g.Mixer.SetInputWeight(i, w);
             }
         }
@@ -157,7 +157,7 @@ namespace DrainTarPit.Pump
             }
             try
             {
-                if (!Graphs.TryGetValue(p, out G g) || !g.Graph.IsValid() || g.Anim != anim)
+                if (!Graphs.TryGetValue(p, out PlayerGraph g) || !g.Graph.IsValid() || g.Anim != anim)
                 {
                     if (g != null) Kill(g);
                     g = CreateGraph(anim);
@@ -174,7 +174,7 @@ namespace DrainTarPit.Pump
                 AnimationClipPlayable playable = g.Clips[index];
                 playable.SetTime(hold ? IdleHoldTime : 0d);
                 playable.SetSpeed(hold ? 0d : 1d);
-                Array.Copy(g.W, g.W0, g.W.Length);
+                Array.Copy(g.Weights, g.FromWeights, g.Weights.Length);
                 float blendSeconds = ModSettings.ClipBlendSeconds.Value;
                 if (hadClip && blendSeconds > 0.001f)
                 {
@@ -201,14 +201,14 @@ namespace DrainTarPit.Pump
         public static void Release(Player p)
         {
             if (p == null) return;
-            if (Graphs.TryGetValue(p, out G g))
+            if (Graphs.TryGetValue(p, out PlayerGraph g))
             {
                 Kill(g);
                 Graphs.Remove(p);
             }
         }
 
-        private static void Kill(G g)
+        private static void Kill(PlayerGraph g)
         {
             try
             {
@@ -223,9 +223,9 @@ namespace DrainTarPit.Pump
         {
             if (Graphs.Count == 0) return;
             List<Player> gone = null;
-            foreach (KeyValuePair<Player, G> kv in Graphs)
+            foreach (KeyValuePair<Player, PlayerGraph> kv in Graphs)
             {
-                G g = kv.Value;
+                PlayerGraph g = kv.Value;
                 if (kv.Key == null || !g.Graph.IsValid())
                 {
                     if (gone == null) gone = new List<Player>();
@@ -247,7 +247,7 @@ namespace DrainTarPit.Pump
             if (gone == null) return;
             foreach (Player p in gone)
             {
-                if (Graphs.TryGetValue(p, out G g)) Kill(g);
+                if (Graphs.TryGetValue(p, out PlayerGraph g)) Kill(g);
                 Graphs.Remove(p);
             }
         }
@@ -264,7 +264,7 @@ namespace DrainTarPit.Pump
         {
             Animator anim = AnimatorOf(p);
             if (anim == null) return "no animator";
-            bool playing = Graphs.TryGetValue(p, out G g) && g.Graph.IsValid();
+            bool playing = Graphs.TryGetValue(p, out PlayerGraph g) && g.Graph.IsValid();
             var sb = new StringBuilder();
             sb.Append("humanoid=" + anim.isHuman + "; pump clips in bundle=" + Ready + "; graph="
                 + (playing ? "playing '" + (g.Clip != null ? g.Clip.name : "?") + "'" : "none"));

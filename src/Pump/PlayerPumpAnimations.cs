@@ -41,7 +41,7 @@ namespace DrainTarPit.Pump
         /// One graph per player; entries leave through Release, through Tick's cleanup of dead
         /// entries, or through the runner's OnDestroy.
         /// </summary>
-        private static readonly Dictionary<Player, G> Graphs = new Dictionary<Player, G>();
+        private static readonly Dictionary<Player, PlayerGraph> Graphs = new Dictionary<Player, PlayerGraph>();
 
         // Time at which the idle clip is held, at speed 0, while FreezeIdle is on.
         private const double IdleHoldTime = 0.1;
@@ -124,7 +124,7 @@ namespace DrainTarPit.Pump
 
         // A PlayableGraph on the Animator the game already has: every pump clip is an
         // input of one mixer, and switching clips crossfades the mixer weights.
-        private sealed class G
+        private sealed class PlayerGraph
         {
             public Animator Anim;
             public PlayableGraph Graph;
@@ -141,13 +141,13 @@ namespace DrainTarPit.Pump
             /// </summary>
             public int Cur = -1;
             /// <summary>
-            /// W holds the weights last written to the mixer; W0 is the snapshot taken at Play that
-            /// the crossfade starts from, so a switch in mid-fade continues from the blended
-            /// weights instead of jumping.
+            /// Weights holds the weights last written to the mixer; FromWeights is the snapshot
+            /// taken at Play that the crossfade starts from, so a switch in mid-fade continues from
+            /// the blended weights instead of jumping.
             /// </summary>
-            public float[] W, W0;
+            public float[] Weights, FromWeights;
 
-            // Crossfade progress from the weights in W0 towards the current clip.
+            // Crossfade progress from the weights in FromWeights towards the current clip.
             public float Blend = 1f;
             /// <summary>
             /// Seconds for Blend to go from 0 to 1; 0 when Play switched without a fade.
@@ -164,20 +164,20 @@ namespace DrainTarPit.Pump
             public bool Loop;
         }
 
-        private static void ApplyWeights(G g)
+        private static void ApplyWeights(PlayerGraph g)
         {
             if (RuleLog.IsOn()) ModLog.Every("G.ApplyWeights", 2d, $"G.ApplyWeights(g={g})");
             // Smoothstep easing of the fade: Blend 0.25 gives e = 0.0625 × 2.5 = 0.156, Blend 0.5
             // gives 0.5, and 1 or more gives exactly 1.
             var e = g.Blend >= 1f ? 1f : g.Blend * g.Blend * (3f - 2f * g.Blend);
-            for (var i = 0; i < g.W.Length; i++)
+            for (var i = 0; i < g.Weights.Length; i++)
             {
                 if (!g.Has[i]) continue;
                 // Each input moves from its start weight toward 1 for the current clip and 0 for
                 // the rest; switching away from a fully weighted clip at e = 0.156 gives 0.844 on
                 // the old input and 0.156 on the new one, so the weights still sum to 1.
-                var w = Mathf.Lerp(g.W0[i], i == g.Cur ? 1f : 0f, e);
-                g.W[i] = w;
+                var w = Mathf.Lerp(g.FromWeights[i], i == g.Cur ? 1f : 0f, e);
+                g.Weights[i] = w;
                 g.Mixer.SetInputWeight(i, w);
             }
         }
@@ -210,7 +210,7 @@ namespace DrainTarPit.Pump
 
             try
             {
-                G g;
+                PlayerGraph g;
                 // The graph is rebuilt when none exists, when it was destroyed elsewhere, or when
                 // the character's Animator instance changed, because its output is bound to one
                 // Animator.
@@ -240,7 +240,7 @@ namespace DrainTarPit.Pump
 
                 // The live weights are snapshotted as the fade's starting point before Cur
                 // changes.
-                Array.Copy(g.W, g.W0, g.W.Length);
+                Array.Copy(g.Weights, g.FromWeights, g.Weights.Length);
                 var d = ModSettings.ClipBlendSeconds.Value;
                 // Only a switch away from a playing clip fades; the first clip of a fresh graph,
                 // or a blend setting of 0.001 s or less, goes straight to full weight.
@@ -278,14 +278,14 @@ namespace DrainTarPit.Pump
                 return;
             }
 
-            G g;
+            PlayerGraph g;
             // A player with no graph is ignored, so a second Release does nothing.
             if (!Graphs.TryGetValue(p, out g)) return;
             Kill(g);
             Graphs.Remove(p);
         }
 
-        private static void Kill(G g)
+        private static void Kill(PlayerGraph g)
         {
             if (RuleLog.IsOn()) ModLog.Every("G.Kill", 2d, $"G.Kill(g={g})");
             try
@@ -345,7 +345,7 @@ namespace DrainTarPit.Pump
             if (gone != null)
                 foreach (var p in gone)
                 {
-                    G g;
+                    PlayerGraph g;
                     // Kill runs before removal so the graph is released even when its player is
                     // gone.
                     if (Graphs.TryGetValue(p, out g)) Kill(g);
@@ -388,11 +388,11 @@ namespace DrainTarPit.Pump
 
         private static GameObject _host;
 
-        private static PlayerPumpAnimations.G CreateGraph(Animator a)
+        private static PlayerGraph CreateGraph(Animator a)
         {
             if (RuleLog.IsOn()) ModLog.Every("G.CreateGraph", 2d, $"G.CreateGraph(a={a})");
             var n = ClipNames.Length;
-            var g = new G { Anim = a, Graph = PlayableGraph.Create("DTP_Pump") };
+            var g = new PlayerGraph { Anim = a, Graph = PlayableGraph.Create("DTP_Pump") };
             // GameTime makes the graph advance with Unity's scaled game time, the same clock as
             // the Time.deltaTime that Tick uses for the crossfade.
             g.Graph.SetTimeUpdateMode(DirectorUpdateMode.GameTime);
@@ -401,8 +401,8 @@ namespace DrainTarPit.Pump
             g.Out.SetSourcePlayable(g.Mixer);
             g.Clips = new AnimationClipPlayable[n];
             g.Has = new bool[n];
-            g.W = new float[n];
-            g.W0 = new float[n];
+            g.Weights = new float[n];
+            g.FromWeights = new float[n];
             // Each loaded clip starts paused at weight 0 with foot IK off, and Play later sets
             // speed and weight for the chosen one; a missing clip leaves its input unconnected
             // with Has false.
@@ -433,7 +433,7 @@ namespace DrainTarPit.Pump
                 return "no animator";
             }
 
-            G g;
+            PlayerGraph g;
             var playing = Graphs.TryGetValue(p, out g) && g.Graph.IsValid();
             var sb = new System.Text.StringBuilder();
             // Diagnostic line: whether the rig is humanoid, whether the bundle has the idle clip,
