@@ -92,18 +92,16 @@ namespace DrainTarPit.Pump
             AnimationClip clip;
             if (Cache.TryGetValue(name, out clip))
             {
-                var result = clip;
-                if (RuleLog.IsOn()) ModLog.Every("G.Get:65", 2d, $"G.Get: returns {result} (line 65)");
-                return result;
+                if (RuleLog.IsOn()) ModLog.Every("G.Get:65", 2d, $"G.Get: returns {clip} (line 65)");
+                return clip;
             }
 
             // The asset path lowercases the name, so "PumpIdle" loads dtp_player_pumpidle.anim
             // under assets/animation/player/.
             clip = Plugin.Bundle.LoadAsset<AnimationClip>("assets/animation/player/" + ("dtp_player_" + name.ToLowerInvariant()) + ".anim");
             Cache[name] = clip;
-            var result2 = clip;
-            if (RuleLog.IsOn()) ModLog.Every("G.Get:68", 2d, $"G.Get: returns {result2} (line 68)");
-            return result2;
+            if (RuleLog.IsOn()) ModLog.Every("G.Get:68", 2d, $"G.Get: returns {clip} (line 68)");
+            return clip;
         }
 
         public static Animator AnimatorOf(Player p)
