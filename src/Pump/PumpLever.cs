@@ -47,8 +47,8 @@ namespace DrainTarPit.Pump
                 // and a controller swapped in later causes a refill.
                 _paramsFor = _anim.runtimeAnimatorController;
                 _paramTypes.Clear();
-                foreach (var award in _anim.parameters)
-                    _paramTypes[award.name] = award.type;
+                foreach (var parameter in _anim.parameters)
+                    _paramTypes[parameter.name] = parameter.type;
             }
             if (_paramTypes.TryGetValue(param, out ptype))
             {
