@@ -51,9 +51,9 @@ namespace DrainTarPit.Pump
                     hoverDescAt = Time.unscaledTime;
                 }
             }
-            var __ret = Localization.instance.Localize(Loc.T("dtp_hand_pump") + body + count + (piece != null ? "\n" + hoverDesc : ""));
-            if (RuleLog.IsOn()) { ModLog.Verbose($"PumpHover.Text: returns {__ret} (line 134)"); }
-            return __ret;
+            var text = Localization.instance.Localize(Loc.T("dtp_hand_pump") + body + count + (piece != null ? "\n" + hoverDesc : ""));
+            if (RuleLog.IsOn()) { ModLog.Verbose($"PumpHover.Text: returns {text} (line 134)"); }
+            return text;
         }
     }
 }

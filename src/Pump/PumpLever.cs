@@ -92,14 +92,11 @@ namespace DrainTarPit.Pump
             // [B:Bool]".
             foreach (var p in _anim.parameters)
                 s += " [" + p.name + ":" + p.type + "]";
+            if (RuleLog.IsOn())
             {
-                var __ret = s;
-                if (RuleLog.IsOn())
-                {
-                    ModLog.Verbose($"PumpLever.Describe: returns {__ret} (line 48)");
-                }
-                return __ret;
+                ModLog.Verbose($"PumpLever.Describe: returns {s} (line 48)");
             }
+            return s;
         }
     }
 }
