@@ -10,7 +10,6 @@ using DrainTarPit.Core;
 using HarmonyLib;
 using KydlCore.Common;
 using UnityEngine;
-using ModLog = KydlCore.Common.ModLog;
 
 namespace DrainTarPit.Pump
 {
@@ -60,15 +59,12 @@ namespace DrainTarPit.Pump
             // The first match in Unity's listing order wins.
             foreach (Transform tr in root.GetComponentsInChildren<Transform>(true))
                 if (tr.name == n) {
-                    Transform r = tr;
-                    if (RuleLog.IsOn()) ModLog.Verbose($"PumpUtil.FindDeep: returns {r} (line 445)");
-                    return r;
+                    if (RuleLog.IsOn()) ModLog.Verbose($"PumpUtil.FindDeep: returns {tr} (line 445)");
+                    return tr;
                 }
-            {
-                // Reached only when the loop found no match.
-                if (RuleLog.IsOn()) ModLog.Verbose($"PumpUtil.FindDeep: returns null (line 446) - inputs (root={root}, n={n})");
-                return null!;
-            }
+            // Reached only when the loop found no match.
+            if (RuleLog.IsOn()) ModLog.Verbose($"PumpUtil.FindDeep: returns null (line 446) - inputs (root={root}, n={n})");
+            return null!;
         }
     }
 }
