@@ -74,14 +74,14 @@ namespace DrainTarPit.Pump
             // The angle per bone is CurlAngles[segment] × FingerScale[finger] × curl. At curl 0.5
             // the little finger's intermediate bone turns 80 × 1.10 × 0.5 = 44°, and the index
             // proximal bone turns 70 × 0.90 × 0.5 = 31.5°.
-            for (int f2 = 0; f2 < fingers.Length; f2++)
+            for (int finger = 0; finger < fingers.Length; finger++)
             {
-                for (int s = 0; s < fingers[f2].Length; s++)
+                for (int segment = 0; segment < fingers[finger].Length; segment++)
                 {
-                    var t = a.GetBoneTransform(fingers[f2][s]);
+                    var t = a.GetBoneTransform(fingers[finger][segment]);
                     // A rig without this bone just leaves it out, and the other bones still curl.
                     if (t == null) continue;
-                    PumpBones.ApplyDelta(t, Quaternion.AngleAxis(CurlAngles[s] * FingerScale[f2] * curl, b));
+                    PumpBones.ApplyDelta(t, Quaternion.AngleAxis(CurlAngles[segment] * FingerScale[finger] * curl, b));
                 }
             }
         }
