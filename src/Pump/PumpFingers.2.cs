@@ -77,8 +77,8 @@ namespace DrainTarPit.Pump
         public static void Thumb(Animator a, bool isRight, Vector3 f, Vector3 n, float curl, float spread)
         {
             var bones = isRight ? RightThumb : LeftThumb;
-            Transform tip = a.GetBoneTransform(bones[0]);
-            if (tip == null) return; // no thumb rig
+            Transform proximal = a.GetBoneTransform(bones[0]);
+            if (proximal == null) return; // no thumb rig
 
             Transform indexKnuckle = a.GetBoneTransform(isRight ? HumanBodyBones.RightIndexProximal : HumanBodyBones.LeftIndexProximal);
             Transform littleKnuckle = a.GetBoneTransform(isRight ? HumanBodyBones.RightLittleProximal : HumanBodyBones.LeftLittleProximal);
@@ -94,15 +94,15 @@ namespace DrainTarPit.Pump
                 if (k == 0 && spread > 0.001f && indexKnuckle != null && littleKnuckle != null)
                 {
                     float sign;
-                    if (!ThumbSign.TryGetValue(tip, out sign))
+                    if (!ThumbSign.TryGetValue(proximal, out sign))
                     {
                         Transform thumbTip = a.GetBoneTransform(bones[2]) ?? a.GetBoneTransform(bones[1]);
                         Vector3 knuckleDir = (indexKnuckle.position - littleKnuckle.position).normalized;
-                        Vector3 tipDir = (thumbTip != null ? thumbTip.position : tip.position + f * 0.05f) - tip.position;
+                        Vector3 tipDir = (thumbTip != null ? thumbTip.position : proximal.position + f * 0.05f) - proximal.position;
                         // rotate around the palm normal and keep whichever way turns the tip
                         // further toward the index side
                         sign = Vector3.Dot(Quaternion.AngleAxis(10f, n) * tipDir, knuckleDir) >= Vector3.Dot(tipDir, knuckleDir) ? 1f : -1f;
-                        ThumbSign[tip] = sign;
+                        ThumbSign[proximal] = sign;
                     }
                     d = Quaternion.AngleAxis(sign * spread, n) * d;
                 }
