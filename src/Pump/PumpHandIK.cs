@@ -86,9 +86,9 @@ namespace DrainTarPit.Pump
                 PumpReachBend.Apply(p, anim, rightPalm, leftPalm, weight);
             // Each arm reports how far its wrist target lies beyond comfortable reach. The caller
             // gets the worse of the two, or 0 when both arms reach.
-            var rr = Hand(anim, true, rightPalm, handle, weight);
-            var ll = Hand(anim, false, leftPalm, handle, weight);
-            float maxShort = Mathf.Max(rr, ll);
+            var rightShort = Hand(anim, true, rightPalm, handle, weight);
+            var leftShort = Hand(anim, false, leftPalm, handle, weight);
+            float maxShort = Mathf.Max(rightShort, leftShort);
             if (RuleLog.IsOn()) { ModLog.Every("PumpHandIK.Apply:65", 2.0, $"PumpHandIK.Apply: returns {maxShort} (line 65)"); }
             return maxShort;
         }
@@ -128,8 +128,8 @@ namespace DrainTarPit.Pump
             var wrist = poseOK ? palmTarget - corr * (palm - C.position) : palmTarget - (C.position - B.position).normalized * WristToPalm;
 
             // two-bone IK on the arm (upper arm–forearm–hand), from the shoulder
-            float short_ = Arm(A, B, C, wrist, w, a.transform.right, isRight);
-            if (!poseOK) { if (RuleLog.IsOn()) { ModLog.Every("PumpHandIK.Hand:104", 2.0, $"PumpHandIK.Hand: returns {short_} (line 104)"); } return short_; }
+            float shortfall = Arm(A, B, C, wrist, w, a.transform.right, isRight);
+            if (!poseOK) { if (RuleLog.IsOn()) { ModLog.Every("PumpHandIK.Hand:104", 2.0, $"PumpHandIK.Hand: returns {shortfall} (line 104)"); } return shortfall; }
 
             // --- the wrist twist --------------------------------------------
             // the forearm takes its share of the twist about its own axis, so the turn reads up
@@ -137,14 +137,14 @@ namespace DrainTarPit.Pump
             if (HandFrame(a, C, isRight, out f, out n, out palm))
             {
                 var fullTwist = target * Quaternion.Inverse(Quaternion.LookRotation(f, n));
-                var poleAxis = C.position - B.position;
-                if (poleAxis.sqrMagnitude > 1e-6f)
+                var forearmAxis = C.position - B.position;
+                if (forearmAxis.sqrMagnitude > 1e-6f)
                 {
                     // Only the part of the needed rotation about the forearm axis is taken. The
                     // forearm then turns through WristTwistShare × w of it, so a 60° twist turns
                     // the forearm 30° at full weight.
-                    var half = TwistAround(fullTwist, poleAxis.normalized);
-                    B.rotation = Quaternion.Slerp(Quaternion.identity, half, WristTwistShare * w) * B.rotation;
+                    var forearmTwist = TwistAround(fullTwist, forearmAxis.normalized);
+                    B.rotation = Quaternion.Slerp(Quaternion.identity, forearmTwist, WristTwistShare * w) * B.rotation;
                 }
             }
             if (HandFrame(a, C, isRight, out f, out n, out palm))
@@ -169,8 +169,8 @@ namespace DrainTarPit.Pump
                 if (HandFrame(a, C, isRight, out f, out n, out palm))
                     PumpFingers.Thumb(a, isRight, f, n, thumbCurl, thumbSpread);
             }
-            if (RuleLog.IsOn()) { ModLog.Every("PumpHandIK.Hand:132", 2.0, $"PumpHandIK.Hand: returns {short_} (line 132)"); }
-            return short_;
+            if (RuleLog.IsOn()) { ModLog.Every("PumpHandIK.Hand:132", 2.0, $"PumpHandIK.Hand: returns {shortfall} (line 132)"); }
+            return shortfall;
         }
 
         /// <summary>The hand's own frame: f points from the hand bone to the middle finger's
@@ -249,17 +249,17 @@ namespace DrainTarPit.Pump
             // = 0.5335. A target 0.60 away returns a shortfall of 0.0665, and the solve aims
             // 0.5335 along the same direction. The 0.05 floor keeps the cosine division away from
             // zero.
-            var short_ = Mathf.Max(0f, toTarget.magnitude - (upper + lower) * ReachComfort);
+            var shortfall = Mathf.Max(0f, toTarget.magnitude - (upper + lower) * ReachComfort);
             var reach = Mathf.Clamp(toTarget.magnitude, 0.05f, (upper + lower) * ReachComfort);
             // A target on the shoulder itself has no direction, so the current shoulder-to-wrist
             // direction is used instead.
             var inDir = toTarget.sqrMagnitude > 1e-8f ? toTarget.normalized : (pC - pA).normalized;
-            var inward = (isRight ? 1f : -1f) * side;   // outward from the body, per hand
+            var outward = (isRight ? 1f : -1f) * side;   // outward from the body, per hand
 
             // the pole: a down-pull plus a slight outward lean, so the elbows hang down and away
-            var fallback = Vector3.ProjectOnPlane(Vector3.down + inward * 0.45f, inDir);
+            var fallback = Vector3.ProjectOnPlane(Vector3.down + outward * 0.45f, inDir);
             // if that is parallel to the reach, fall back to the outward side, then to the upper arm's down
-            if (fallback.sqrMagnitude < 1e-6f) fallback = Vector3.ProjectOnPlane(inward, inDir);
+            if (fallback.sqrMagnitude < 1e-6f) fallback = Vector3.ProjectOnPlane(outward, inDir);
             if (fallback.sqrMagnitude < 1e-6f) fallback = Vector3.ProjectOnPlane(-A.up, inDir);
             fallback.Normalize();
             Vector3 pole;
@@ -294,10 +294,10 @@ namespace DrainTarPit.Pump
             // The shoulder turn has already moved the elbow and wrist, so the elbow rotation is
             // worked out from their positions after that turn. Both rotations are deltas blended
             // from identity by w.
-            var uPos = B.position;
-            B.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(C.position - uPos, wrist - uPos), w) * B.rotation;
-            if (RuleLog.IsOn()) { ModLog.Every("PumpHandIK.Arm:215", 2.0, $"PumpHandIK.Arm: returns {short_} (line 215)"); }
-            return short_;
+            var elbowPos = B.position;
+            B.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(C.position - elbowPos, wrist - elbowPos), w) * B.rotation;
+            if (RuleLog.IsOn()) { ModLog.Every("PumpHandIK.Arm:215", 2.0, $"PumpHandIK.Arm: returns {shortfall} (line 215)"); }
+            return shortfall;
         }
 
         // The elbow pole per shoulder, kept between frames so the limb plane is smoothed
