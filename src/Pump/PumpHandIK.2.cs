@@ -81,19 +81,19 @@ namespace DrainTarPit.Pump
 
             // Sides follow THIS player's facing (+right goes to the player's own right).
             bool sameSide = Vector3.Dot(handle.right, p.transform.right) >= 0f;
-            Vector3 palmL = grip + handle.right * (sameSide ? spread : -spread);
-            Vector3 palmR = grip + handle.right * (sameSide ? -spread : spread);
+            Vector3 palmR = grip + handle.right * (sameSide ? spread : -spread);
+            Vector3 palmL = grip + handle.right * (sameSide ? -spread : spread);
 
             if (ModSettings.BendToReach.Value && weight > 0.001f)
             {
                 // Drag the shoulder/spine chain toward the grip FIRST, then solve the
                 // arms IK onto the new grip last.
-                PumpReachBend.Apply(p, a, palmL, palmR, weight);
+                PumpReachBend.Apply(p, a, palmR, palmL, weight);
             }
 
-            float reachL = Hand(a, true, palmL, handle, weight);
-            float reachR = Hand(a, false, palmR, handle, weight);
-            return Mathf.Max(reachL, reachR);
+            float reachR = Hand(a, true, palmR, handle, weight);
+            float reachL = Hand(a, false, palmL, handle, weight);
+            return Mathf.Max(reachR, reachL);
         }
 
         /// <summary>Drop this player's pose entirely (dismount / destruction).</summary>
@@ -210,25 +210,25 @@ namespace DrainTarPit.Pump
         {
             f = n = Vector3.zero;
             palm = hand.position;
-            Transform h2 = a.GetBoneTransform(isRight
+            Transform indexRoot = a.GetBoneTransform(isRight
                 ? HumanBodyBones.RightIndexProximal : HumanBodyBones.LeftIndexProximal);
-            Transform h3 = a.GetBoneTransform(isRight
+            Transform middleRoot = a.GetBoneTransform(isRight
                 ? HumanBodyBones.RightMiddleProximal : HumanBodyBones.LeftMiddleProximal);
-            Transform h4 = a.GetBoneTransform(isRight
+            Transform littleRoot = a.GetBoneTransform(isRight
                 ? HumanBodyBones.RightLittleProximal : HumanBodyBones.LeftLittleProximal);
-            if (h2 == null || h3 == null || h4 == null) return false;
+            if (indexRoot == null || middleRoot == null || littleRoot == null) return false;
 
-            Vector3 woD = h3.position - hand.position;
-            if (woD.sqrMagnitude < 1e-6f) return false;
-            f = woD.normalized;
+            Vector3 toMiddle = middleRoot.position - hand.position;
+            if (toMiddle.sqrMagnitude < 1e-6f) return false;
+            f = toMiddle.normalized;
 
-            Vector3 mcpLine = h2.position - h4.position;
+            Vector3 mcpLine = indexRoot.position - littleRoot.position;
             n = Vector3.Cross(f, mcpLine);              // palm normal
             if (n.sqrMagnitude < 1e-8f) return false;
             n.Normalize();
             if (!isRight) n = -n;
 
-            palm = hand.position + woD * PalmCentre;
+            palm = hand.position + toMiddle * PalmCentre;
             return true;
         }
 
