@@ -44,7 +44,7 @@ namespace DrainTarPit.Pump
         {
             float L1 = (B.position - A.position).magnitude;
             float L2 = (C.position - B.position).magnitude;
-            return (grip - A.position).magnitude - ((L1 + L2) * 0.97f + PalmBeyondWrist);
+            return (grip - A.position).magnitude - ((L1 + L2) * PumpHandIK.ReachComfort + PalmBeyondWrist);
         }
 
         /// <summary>

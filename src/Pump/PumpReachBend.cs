@@ -87,7 +87,7 @@ namespace DrainTarPit.Pump
             // Example: a 0.30 m upper arm and a 0.25 m forearm reach 0.55 × 0.97 + 0.05 = 0.5835
             // m, so a grip 0.62 m from the shoulder gives 0.0365. Callers treat any value above
             // -ReachMargin as short, so a hand needs 3 cm spare before it counts as reaching.
-            float d = (grip - A.position).magnitude - (((a + b) * 0.97f) + PalmBeyondWrist);
+            float d = (grip - A.position).magnitude - (((a + b) * PumpHandIK.ReachComfort) + PalmBeyondWrist);
             if (RuleLog.IsOn())
                 ModLog.Every("HipRefState.OutOfReach:31", 2d, string.Format("HipRefState.OutOfReach: returns {0} (line 31)", d));
             return d;
