@@ -146,15 +146,15 @@ namespace DrainTarPit.Pump
                 return;
             }
 
-            Transform LU0 = a.GetBoneTransform(HumanBodyBones.LeftUpperLeg);
-            Transform LL0 = a.GetBoneTransform(HumanBodyBones.LeftLowerLeg);
-            Transform LF0 = a.GetBoneTransform(HumanBodyBones.LeftFoot);
-            Transform RU0 = a.GetBoneTransform(HumanBodyBones.RightUpperLeg);
-            Transform RL0 = a.GetBoneTransform(HumanBodyBones.RightLowerLeg);
-            Transform RF0 = a.GetBoneTransform(HumanBodyBones.RightFoot);
+            Transform leftThigh = a.GetBoneTransform(HumanBodyBones.LeftUpperLeg);
+            Transform leftShin = a.GetBoneTransform(HumanBodyBones.LeftLowerLeg);
+            Transform leftFoot = a.GetBoneTransform(HumanBodyBones.LeftFoot);
+            Transform rightThigh = a.GetBoneTransform(HumanBodyBones.RightUpperLeg);
+            Transform rightShin = a.GetBoneTransform(HumanBodyBones.RightLowerLeg);
+            Transform rightFoot = a.GetBoneTransform(HumanBodyBones.RightFoot);
             // Legs are optional. Without them the hip-drop search is skipped and the feet are not
             // planted again.
-            bool hasLegs = LU0 != null && LL0 != null && LF0 != null && RU0 != null && RL0 != null && RF0 != null;
+            bool hasLegs = leftThigh != null && leftShin != null && leftFoot != null && rightThigh != null && rightShin != null && rightFoot != null;
             Vector3[] hp;
             if (HipPos.TryGetValue(hips, out hp))
             {
@@ -167,14 +167,14 @@ namespace DrainTarPit.Pump
 
             PumpBones.Begin(hips);
             for (int i = 0; i < 3; i++) if (BB[i] != null) PumpBones.Begin(BB[i]); // baseline = the animator's pose
-            if (hasLegs) { PumpBones.Begin(LU0); PumpBones.Begin(LL0); PumpBones.Begin(LF0); PumpBones.Begin(RU0); PumpBones.Begin(RL0); PumpBones.Begin(RF0); } // same baseline for the fit below
+            if (hasLegs) { PumpBones.Begin(leftThigh); PumpBones.Begin(leftShin); PumpBones.Begin(leftFoot); PumpBones.Begin(rightThigh); PumpBones.Begin(rightShin); PumpBones.Begin(rightFoot); } // same baseline for the fit below
             // Feet are recorded before any bend so Leg can return them here after the hips move.
-            Vector3 rootR = hasLegs ? RF0.position : Vector3.zero, rootL = hasLegs ? LF0.position : Vector3.zero;
-            Quaternion rotR = hasLegs ? RF0.rotation : Quaternion.identity, rotL = hasLegs ? LF0.rotation : Quaternion.identity;
+            Vector3 rootR = hasLegs ? rightFoot.position : Vector3.zero, rootL = hasLegs ? leftFoot.position : Vector3.zero;
+            Quaternion rotR = hasLegs ? rightFoot.rotation : Quaternion.identity, rotL = hasLegs ? leftFoot.rotation : Quaternion.identity;
             // The hips' world pose before any change; it is compared after the final pose to
             // decide whether the legs need solving.
             Vector3 hipsPos = hips.position;
-            Quaternion hipsJustBent = hips.rotation;
+            Quaternion hipsRotBefore = hips.rotation;
             Vector3 hipsLocal = hips.localPosition;
             _hipsRot = hips.localRotation;
 
@@ -295,7 +295,7 @@ namespace DrainTarPit.Pump
             PumpBones.End(hips);                                                  // the hips keep their bent pose
 
             // Thresholds are 2 mm of hip movement or 0.2° of hip rotation.
-            bool topChanged = (hips.position - hipsPos).sqrMagnitude > 4e-6f || Quaternion.Angle(hips.rotation, hipsJustBent) > 0.2f;
+            bool topChanged = (hips.position - hipsPos).sqrMagnitude > 4e-6f || Quaternion.Angle(hips.rotation, hipsRotBefore) > 0.2f;
             // Legs are solved again only when the hips dropped or moved. Otherwise the animator's
             // legs already stand on the recorded feet.
             if (hasLegs && (kneeNow > 0.002f || topChanged))
@@ -304,10 +304,10 @@ namespace DrainTarPit.Pump
                 // If the player faces straight up or down, the flattened forward vanishes and
                 // world forward is used for the knees.
                 if (fwd.sqrMagnitude < 1e-6f) fwd = Vector3.forward;
-                Leg(LU0, LL0, LF0, rootL, rotL, fwd);
-                Leg(RU0, RL0, RF0, rootR, rotR, fwd);
+                Leg(leftThigh, leftShin, leftFoot, rootL, rotL, fwd);
+                Leg(rightThigh, rightShin, rightFoot, rootR, rotR, fwd);
             }
-            if (hasLegs) { PumpBones.End(LU0); PumpBones.End(LL0); PumpBones.End(LF0); PumpBones.End(RU0); PumpBones.End(RL0); PumpBones.End(RF0); }
+            if (hasLegs) { PumpBones.End(leftThigh); PumpBones.End(leftShin); PumpBones.End(leftFoot); PumpBones.End(rightThigh); PumpBones.End(rightShin); PumpBones.End(rightFoot); }
         }
 
         // Two-bone solve: the ankle goes back to where the animator had the foot, the knee bends toward
