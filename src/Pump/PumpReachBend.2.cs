@@ -17,9 +17,9 @@ namespace DrainTarPit.Pump
         // Hips local position as authored [0] and as last applied [1]; the authored one is put
         // back when nothing else has moved the hips since the last write.
         private static readonly Dictionary<Transform, Vector3[]> HipPos = new Dictionary<Transform, Vector3[]>();
-        private static readonly Transform[] BB = new Transform[3];
-        private static readonly float[] BW = { 0.4f, 0.35f, 0.25f };
-        private static readonly Quaternion[] BSnap = new Quaternion[3];
+        private static readonly Transform[] BackBones = new Transform[3];
+        private static readonly float[] BackShare = { 0.4f, 0.35f, 0.25f };
+        private static readonly Quaternion[] BackSnap = new Quaternion[3];
         private static Quaternion _hipsRot = Quaternion.identity;
 
         // A reference pose for the hip lock, following the hips with a 1.2 s time constant,
@@ -60,27 +60,27 @@ namespace DrainTarPit.Pump
             if (drop > 0f)
                 hips.position -= Vector3.up * drop;
             for (int i = 0; i < 3; i++)
-                if (BB[i] != null)
-                    BB[i].localRotation = BSnap[i];
+                if (BackBones[i] != null)
+                    BackBones[i].localRotation = BackSnap[i];
             if (degrees != 0f)
                 for (int i = 0; i < 3; i++)
-                    if (BB[i] != null)
-                        BB[i].rotation = Quaternion.AngleAxis(degrees * BW[i], axis) * BB[i].rotation;
+                    if (BackBones[i] != null)
+                        BackBones[i].rotation = Quaternion.AngleAxis(degrees * BackShare[i], axis) * BackBones[i].rotation;
         }
 
         public static void Apply(Player p, Animator a, Vector3 rightGrip, Vector3 leftGrip, float w)
         {
             Transform hips = a.GetBoneTransform(HumanBodyBones.Hips);
-            BB[0] = a.GetBoneTransform(HumanBodyBones.Spine);
-            BB[1] = a.GetBoneTransform(HumanBodyBones.Chest);
-            BB[2] = a.GetBoneTransform(HumanBodyBones.UpperChest);
+            BackBones[0] = a.GetBoneTransform(HumanBodyBones.Spine);
+            BackBones[1] = a.GetBoneTransform(HumanBodyBones.Chest);
+            BackBones[2] = a.GetBoneTransform(HumanBodyBones.UpperChest);
             Transform rsh = a.GetBoneTransform(HumanBodyBones.RightShoulder);
             Transform ru = a.GetBoneTransform(HumanBodyBones.RightUpperArm);
             Transform rh = a.GetBoneTransform(HumanBodyBones.RightHand);
             Transform lsh = a.GetBoneTransform(HumanBodyBones.LeftShoulder);
             Transform lu = a.GetBoneTransform(HumanBodyBones.LeftUpperArm);
             Transform lh = a.GetBoneTransform(HumanBodyBones.LeftHand);
-            if (hips == null || BB[0] == null || rsh == null || ru == null || rh == null
+            if (hips == null || BackBones[0] == null || rsh == null || ru == null || rh == null
                 || lsh == null || lu == null || lh == null)
                 return;
 
@@ -115,8 +115,8 @@ namespace DrainTarPit.Pump
 
             PumpBones.Begin(hips);
             for (int i = 0; i < 3; i++)
-                if (BB[i] != null)
-                    PumpBones.Begin(BB[i]);
+                if (BackBones[i] != null)
+                    PumpBones.Begin(BackBones[i]);
             if (hasLegs)
             {
                 PumpBones.Begin(rthigh);
@@ -157,7 +157,7 @@ namespace DrainTarPit.Pump
                 _hipsRot = Quaternion.Slerp(_hipsRot, hr.Rot, lockW);
             }
             for (int i = 0; i < 3; i++)
-                BSnap[i] = BB[i] != null ? BB[i].localRotation : Quaternion.identity;
+                BackSnap[i] = BackBones[i] != null ? BackBones[i].localRotation : Quaternion.identity;
 
             // The spine bends forward about the player's right axis.
             Vector3 upDir = p.transform.right;
@@ -252,8 +252,8 @@ namespace DrainTarPit.Pump
             // Remembered so the next frame can tell whether anything else moved the hips.
             hv[1] = hips.localPosition;
             for (int i = 0; i < 3; i++)
-                if (BB[i] != null)
-                    PumpBones.End(BB[i]);
+                if (BackBones[i] != null)
+                    PumpBones.End(BackBones[i]);
             PumpBones.End(hips);
 
             bool hipsMoved = (hips.position - hipsWorld).sqrMagnitude > 4e-6f

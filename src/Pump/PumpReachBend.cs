@@ -46,17 +46,17 @@ namespace DrainTarPit.Pump
         /// Scratch slots for Spine, Chest and UpperChest, filled at the top of Apply and read by
         /// BendPose. Only Spine is required, so null slots are skipped everywhere.
         /// </summary>
-        private static readonly Transform[] BB = new Transform[3];
+        private static readonly Transform[] BackBones = new Transform[3];
         /// <summary>
         /// The shares add up to 1, and each bone is rotated in world space after its parent. The
         /// upper chest therefore ends turned by the full requested angle.
         /// </summary>
-        private static readonly float[] BW = { 0.40f, 0.35f, 0.25f }; // share of the bend per back bone
+        private static readonly float[] BackShare = { 0.40f, 0.35f, 0.25f }; // share of the bend per back bone
         /// <summary>
         /// Local rotations of the back bones before any trial. BendPose restores them each time, so
         /// trial bends never add onto each other.
         /// </summary>
-        private static readonly Quaternion[] BSnap = new Quaternion[3];
+        private static readonly Quaternion[] BackSnap = new Quaternion[3];
 
         /// <summary>
         /// Time gate that keeps the shortfall log to at most one line a second.
@@ -96,7 +96,7 @@ namespace DrainTarPit.Pump
         /// <summary>
         /// Builds one complete trial pose from scratch, so the last call decides the pose. It
         /// restores the hips' local position and rotation, drops the hips straight down in world
-        /// space, resets the back to BSnap, and then turns each back bone by its share about axis.
+        /// space, resets the back to BackSnap, and then turns each back bone by its share about axis.
         /// </summary>
         private static void BendPose(Transform hips, Vector3 hipsLocal, Vector3 axis, float degrees, float drop)
         {
@@ -106,20 +106,20 @@ namespace DrainTarPit.Pump
             hips.localRotation = _hipsRot;
             if (drop > 0f) hips.position -= Vector3.up * drop;
             for (int i = 0; i < 3; i++)
-                if (BB[i] != null) BB[i].localRotation = BSnap[i];
+                if (BackBones[i] != null) BackBones[i].localRotation = BackSnap[i];
             if (degrees != 0f)
                 for (int i = 0; i < 3; i++)
-                    if (BB[i] != null) BB[i].rotation = Quaternion.AngleAxis(degrees * BW[i], axis) * BB[i].rotation;
+                    if (BackBones[i] != null) BackBones[i].rotation = Quaternion.AngleAxis(degrees * BackShare[i], axis) * BackBones[i].rotation;
         }
 
         public static void Apply(Player p, Animator a, Vector3 rightGrip, Vector3 leftGrip, float w)
         {
-            // Apply fills the shared BB slots here, and every BendPose call in this method reads
-            // them.
+            // Apply fills the shared BackBones slots here, and every BendPose call in this method
+            // reads them.
             Transform hips = a.GetBoneTransform(HumanBodyBones.Hips);
-            BB[0] = a.GetBoneTransform(HumanBodyBones.Spine);
-            BB[1] = a.GetBoneTransform(HumanBodyBones.Chest);
-            BB[2] = a.GetBoneTransform(HumanBodyBones.UpperChest);
+            BackBones[0] = a.GetBoneTransform(HumanBodyBones.Spine);
+            BackBones[1] = a.GetBoneTransform(HumanBodyBones.Chest);
+            BackBones[2] = a.GetBoneTransform(HumanBodyBones.UpperChest);
             Transform RU = a.GetBoneTransform(HumanBodyBones.RightUpperArm);
             Transform RL = a.GetBoneTransform(HumanBodyBones.RightLowerArm);
             Transform RH = a.GetBoneTransform(HumanBodyBones.RightHand);
@@ -128,7 +128,7 @@ namespace DrainTarPit.Pump
             Transform LH = a.GetBoneTransform(HumanBodyBones.LeftHand);
             // Without hips, Spine or any arm bone nothing is changed and the animator pose stays.
             // Chest and UpperChest may be missing.
-            if (hips == null || BB[0] == null || RU == null || RL == null || RH == null || LU == null || LL == null || LH == null)
+            if (hips == null || BackBones[0] == null || RU == null || RL == null || RH == null || LU == null || LL == null || LH == null)
             {
                 if (RuleLog.IsOn())
                     ModLog.Every("HipRefState.Apply:51", 2d, string.Format("HipRefState.Apply: returns (line 51) - inputs (p={0}, a={1}, rightGrip={2}, leftGrip={3}, w={4})", p, a, rightGrip, leftGrip, w));
@@ -166,7 +166,7 @@ namespace DrainTarPit.Pump
             else HipPos[hips] = hp = new[] { hips.localPosition, hips.localPosition };
 
             PumpBones.Begin(hips);
-            for (int i = 0; i < 3; i++) if (BB[i] != null) PumpBones.Begin(BB[i]); // baseline = the animator's pose
+            for (int i = 0; i < 3; i++) if (BackBones[i] != null) PumpBones.Begin(BackBones[i]); // baseline = the animator's pose
             if (hasLegs) { PumpBones.Begin(leftThigh); PumpBones.Begin(leftShin); PumpBones.Begin(leftFoot); PumpBones.Begin(rightThigh); PumpBones.Begin(rightShin); PumpBones.Begin(rightFoot); } // same baseline for the fit below
             // Feet are recorded before any bend so Leg can return them here after the hips move.
             Vector3 rootR = hasLegs ? rightFoot.position : Vector3.zero, rootL = hasLegs ? leftFoot.position : Vector3.zero;
@@ -201,7 +201,7 @@ namespace DrainTarPit.Pump
 
             // These are still the animator's back rotations, because the hip lock has so far only
             // changed the local variables.
-            for (int i = 0; i < 3; i++) BSnap[i] = BB[i] != null ? BB[i].localRotation : Quaternion.identity;
+            for (int i = 0; i < 3; i++) BackSnap[i] = BackBones[i] != null ? BackBones[i].localRotation : Quaternion.identity;
 
             // Positive degrees about the player's right axis tip the back forward in Unity's
             // rotation convention.
@@ -291,7 +291,7 @@ namespace DrainTarPit.Pump
             // Records the written position so the check at the start of the next frame can tell
             // whether it was overwritten.
             hp[1] = hips.localPosition;
-            for (int i = 0; i < 3; i++) if (BB[i] != null) PumpBones.End(BB[i]); // keep the settled back
+            for (int i = 0; i < 3; i++) if (BackBones[i] != null) PumpBones.End(BackBones[i]); // keep the settled back
             PumpBones.End(hips);                                                  // the hips keep their bent pose
 
             // Thresholds are 2 mm of hip movement or 0.2° of hip rotation.
