@@ -22,14 +22,14 @@ namespace DrainTarPit.Pump
         public const string SplashVol = "DTP_splashVol";    // float - how much this latest stroke moved
         public const string Nozzle = "DTP_nozzle";          // Vector3 - point right behind the nozzle, 0,0,0 = not set
         public const string NozzleDir = "DTP_nozzleDir";    // Vector3 - where the nozzle points
-        public const string User = "DTP_user";               // string - player uid pumping right now ("" = free)
+        public const string User = "DTP_user";               // long - player id pumping right now (0 = free)
         public const string UserName = "DTP_userName";       // string - that player's display name
         public const string Phase = "DTP_phase";             // int - handle phase
         public const string PhaseSeq = "DTP_phaseSeq";       // int - bumps every phase change
-        public const string Active = "DTP_active";           // int - 1 while something is actually being pumped
-        public const string Pumping = "DTP_pumping";         // int - 1 while somebody is at it
-        public const string PumpSeq = "DTP_pumpSeq";         // int - bumps each time somebody starts pumping
-        public const string Liquid = "DTP_pumpLiquid";       // string - liquid being pumped
+        public const string Active = "DTP_active";           // bool - true while the pump is switched on
+        public const string Pumping = "DTP_pumping";         // bool - true while a continuous cycle runs
+        public const string PumpSeq = "DTP_pumpSeq";         // int - bumps on each stroke of the mounted user
+        public const string Liquid = "DTP_pumpLiquid";       // int - PumpLiquid being pumped
         public const string RpcMount = "DTP_Mount";           // ask the server "can I work the pump?"
         public const string RpcMountReply = "DTP_MountReply";// server -> requester: reply to the mount request
 
