@@ -47,8 +47,8 @@ namespace DrainTarPit.Pump
                 // and a controller swapped in later causes a refill.
                 _paramsFor = _anim.runtimeAnimatorController;
                 _paramTypes.Clear();
-                foreach (var award in _anim.parameters)
-                    _paramTypes[award.name] = award.type;
+                foreach (var parameter in _anim.parameters)
+                    _paramTypes[parameter.name] = parameter.type;
             }
             if (_paramTypes.TryGetValue(param, out ptype))
             {
@@ -92,14 +92,11 @@ namespace DrainTarPit.Pump
             // [B:Bool]".
             foreach (var p in _anim.parameters)
                 s += " [" + p.name + ":" + p.type + "]";
+            if (RuleLog.IsOn())
             {
-                var __ret = s;
-                if (RuleLog.IsOn())
-                {
-                    ModLog.Verbose($"PumpLever.Describe: returns {__ret} (line 48)");
-                }
-                return __ret;
+                ModLog.Verbose($"PumpLever.Describe: returns {s} (line 48)");
             }
+            return s;
         }
     }
 }
