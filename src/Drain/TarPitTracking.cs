@@ -224,7 +224,8 @@ namespace DrainTarPit.Drain
             var lines = new List<string>();
             if (v == null) { if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {lines} (line 172)"); return lines; }
             foreach (var ls in v.GetComponentsInChildren<LiquidSurface>(true)) { ReleaseSurface(ls, lines); }
-            {if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {lines} (line 174)"); return lines;}
+            if (RuleLog.IsOn()) ModLog.Verbose($"TarPitTracking.ReleaseAll: returns {lines} (line 174)");
+            return lines;
         }
 
         // Returns every name it held to zero and reports which.
